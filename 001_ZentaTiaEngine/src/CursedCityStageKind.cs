@@ -1,0 +1,15 @@
+namespace ZentaTia.Engine;
+
+// Gameplay vocabulary for Cursed City stages.
+
+public enum CursedCityStageKind
+{
+    /// <summary>
+    /// Explicit values keep the numbering fixed if members are reordered.
+    /// </summary>
+    Standard = 0,
+    Awakened = 1,
+    Boss = 2,
+    DoubleBoss = 3,
+    Amius = 4,
+}
