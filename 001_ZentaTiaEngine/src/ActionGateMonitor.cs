@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZentaTia.GameRead;
-using EngineChannel = ZentaTia.GameRead.EngineChannel;
+using EngineChannel = ZentaTia.Engine.EngineChannel;
 
 namespace ZentaTia.Engine;
 
@@ -60,7 +60,7 @@ public sealed class ActionGateMonitor
     private readonly Dictionary<string, CapabilityHistory> _histories = new(StringComparer.Ordinal);
 
     public ActionGateStatus Observe(
-        IReadOnlyList<global::ZentaTia.GameRead.EngineChannel.ActionGateEntry> report,
+        IReadOnlyList<global::ZentaTia.Engine.EngineChannel.ActionGateEntry> report,
         DateTime nowUtc)
     {
         var seen = new HashSet<string>(StringComparer.Ordinal);

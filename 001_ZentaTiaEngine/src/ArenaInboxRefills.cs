@@ -105,6 +105,52 @@ public static partial class ArenaInboxRefills
             ledger, wait, log);
     }
 
+    /// <summary>
+    /// Claims at most one inbox refill. Open claims are reconciled first and an unresolved one
+    /// holds every new claim. The selected item is reserved with the balance before the claim,
+    /// and only a fresh inspection showing the item gone and the balance up by its tokens
+    /// confirms it; otherwise the reservation stays unknown until a later reconciliation.
+    /// </summary>
+    static bool TryRefill(string area, bool expiring, int additional, int reserve, Func<Snapshot?> inspect,
+        Action<Item, string> claim, Action validateIdentity, Ledger ledger, Action wait, Action<string> log)
+    {
+        validateIdentity();
+        var snapshot = inspect();
+        if (!IsValidSnapshot(snapshot, out var reason))
+        {
+            log($"{area}: no inbox refill is claimed because the {reason}.");
+            return false;
+        }
+        var reconciled = Reconcile(snapshot!, ledger, log);
+        if (reconciled.Unknown > 0)
+        {
+            log($"{area}: an unresolved inbox refill claim holds every new claim.");
+            return false;
+        }
+        var item = Select(snapshot!, expiring, additional, reserve, ledger.Read(), reconciled.Released);
+        if (item is null) return false;
+        var usage = new Usage(item.Id, item.Tokens, item.ExpiresTicks, snapshot!.ResetId,
+            Expiring(item, snapshot.NowTicks), "pending", TokensBefore: snapshot.Tokens);
+        ledger.Put(usage);
+        validateIdentity();
+        claim(item, snapshot.ResetId);
+        for (var attempt = 0; attempt < 5; attempt++)
+        {
+            wait();
+            validateIdentity();
+            var after = inspect();
+            if (IsValidSnapshot(after, out _) && Classify(usage, after!) == "complete")
+            {
+                ledger.Put(usage with { Status = "complete", CompletedResetId = after!.ResetId });
+                log($"{area}: inbox refill item {item.Id} claimed, +{item.Tokens} tokens.");
+                return true;
+            }
+        }
+        ledger.Put(usage with { Status = "unknown" });
+        log($"ARENA_INBOX_RECONCILIATION_UNKNOWN: {area} inbox refill item {item.Id} was claimed but not confirmed; it stays reserved.");
+        return false;
+    }
+
     static bool IsValidSnapshot(Snapshot? snapshot, out string reason)
     {
         reason = "snapshot is unreadable";

@@ -84,7 +84,7 @@ public static class ClassicArenaFarming
                 current = step("inspect", 0L);
                 if (current.StateName != "list" || current.Tokens < 1)
                     throw new IOException("Inbox refill was not reconciled to usable arena tokens.");
-                log(ActionSummary.Format(new("arena-yield", "refill")));
+                log(ActionSummary.Format(new { kind = "arena-yield", reason = "refill" }));
                 // This is the only path that returns true; every other exit returns false or
                 // throws.
                 return true;
@@ -105,7 +105,7 @@ public static class ClassicArenaFarming
                     if (shouldPause?.Invoke() == true)
                         return false;
                     current = step("refresh", 0L);
-                    log(ActionSummary.Format(new("arena-refresh")));
+                    log(ActionSummary.Format(new { kind = "arena-refresh" }));
                     wait();
                     var deadline = clock().AddSeconds(15);
                     ZentaTia.GameRead.ArenaListSnapshot? refreshed = null;
@@ -132,7 +132,7 @@ public static class ClassicArenaFarming
                         log("Classic Arena: the free refresh left the page unchanged; stopping.");
                         return false;
                     }
-                    log(ActionSummary.Format(new("arena-yield", "refresh")));
+                    log(ActionSummary.Format(new { kind = "arena-yield", reason = "refresh" }));
                     // Even a changed page ends the run; it is not fought in this run.
                     return false;
                 }
@@ -313,7 +313,7 @@ public static class ClassicArenaFarming
         void Settle(ClassicArenaBattle settled)
         {
             persist(settled);
-            log(ActionSummary.Format(new("arena-fight", settled)));
+            log(ActionSummary.Format(new { kind = "arena-fight", fight = settled }));
         }
         State Expect(State current, string expected, long target = 0)
         {

@@ -12,4 +12,6 @@ public enum CursedCityStageKind
     Boss = 2,
     DoubleBoss = 3,
     Amius = 4,
+    /// <summary>An awakened stage: its boss carries the awakening requirement.</summary>
+    AwakenedBoss = Awakened,
 }

@@ -248,7 +248,7 @@ public static partial class DoomTowerBlock
             File.Move(temporary, file, true);
         }
 
-        public sealed record State(
+        public sealed partial record State(
             long? LastSilver, int Day, Entry[] Entries,
             [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
             string? KeyGrantPeriodUtc = null);

@@ -169,7 +169,7 @@ public static partial class DoomTowerBlock
             step,
             delay,
             observed,
-            armPollsRemaining: 0,
+            goldBefore: 0,
             entry,
             ledger,
             log);
@@ -248,13 +248,13 @@ public static partial class DoomTowerBlock
                     afterKeys - beforeKeys == 1 ? (long?)1 : null,
                     now(),
                     log,
-                    entryReport: null,
-                    read: () =>
+                    deferQuestReadback: null,
+                    readAfterSettlement: () =>
                     {
                         delay();
                         return read();
                     },
-                    utcNow: now);
+                    utcClock: now);
                 log(ActionSummary.Format(new
                 {
                     kind = "doom-tower-room",
@@ -313,14 +313,14 @@ public static partial class DoomTowerBlock
                 $"{stateError} Nothing was dispatched.");
         }
         var resolution = DoomTowerSchedule.ResolveSilverTargets(state, policy);
-        if (resolution.NotResolvableReason is { } reason)
+        if (resolution.NotDerivableReason is { } reason)
         {
             throw Refused("DOOM_TOWER_SILVER_SCHEDULE_UNAVAILABLE", reason);
         }
         // The first eligible target in resolution order wins. The pattern below also requires its
         // stage and difficulty to be present.
         var target = resolution.Targets.FirstOrDefault(candidate => candidate.Eligible);
-        if (target is not { Eligible: true, DayStageId: { } stageId, DayDifficultyId: { } difficulty })
+        if (target is not { Eligible: true, ChosenStageId: { } stageId, ChosenDifficultyId: { } difficulty })
         {
             throw Refused(
                 "DOOM_TOWER_SILVER_NO_TARGET",
@@ -344,11 +344,11 @@ public static partial class DoomTowerBlock
                 "DOOM_TOWER_SILVER_OUTCOME_PENDING",
                 "a pending or unknown silver reservation is unresolved; reconcile it before a silver repeat.");
         }
-        if (state.Background is { StateId: 1 } background)
+        if (state.Background is { StateId: 1 } activeBackground)
         {
             throw Refused(
                 "DOOM_TOWER_BACKGROUND_ACTIVE",
-                $"a background run {background.RunId ?? "without an identity"} is active; reconcile it before a silver repeat.");
+                $"a background run {activeBackground.RunId ?? "without an identity"} is active; reconcile it before a silver repeat.");
         }
         if (UnreconciledBackground(state.Background))
         {
@@ -413,7 +413,7 @@ public static partial class DoomTowerBlock
             OpenSilverKeyQuest(initial, now));
         ledger.Put(entry);
         log(
-            $"Doom Tower silver: difficulty {difficulty}, stage {stageId} (floor {target.DayFloor}), " +
+            $"Doom Tower silver: difficulty {difficulty}, stage {stageId} (floor {target.ChosenFloor}), " +
             $"{expectedKeys} expected silver key(s)" +
             (background ? $" in one {battles}-battle 2× background set" : "") +
             $", day {dayName}; reservation written.");
@@ -466,11 +466,11 @@ public static partial class DoomTowerBlock
             step,
             delay,
             observed,
-            armPollsRemaining: 0,
+            goldBefore: 0,
             entry,
             ledger,
             log,
-            keysBefore: keysBefore);
+            silverBefore: keysBefore);
         // The finish is acknowledged once the battle has visibly ended.
         entry = entry with { FinishAckRequested = true };
         ledger.Put(entry with { Status = "unknown" });
@@ -554,13 +554,13 @@ public static partial class DoomTowerBlock
                     spend == fight.ExpectedKeys ? (long?)spend : null,
                     DateTime.UtcNow,
                     log,
-                    entryReport: null,
-                    read: () =>
+                    deferQuestReadback: null,
+                    readAfterSettlement: () =>
                     {
                         delay();
                         return read();
                     },
-                    utcNow: null);
+                    utcClock: null);
                 log(ActionSummary.Format(new
                 {
                     kind = "doom-tower-silver",

@@ -183,8 +183,8 @@ public static partial class DoomTowerBlock
             && handoffLost.Stages.Contains(focus);
         var entry = new Entry(focus, candidate.DifficultyId, expectedKeys, Ledger.DayName(day),
             goldBefore, Rotation(schedule), "pending", null, null, null, null,
-            GoldKeysSpentKnown: false, null, null,
-            GoldKeyPeriodUtc: tower.KeyGrantPeriodUtc);
+            FinishAckRequested: false, null, null,
+            KeyGrantPeriodUtc: tower.KeyGrantPeriodUtc);
         // The reservation is stored before navigation and the start step, so a crash or channel
         // failure after this point leaves a pending row that blocks further starts.
         ledger.Put(entry);

@@ -148,7 +148,7 @@ public static partial class DoomTowerBlock
     // settle as complete, and rows the read shows never started settle as
     // refused; everything else keeps blocking.
     private static void ReconcileUnknownRows(ClientObservation observation, int? observedGold, Ledger ledger,
-        Action<string> log, bool reconcileBound = true)
+        Action<string> log, bool reconcileBound = true, bool rejectBatchMismatch = true)
     {
         if (reconcileBound && observation.Account is { } retainedRunAccount)
             ReconcileRetainedHandedOffRun(observation, ledger, retainedRunAccount.AccountId, log);
@@ -270,7 +270,7 @@ public static partial class DoomTowerBlock
                             }
                             // When no reserved floor shows as passed, the row falls through to the
                             // unstarted-background check below.
-                            if (reservedFloors > 0 && delta != reservedFloors)
+                            if (rejectBatchMismatch && reservedFloors > 0 && delta != reservedFloors)
                             {
                                 log($"Doom Tower block: unknown reservation for stage {row.StageId} ({row.DayId}) keeps blocking: {reservedFloors} reserved floor(s) show as passed but the observed gold-key debit was {delta} ({preGold} -> {postGold}); contradictory evidence is never read as a clean refusal.");
                                 continue;

@@ -109,10 +109,10 @@ public static partial class DoomTowerBlock
         log("Doom Tower silver: Bastion return deferred until the Auto Battles settings close.");
     }
 
-    public sealed record Request(string Step, int StageId, int Difficulty, int BattleCount = 0);
+    public sealed record Request(string Step, int StageId = 0, int Difficulty = 0, int BattleCount = 0);
     public sealed record Observation(string State, int? StateId, string? RunId, int? FirstStageId, int? LastStageId,
         bool? AutoClimb, int StageId, int? Difficulty, bool? CheckboxSelected);
     public sealed record Outcome(string Status, string Cause, int StageId, int Difficulty, int ExpectedKeys, string? RunId,
-        int? FirstStageId, int? LastStageId, int? ObservedSpend);
+        int? FirstStageId, int? LastStageId, int? ObservedSpend = null);
     private sealed partial record BossFight(int StageId, int Difficulty, int ExpectedKeys, long GoldBefore, long? SilverBefore = null);
 }

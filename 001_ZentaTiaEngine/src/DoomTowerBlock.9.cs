@@ -5,8 +5,7 @@ namespace ZentaTia.Engine;
 
 public static partial class DoomTowerBlock
 {
-    private sealed partial record BossFight(int StageId, int Difficulty, int ExpectedKeys, long GoldBefore,
-        long? SilverBefore);
+    private sealed partial record BossFight;
 
     private sealed record Attempted(Outcome Outcome, Started StartedRun, ClientObservation Fresh, int Day,
         DoomTowerScheduleBlock Block);

@@ -10,7 +10,7 @@ public static partial class DoomTowerBlock
 {
 	private const int MaxLossLatchSessionLength = 64;
 
-	public sealed record Entry(
+	public sealed partial record Entry(
 		int StageId,
 		int Difficulty,
 		int ExpectedKeys,

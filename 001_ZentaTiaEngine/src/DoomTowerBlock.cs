@@ -120,7 +120,7 @@ public static partial class DoomTowerBlock
                 // LossLatchGate.
                 ledger.ObserveGold(GoldKeys(initial), KeyGrantPeriod(initial));
                 ReconcileUnknownRows(initial, (int?)GoldKeys(initial), ledger, log, rejectBatchMismatch: true);
-                return AttemptBoss(accountId, policy, read, validateIdentity, step, ledger, delay, log, initial, progressionMode: true);
+                return AttemptBoss(accountId, policy, read, validateIdentity, step, ledger, delay, log, initial, ordered: true);
             }
         }
 
@@ -231,7 +231,7 @@ public static partial class DoomTowerBlock
         ledger.ObserveGold(GoldKeys(initial), KeyGrantPeriod(initial));
         ReconcileUnknownRows(initial, (int?)GoldKeys(initial), ledger, log, rejectBatchMismatch: true);
         return AttemptBoss(
-            accountId, policy, read, validateIdentity, step, ledger, delay, log, initial, progressionMode: false);
+            accountId, policy, read, validateIdentity, step, ledger, delay, log, initial, ordered: false);
     }
 
     /// <summary>
@@ -325,7 +325,7 @@ public static partial class DoomTowerBlock
                 row.GoldBefore is { } goldBefore && SilverKeys(observation) == goldBefore)
             {
                 DateTime? lastBattleUtc = tower.Difficulties
-                    .FirstOrDefault(difficulty => difficulty.Difficulty == row.Difficulty)?
+                    .FirstOrDefault(difficulty => difficulty.DifficultyId == row.Difficulty)?
                     .Floors.FirstOrDefault(floor => floor.StageId == row.StageId)?.LastBattleUtc;
                 // A missing difficulty, floor or battle time counts as "no battle since the
                 // reservation". A battle at or after the reservation time keeps the row blocking.
@@ -515,7 +515,7 @@ public static partial class DoomTowerBlock
         {
             // This return is best-effort: refusals that keep the channel open are ignored, and
             // channel-closing ones propagate.
-            step(new Request("tower-bastion", 0, 0, FlowInstance: 0));
+            step(new Request("tower-bastion", 0, 0, BattleCount: 0));
         }
         catch (ChannelException bastionRefusal) when (!bastionRefusal.ClosesChannel)
         {
@@ -536,7 +536,7 @@ public static partial class DoomTowerBlock
     {
         try
         {
-            return step(new Request("tower-room-navigate", stageId, difficulty, FlowInstance: 0));
+            return step(new Request("tower-room-navigate", stageId, difficulty, BattleCount: 0));
         }
         catch (ChannelException refusal)
         {
@@ -590,7 +590,7 @@ public static partial class DoomTowerBlock
             Observation inspected;
             try
             {
-                inspected = step(new Request("tower-inspect", stageId, difficulty, FlowInstance: 0));
+                inspected = step(new Request("tower-inspect", stageId, difficulty, BattleCount: 0));
             }
             catch (ChannelException inspectRefusal)
             {

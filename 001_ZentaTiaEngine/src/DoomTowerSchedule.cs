@@ -228,18 +228,18 @@ public sealed record DoomTowerSchedule(
             budgetAfter = budgetRemainingAfterBlock - (bossFitsInRemainingBudget ? bossRow.ExpectedGoldKeys : 0);
 
             DoomTowerScheduleAdvisory advisory = new(
-                RemainingGoldKeyBudgetBefore: budgetBefore,
-                GoldKeysProposedThisBlock: budgetUsedByBlock,
-                BossFitsInRemainingBudget: bossFitsInRemainingBudget,
-                RemainingGoldKeyBudgetAfterCompletion: budgetAfter);
+                BudgetBefore: budgetBefore,
+                AffordableStages: budgetUsedByBlock,
+                BossAffordable: bossFitsInRemainingBudget,
+                RemainingBudget: budgetAfter);
 
             // Only this success path charges the budget; every return above leaves budgetAfter
             // equal to budgetBefore.
             return new DoomTowerScheduleDifficulty(
                 difficulty,
                 row.RotationStartUtc,
-                FirstUnclearedStageId: firstUnclearedFloor.StageId,
-                FirstUnclearedFloor: firstUnclearedFloor.Floor,
+                NextStageId: firstUnclearedFloor.StageId,
+                NextStageFloor: firstUnclearedFloor.Floor,
                 firstUnclearedFloor.HasBoss,
                 block,
                 bossRow,

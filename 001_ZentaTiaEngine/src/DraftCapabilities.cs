@@ -75,7 +75,7 @@ public static class DraftCapabilities
                 case ResolutionKind.Field: channel.ResolveField(element.Class, element.Name, element.Namespc); break;
                 default: channel.ResolveMethod(element.Class, element.Name, element.Namespc); break;
             }
-            return new(element, true);
+            return new(element, true, null, null);
         }
         catch (ChannelException exception) when (exception.RequestId.HasValue && !exception.ClosesChannel)
         { return new(element, false, exception.Code, exception.Message); }

@@ -57,6 +57,10 @@ public static partial class DungeonReplay
         ? DungeonBattleReader.IsGearRegion(stage.RegionId) && stage.DropsGear
         : DungeonQuestCondition.ThresholdRegion(prototype) == stage.RegionId && stage.Number >= 15;
 
+    /// <summary>The quests replays work for: the gear quest and every threshold quest with a region.</summary>
+    public static bool Owns(int prototype) =>
+        prototype == Gear || DungeonQuestCondition.ThresholdRegion(prototype) is not null;
+
     public static IReadOnlyList<DungeonQuestProgress> ReadQuests(QuestsSnapshot? snapshot, DateTime now)
     {
         // A missing snapshot, or one whose list disagrees with its total count, yields no quests

@@ -329,7 +329,7 @@ public sealed partial class EngineChannel : IDisposable
     /// ChannelException; a version or action-profile mismatch also faults the channel.
     /// </summary>
     private ReplyFrame SendCommand(string cmd, Func<long, byte[]> encodeFrame,
-        bool allowWhenFaulted = false)
+        bool allowWhenFaulted = false, bool retryable = true)
     {
         var reply = SendRequest(cmd, encodeFrame, allowWhenFaulted);
         if (reply.Ok) return reply;
@@ -339,7 +339,7 @@ public sealed partial class EngineChannel : IDisposable
             throw FailChannel(new ChannelException(reply.ErrCode, reply.ErrMessage!, true) {
                 RequestId = reply.Id
             });
-        throw new ChannelException(reply.ErrCode!, reply.ErrMessage!, false) { RequestId = reply.Id };
+        throw new ChannelException(reply.ErrCode!, reply.ErrMessage!, false, retryable: retryable) { RequestId = reply.Id };
     }
 
     private ReplyFrame SendRequest(string cmd, Func<long, byte[]> encodeFrame,
@@ -577,12 +577,12 @@ public sealed partial class EngineChannel : IDisposable
         foreach (var name in new[] { ChannelNames.Ready(pid), ChannelNames.CmdWake(pid),
                                      ChannelNames.RspWake(pid), ChannelNames.Attach(pid) })
         {
-            EventWaitHandle? handle = null;
+            ChannelSignal? handle = null;
             try
             {
                 // The handle is opened only to report that the event still exists and is disposed
                 // at once.
-                handle = EventWaitHandle.OpenExisting(name);
+                handle = ChannelSignal.OpenExisting(name);
                 lines.Add($"{name}: opened and closed");
             }
             catch (WaitHandleCannotBeOpenedException)

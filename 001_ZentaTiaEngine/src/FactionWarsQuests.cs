@@ -97,6 +97,14 @@ public static class FactionWarsObjectives
         (name.StartsWith("Forge_", StringComparison.Ordinal) ||
          name.StartsWith("RelicCraftMaterial_", StringComparison.Ordinal));
 
+    /// <summary>
+    /// True when the stage is known to reward one of the Materials quest's resources; an unread
+    /// reward list never matches.
+    /// </summary>
+    public static bool MatchesLoot(FactionWarsQuestProgress quest, GameRead.FactionWarsStageObservation stage) =>
+        quest.PrototypeId == Materials && quest.MaterialIds is { Count: > 0 } wanted &&
+        stage.MaterialRewardIds is { } rewards && rewards.Any(id => wanted.Contains(id));
+
     public static bool Active(IReadOnlyList<FactionWarsQuestProgress> quests, int prototypeId) =>
         quests.Any(quest => quest.PrototypeId == prototypeId && !quest.Complete);
 

@@ -107,6 +107,15 @@ namespace ZentaTia.Engine
         public static byte[] EncodeReleaseSessionRequest(long id)
             => EncodeRequest(id, "release_session", _ => { });
 
+        /// <summary>
+        /// The envelope's 'v' already carries the contract version, so the payload is empty.
+        /// </summary>
+        public static byte[] EncodeHelloRequest(long id)
+            => EncodeRequest(id, "hello", _ => { });
+
+        public static byte[] EncodePingRequest(long id)
+            => EncodeRequest(id, "ping", _ => { });
+
         public static byte[] EncodeEchoRequest(long id, string text)
             => EncodeRequest(id, "echo", w => w.WriteString("text", text));
 

@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using ZentaTia.Engine.Contract;
 
 namespace ZentaTia.Engine;
 
@@ -970,5 +969,110 @@ public static partial class FrameJson
                 // branch.
                 return "unknown command";
         }
+    }
+
+    static string? ValidateClassMembersReply(JsonElement payload)
+    {
+        var members = ObjectMembers(payload);
+        if (members.Count != 3 || !IntegerMember(members, "count", 0, MaxRequestId)
+            || !members.TryGetValue("truncated", out var truncated)
+            || truncated.ValueKind is not (JsonValueKind.True or JsonValueKind.False)
+            || !members.TryGetValue("members", out var list) || list.ValueKind != JsonValueKind.Array)
+            return "payload does not match the class members shape (exactly 'count', 'truncated' and 'members')";
+        // Each entry names a field (number is its offset) or a method (number is its handle).
+        foreach (var entry in list.EnumerateArray())
+            if (entry.ValueKind != JsonValueKind.Object || ObjectMembers(entry) is not { Count: 3 } fields
+                || String0(fields, "kind") is not ("field" or "method")
+                || CountCodePoints(String0(fields, "name")) is < 1 or > 128
+                || !IntegerMember(fields, "number", 0, MaxRequestId))
+                return "every entry of 'members' must carry exactly 'kind', 'name' and 'number'";
+        return null;
+    }
+
+    /// <summary>
+    /// Checks a typed wire value: i64 may travel as a decimal string, and floats must be finite.
+    /// </summary>
+    static bool IsWireValue(string? type, JsonElement value) => type switch
+    {
+        "bool" => value.ValueKind is JsonValueKind.True or JsonValueKind.False,
+        "i32" => value.ValueKind == JsonValueKind.Number && IsSignedJsonInteger(value.GetRawText()) && value.TryGetInt32(out _),
+        "i64" => value.ValueKind == JsonValueKind.String
+            ? IsJsonInteger(value.GetString()!)
+            : value.ValueKind == JsonValueKind.Number && IsJsonInteger(value.GetRawText()),
+        "f32" => value.ValueKind == JsonValueKind.Number && value.TryGetSingle(out var single) && float.IsFinite(single),
+        "f64" => value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var real) && double.IsFinite(real),
+        "string" => value.ValueKind == JsonValueKind.String,
+        _ => false,
+    };
+
+    static string? ValidateStaticValueReply(JsonElement payload)
+    {
+        var members = ObjectMembers(payload);
+        // A static field holds a bool, i32, i64, f32 or f64 value; strings are not read.
+        return members.Count == 2 && String0(members, "type") is { } type and not "string"
+            && members.TryGetValue("value", out var value) && IsWireValue(type, value)
+            ? null
+            : "payload does not match the static value shape (exactly 'type' and its 'value')";
+    }
+
+    static string? ValidateInvokeMethodReply(JsonElement payload)
+    {
+        var members = ObjectMembers(payload);
+        if (members.Count != 1 || !members.TryGetValue("result", out var result) || result.ValueKind != JsonValueKind.Object)
+            return "payload does not match the invoke_method shape (exactly 'result')";
+        var fields = ObjectMembers(result);
+        string? type = String0(fields, "type");
+        // void and null results carry only their type; every other result carries its value.
+        return type is "void" or "null"
+            ? fields.Count == 1 ? null : "a void or null result carries no 'value'"
+            : fields.Count == 2 && fields.TryGetValue("value", out var value) && IsWireValue(type, value)
+                ? null
+                : "member 'result' must carry exactly a supported 'type' and its 'value'";
+    }
+
+    static readonly string[] DraftSlots =
+    {
+        "phase", "lastRevision", "playerBlockedSlotIndex", "enemyBlockedSlotIndex",
+        "bestEnemyBlockedSlotIndex", "playerLeaderSlotIndex", "enemyLeaderSlotIndex",
+    };
+
+    static string? ValidateDraftSnapshotReply(JsonElement payload)
+    {
+        var members = ObjectMembers(payload);
+        bool IsNull(string name) => members.TryGetValue(name, out var value) && value.ValueKind == JsonValueKind.Null;
+        bool HeroIds(string name) => members.TryGetValue(name, out var value) && value.ValueKind == JsonValueKind.Array
+            && value.EnumerateArray().All(hero => hero.ValueKind == JsonValueKind.Number
+                && IsSignedJsonInteger(hero.GetRawText()) && hero.TryGetInt32(out _));
+        // Every member is present; an unknown slot, owner or deadline is JSON null. The deadline's
+        // ticks may travel as a number or as a decimal string.
+        var finish = ReadPayloadObject(payload, "finishTurnTime") is { } deadline ? ObjectMembers(deadline) : null;
+        return members.Count == 11
+            && DraftSlots.All(name => IsNull(name) || IntegerMember(members, name, int.MinValue, int.MaxValue))
+            && (IsNull("turnOwnerUserId") || String0(members, "turnOwnerUserId") is not null)
+            && (IsNull("finishTurnTime") || finish is { Count: 2 } && String0(finish, "kind") is { Length: > 0 }
+                && (IntegerMember(finish, "ticks", 0, long.MaxValue) || String0(finish, "ticks") is { } ticks && IsJsonInteger(ticks)))
+            && HeroIds("playerSelectedHeroIds") && HeroIds("enemySelectedHeroIds")
+            ? null
+            : "payload does not match the draft snapshot shape";
+    }
+
+    /// <summary>
+    /// One action gate entry, as EncodeActionGateStateReply writes it.
+    /// </summary>
+    static string? ValidateActionGateEntry(JsonElement entry)
+    {
+        if (entry.ValueKind != JsonValueKind.Object) return "every entry of 'capabilities' must be an object";
+        var members = ObjectMembers(entry);
+        if (members.Count != 3 || !members.TryGetValue("capability", out var capability)
+            || !members.TryGetValue("enabled", out var enabled) || !members.TryGetValue("cause", out var cause))
+            return "every entry of 'capabilities' must carry exactly 'capability', 'enabled' and 'cause'";
+        if (ValidateBoundedText("capability", capability, 1) is { } problem) return problem;
+        if (enabled.ValueKind is not (JsonValueKind.True or JsonValueKind.False)) return "entry 'enabled' is not a boolean";
+        if (cause.ValueKind == JsonValueKind.Null) return null;
+        return cause.ValueKind == JsonValueKind.Object && ObjectMembers(cause) is { Count: 2 } fields
+            && String0(fields, "code") is { Length: > 0 }
+            && CountCodePoints(String0(fields, "message")) is >= 1 and <= MaxErrMessageCodePoints
+            ? null
+            : "entry 'cause' is neither null nor exactly a 'code' and a 'message'";
     }
 }

@@ -13,7 +13,11 @@ static class GameReadback
 {
     internal const int DefaultIntervalMs = 250;
 
-    internal enum State { Ready, Pending, Discarded, Mismatch, Cancelled, TimedOut }
+    /// <summary>
+    /// Waiting and Conflict keep polling like Pending and Discarded; Success, Done and Foreign end
+    /// the wait like Ready and Mismatch.
+    /// </summary>
+    internal enum State { Ready, Pending, Discarded, Mismatch, Cancelled, TimedOut, Waiting, Conflict, Success, Foreign, Done }
 
     internal static State Wait(string operation, System.Func<State> observe,
         int maxReads, int intervalMs = DefaultIntervalMs,
@@ -38,8 +42,8 @@ static class GameReadback
             reads++;
             // A discarded read is counted for the log but otherwise treated like Pending, so
             // polling goes on.
-            if (state == State.Discarded) discarded++;
-            if (state != State.Pending && state != State.Discarded) { outcome = state; break; }
+            if (state is State.Discarded or State.Conflict) discarded++;
+            if (state is not (State.Pending or State.Discarded or State.Waiting or State.Conflict)) { outcome = state; break; }
             // No sleep follows the last read, or when less than one interval is left, so the call
             // never waits past its budget.
             if (reads == maxReads || maximum - clock.Elapsed < interval) break;
@@ -56,6 +60,146 @@ static class GameReadback
 
 public static partial class FrameJson
 {
+    /// <summary>
+    /// 2^53 - 1, the largest integer a JSON double holds exactly. Ids, accounts and amounts on the
+    /// wire stay within it.
+    /// </summary>
+    public const long MaxRequestId = 9_007_199_254_740_991;
+    public const long MaxWireInteger = MaxRequestId;
+    const int MaxErrMessageCodePoints = 512;
+    const int MaxGateElements = 256;
+    /// <summary>
+    /// Also the exact member count of a gear item (ValidGearItemsArray).
+    /// </summary>
+    const int MaxInvokeArguments = 16;
+
+    /// <summary>
+    /// A surrogate pair counts once and a lone surrogate counts as one; null counts as zero.
+    /// </summary>
+    public static int CountCodePoints(string? value) => value?.EnumerateRunes().Count() ?? 0;
+
+    /// <summary>
+    /// A plain JSON integer that also fits a long, so ToLong never throws on it.
+    /// </summary>
+    static bool IsJsonInteger(string raw) =>
+        IsSignedJsonInteger(raw) && long.TryParse(raw, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out _);
+
+    static long ToLong(string raw) => long.Parse(raw, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
+
+    static bool IsContractVersion(JsonElement value) =>
+        value.ValueKind == JsonValueKind.Number && IsJsonInteger(value.GetRawText()) && ToLong(value.GetRawText()) == 63;
+
+    /// <summary>
+    /// The raw JSON text, so a string "63" stays distinct from the number 63.
+    /// </summary>
+    static string RenderVersionValue(JsonElement value) => value.GetRawText();
+
+    static long? ParseIdMember(JsonElement value) =>
+        value.ValueKind == JsonValueKind.Number && IsJsonInteger(value.GetRawText())
+        && ToLong(value.GetRawText()) is >= 0 and <= MaxRequestId and var id ? id : null;
+
+    static bool HasMembers(JsonElement value) => value.EnumerateObject().Any();
+
+    /// <summary>
+    /// A repeated name keeps its last value, as in ValidateSuccessPayload.
+    /// </summary>
+    internal static Dictionary<string, JsonElement> ObjectMembers(JsonElement value)
+    {
+        var members = new Dictionary<string, JsonElement>();
+        foreach (var member in value.EnumerateObject()) members[member.Name] = member.Value;
+        return members;
+    }
+
+    /// <summary>
+    /// True for a plain JSON integer (no fraction, exponent or plus sign) within minimum..maximum.
+    /// </summary>
+    static bool IntegerMember(IReadOnlyDictionary<string, JsonElement> members, string name, long minimum, long maximum) =>
+        members.TryGetValue(name, out var value) && value.ValueKind == JsonValueKind.Number &&
+        IsSignedJsonInteger(value.GetRawText()) && value.TryGetInt64(out long number) && number >= minimum && number <= maximum;
+
+    /// <summary>
+    /// Like the readers below, -1 stands for a member that is missing or not a non-negative integer
+    /// of its width.
+    /// </summary>
+    static int Int(IReadOnlyDictionary<string, JsonElement> members, string name) =>
+        IntegerMember(members, name, 0, int.MaxValue) ? members[name].GetInt32() : -1;
+
+    static long LongRequired(IReadOnlyDictionary<string, JsonElement> members, string name) =>
+        IntegerMember(members, name, 0, MaxRequestId) ? members[name].GetInt64() : -1;
+
+    /// <summary>
+    /// Null when the member is absent or not a string.
+    /// </summary>
+    static string? String0(IReadOnlyDictionary<string, JsonElement> members, string name) =>
+        members.TryGetValue(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+
+    public static JsonElement? ReadPayloadMember(JsonElement payload, string name) =>
+        payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty(name, out var value) ? value : null;
+
+    public static string? ReadPayloadString(JsonElement payload, string name) =>
+        ReadPayloadMember(payload, name) is { ValueKind: JsonValueKind.String } value ? value.GetString() : null;
+
+    /// <summary>
+    /// Null for an absent member, JSON null or anything that is not a plain integer fitting a long.
+    /// </summary>
+    public static long? ReadPayloadInteger(JsonElement payload, string name) =>
+        ReadPayloadMember(payload, name) is { ValueKind: JsonValueKind.Number } value && IsJsonInteger(value.GetRawText())
+            ? ToLong(value.GetRawText()) : null;
+
+    public static bool? ReadPayloadBoolean(JsonElement payload, string name) =>
+        ReadPayloadMember(payload, name) is { ValueKind: JsonValueKind.True or JsonValueKind.False } value ? value.GetBoolean() : null;
+
+    public static JsonElement? ReadPayloadObject(JsonElement payload, string name) =>
+        ReadPayloadMember(payload, name) is { ValueKind: JsonValueKind.Object } value ? value : null;
+
+    /// <summary>
+    /// Reward types 61 to 63 are chests with 1 to 256 prizes; 65 to 70 are curios with none.
+    /// </summary>
+    static bool FoggyChestRewardMember(IReadOnlyDictionary<string, JsonElement> members) =>
+        IntegerMember(members, "rewardType", 61, 70) && members["rewardType"].GetInt32() is var rewardType && rewardType != 64 &&
+        IntegerMember(members, "prizes", rewardType <= 63 ? 1 : 0, rewardType <= 63 ? 256 : 0);
+
+    internal static bool IsAreaQuestTarget(string kind, int difficulty, int targetId) => targetId > 0 && kind switch
+    {
+        // A forest quest is claimed by its quest id and has no difficulty.
+        "forest" => difficulty == 0,
+        "city-stages" or "city-awakened" or "city-amius" => difficulty is 1 or 2,
+        _ => false,
+    };
+
+    /// <summary>
+    /// Map navigation carries no stage, and only start carries champions (up to five, or none for
+    /// a champion-power pick). Only finish names its battle, as a canonical non-empty "D" GUID.
+    /// </summary>
+    internal static bool IsCursedCityTarget(string operation, int difficulty, int stageId,
+        IReadOnlyList<int> championIds, string? battleId) =>
+        operation switch
+        {
+            "enter" or "notice" or "leave" => difficulty == 0 && stageId == 0,
+            "difficulty" => difficulty is 1 or 2 && stageId == 0,
+            "open" or "start" or "finish" => difficulty is 1 or 2 && stageId > 0,
+            _ => false,
+        }
+        && (operation == "start"
+            ? championIds.Count <= 5 && championIds.All(id => id > 0) && championIds.Distinct().Count() == championIds.Count
+            : championIds.Count == 0)
+        && (operation == "finish"
+            ? Guid.TryParseExact(battleId, "D", out var battle) && battle != Guid.Empty && battleId == battle.ToString("D")
+            : battleId == "");
+
+    static bool ValidGearIdArray(IReadOnlyDictionary<string, JsonElement> members, string name) =>
+        members.TryGetValue(name, out var value) && value.ValueKind == JsonValueKind.Array &&
+        value.GetArrayLength() <= MaxGateElements && value.EnumerateArray().All(id =>
+            id.ValueKind == JsonValueKind.Number && IsSignedJsonInteger(id.GetRawText()) && id.TryGetInt32(out int gearId) && gearId > 0);
+
+    /// <summary>
+    /// A stat is exactly its kind (1..18, the kinds sell rules name) and whether it is absolute.
+    /// </summary>
+    static bool ValidGearStat(JsonElement stat) =>
+        stat.ValueKind == JsonValueKind.Object && ObjectMembers(stat) is { Count: 2 } fields &&
+        IntegerMember(fields, "kind", 1, 18) && fields.TryGetValue("absolute", out var absolute) &&
+        absolute.ValueKind is JsonValueKind.True or JsonValueKind.False;
+
     static bool ValidGearItemsArray(
         Dictionary<string, JsonElement> members, string name)
     {

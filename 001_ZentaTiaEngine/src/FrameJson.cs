@@ -2,7 +2,7 @@ namespace ZentaTia.Engine;
 
 using System.Globalization;
 using System.Text.Json;
-using GameRead;
+using ZentaTia.GameRead;
 
 public static partial class FrameJson
 {
@@ -429,4 +429,447 @@ public static partial class FrameJson
         }
         if (quest is not null) WriteArenaQuest(w, quest);
     });
+
+    internal static byte[] EncodeDemonLordStartRequest(long id, DemonLordFight.StartRequest request) => EncodeRequest(id, "demon_lord_start", writer =>
+    {
+        writer.WriteNumber("accountId", request.AccountId);
+        writer.WriteNumber("difficulty", request.Difficulty);
+        writer.WriteNumber("stageId", request.StageId);
+        writer.WriteNumber("revision", request.Revision);
+        writer.WriteNumber("keys", request.Keys);
+        writer.WriteStartArray("heroes");
+        foreach (int hero in request.Heroes) writer.WriteNumberValue(hero);
+        writer.WriteEndArray();
+        writer.WriteNumber("presetId", request.PresetId);
+        if (request.RequiredRareHeroId is { } rareHeroId) writer.WriteNumber("requiredRareHeroId", rareHeroId);
+        else writer.WriteNull("requiredRareHeroId");
+        // The Rare preset is sent only when one is committed; the reply then may report its preset id.
+        if (request.Alternate is { } rare)
+        {
+            writer.WriteStartObject("rarePreset");
+            writer.WriteNumber("presetId", rare.PresetId);
+            writer.WriteNumber("questId", rare.QuestId);
+            writer.WriteString("deadlineTicks", rare.QuestDeadlineUtc.Ticks.ToString(CultureInfo.InvariantCulture));
+            writer.WriteEndObject();
+        }
+    });
+
+    internal static byte[] EncodeDemonLordChestRequest(long id, long accountId, int difficulty, long revision, long keys) =>
+        EncodeRequest(id, "demon_lord_chest", writer =>
+    {
+        writer.WriteNumber("accountId", accountId);
+        writer.WriteNumber("difficulty", difficulty);
+        writer.WriteNumber("revision", revision);
+        writer.WriteNumber("keys", keys);
+    });
+
+    internal static byte[] EncodeDemonLordNavigateRequest(long id, long accountId, string step, int difficulty, long keys) =>
+        EncodeRequest(id, "demon_lord_navigate", writer =>
+    {
+        writer.WriteNumber("accountId", accountId);
+        writer.WriteString("step", step);
+        writer.WriteNumber("difficulty", difficulty);
+        writer.WriteNumber("keys", keys);
+    });
+
+    internal static byte[] EncodeFoggyForestFootprintRequest(long id, long accountId, int difficulty, int slot, long energy, long rotation) =>
+        EncodeRequest(id, "foggy_forest_footprint", writer =>
+    {
+        writer.WriteNumber("accountId", accountId);
+        writer.WriteNumber("difficulty", difficulty);
+        writer.WriteNumber("slot", slot);
+        writer.WriteNumber("energy", energy);
+        writer.WriteNumber("rotation", rotation);
+    });
+
+    internal static byte[] EncodeGrimForestVendorRequest(long id, long accountId, long rotation, int difficultyId, int step,
+        int itemId, int currencyId, long amount, int purchaseCount) => EncodeRequest(id, "grim_forest_vendor", writer =>
+    {
+        writer.WriteNumber("accountId", accountId);
+        writer.WriteNumber("rotation", rotation);
+        writer.WriteNumber("difficultyId", difficultyId);
+        writer.WriteNumber("step", step);
+        writer.WriteNumber("itemId", itemId);
+        writer.WriteNumber("currencyId", currencyId);
+        writer.WriteNumber("amount", amount);
+        writer.WriteNumber("purchaseCount", purchaseCount);
+    });
+
+    internal static byte[] EncodeFoggyForestChestRequest(long id, long accountId, int rewardType, int prizes, long? energy) =>
+        EncodeRequest(id, "foggy_forest_chest", writer =>
+    {
+        writer.WriteNumber("accountId", accountId);
+        writer.WriteNumber("rewardType", rewardType);
+        writer.WriteNumber("prizes", prizes);
+        // An unknown energy is sent as JSON null, and the receipt echoes it the same way.
+        if (energy is { } known) writer.WriteNumber("energy", known);
+        else writer.WriteNull("energy");
+    });
+
+    internal static byte[] EncodeFoggyForestDrawRequest(long id, long accountId, int difficulty, int slot, long rotation) =>
+        EncodeRequest(id, "foggy_forest_draw", writer =>
+    {
+        writer.WriteNumber("accountId", accountId);
+        writer.WriteNumber("difficulty", difficulty);
+        writer.WriteNumber("slot", slot);
+        writer.WriteNumber("rotation", rotation);
+    });
+
+    internal static byte[] EncodeFoggyForestTeamRequest(long id, long accountId, int difficulty, int slot, long rotation,
+        GrimForestChampionPickPriority priority) => EncodeRequest(id, "foggy_forest_team", writer =>
+    {
+        writer.WriteNumber("accountId", accountId);
+        writer.WriteNumber("difficulty", difficulty);
+        writer.WriteNumber("slot", slot);
+        writer.WriteNumber("rotation", rotation);
+        // The priority uses the policy file's names; the receipt does not echo it.
+        writer.WriteString("priority", priority switch
+        {
+            GrimForestChampionPickPriority.HighestPower => "highest-power",
+            GrimForestChampionPickPriority.HighestCritRate => "highest-crit-rate",
+            _ => "first-five",
+        });
+    });
+
+    internal static byte[] EncodeFoggyForestOpenTeamRequest(long id, long accountId, int difficulty, int slot, int mapElementType,
+        long rotation) => EncodeRequest(id, "foggy_forest_open_team", writer =>
+    {
+        writer.WriteNumber("accountId", accountId);
+        writer.WriteNumber("difficulty", difficulty);
+        writer.WriteNumber("slot", slot);
+        writer.WriteNumber("mapElementType", mapElementType);
+        writer.WriteNumber("rotation", rotation);
+    });
+
+    internal static byte[] EncodeFoggyForestCollectRequest(long id, long accountId, int difficulty, int slot, int mapElementType,
+        long energy, long rotation) => EncodeRequest(id, "foggy_forest_collect", writer =>
+    {
+        writer.WriteNumber("accountId", accountId);
+        writer.WriteNumber("difficulty", difficulty);
+        writer.WriteNumber("slot", slot);
+        writer.WriteNumber("mapElementType", mapElementType);
+        writer.WriteNumber("energy", energy);
+        writer.WriteNumber("rotation", rotation);
+    });
+
+    internal static byte[] EncodeFoggyForestFinishRequest(long id, long accountId, string battleSetupId, int resultType, long rotation) =>
+        EncodeRequest(id, "foggy_forest_finish", writer =>
+    {
+        writer.WriteNumber("accountId", accountId);
+        writer.WriteString("battleSetupId", battleSetupId);
+        writer.WriteNumber("resultType", resultType);
+        writer.WriteNumber("rotation", rotation);
+    });
+
+    internal static byte[] EncodeFoggyForestNavigationRequest(long id, long accountId, string operation) =>
+        EncodeRequest(id, "foggy_forest_navigation", writer =>
+    {
+        writer.WriteNumber("accountId", accountId);
+        writer.WriteString("operation", operation);
+    });
+
+    internal static byte[] EncodeAreaQuestRequest(long id, long accountId, long rotation, string kind, int difficulty, int targetId,
+        string step) => EncodeRequest(id, "area_quest", writer =>
+    {
+        writer.WriteNumber("accountId", accountId);
+        writer.WriteNumber("rotation", rotation);
+        writer.WriteString("kind", kind);
+        writer.WriteNumber("difficulty", difficulty);
+        writer.WriteNumber("targetId", targetId);
+        writer.WriteString("step", step);
+    });
+
+    internal static byte[] EncodeCursedCityRequest(long id, long accountId, string operation, CursedCityTarget target,
+        IReadOnlyList<int> championIds, string battleId) => EncodeRequest(id, "cursed_city", writer =>
+    {
+        writer.WriteNumber("accountId", accountId);
+        writer.WriteNumber("rotation", target.Rotation);
+        writer.WriteNumber("difficulty", target.Difficulty);
+        writer.WriteNumber("stageId", target.StageId);
+        writer.WriteString("operation", operation);
+        writer.WriteString("battleId", battleId);
+        // The squad order is kept; the receipt must echo it in the same order.
+        writer.WriteStartArray("championIds");
+        foreach (int championId in championIds) writer.WriteNumberValue(championId);
+        writer.WriteEndArray();
+    });
+
+    /// <summary>
+    /// Ten members, or eleven with the relic slots of the relic commission. The reply echoes them
+    /// and adds the seven or eight result members ReadForgeCraftReceipt counts.
+    /// </summary>
+    internal static byte[] EncodeForgeCraftRequest(long id, ForgeCraftRequest request) => EncodeRequest(id, "forge_craft", writer =>
+    {
+        writer.WriteString("step", request.Step);
+        writer.WriteNumber("accountId", request.AccountId);
+        writer.WriteNumber("questId", request.QuestId);
+        writer.WriteNumber("prototypeId", request.PrototypeId);
+        writer.WriteString("deadline", request.Deadline.ToString(CultureInfo.InvariantCulture));
+        writer.WriteNumber("recipeId", request.RecipeId);
+        writer.WriteNumber("charmId", request.CharmId);
+        writer.WriteNumber("charmBefore", request.CharmBefore);
+        writer.WriteString("stocks", request.Stocks);
+        writer.WriteString("attemptId", request.AttemptId.ToString("D"));
+        if (request.RelicSlots is not null) writer.WriteString("relicSlots", request.RelicSlots);
+    });
+
+    /// <summary>
+    /// The reply echoes step, account, pair and reservation, and adds state, the current quote and
+    /// the result revision.
+    /// </summary>
+    internal static byte[] EncodeGlyphApplyRequest(long id, GlyphStep request) => EncodeRequest(id, "glyph_apply", writer =>
+    {
+        writer.WriteString("step", request.Step);
+        writer.WriteNumber("accountId", request.AccountId);
+        writer.WriteNumber("gearId", request.Pair.GearId);
+        writer.WriteNumber("materialId", request.Pair.MaterialId);
+        // A quote step has no reservation, sent as JSON null.
+        if (request.Reservation is not { } reservation)
+        {
+            writer.WriteNull("reservation");
+            return;
+        }
+        writer.WriteStartObject("reservation");
+        writer.WriteNumber("questId", reservation.QuestId);
+        writer.WriteString("deadline", reservation.Deadline.ToString(CultureInfo.InvariantCulture));
+        writer.WriteNumber("before", reservation.Before);
+        writer.WriteString("attemptId", reservation.AttemptId.ToString("D"));
+        WriteGlyphQuote(writer, reservation.Quote);
+        writer.WriteEndObject();
+    });
+
+    static void WriteGlyphQuote(Utf8JsonWriter writer, GlyphQuote quote)
+    {
+        writer.WriteStartObject("quote");
+        writer.WriteNumber("revision", quote.Revision);
+        writer.WriteNumber("stock", quote.Stock);
+        writer.WriteNumber("silver", quote.Silver);
+        writer.WriteNumber("price", quote.Price);
+        writer.WriteBoolean("unusedBonus", quote.UnusedBonus);
+        writer.WriteEndObject();
+    }
+
+    static GlyphQuote? ReadGlyphQuote(JsonElement value)
+    {
+        if (value.ValueKind != JsonValueKind.Object) return null;
+        var index = new FrameMembers { members = ObjectMembers(value) };
+        return index.members.Count == 5 && index.members.TryGetValue("unusedBonus", out var bonus)
+            && bonus.ValueKind is JsonValueKind.True or JsonValueKind.False
+            && FrameInt32("revision", ref index) is >= 0 and var revision && FrameInt32("stock", ref index) is >= 0 and var stock
+            && FrameInt64("silver", ref index) is >= 0 and <= MaxRequestId and var silver && FrameInt32("price", ref index) is >= 0 and var price
+            ? new GlyphQuote(revision, stock, silver, price, bonus.GetBoolean()) : null;
+    }
+
+    static GlyphReservation? ReadGlyphReservation(JsonElement value)
+    {
+        if (value.ValueKind != JsonValueKind.Object) return null;
+        var index = new TextMembers { members = ObjectMembers(value) };
+        return index.members.Count == 5 && Guid.TryParseExact(TextString("attemptId", ref index), "D", out var attempt)
+            && attempt.ToString("D") == TextString("attemptId", ref index)
+            && index.members.TryGetValue("quote", out var quoted) && ReadGlyphQuote(quoted) is { } quote
+            ? new GlyphReservation(TextInt32("questId", ref index), TextDecimalInt64("deadline", ref index), TextInt32("before", ref index),
+                attempt, quote)
+            : null;
+    }
+
+    internal static GlyphReceipt? ReadGlyphApply(IReadOnlyDictionary<string, JsonElement> members)
+    {
+        var index = new FrameMembers { members = members };
+        if (members.Count != 8 || !members.TryGetValue("reservation", out var held) || !members.TryGetValue("quote", out var quoted)
+            || ReadGlyphQuote(quoted) is not { } quote || FrameInt32("resultRevision", ref index) is not (>= 0 and var resultRevision))
+            return null;
+        GlyphReservation? reservation = held.ValueKind == JsonValueKind.Null ? null : ReadGlyphReservation(held);
+        var target = new GlyphStep(FrameString("step", ref index)!, FrameInt64("accountId", ref index),
+            new GlyphPair(FrameInt32("gearId", ref index), FrameInt32("materialId", ref index)), reservation);
+        string? state = FrameString("state", ref index);
+        // Each step accepts only the states listed with it.
+        bool acceptable = target.Step switch
+        {
+            "quote" => state == "quoted",
+            "submit" => state == "submitted",
+            "inspect" => state is "absent" or "unknown" or "pending" or "improved" or "unchanged" or "failed",
+            _ => false,
+        };
+        return acceptable && target.Valid && (reservation is not null || held.ValueKind == JsonValueKind.Null)
+            ? new GlyphReceipt(target, state!, quote, resultRevision) : null;
+    }
+
+    /// <summary>
+    /// The reply echoes step, account, approval and reservation, and adds state and the current
+    /// quote (JSON null when there is none).
+    /// </summary>
+    internal static byte[] EncodeMasteryUnlockRequest(long id, MasteryStep request) => EncodeRequest(id, "mastery_unlock", writer =>
+    {
+        writer.WriteString("step", request.Step);
+        writer.WriteNumber("accountId", request.AccountId);
+        writer.WriteNumber("heroId", request.Approval.HeroId);
+        writer.WriteNumber("nodeId", request.Approval.NodeId);
+        if (request.Reservation is not { } reservation)
+        {
+            writer.WriteNull("reservation");
+            return;
+        }
+        writer.WriteStartObject("reservation");
+        writer.WriteNumber("questId", reservation.QuestId);
+        writer.WriteString("deadline", reservation.Deadline.ToString(CultureInfo.InvariantCulture));
+        writer.WriteNumber("kind", reservation.Kind);
+        writer.WriteNumber("before", reservation.Before);
+        writer.WriteNumber("required", reservation.Required);
+        writer.WriteString("attemptId", reservation.AttemptId.ToString("D"));
+        var scrolls = new ScrollWriter { writer = writer };
+        writer.WriteStartObject("quote");
+        writer.WriteNumber("heroTypeId", reservation.Quote.HeroTypeId);
+        writer.WriteNumber("resetCount", reservation.Quote.ResetCount);
+        writer.WriteString("opened", reservation.Quote.Opened);
+        WriteScrolls("scrolls", reservation.Quote.Scrolls, ref scrolls);
+        WriteScrolls("price", reservation.Quote.Price, ref scrolls);
+        writer.WriteEndObject();
+        writer.WriteEndObject();
+    });
+
+    static MasteryUnlockQuote? ReadMasteryQuote(JsonElement value)
+    {
+        if (value.ValueKind != JsonValueKind.Object) return null;
+        var index = new ScrollMembers { members = ObjectMembers(value) };
+        return index.members.Count == 5 && ScrollString("opened", ref index) is { } opened
+            && ReadScrolls("scrolls", ref index) is { Valid: true } scrolls && ReadScrolls("price", ref index) is { Valid: true } price
+            && ScrollInt32("heroTypeId", ref index) is >= 0 and var heroTypeId && ScrollInt32("resetCount", ref index) is >= 0 and var resetCount
+            ? new MasteryUnlockQuote(heroTypeId, resetCount, opened, scrolls, price) : null;
+    }
+
+    static MasteryReservation? ReadMasteryReservation(JsonElement value)
+    {
+        if (value.ValueKind != JsonValueKind.Object) return null;
+        var index = new TextMembers { members = ObjectMembers(value) };
+        return index.members.Count == 7 && Guid.TryParseExact(TextString("attemptId", ref index), "D", out var attempt)
+            && attempt.ToString("D") == TextString("attemptId", ref index)
+            && index.members.TryGetValue("quote", out var quoted) && ReadMasteryQuote(quoted) is { } quote
+            ? new MasteryReservation(TextInt32("questId", ref index), TextDecimalInt64("deadline", ref index), TextInt32("kind", ref index),
+                TextInt32("before", ref index), TextInt32("required", ref index), attempt, quote)
+            : null;
+    }
+
+    internal static MasteryReply? ReadMasteryUnlock(IReadOnlyDictionary<string, JsonElement> members)
+    {
+        var index = new ScrollMembers { members = members };
+        if (members.Count != 7 || !members.TryGetValue("reservation", out var held) || !members.TryGetValue("quote", out var quoted))
+            return null;
+        MasteryReservation? reservation = held.ValueKind == JsonValueKind.Null ? null : ReadMasteryReservation(held);
+        MasteryUnlockQuote? quote = quoted.ValueKind == JsonValueKind.Null ? null : ReadMasteryQuote(quoted);
+        var target = new MasteryStep(ScrollString("step", ref index)!, ScrollInt64("accountId", ref index),
+            new MasteryApproval(ScrollInt32("heroId", ref index), ScrollInt32("nodeId", ref index)), reservation);
+        string? state = ScrollString("state", ref index);
+        // A quote step must carry the quote it reports.
+        bool acceptable = target.Step switch
+        {
+            "quote" => state == "quoted" && quote is not null,
+            "submit" => state == "submitted",
+            "inspect" => state is "absent" or "unknown" or "pending" or "succeeded" or "failed",
+            _ => false,
+        };
+        return acceptable && target.Valid && (reservation is not null || held.ValueKind == JsonValueKind.Null)
+            && (quote is not null || quoted.ValueKind == JsonValueKind.Null)
+            ? new MasteryReply(target, state!, quote) : null;
+    }
+
+    /// <summary>
+    /// The reply echoes exactly these seventeen members. Ticks travel as decimal text, and a step
+    /// without a battle sends the empty string rather than the all-zero GUID.
+    /// </summary>
+    internal static byte[] EncodeWeeklyClanBossRequest(long id, WeeklyClanBossStep request) => EncodeRequest(id, "weekly_clan_boss", writer =>
+    {
+        WeeklyClanBossTarget target = request.Target;
+        writer.WriteString("step", request.Step);
+        writer.WriteString("kind", target.Kind == WeeklyClanBossKind.Hydra ? "hydra" : "chimera");
+        writer.WriteNumber("accountId", target.AccountId);
+        writer.WriteNumber("clanId", target.ClanId);
+        writer.WriteNumber("difficulty", target.Difficulty);
+        writer.WriteNumber("presetId", target.PresetId);
+        writer.WriteNumber("revision", target.Revision);
+        writer.WriteString("resetTicks", target.ResetTicks.ToString(CultureInfo.InvariantCulture));
+        writer.WriteNumber("keys", target.Keys);
+        writer.WriteNumber("prototypeId", target.PrototypeId);
+        writer.WriteNumber("questId", target.QuestId);
+        writer.WriteString("deadlineTicks", target.DeadlineTicks.ToString(CultureInfo.InvariantCulture));
+        writer.WriteString("attemptId", target.AttemptId.ToString("D"));
+        if (target.OwnSpentKeys is { } spent) writer.WriteNumber("ownSpentKeys", spent);
+        else writer.WriteNull("ownSpentKeys");
+        writer.WriteNumber("stageId", request.StageId);
+        writer.WriteString("heroes", request.Heroes);
+        writer.WriteString("battleId", request.BattleId == Guid.Empty ? "" : request.BattleId.ToString("D"));
+    });
+
+    internal static WeeklyClanBossStep? ReadWeeklyClanBoss(IReadOnlyDictionary<string, JsonElement> members)
+    {
+        var index = new TextMembers { members = members };
+        string? battle = TextString("battleId", ref index);
+        Guid battleId = Guid.Empty;
+        if (members.Count != 17 || !members.TryGetValue("ownSpentKeys", out var spent) || battle is null
+            || battle != "" && (!Guid.TryParseExact(battle, "D", out battleId) || battleId == Guid.Empty || battleId.ToString("D") != battle)
+            || !Guid.TryParseExact(TextString("attemptId", ref index), "D", out var attempt) || attempt.ToString("D") != TextString("attemptId", ref index)
+            || TextString("step", ref index) is not { } step || TextString("heroes", ref index) is not { } heroes)
+            return null;
+        // An unknown kind stays 0, which no difficulty accepts, so Valid rejects it.
+        WeeklyClanBossKind kind = TextString("kind", ref index) switch
+        {
+            "hydra" => WeeklyClanBossKind.Hydra,
+            "chimera" => WeeklyClanBossKind.Chimera,
+            _ => default,
+        };
+        var receipt = new WeeklyClanBossStep(step, new WeeklyClanBossTarget(kind, TextInt64("accountId", ref index),
+                TextInt64("clanId", ref index), TextInt32("difficulty", ref index), TextInt32("presetId", ref index),
+                TextInt64("revision", ref index), TextDecimalInt64("resetTicks", ref index), TextInt64("keys", ref index),
+                TextInt32("prototypeId", ref index), TextInt32("questId", ref index), TextDecimalInt64("deadlineTicks", ref index), attempt,
+                spent.ValueKind == JsonValueKind.Null ? null : TextInt32("ownSpentKeys", ref index)),
+            TextInt32("stageId", ref index), heroes, battleId);
+        return receipt.Valid ? receipt : null;
+    }
+
+    /// <summary>
+    /// Without a quote this is a read, and quest, deadline and quote are sent as JSON null. The
+    /// reply is the item: accountId, gearId, revision, level, kind, rank and its quote or null.
+    /// </summary>
+    internal static byte[] EncodeGearAscensionRequest(long id, GearAscensionStep request) => EncodeRequest(id, "gear_ascension", writer =>
+    {
+        writer.WriteNumber("accountId", request.AccountId);
+        writer.WriteNumber("gearId", request.GearId);
+        if (request.QuestId is { } questId) writer.WriteNumber("questId", questId);
+        else writer.WriteNull("questId");
+        if (request.Deadline is { } deadline) writer.WriteString("deadline", deadline.ToString(CultureInfo.InvariantCulture));
+        else writer.WriteNull("deadline");
+        if (request.Quote is not { } quote)
+        {
+            writer.WriteNull("quote");
+            return;
+        }
+        writer.WriteStartObject("quote");
+        writer.WriteNumber("revision", quote.Revision);
+        writer.WriteNumber("level", quote.Level);
+        writer.WriteNumber("resourceId", quote.ResourceId);
+        writer.WriteNumber("units", quote.Units);
+        writer.WriteNumber("balance", quote.Balance);
+        writer.WriteEndObject();
+    });
+
+    static GearAscensionQuote? ReadAscensionQuote(JsonElement value)
+    {
+        if (value.ValueKind != JsonValueKind.Object) return null;
+        var index = new ResultMembers { members = ObjectMembers(value) };
+        var quote = new GearAscensionQuote(ResultInt32("revision", ref index), ResultInt32("level", ref index),
+            ResultInt32("resourceId", ref index), ResultInt32("units", ref index), ResultInt64("balance", ref index));
+        return index.members.Count == 5 && quote.Valid ? quote : null;
+    }
+
+    internal static GearAscensionReadback? ReadGearAscension(IReadOnlyDictionary<string, JsonElement> members)
+    {
+        var index = new ResultMembers { members = members };
+        if (members.Count != 7 || ResultInt64("accountId", ref index) is < 1 or > MaxRequestId
+            || !members.TryGetValue("quote", out var quoted)) return null;
+        GearAscensionQuote? quote = quoted.ValueKind == JsonValueKind.Null ? null : ReadAscensionQuote(quoted);
+        var readback = new GearAscensionReadback(ResultInt32("gearId", ref index), ResultInt32("revision", ref index),
+            ResultInt32("level", ref index), ResultInt32("kind", ref index), ResultInt32("rank", ref index), quote);
+        // -1 marks a missing or out-of-range number, so each field is checked against its range.
+        return readback is { GearId: > 0, Revision: >= 0, Level: >= 0 and <= 6, Kind: >= 0 and <= 11, Rank: >= 0 and <= 6 }
+            && (quote is not null || quoted.ValueKind == JsonValueKind.Null) ? readback : null;
+    }
 }

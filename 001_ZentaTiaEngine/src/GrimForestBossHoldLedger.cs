@@ -123,7 +123,7 @@ public sealed class GrimForestBossHoldLedger
         return record?.MaxDamage;
     }
 
-    public State RecordOutcome(GrimForestTarget target, GrimForestEncounterFamily family, GrimForestBattleOutcome outcome, string action, DateTimeOffset now, long? damageDealt = null, string? uncertainReason = null)
+    public State RecordOutcome(GrimForestTarget target, GrimForestEncounterFamily family, GrimForestBattleOutcome outcome, string action, DateTimeOffset now, long? damageDealt = null, string? cause = null)
     {
         ArgumentNullException.ThrowIfNull(target);
         if (target.DifficultyId is not 1 and not 2) throw new ArgumentOutOfRangeException(nameof(target));
@@ -139,9 +139,9 @@ public sealed class GrimForestBossHoldLedger
         var milestones = state.Milestones.ToList();
         if (outcome == GrimForestBattleOutcome.Uncertain)
         {
-            var reason = string.IsNullOrWhiteSpace(uncertainReason)
+            var reason = string.IsNullOrWhiteSpace(cause)
                 ? "GRIM_FOREST_OUTCOME_UNCERTAIN"
-                : uncertainReason!.Length > MaxRows ? uncertainReason[..MaxRows] : uncertainReason!;
+                : cause!.Length > MaxRows ? cause[..MaxRows] : cause!;
             // Holds are unique per difficulty, slot and action, so a repeat replaces the earlier
             // hold and refreshes its day and reason.
             var index = holds.FindIndex(h => h.DifficultyId == target.DifficultyId && h.SlotId == target.SlotId && h.Action == action);

@@ -194,6 +194,7 @@ public static class GrimForestCollect
     {
         Dispatched,
         Refused,
-        UnknownReceipt
+        UnknownReceipt,
+        Rejected = Refused
     }
 }

@@ -265,7 +265,10 @@ public static class GrimForestDrawLoop
         Refused,
 
         /// <summary>The file is armed but the call's outcome is unknown; keep polling.</summary>
-        UnknownReceipt
+        UnknownReceipt,
+
+        BeforeSend = Refused,
+        Uncertain = UnknownReceipt
     }
 
     /// <summary>

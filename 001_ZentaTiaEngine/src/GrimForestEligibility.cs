@@ -18,7 +18,11 @@ public enum GrimForestEncounterFamily
     SideBoss,
     RoamingAreaBoss,
     Curio,
-    Altar
+    Altar,
+    ScheduledBoss,
+    StandardBattle = StandardStage,
+    Reveal = EmptyStage,
+    Boss = GrimCrownDefender
 }
 
 public enum GrimForestZone
@@ -38,13 +42,17 @@ public enum GrimForestActionDecision
     HoldChoicePopup,
     HoldBossLossLimit,
     HoldUncertainOutcome,
-    Blocked
+    Blocked,
+    FootprintNotResolved,
+    OpenTeam = Fight,
+    ReconcileHeld = HoldUncertainOutcome,
+    BossCoolingHold = HoldBossLossLimit
 }
 
 /// <summary>Observed account facts gating Grim Forest actions (never persisted here).</summary>
-public sealed record GrimForestObservedGates(bool? LeshunDefeated, int? GrimCrownsObserved);
+public sealed record GrimForestWave5AObservedGates(bool? LeshunDefeated, int? GrimCrownsObserved);
 
-public sealed record GrimForestEligibilityResult(
+public sealed record GrimForestWave5AEligibilityResult(
     bool Eligible,
     GrimForestActionDecision Decision,
     bool SpendsEnergy,

@@ -144,18 +144,18 @@ public sealed class GrimForestEnergyLedger
         Write(state with { Entries = entries.Length > MaxEntries ? entries[^MaxEntries..] : entries });
         return entry;
     }
-    public Entry Settle(long? energyAfter, bool faulted = false)
+    public Entry Settle(long? energyAfter, bool reconciliationPending = false)
     {
         var state = Read(); var index = Array.FindIndex(state.Entries, e => e.Status is "pending" or "unknown");
         if (index < 0) throw new IOException("Grim Forest energy ledger has no reservation to settle.");
         var pending = state.Entries[index];
         var observed = energyAfter is >= 0 and <= MaxEnergySanity ? energyAfter : null;
         // Example with EnergyBefore 20 and ExpectedCost 3: after 17 is complete with spend 3,
-        // after 16 or 21 is unknown, after 20 and faulted is refused, and after 20 without a fault
-        // is complete with spend 0.
+        // after 16 or 21 is unknown, after 20 with reconciliation pending is refused, and after 20
+        // without it is complete with spend 0.
         var settled = observed is null || observed > pending.EnergyBefore || pending.EnergyBefore - observed > pending.ExpectedCost
             ? pending with { Status = "unknown" }
-            : faulted && observed == pending.EnergyBefore
+            : reconciliationPending && observed == pending.EnergyBefore
                 ? pending with { Status = "refused", Reveal = null }
                 : pending with { Status = "complete", ObservedSpend = checked((int)(pending.EnergyBefore - observed.Value)), Reveal = null };
         // The settling reading, or null, becomes the ledger's balance observation.
@@ -215,6 +215,10 @@ public sealed class GrimForestEnergyLedger
         /// </summary>
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public RevealIdentity? Reveal { get; init; }
+
+        /// <summary>True while the reservation is pending or unknown, awaiting a settling read.</summary>
+        [JsonIgnore]
+        public bool ReconciliationPending => Status is "pending" or "unknown";
     }
     public sealed record RevealIdentity(
         [property: JsonNumberHandling(JsonNumberHandling.AllowReadingFromString | JsonNumberHandling.WriteAsString)] long ProcessStartTicks,

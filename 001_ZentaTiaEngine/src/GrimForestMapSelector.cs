@@ -9,7 +9,7 @@ namespace ZentaTia.Engine;
 /// Bounded Wave 6C map-selection candidate. Carries grounded slot/tile identity and the eligibility
 /// result; the selector never mutates game state and never selects a locked/hidden/choice target.
 /// </summary>
-public sealed record GrimForestMapCandidate(
+public sealed record GrimForestWave6CMapCandidate(
     string DifficultyId,
     int IslandId,
     int SlotId,
@@ -18,7 +18,7 @@ public sealed record GrimForestMapCandidate(
     int MapElementType,
     bool IsFrontierExpanding,
     GrimForestEligibilityResult Eligibility,
-    ZentaTia.GameRead.GrimForestTileView? OpenTile = null,
+    ZentaTia.GameRead.GrimForestMapTile? OpenTile = null,
     ZentaTia.GameRead.GrimForestSlot? Slot = null,
     bool OpenTeamUncertainHeld = false,
     bool CollectUncertainHeld = false,
@@ -33,10 +33,13 @@ public enum GrimForestMapSelectionTier
     Collectible,
     Fight,
     Footprint,
-    None
+    None,
+    FormattedCollect = Collectible,
+    OpenTeam = Fight,
+    FootprintReveal = Footprint
 }
 
-public sealed record GrimForestMapSelection(
+public sealed record GrimForestWave6CMapSelection(
     GrimForestMapSelectionTier Tier,
     GrimForestMapCandidate? Candidate,
     GrimForestMapCandidate? BestCollectible,

@@ -96,7 +96,7 @@ public static class GrimForestTeamLoop
         public long? GoldenGoblinDamage { get; init; }
     }
 
-    public enum Submit { Dispatched, Refused, UnknownReceipt }
+    public enum Submit { Dispatched, Refused, UnknownReceipt, Success = Dispatched, RetryPlanning = Refused, Uncertain = UnknownReceipt }
 
     public static Result Run(
         Request request,

@@ -16,14 +16,18 @@ public static class GrimForestTraitCards
         Refused,
         Closed,
         Collected,
-        Uncertain
+        Uncertain,
+        SelectionOpened = Closed,
+        Applied = Collected
     }
 
     public enum Submission
     {
         Refused,
         Submitted,
-        Unknown
+        Unknown,
+        Failed = Refused,
+        Dispatched = Submitted
     }
 
     public sealed record Observation(

@@ -9,7 +9,7 @@ namespace ZentaTia.Engine;
 public static class GrimForestVendor
 {
     public enum PurchaseOutcome { Refused, Purchased, Uncertain }
-    public enum Submission { Refused, Submitted, Unknown }
+    public enum Submission { Refused, Submitted, Unknown, Dispatched = Submitted }
 
     public sealed record Sample(
         long AccountId,

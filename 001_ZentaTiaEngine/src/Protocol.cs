@@ -8,11 +8,24 @@ public sealed class ChannelException : Exception
     public string Code { get; }
     public bool ClosesChannel { get; }
     public long? RequestId { get; init; }
+    /// <summary>The helper answered, so the step may have taken effect.</summary>
+    public bool ReplySent { get; }
+    /// <summary>The fault is kept on the channel, which stays attached until disposal.</summary>
+    public bool DetachRetained { get; }
+    /// <summary>False when the step must not be sent again.</summary>
+    public bool Retryable { get; }
+    /// <summary>False when the caller must reconcile game state instead of replaying.</summary>
+    public bool Recoverable { get; }
 
-    public ChannelException(string code, string message, bool closesChannel = false) : base(message)
+    public ChannelException(string code, string message, bool closesChannel = false, bool replySent = false,
+        bool detachRetained = false, bool retryable = true, bool recoverable = true) : base(message)
     {
         Code = code;
         ClosesChannel = closesChannel;
+        ReplySent = replySent;
+        DetachRetained = detachRetained;
+        Retryable = retryable;
+        Recoverable = recoverable;
     }
 }
 

@@ -3,14 +3,14 @@ using System.Text.Json;
 
 namespace ZentaTia.Engine;
 
-public sealed record DoomTowerSilverResolution(
+file sealed record DoomTowerSilverResolution(
     int? RegionTypeId,
     IReadOnlyList<DoomTowerSilverBossType> RegionBossTypes,
     IReadOnlyList<DoomTowerSilverTarget> Targets,
     int? ReceiverPriority,
     string NotResolvableReason);
 
-public sealed record DoomTowerSilverBossType(
+file sealed record DoomTowerSilverBossType(
     int HeroTypeId,
     IReadOnlyList<int> Floors);
 
@@ -18,7 +18,7 @@ public sealed record DoomTowerSilverBossType(
 /// Record equality compares the Difficulties list by reference, so two targets with equal contents
 /// but separate lists are not equal.
 /// </summary>
-public sealed record DoomTowerSilverTarget(
+file sealed record DoomTowerSilverTarget(
     int HeroTypeId,
     int Priority,
     IReadOnlyList<DoomTowerSilverTargetDifficulty> Difficulties,
@@ -27,7 +27,7 @@ public sealed record DoomTowerSilverTarget(
     int? DayFloor,
     int? DayStageId);
 
-public sealed record DoomTowerSilverTargetDifficulty(
+file sealed record DoomTowerSilverTargetDifficulty(
     int DifficultyId,
     int? Floor,
     int? StageId,

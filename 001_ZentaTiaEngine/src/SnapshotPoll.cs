@@ -16,7 +16,7 @@ public static class SnapshotPoll
     observation.Status is "state-read-failed" or "layout-unavailable";
 
   /// <summary><paramref name="read"/> is invoked once up front, then
-  /// re-polled while the result IsTransient, up to <paramref name="retries"/>
+  /// re-polled while the result IsTransient, up to <paramref name="attempts"/>
   /// extra attempts. Out of retries the LAST observation is returned
   /// even if still transient, so the caller's defer/repair branch
   /// reports exactly what happened. <paramref name="delay"/> is
@@ -24,7 +24,7 @@ public static class SnapshotPoll
   /// loop polls with NO wall time spent.</summary>
   public static ClientObservation Read(
     Func<ClientObservation> read, Action<string>? log = null,
-    int retries = 4, int delayMs = 500,
+    int attempts = 4, int delayMilliseconds = 500,
     Action<int>? delay = null)
   {
     delay ??= Thread.Sleep;
@@ -33,14 +33,14 @@ public static class SnapshotPoll
     // retries delays: 5 reads and 2 seconds asleep by default. Zero or negative retries means a
     // single read.
     for (var attempt = 0;
-      IsTransient(obs) && attempt < retries;
+      IsTransient(obs) && attempt < attempts;
       obs = read(), attempt++)
     {
       log?.Invoke(
         $"Snapshot read failed transiently ({obs.Status}: "
         + $"{obs.Detail ?? "no detail"}); re-polling "
-        + $"{attempt + 1}/{retries}.");
-      delay(delayMs);
+        + $"{attempt + 1}/{attempts}.");
+      delay(delayMilliseconds);
     }
     return obs;
   }

@@ -26,9 +26,9 @@ public static class SnapshotServer
         Func<ClientSnapshotSource, DateTime?, long, bool, byte[]>? cursedCityStatus = null)
     {
         // Fails with exit code 1 before anything is bound.
-        if (!OperatingSystem.IsWindows() || !Environment.Is64BitProcess)
+        if (!(OperatingSystem.IsWindows() || OperatingSystem.IsLinux()) || !Environment.Is64BitProcess)
         {
-            Console.Error.WriteLine("Windows x64 is required.");
+            Console.Error.WriteLine("Windows or Linux x64 is required.");
             return 1;
         }
 

@@ -159,6 +159,25 @@ public static class WeeklyClanBoss
             squad.Heroes.All(id => !used.Contains(id));
     }
 
+    /// <summary>
+    /// A saved battle is credited once the same week shows exactly one key spent (and one more on
+    /// the difficulty, where the game counts it) and the target quest reads complete at 1/1 with
+    /// the recorded deadline.
+    /// </summary>
+    public static bool Credited(WeeklyClanBossStep save, WeeklyClanBossSnapshot model,
+        QuestsObservation? quests, DateTime utcNow)
+    {
+        if (save is not { Valid: true, Step: "save" } || !SameWeek(save.Target, model)) return false;
+        var target = save.Target;
+        var state = State(model, target.Kind);
+        var own = state.Difficulties.SingleOrDefault(row => row.Id == target.Difficulty)?.OwnSpentKeys;
+        return state.Keys == target.Keys - 1 &&
+            (target.OwnSpentKeys is not { } spentBefore || own == spentBefore + 1) &&
+            ResourceSpendQuest.Read(quests, utcNow, target.PrototypeId, Resource(target.Kind), 1) is
+                { Complete: true, Collected: 1 } quest &&
+            quest.QuestId == target.QuestId && quest.DeadlineUtc.Ticks == target.DeadlineTicks;
+    }
+
     public static bool Matches(WeeklyClanBossStep? start, WeeklyClanBossBattle? observed) =>
         start is { Valid: true, Step: "start" } && observed is not null &&
         observed.BattleId != Guid.Empty && observed.Kind == start.Target.Kind &&

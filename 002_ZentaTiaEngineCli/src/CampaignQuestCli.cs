@@ -77,7 +77,7 @@ public static class CampaignQuestCli
                     if (request.Step is "start-background") battleStartAttempted = true;
                     return channel.CampaignStep(request);
                 }, AssertObserved, () => Thread.Sleep(500), ObserveStep, explicitTeam: explicitTeam,
-                    backgroundHandoff: pendingPath is null ? null : run =>
+                    handoff: pendingPath is null ? null : run =>
                     {
                         // The identity is checked before anything is written, so an invalid run
                         // leaves no file behind.

@@ -13,7 +13,7 @@ internal static class DemonLordInspectCli
         try
         {
             using var policyJson = JsonDocument.Parse(File.ReadAllText(Path.Combine(policyDirectory, $"{accountId}.settings.json")));
-            var policy = DemonLordPolicy.Parse(policyJson.RootElement, strict: true);
+            var policy = DemonLordPolicy.Parse(policyJson.RootElement, allowLegacy: false);
             var source = ActionSources.For(pid);
             SnapshotRouter.ServeSnapshot? snapshot = null;
             // The local function keeps the last served snapshot, so CapturedUtc below comes from

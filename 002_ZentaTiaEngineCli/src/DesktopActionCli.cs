@@ -663,7 +663,7 @@ public static class DesktopActionCli
             // tighter cap.
             if (battleSquads != null && Array.Exists(battleSquads, squad => !ValidBattleSquad(action, squad) ||
                 squad.Members.Length >
-                (action == Actions.WeeklyClanBoss && weeklyClanBoss?.Kind is ZentaTia.GameRead.WeeklyClanBossKind.Boss ? 6 : 5)))
+                (action == Actions.WeeklyClanBoss && weeklyClanBoss?.Kind is ZentaTia.GameRead.WeeklyClanBossKind.Hydra ? 6 : 5)))
             {
                 throw Refuse("battleSquads contains a region or preset outside this action");
             }

@@ -187,13 +187,13 @@ public static class DoomTowerBlockCli
             return;
         }
         var resolution = DoomTowerSchedule.ResolveSilverTargets(tower, policy);
-        if (resolution.NotResolvableReason is { } notResolvable)
+        if (resolution.NotDerivableReason is { } notResolvable)
             Console.WriteLine("doom-tower-silver: " + notResolvable);
         else
             foreach (var target in resolution.Targets)
                 Console.WriteLine($"doom-tower-silver: target priority {target.Priority} hero type {target.HeroTypeId}" +
-                                  (target.Priority == resolution.ReceiverPriority ? " (the day's receiver)" : "") +
-                                  $": {string.Join("; ", target.Difficulties.Select(d => d.BlockedReason is { } reason
+                                  (target.Priority == resolution.NextProductiveSpend ? " (the day's receiver)" : "") +
+                                  $": {string.Join("; ", target.PerDifficulty.Select(d => d.NotDerivableReason is { } reason
                                       ? $"difficulty {d.DifficultyId}: {reason}"
                                       : $"difficulty {d.DifficultyId}: floor {d.Floor} stage {d.StageId}"))}");
         // The silver ledger is printed with the same entry format as the gold ledger, and

@@ -598,12 +598,12 @@ internal static partial class FactionWarsCli
         private FactionWarsStep EntryStep(FactionWarsBattleTarget target, string step,
             bool requireRare = false) => new(client.AccountId, step, day, target.Stage.StageId,
                 checked((int)target.KeysBefore), target.StartKeys, target.VictoryKeys,
-                Activation: step == "start" ? activation : null, RequireRare: requireRare,
+                ActivationId: step == "start" ? activation : null, RequireRare: requireRare,
                 Multiplier: target.Multiplier);
 
         private FactionWarsStep CleanupStep(FactionWarsJournal.Attempt attempt, string step) =>
             new(client.AccountId, step, attempt.Day, attempt.Target.Stage.StageId, 0, 0, 0,
-                Battle: step == "finish" ? attempt.Finish?.BattleId : null,
+                BattleId: step == "finish" ? attempt.Finish?.BattleId : null,
                 Multiplier: step == "finish" ? attempt.Target.Multiplier : 1);
 
         private static bool AtBastion(FactionWarsViews view)

@@ -100,9 +100,9 @@ public sealed class IronTwinsBackgroundCoordinator
 					() => InspectState(runId, stageId),
 					delay,
 					log,
-					poll: 180,
-					watchBackgroundRewards: true,
-					rewardsOnly: true,
+					observationAttempts: 180,
+					startBackground: true,
+					finishOnly: true,
 					atBastion: atBastion);
 			});
 			if (current.AtBastion) {

@@ -167,9 +167,9 @@ public static class PostFightGearCli
             Func<int, PostFightGearSell.RunSummary> runBatch = inspectAttempts =>
                 PostFightGearSell.Run(accountId, rules, Step, () => FreshCapture(),
                     () => delay(250), Console.WriteLine, inspectOnly,
-                    inspectAttempts: inspectAttempts,
+                    initialInspectAttempts: inspectAttempts,
                     shouldPause: () => ActionPause.Requested(accountId),
-                    progress: capturedOnly ? () => GearSaleObjective.Read(FreshCapture().Quests, DateTime.UtcNow) : null);
+                    readAdvancedQuest: capturedOnly ? () => GearSaleObjective.Read(FreshCapture().Quests, DateTime.UtcNow) : null);
             Action<PostFightGearSell.RunSummary> reportSummary = summary =>
             {
                 Console.WriteLine($"post-fight-gear: state={summary.State} examined={summary.Examined} sold={summary.Sold} kept={summary.Kept} silverEarned={summary.SilverEarned} silver={summary.SilverBalance}");

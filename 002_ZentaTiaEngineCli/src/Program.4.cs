@@ -411,8 +411,8 @@ public static class ArtifactUpgradeCli
             }
             else
                 ArtifactUpgrade.Run(Step, ValidateState, () => delay(250), Record,
-                    observeDelayMs: 30, write: Console.WriteLine,
-                    stopRequested: () => ActionPause.Requested(accountId),
+                    observationAttempts: 30, log: Console.WriteLine,
+                    shouldPause: () => ActionPause.Requested(accountId),
                     accessory: accessory);
             // Outcomes are reported only for real runs that recorded at least one result. Inspect
             // runs only print.

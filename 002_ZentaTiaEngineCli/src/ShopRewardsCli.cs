@@ -97,7 +97,7 @@ public static class ShopRewardsCli
                 Identity,
                 () => Thread.Sleep(250),
                 Console.WriteLine,
-                pauseRequested: () => ActionPause.Requested(accountId));
+                shouldPause: () => ActionPause.Requested(accountId));
             switch (outcome.State)
             {
                 // Both states print the same compact marker.

@@ -45,7 +45,7 @@ public static class SummonChampionsCli
             validateIdentity,
             () => Thread.Sleep(250),
             Print,
-            pauseRequested: shouldPause);
+            shouldPause: shouldPause);
 
         // The last printed result is reported as the structured outcome.
         if (last is not null && outcome is not null)

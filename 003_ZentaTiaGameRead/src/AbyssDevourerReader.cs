@@ -27,7 +27,7 @@ public sealed class AbyssDevourerReader(IReadMemory memory)
         if (keys is < 0)
             throw new IOException("Invalid Abyss key stock.");
 
-        long accountWrapper = Walk.UserWrapper(sample, Walk.ResolveApp(sample, slot).AppData, digest);
+        long accountWrapper = Walk.UserWrapper(sample, Walk.ResolveApp(sample, slot).Game, digest);
         long liveBoss = ReadOptionalObject(sample, accountWrapper + 512, "LiveBossWrapper");
         AbyssDevourerPlayerState? player = null;
         AbyssDevourerPhase? phase = null;

@@ -90,7 +90,7 @@ public sealed class AccountReader
         if (displayNamePointer != 0)
         {
             Walk.Validate(displayNamePointer);
-            displayName = Walk.ManagedText(guard, displayNamePointer, minimum: 1, maximum: 64).Trim();
+            displayName = Walk.ManagedText(guard, displayNamePointer, minLen: 1, maxLen: 64).Trim();
         }
 
         var account = Walk.Typed(guard, user + 32, "AccountWrapper");
@@ -154,7 +154,7 @@ public sealed class AccountReader
             var guard = new SampleGuard(memory);
             // A minimum of 3 guarantees at least one digit after "um". A bare "um" would otherwise
             // pass the digit test.
-            var text = Walk.ManagedText(guard, Walk.Pointer(guard, socialData + 16), minimum: 3, maximum: 34);
+            var text = Walk.ManagedText(guard, Walk.Pointer(guard, socialData + 16), minLen: 3, maxLen: 34);
             guard.Verify();
 
             // Never publish a malformed player-supplied token or invent one locally.

@@ -156,12 +156,13 @@ public sealed class AllianceBossReader
             sample.Verify();
             // All timestamps leave as round-trip "O" strings.
             var state = new DemonLordState(
-                StartUtc: startUtc.ToString("O"),
-                NextRefreshUtc: nextRefresh?.ToString("O"),
-                RewardDateUtc: (clanRewards.RewardUpdatedUtc ?? userRewards.Refresh)?.ToString("O"),
-                MaxUnlockedDifficulty: unlocked,
+                StartTimeUtc: startUtc.ToString("O"),
+                NextRefreshTimeUtc: nextRefresh?.ToString("O"),
+                BossPeriodTimeUtc: (clanRewards.RewardUpdatedUtc ?? userRewards.Refresh)?.ToString("O"),
+                MaxUnlockedId: unlocked,
                 MaxBossKeys: maxKeys,
-                Difficulties: difficulties)
+                Difficulties: difficulties,
+                Error: null)
             {
                 RewardRevisions = rewardRevisions,
                 ClaimedRewards = claimedRewards,

@@ -134,7 +134,7 @@ public static class ArenaReader
         }
 
         // Rosters with more than 50 rows are refused.
-        var (array, count) = Walk.ListOf(m, Hop($"{prefix}: opponent list", () => Walk.Typed(m, scanner.TypedField(tab, "UserContextList`1", $"{prefix} opponents", 16, 0x240, layout.O($"{prefix}.tab.opponents")) + 0x78, "List`1")), maxPlausible: 50);
+        var (array, count) = Walk.ListOf(m, Hop($"{prefix}: opponent list", () => Walk.Typed(m, scanner.TypedField(tab, "UserContextList`1", $"{prefix} opponents", 16, 0x240, layout.O($"{prefix}.tab.opponents")) + 0x78, "List`1")), max: 50);
         var opponents = new List<ArenaOpponent>(count);
         for (int i = 0; i < count; i++)
         {
@@ -267,7 +267,7 @@ public static class ArenaReader
         {
             long list = Walk.Typed(m, team + layout.O("arena.team.slots"), "List`1");
             // A team with more than 10 slots is refused.
-            var (array, count) = Walk.ListOf(m, list, maxPlausible: 10);
+            var (array, count) = Walk.ListOf(m, list, max: 10);
             for (int i = 0; i < count; i++)
             {
                 long slot = Walk.Pointer(m, array + 0x20 + i * 8);
@@ -350,9 +350,9 @@ public static class ArenaReader
                 if (Walk.ClassOf(m, slot) != "HeroSlotContext") throw new IOException("Expected a HeroSlotContext slot.");
                 // A slot with no avatar is an empty place and is skipped.
                 if (Walk.Int64(m, slot + layout.O("arena.slot.avatar")) == 0) continue;
-                var avatars = scanner.ScanByClass(slot, "HeroAvatarContext", from: 0x10, to: 0x100, maxHits: 1);
+                var avatars = scanner.ScanByClass(slot, "HeroAvatarContext", start: 0x10, end: 0x100, max: 1);
                 if (avatars.Count == 0) throw new IOException($"arena.tag.selection: avatar (slot {slotIndex}): no HeroAvatarContext field.");
-                int heroType = Walk.Int32(m, avatars[0].Value + layout.O("arena.avatar.heroId"));
+                int heroType = Walk.Int32(m, avatars[0].Address + layout.O("arena.avatar.heroId"));
                 // Non-positive hero types are skipped here, unlike opponent Tag teams, where they
                 // empty the result.
                 if (heroType > 0) squadStack.Add(heroType);

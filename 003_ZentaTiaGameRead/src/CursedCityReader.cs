@@ -231,6 +231,32 @@ public sealed partial class CursedCityReader
         return value;
     }
 
+    // Dictionary<Int32, Stage> of every loaded stage: 24-byte entries; only the Cursed City
+    // regions are kept. A Stage holds its id at +0x10, the related stage ids (List<Int32>) at
+    // +0xA0 and the barrier and awakened flags at +0xA8 and +0xA9.
+    private static IReadOnlyList<CursedCityStage> ReadStages(IReadMemory sample, long field)
+    {
+        long dictionary = Walk.Typed(sample, field, "Dictionary`2");
+        var (slots, count) = DictionaryOf(sample, dictionary, MaxStages);
+        byte[] raw = EntryBytes(sample, slots, count, 24);
+        var result = new List<CursedCityStage>();
+        var seen = new HashSet<int>();
+        for (int i = 0; i < raw.Length; i += 24)
+        {
+            if (BitConverter.ToInt32(raw, i) < 0) continue;
+            int stageId = BitConverter.ToInt32(raw, i + 8), region = stageId / 10_000;
+            if (region is < RegionFirst or > RegionLast) continue;
+            long stage = Walk.TypedObject(sample, BitConverter.ToInt64(raw, i + 16), "Stage");
+            if (Walk.Int32(sample, stage + 0x10) != stageId || !seen.Add(stageId))
+                throw new IOException($"CURSED_CITY_STAGE_INVALID: {stageId}.");
+            result.Add(new CursedCityStage(stageId, region, DecodeStageDifficulty(stageId), stageId % 1000,
+                ReadIntList(sample, stage + 0xA0, MaxRelatedStages),
+                ReadBoolean(sample, stage + 0xA8, $"Stage.IsBarrierStage[{stageId}]"),
+                ReadBoolean(sample, stage + 0xA9, $"Stage.Awakened[{stageId}]")));
+        }
+        return [.. result.OrderBy(stage => stage.StageId)];
+    }
+
     private static IReadOnlyList<CursedCityDifficultyProgress>? ReadDifficultyProgress(
         IReadMemory sample, long field)
     {

@@ -11,7 +11,7 @@ public sealed record DemonLordState(
     IReadOnlyList<DemonLordDifficulty> Difficulties,
     string? Error)
 {
-    public string? NextKeyAtUtc { get; init; }
+    public string? NextKeyAtUtc { get; set; }
 
     /// <summary>
     /// Kept out of JSON; only the derived pending count is written.

@@ -8,6 +8,14 @@ public sealed record DoomTowerFloor(
     /// <summary>UTC of the floor's own last battle.</summary>
     [JsonIgnore]
     public DateTime? LastBattleUtc { get; init; }
+
+    /// <summary>The floor's own battle state, e.g. "returned"; null when not read.</summary>
+    public string? Status { get; init; }
+
+    public int? CompletedBattles { get; init; }
+
+    /// <summary>UTC at which the floor's finish was triggered; null when none was.</summary>
+    public DateTime? FinishTriggeredUtc { get; init; }
 }
 /// <summary>One Doom Tower chamber and its state.</summary>
 public sealed record DoomTowerRoom(
@@ -17,4 +25,9 @@ public sealed record DoomTowerRoom(
 public sealed record DoomTowerDifficultyState(
     int DifficultyId, int? StageIndicatorStageId, int? StageIndicatorFloor,
     string RotationStartUtc, IReadOnlyList<DoomTowerFloor> Floors,
-    IReadOnlyList<DoomTowerRoom>? Rooms);
+    IReadOnlyList<DoomTowerRoom>? Rooms)
+{
+    /// <summary>The highest passed floor's stage, or null when no floor is passed.</summary>
+    [JsonIgnore]
+    public int? HighestStageId => Floors.Where(floor => floor.Passed == true).Max(floor => (int?)floor.StageId);
+}

@@ -62,17 +62,17 @@ public sealed class FactionWarsViewsReader
         var result = new FactionWarsViews(visibleClasses, stage, kv, rare, rewards, survival);
         // The picker is read only when a team dialog gave a valid stage, because ReadSuperRaid
         // checks its own stage against that one.
-        result.SuperRaid = readBattleDetails && team is { } selection && stage is { } index
+        result = result with { SuperRaid = readBattleDetails && team is { } selection && stage is { } index
             ? ReadSuperRaid(sample, selection, index)
-            : null;
-        result.FinishMultiplier = readBattleDetails && finish is { } outcome
+            : null };
+        result = result with { FinishMultiplier = readBattleDetails && finish is { } outcome
             ? ReadFinishMultiplier(sample, outcome, battle)
-            : null;
-        result.Combat = combat is { } view
+            : null };
+        result = result with { Combat = combat is { } view
             ? ReadCombat(sample, view, readBattleDetails && views.Any(row => row.ContextClass == "ClientBattleViewContext")
                 ? Find("ClientBattleViewContext", 8000)
                 : null)
-            : null;
+            : null };
         sample.Verify();
         return result;
     }
@@ -162,7 +162,7 @@ public sealed class FactionWarsViewsReader
             var squad = Walk.Typed(sample, dialog + TemplateWrapperOffset, "HeroesSquadContext`1");
             var available = Walk.Typed(sample, squad + AvailableHeroesOffset, "ContextList`1");
             var backing = Walk.Typed(sample, available + ListObjectOffset, "List`1");
-            var (items, count) = Walk.ListOf(sample, backing, maximumEntries: 5);
+            var (items, count) = Walk.ListOf(sample, backing, max: 5);
             var selected = false;
             var seen = new HashSet<int>();
             for (var index = 0; index < count; index++)
@@ -220,7 +220,7 @@ public sealed class FactionWarsViewsReader
             var state = Walk.Typed(sample, result + ResultStateOffset, "BattleState");
             var attackersObject = Walk.Typed(sample, state + 40, "BattleTeam");
             var backing = Walk.Typed(sample, attackersObject + TeamBackingOffset, "List`1");
-            var (items, count) = Walk.ListOf(sample, backing, maximumEntries: 5);
+            var (items, count) = Walk.ListOf(sample, backing, max: 5);
             // An empty attacker list gives null rather than claiming survival.
             if (count == 0)
                 return null;

@@ -12,8 +12,8 @@ public sealed record GrimForestDeckSetupOverlayObservation(
     int? SetupOverlayDifficultyId,
     string? SetupOverlayDifficultyName,
     bool? SetupOverlayIsReplacement,
-    bool? SetupOverlayIsDeckAlreadySet,
-    bool? SetupOverlayIsDeckNotFilled,
+    bool? SetupOverlayStateIsReplacement,
+    bool? SetupOverlayAnyMonthlyReward,
     string UnreadableCause)
 {
     /// <summary>

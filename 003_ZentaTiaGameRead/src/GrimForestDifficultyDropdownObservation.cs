@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 
-using ZentaTia.Core;
 
 namespace ZentaTia.GameRead;
 

@@ -122,16 +122,16 @@ public sealed class GrimForestNavigationReader
         sample.Verify();
         return new GrimForestNavigationObservation(
             Available: true,
-            UnavailableCause: null,
-            Location: location,
-            VillageVisible: villageVisible,
-            VillageHudVisible: villageHudVisible,
+            Cause: null,
+            ScreenLocation: location,
+            BastionVisible: villageVisible,
+            BastionHudVisible: villageHudVisible,
             BattleModeSelectionVisible: battleModeVisible,
             MapViewCount: maps.Length,
             HudViewCount: huds.Length,
-            VisibleOverlayCount: expired.Length,
-            ClosingExpiredRotation: closingExpired,
-            ObservedOpenViewClasses: observedClasses,
+            RotationExpiredOverlayCount: expired.Length,
+            RotationExpiredOverlayClosing: closingExpired,
+            VisibleContexts: observedClasses,
             Hud: hud,
             DeckSetupOverlays: overlays,
             Limitations: ReadLimitations);
@@ -255,7 +255,7 @@ public sealed class GrimForestNavigationReader
                 modelCount,
                 hudDeck,
                 overlayVisible,
-                Reason: null);
+                Cause: null);
         }
 
         // Reached only when both model and HUD are null, for example with no model row and no
@@ -280,16 +280,16 @@ public sealed class GrimForestNavigationReader
         // nested HUD carries the same cause.
         return new GrimForestNavigationObservation(
             Available: false,
-            UnavailableCause: cause,
-            Location: "Unknown",
-            VillageVisible: false,
-            VillageHudVisible: false,
+            Cause: cause,
+            ScreenLocation: "Unknown",
+            BastionVisible: false,
+            BastionHudVisible: false,
             BattleModeSelectionVisible: false,
             MapViewCount: 0,
             HudViewCount: 0,
-            VisibleOverlayCount: 0,
-            ClosingExpiredRotation: null,
-            ObservedOpenViewClasses: [],
+            RotationExpiredOverlayCount: 0,
+            RotationExpiredOverlayClosing: null,
+            VisibleContexts: [],
             Hud: new GrimForestHudObservation(false, cause, null, null, null, null, null, null),
             DeckSetupOverlays: new GrimForestDeckSetupOverlayObservation(false, 0, null, false, 0, null, null, null, null, null, null, null),
             Limitations: ReadLimitations);
@@ -513,13 +513,13 @@ public sealed class GrimForestNavigationReader
         // Several causes are joined with " | ", for example an ambiguous intro plus an unreadable
         // setup.
         return new GrimForestDeckSetupOverlayObservation(
-            AnyDeckSetupOverlayPresent: introVisible || setupVisible,
+            IntroOverlayVisible: introVisible,
             IntroOverlayCount: intros.Length,
-            IntroIsClosingIfPresent: introClosing,
-            SetupOverlayPresent: setupVisible,
+            IntroOverlayClosing: introClosing,
+            SetupOverlayVisible: setupVisible,
             SetupOverlayCount: setups.Length,
-            SetupOverlayIsClosingIfPresent: setupClosing,
-            SetupOverlayDifficultyIfPresent: setupDifficulty,
+            SetupOverlayClosing: setupClosing,
+            SetupOverlayDifficultyId: setupDifficulty,
             SetupOverlayDifficultyName: setupDifficultyName,
             SetupOverlayIsReplacement: setupReplacement,
             SetupOverlayStateIsReplacement: stateReplacement,

@@ -1,4 +1,3 @@
-using ZentaTia.Memory;
 
 namespace ZentaTia.GameRead;
 

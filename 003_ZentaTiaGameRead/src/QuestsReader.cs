@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using ZentaTia.GameRead.Internal;
 
 namespace ZentaTia.GameRead;
 
@@ -28,6 +27,63 @@ public sealed class QuestsReader
     {
         this.memory = memory;
         this.prototypeCache = prototypeCache;
+    }
+
+    /// <summary>
+    /// Reads the account's opened quest states in one sample: AppModel → UserWrapper →
+    /// quests.user.wrapper → quests.wrapper.data → quests.data.openedStates. TotalCount is the
+    /// live list size; at most OpenedStatesCap states are read, so a longer list shows as
+    /// TotalCount above Quests.Count. The sample is verified and the anchors guarded before return.
+    /// </summary>
+    public QuestsSnapshot Read(long slot, LayoutManifest layout, string gameAssemblyDigest,
+        bool readFactionWarsConditions, bool readDungeonConditions, bool readDemonLordConditions,
+        long accountId, bool readArenaConditions = false, bool readForgeConditions = false,
+        bool readGearAscensionConditions = false, bool projectDemonLordDamage = false)
+    {
+        layout.ValidateGameAssembly(gameAssemblyDigest);
+        bool raid1200 = gameAssemblyDigest == Walk.Raid1200Sha256;
+        var sample = new SampleGuard(memory);
+        long app = Walk.ResolveApp(sample, slot).Item2;
+        long wrapper = Walk.UserWrapper(sample, app, gameAssemblyDigest);
+        if (Walk.Int64(sample, Walk.Typed(sample, wrapper + 0x10, "User") + 0x10) != accountId)
+            throw new IOException("QUESTS_ACCOUNT_MISMATCH: the quest owner is not the expected account.");
+        long questWrapper = Walk.Typed(sample, wrapper + layout.O("quests.user.wrapper"), layout.C("quests.wrapper.class"));
+        long dataField = questWrapper + layout.O("quests.wrapper.data");
+        long data = Walk.Typed(sample, dataField, layout.C("quests.data.class"));
+        long list = Walk.Typed(sample, data + layout.O("quests.data.openedStates"), "List`1");
+        var (items, size) = Walk.ListOf(sample, list);
+        int lastQuestId = Walk.Int32(sample, data + layout.O("quests.data.lastQuestId"));
+        string stateClass = layout.C("quests.state.class");
+        long Field(string key) => layout.O($"quests.state.{key}");
+        var quests = new List<QuestObservation>(Math.Min(size, OpenedStatesCap));
+        for (int i = 0; i < Math.Min(size, OpenedStatesCap); i++)
+        {
+            long state = Walk.Typed(sample, items + 32 + i * 8, stateClass);
+            var (completions, completionCount) = Walk.ListOf(sample,
+                Walk.Typed(sample, state + Field("completions"), "List`1"), CompletionsCap);
+            quests.Add(new QuestObservation(
+                Walk.Int32(sample, state + Field("id")), Walk.Int32(sample, state + Field("prototypeId")),
+                Walk.Int32(sample, state + Field("stateId")), SemanticWalk.Bool(sample, state + Field("isRead")),
+                SemanticWalk.Bool(sample, state + Field("isForced")), SemanticWalk.Bool(sample, state + Field("prizeGiven")),
+                Walk.Int64(sample, state + Field("timeOpened")), SemanticWalk.NullableInt64(sample, state + Field("timeStarted")),
+                SemanticWalk.NullableInt64(sample, state + Field("timeDeadline")),
+                SemanticWalk.NullableInt64(sample, state + Field("timeCompleted")), completionCount, null, null,
+                layout.OrMissing("quests.state.periodicGroupId") is >= 0 and var group ? SemanticWalk.NullableInt32(sample, state + group) : null,
+                ReadObjectives(sample, layout, completions, completionCount, readFactionWarsConditions,
+                    readDungeonConditions, readDemonLordConditions, projectDemonLordDamage, readArenaConditions,
+                    readForgeConditions, readGearAscensionConditions, raid1200),
+                ReadPrizeResources(sample, layout, state)!));
+        }
+        // Category and advanced-daily tags come from each quest's prototype.
+        var (weights, categories, dictCount) = ReadPrototypeCache(sample, layout, questWrapper, quests);
+        var tagged = quests.Select(quest => quest with
+        {
+            CategoryId = weights.TryGetValue(quest.QuestId, out var category) ? category : null,
+            AdvancedDailyTypeId = categories.GetValueOrDefault(quest.QuestId)
+        }).ToArray();
+        sample.Verify();
+        Guard(slot, layout, gameAssemblyDigest, wrapper, questWrapper, dataField, data, list, size, lastQuestId, dictCount);
+        return new QuestsSnapshot(size, tagged);
     }
 
     /// <summary>
@@ -412,7 +468,7 @@ public sealed class QuestsReader
                        long wrapper, long questWrapper, long dataField, long data,
                        long list, int size, int lastQuestId, int prototypeDictCount)
     {
-        long answer = Walk.ResolveApp(memory, slot).AppWrapper;
+        long answer = Walk.ResolveApp(memory, slot).Game;
         long prototypeDict = Walk.Int64(memory, questWrapper + layout.O("quests.wrapper.quests"));
         // The second clause parses as (prototypeDict == 0) != (prototypeDictCount < 0). It checks
         // that the pointer's nullness still matches the -1 sentinel from ReadPrototypeCache. The

@@ -6,5 +6,5 @@ namespace ZentaTia.GameRead;
 public sealed record ReadCapability(
     string? Id,
     string? Status,
-    string? Code,
-    string? Message);
+    string? Code = null,
+    string? Message = null);

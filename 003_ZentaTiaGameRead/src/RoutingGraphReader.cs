@@ -895,7 +895,7 @@ internal static class SemanticWalk
     internal static (long Entries, int Count) DictionaryOf(
         IReadMemory m,
         long dict,
-        int cap)
+        int maxEntries)
     {
         int count = m.ReadInt32(dict + 32);
         if (count < 0)
@@ -910,7 +910,7 @@ internal static class SemanticWalk
         long entries = Walk.Typed(m, dict + 24, "Entry[]");
         long capacity = m.ReadInt64(entries + 24);
         // Count must fit within capacity, and capacity within the caller's cap.
-        if (count > capacity || capacity > cap)
+        if (count > capacity || capacity > maxEntries)
         {
             throw new IOException(
                 $"Invalid dictionary bounds: count/capacity outside the reader cap.");

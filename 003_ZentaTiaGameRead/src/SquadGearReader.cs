@@ -150,7 +150,7 @@ public static class SquadGearReader
             var duplicatedValues = new HashSet<(int Id, bool Constant)>();
             for (var item = 0; item < list.Count; item++)
             {
-                var cell = Walk.Typed(reader, list.Data + 32 + 8 * item, "ArtifactBonus");
+                var cell = Walk.Typed(reader, list.Items + 32 + 8 * item, "ArtifactBonus");
                 var holder = Walk.Typed(reader, cell + 24, "BonusValue");
                 var value = (Walk.Int32(reader, cell + 16), SemanticWalk.Bool(reader, holder + 16));
                 if (Walk.Int64(reader, cell + 32) == 0)
@@ -508,7 +508,7 @@ public static class SquadGearReader
         var entries = SemanticWalk.EntryBytes(
             sample,
             layout.Entries,
-            layout.Slots,
+            layout.Count,
             24);
         var output = new Dictionary<int, int>();
         for (var at = 0; at < entries.Length; at += 24)
@@ -585,7 +585,7 @@ public static class SquadGearReader
         var roots = slots.Where(new AccountReader(memory).IsAppModelSlot).ToArray();
         if (roots.Length != 1) throw new IOException("SQUAD_GEAR_ROOT_UNAVAILABLE: expected one typed root.");
         var sample = new OwnedRosterReader.MeteredMemory(
-            memory, null, maximumReads: 56_000, 2_097_152, "ROSTER_READ_BUDGET_EXCEEDED");
+            memory, null, readLimit: 56_000, 2_097_152, "ROSTER_READ_BUDGET_EXCEEDED");
         // The roster is read before and after the callback on the same metered memory. Any change
         // between the two reads discards the result.
         var before = OwnedRosterReader.Read(sample, roots[0], "e1f001fff09b6b906e4ea21ab296c6dbb6d0e967a41df8bd098585a18091b1db", accountId).Value;
@@ -619,12 +619,12 @@ public static class SquadGearReader
             Walk.Typed(sample, user + 40, "HeroesWrapper") + 136,
             "UpdatableHeroData");
         var list = Walk.Typed(sample, heroes + 192, "List`1");
-        var presets = Walk.ListOf(sample, list, maximumCount: 256);
+        var presets = Walk.ListOf(sample, list, max: 256);
         var seen = new HashSet<int>();
         var output = new List<RaidTeamPreset>();
         for (var item = 0; item < presets.Count; item++)
         {
-            var preset = Walk.Typed(sample, presets.Data + 32 + 8 * item, "HeroesAiPreset");
+            var preset = Walk.Typed(sample, presets.Items + 32 + 8 * item, "HeroesAiPreset");
             var id = Walk.Int32(sample, preset + 16);
             // Each group covers 15 IDs starting at its base. Group 701 covers 701 through 715.
             if (!groups.Any(min => id >= min && id < min + 15)) continue;
@@ -635,15 +635,15 @@ public static class SquadGearReader
             if (Walk.Int64(sample, preset + 40) == 0)
                 throw new IOException($"SQUAD_GEAR_PRESET_INVALID: preset {id} has no skill setup list.");
             var heroSetups = Walk.Typed(sample, preset + 40, "List`1");
-            var setups = Walk.ListOf(sample, heroSetups, maximumCount: 9);
+            var setups = Walk.ListOf(sample, heroSetups, max: 9);
             var heroIds = new List<int>();
             for (var index = 0; index < setups.Count; index++)
             {
                 // Empty setup entries and hero ID 0 are skipped. A preset left with no heroes is
                 // omitted.
-                if (Walk.Int64(sample, setups.Data + 32 + 8 * index) == 0)
+                if (Walk.Int64(sample, setups.Items + 32 + 8 * index) == 0)
                     continue;
-                var setup = Walk.Typed(sample, setups.Data + 32 + 8 * index, "SkillPrioritiesSetup");
+                var setup = Walk.Typed(sample, setups.Items + 32 + 8 * index, "SkillPrioritiesSetup");
                 var hero = Walk.Int32(sample, setup + 16);
                 if (hero == 0)
                     continue;
@@ -725,7 +725,7 @@ public static class SquadGearReader
     {
         var worn = Walk.Typed(sample, data + 48, "Dictionary`2");
         var layout = SemanticWalk.DictionaryOf(sample, worn, maxEntries: MaxCaptureHeroes);
-        var rows = SemanticWalk.EntryBytes(sample, layout.Entries, layout.Slots, 24);
+        var rows = SemanticWalk.EntryBytes(sample, layout.Entries, layout.Count, 24);
         var byHero = new Dictionary<int, Dictionary<int, int>>();
         for (var at = 0; at < rows.Length; at += 24)
         {
@@ -742,7 +742,7 @@ public static class SquadGearReader
             var holder = Walk.TypedObject(sample, BitConverter.ToInt64(rows, at + 16), "HeroArtifactData");
             var items = Walk.Typed(sample, holder + 16, "Dictionary`2");
             var layout2 = SemanticWalk.DictionaryOf(sample, items, maxEntries: 17);
-            var entries = SemanticWalk.EntryBytes(sample, layout2.Entries, layout2.Slots, 16);
+            var entries = SemanticWalk.EntryBytes(sample, layout2.Entries, layout2.Count, 16);
             var kinds = new HashSet<int>();
             for (var itemAt = 0; itemAt < entries.Length; itemAt += 16)
             {
@@ -781,7 +781,7 @@ public static class SquadGearReader
         var cache = Walk.Typed(sample, wrapper + 16, "CachedArtifacts");
         var dictionary = Walk.Typed(sample, cache + 24, "Dictionary`2");
         var layout = SemanticWalk.DictionaryOf(sample, dictionary, maxEntries: InventoryRowCap);
-        return SemanticWalk.EntryBytes(sample, layout.Entries, layout.Slots, 24);
+        return SemanticWalk.EntryBytes(sample, layout.Entries, layout.Count, 24);
     }
 
     private static void VerifyInventory(

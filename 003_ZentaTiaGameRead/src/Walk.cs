@@ -106,7 +106,7 @@ internal static class Walk
         try { Span<byte> buffer = borrowed.AsSpan(0, byteLength); m.ReadInto(strObj + 20, buffer); return Encoding.Unicode.GetString(buffer); }
         finally { ArrayPool<byte>.Shared.Return(borrowed); }
     }
-    internal static (long Items, int Count) ListOf(IReadMemory m, long list, int max)
+    internal static (long Items, int Count) ListOf(IReadMemory m, long list, int max = int.MaxValue)
     {
         var count = Int32(m, list + 24);
         if (count < 0 || count > max) throw new IOException($"List count {count} outside 0..{max}.");
