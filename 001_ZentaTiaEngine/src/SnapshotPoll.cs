@@ -44,4 +44,6 @@ public static class SnapshotPoll
     }
     return obs;
   }
+
+  public static ClientObservation Read(Func<ClientObservation> read, int readRetries, int retryDelayMilliseconds) => Read(read, null, readRetries, retryDelayMilliseconds);
 }

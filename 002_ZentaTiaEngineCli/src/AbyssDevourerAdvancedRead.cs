@@ -45,10 +45,10 @@ internal static class AbyssDevourerAdvancedRead
                 resolution.AnchorSlot,
                 ClientReader.Raid1200Layout,
                 GameAssemblySha256,
-                candidateCommit: false,
-                dialogCommit: false,
-                questCommit: false,
-                expectedAccountId: accountId);
+                readFactionWarsConditions: false,
+                readDungeonConditions: false,
+                readDemonLordConditions: false,
+                accountId: accountId);
             AbyssDevourerObservation expedition = new AbyssDevourerReader(memory).Read(
                 resolution.AnchorSlot,
                 GameAssemblySha256,

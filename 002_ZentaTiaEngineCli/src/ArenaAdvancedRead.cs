@@ -151,11 +151,11 @@ internal static class ArenaAdvancedRead
                     resolution.AnchorSlot,
                     manifest,
                     observation.GameAssemblySha256,
-                    requireArmedDaily: false,
-                    includeInFlight: false,
-                    allowIncompleteObjectives: false,
-                    expectedAccountId: account.AccountId,
-                    liveMustMatchSession: true);
+                    readFactionWarsConditions: false,
+                    readDungeonConditions: false,
+                    readDemonLordConditions: false,
+                    accountId: account.AccountId,
+                    readArenaConditions: true);
                 if (memory.CreationTimeFileTime() != startedUtc.ToFileTimeUtc())
                 {
                     throw new IOException("Raid process changed during the quest read.");

@@ -12,9 +12,11 @@ public static class CampaignQuestCli
     /// command is parked in a per-account background file for later pickup; a
     /// pending file from an earlier run blocks a new one.
     /// </summary>
-    public static int Run(int pid, long accountId, bool inspectOnly, Action<string>? outcome = null,
-        bool handoff = false, int[]? explicitTeam = null, BattleSquadAssignment? squad = null)
+    public static int Run(int pid, long accountId, bool simulate, Action<string>? log = null,
+        bool submit = false, int[]? heroIds = null, BattleSquadAssignment? squad = null)
     {
+        // The desktop seam passes these by name; simulate is inspect, submit is the background handoff.
+        bool inspectOnly = simulate, handoff = submit; Action<string>? outcome = log; int[]? explicitTeam = heroIds;
         // This flag is set only once a start-background request is issued. It decides whether a
         // refusal ends with status 3 or 1.
         bool battleStartAttempted = false;
@@ -105,14 +107,14 @@ public static class CampaignQuestCli
                                 "campaign-daily", run.RunId, run.StageId, started, session, periodId,
                                 new { questId = run.QuestId, before = run.Before, required = run.Required }));
                         }
-                    }, ledger: campaignLocks,
-                    restoreTeam: squad is not null && squad.PresetId > 0 && !squad.Unavailable
+                    }, losses: campaignLocks,
+                    preparePreset: squad is not null && squad.PresetId > 0 && !squad.Unavailable
                         ? teamStage =>
                         {
                             AssertObserved();
                             channel.SquadGearReadTeam(accountId, "campaign-quest", teamStage, squad.PresetId);
                         } : null,
-                    prepareDeck: squad is null ? null : stageId => ArenaSquadGear.PreparePveTeam(pid, accountId,
+                    prepareGear: squad is null ? null : stageId => ArenaSquadGear.PreparePveTeam(pid, accountId,
                         "campaign-quest", stageId, squad with { PresetId = 0 }, channel, Observe, AssertObserved, Console.WriteLine).Invoke());
                 // A parked battle reports its outcome later through FinishBackground, so no result
                 // is reported while the handoff file remains.

@@ -154,6 +154,86 @@ public static partial class ClassicArenaCli
         }
     }
 
+    /// <summary>
+    /// One bounded farm loop with the given rules: one token per fight, inbox refills as the rules
+    /// allow, the squad's preset and gear before each fight, and a confirmed return to Bastion at
+    /// the end. The history directory is IXLERIX_CLASSIC_ARENA_HISTORY.
+    /// </summary>
+    public static int Run(int pid, long accountId, ClassicArenaPolicy policy,
+        long[]? excludedOpponentIds, ArenaSquadAssignment? squad)
+    {
+        try
+        {
+            string historyRoot = Environment.GetEnvironmentVariable("IXLERIX_CLASSIC_ARENA_HISTORY")
+                ?? throw new IOException("The Classic Arena history directory must be supplied by the desktop owner (IXLERIX_CLASSIC_ARENA_HISTORY); no fight runs without it.");
+            policy.Validate();
+            var history = new ClassicArenaHistory(historyRoot, accountId);
+            var refills = new ArenaInboxRefills.Ledger(historyRoot, accountId);
+            var identity = IdentityGate(pid, accountId, Console.WriteLine);
+            identity.Validate();
+            using EngineChannel channel = EngineChannel.Open(pid);
+            Action closePopups = () => channel.CloseOfferPopups(identity.Validate, Console.WriteLine);
+            Action delay = () => Thread.Sleep(500);
+            Func<bool> paused = () => ActionPause.Requested(accountId);
+            ClassicArenaFarming.State Step(string step, long opponentId) =>
+                channel.ClassicArenaStep(step, opponentId, policy.MaxOpponentTeamPower, policy.AvoidChampionIds);
+            Func<ClassicArenaFarming.State> inspect = () => Step("inspect", 0);
+            Func<ClassicArenaFarming.State> bastion = () => Step("bastion", 0);
+            bool yielded;
+            try
+            {
+                yielded = ClassicArenaFarming.Run(accountId, policy,
+                    () => identity.ReadValidated().Arena?.Classic,
+                    Step, identity.Validate, history.Read, history.Append, delay, Console.WriteLine,
+                    tryRefill: () => ArenaInboxRefills.TryRefill(policy,
+                        () => channel.ArenaInboxStep(accountId, "inspect"),
+                        (item, resetId) => channel.ArenaInboxStep(accountId, "claim", item, resetId),
+                        identity.Validate, refills, delay, Console.WriteLine),
+                    clearPopups: closePopups,
+                    excludedOpponentIds: excludedOpponentIds,
+                    shouldPause: paused,
+                    prepareGear: squad is { Members.Length: > 0 }
+                        ? () => ArenaSquadGear.PrepareActiveArenaTeam(pid, accountId, EngineChannel.ClassicArenaTarget,
+                            squad, channel, identity.ReadValidated, identity.Validate, Console.WriteLine)
+                        : null,
+                    readAdvanced: () => ArenaAdvancedRead.TryRead(identity.ReadValidated()),
+                    prepareAdvanced: (quest, opponentId) => channel.ClassicArenaStep("quest-team", opponentId,
+                        policy.MaxOpponentTeamPower, policy.AvoidChampionIds,
+                        new ClassicArenaObjectives.Target(accountId, quest.PrototypeId, quest.QuestId, quest.DeadlineUtc,
+                            quest.PrototypeId == ClassicArenaObjectives.HigherPower ? [] : policy.AdvancedPresetIds ?? [])),
+                    readMaterials: () => ClassicArenaObjectives.ReadMaterials(identity.ReadValidated().Quests, DateTime.UtcNow),
+                    preparePreset: squad is { PresetId: > 0 }
+                        ? () => channel.SquadGearReadTeam(accountId, EngineChannel.ClassicArenaTarget, 0, squad.PresetId)
+                        : null);
+            }
+            catch (Exception exception) when (exception is IOException or
+                ChannelException { ClosesChannel: false })
+            {
+                TryReturnToBastionAfterRefusal(inspect, bastion, identity.Validate, closePopups, delay,
+                    exception is StepNotExecutedException { Step: "start" }, identity.ReadLive, paused, Console.WriteLine);
+                throw;
+            }
+            ReturnToBastion(inspect, bastion, identity.Validate, closePopups, delay, identity.ReadLive, paused,
+                Console.WriteLine);
+            Console.WriteLine($"classic-arena: finished{(yielded ? "; yielded after an inbox refill" : "")}");
+            return 0;
+        }
+        catch (Exception exception) when (exception is StepNotExecutedException or
+            ChannelException { Code: "NAV_PRECONDITION_UNMET" })
+        {
+            string code = exception is ChannelException channelFailure ? channelFailure.Code : "CLASSIC_ARENA_NOT_EXECUTED";
+            Console.Error.WriteLine(code + ": " + exception.Message);
+            Console.WriteLine(DesktopActionOutcome.Failure("classic-arena-farm", code, exception.Message));
+            return 3;
+        }
+        catch (Exception exception) when (exception is System.Text.Json.JsonException or IOException or ChannelException or
+                                          FormatException or InvalidOperationException or UnauthorizedAccessException)
+        {
+            Console.Error.WriteLine("CLASSIC_ARENA_UNAVAILABLE: " + exception.Message);
+            return 1;
+        }
+    }
+
     public static int RunCli(int pid, long accountId, bool inspectOnly)
     {
         try

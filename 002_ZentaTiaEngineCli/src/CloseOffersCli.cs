@@ -7,8 +7,9 @@ namespace ZentaTia.Engine.Cli;
 public static class CloseOffersCli
 {
     /// <summary>Run or inspect guarded offer cleanup.</summary>
-    public static int Run(int pid, long accountId, bool inspectOnly)
+    public static int Run(int pid, long accountId, bool simulate)
     {
+        bool inspectOnly = simulate;
         try
         {
             var source = ActionSources.For(pid);

@@ -10,11 +10,61 @@ internal static class DemonLordDailyCli
     private const string NavigateList = "open-list", NavigateTeam = "open-team", DismissChest = "dismiss-chest", FinishReturn = "finish-return", FinishContext = "QuickBattleFinishAllianceBossOverlayContext";
 
     /// <summary>
+    /// The daily Demon Lord pass: an unsettled fight from an earlier run is settled first; then up to
+    /// six pending chests are claimed and one key is spent on the preflight's candidate.
+    /// </summary>
+    internal static int Run(DesktopActionRequest request)
+    {
+        int claimed = 0;
+        try
+        {
+            var (policy, directory) = DemonLordFightCli.LoadPolicy(request.AccountId);
+            ClientSnapshotSource source = ActionSources.For(request.Pid);
+            Func<ClientObservation> read = DemonLordFightCli.Serve(source);
+            ClientObservation Validated()
+            {
+                ClientObservation observed = SnapshotPoll.Read(read, readRetries: 4, retryDelayMilliseconds: 500);
+                DesktopActionCli.ValidateIdentity(request, observed);
+                return observed;
+            }
+            using var ledger = new DemonLordFight.Ledger(directory, request.AccountId);
+            ClientObservation observed = Validated();
+            using EngineChannel channel = EngineChannel.Open(request.Pid);
+            if (ledger.Pending is { } pending) return Settle(ledger, pending, read, source, channel, 0);
+            long keys = KeyBalance(observed);
+            AccountState account = observed.Account!;
+            foreach (DemonLordRewardRevision reward in account.DemonLord.RewardRevisions.Where(reward =>
+                !account.DemonLord.ClaimedRewards.Any(row => row.DifficultyId == reward.DifficultyId &&
+                    row.Revision == reward.Revision)).Take(MaxChestClaims).ToArray())
+            {
+                if (ActionPause.Requested(request.AccountId)) return Complete(claimed, "Demon Lord daily paused.");
+                if (DemonLordChestCli.Claim(request.AccountId, reward, directory, read, () => Validated(), channel, keys))
+                    claimed++;
+            }
+            if (ActionPause.Requested(request.AccountId)) return Complete(claimed, "Demon Lord daily paused before the fight.");
+            DemonLordFight.Reservation? reservation = DemonLordFightCli.StartFight(request, policy, ledger, source, read,
+                Validated, channel, Validated(), out string status);
+            return reservation is null
+                ? Complete(claimed, $"Demon Lord daily: no fight is due ({status}).")
+                : Settle(ledger, reservation, read, source, channel, claimed);
+        }
+        catch (StepNotExecutedException exception)
+        {
+            return NotExecuted(exception.Message + (claimed > 0 ? $" {claimed} chest(s) claimed first." : ""));
+        }
+        catch (Exception exception) when (exception is IOException or ChannelException or UnauthorizedAccessException
+            or FormatException or System.Text.Json.JsonException or InvalidOperationException)
+        {
+            return Refuse(exception.Message + (claimed > 0 ? $" {claimed} chest(s) claimed first." : ""));
+        }
+    }
+
+    /// <summary>
     /// Polls for one exact view that is both in Visible state and Visible visibility; an unreadable
     /// view list counts as not reached. The 8 s limit is checked only after each read, and each
     /// read may retry up to 4 times at 500 ms, so a wait can overrun it.
     /// </summary>
-    private static ClientObservation WaitForView(Func<ClientObservation> read, int key, string contextClass, string name)
+    internal static ClientObservation WaitForView(Func<ClientObservation> read, int key, string contextClass, string name)
     {
         var timer = Stopwatch.StartNew();
         do
@@ -49,7 +99,7 @@ internal static class DemonLordDailyCli
     /// Both difficulty and revision must match, so an older claim row for the same difficulty does
     /// not satisfy this wait.
     /// </summary>
-    private static ClientObservation WaitForClaim(Func<ClientObservation> read, int difficulty, long revision)
+    internal static ClientObservation WaitForClaim(Func<ClientObservation> read, int difficulty, long revision)
     {
         var timer = Stopwatch.StartNew();
         do
@@ -148,7 +198,7 @@ internal static class DemonLordDailyCli
         return Unknown("The reserved Demon Lord fight awaits the matching key debit and damage record.");
     }
 
-    private static void ReturnAfterFight(Func<ClientObservation> read, EngineChannel channel, DemonLordFight.Reservation reservation, ClientObservation observed)
+    internal static void ReturnAfterFight(Func<ClientObservation> read, EngineChannel channel, DemonLordFight.Reservation reservation, ClientObservation observed)
     {
         IReadOnlyList<ViewIdentity> views = observed.Views ?? throw new IOException("Demon Lord finish views are unreadable.");
         // The fight has spent one key, so navigation is told the post-debit count; for example, a

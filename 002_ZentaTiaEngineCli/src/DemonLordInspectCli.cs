@@ -19,7 +19,7 @@ internal static class DemonLordInspectCli
             // The local function keeps the last served snapshot, so CapturedUtc below comes from
             // the same serve as the observation. The null-forgiving use relies on the poll
             // returning only after a non-null snapshot.
-            ClientObservation observation = SnapshotPoll.Read(ReadObservation, diagnostic: Console.Error.WriteLine);
+            ClientObservation observation = SnapshotPoll.Read(ReadObservation, log: Console.Error.WriteLine);
             ClientObservation ReadObservation()
             {
                 var outcome = source.Serve();
@@ -59,7 +59,7 @@ internal static class DemonLordInspectCli
                     // read.
                     if (process.StartTime.ToUniversalTime() != observation.StartedUtc)
                         throw new IOException("The client process changed before the Demon Lord view read.");
-                    if (admitTeam) team = DemonLordTeamReader.Read(memory, observation.GameAssemblySha256!, attackerGate: false);
+                    if (admitTeam) team = DemonLordTeamReader.Read(memory, observation.GameAssemblySha256!, readRarity: false);
                     else rewardRows = DemonLordRewardListReader.Read(memory, observation.GameAssemblySha256!);
                 }
                 catch (IOException exception) when (admitTeam) { unavailableReason = exception.Message; }

@@ -13,7 +13,7 @@ internal static class DemonLordReviewCli
         var source = ActionSources.For(pid);
         try
         {
-            ClientObservation observation = SnapshotPoll.Read(ReadObservation, diagnostic: null);
+            ClientObservation observation = SnapshotPoll.Read(ReadObservation, log: null);
             AccountState account = ReadAccount(observation);
             return Review(directory, accountId, difficulty, account, DateTime.UtcNow);
         }

@@ -370,9 +370,9 @@ public static class DesktopActionCli
             Actions.TavernUpgrade => TavernUpgradeCli.Run(
                 request.Pid, request.AccountId, simulate: false, log: Console.WriteLine),
             Actions.ArtifactUpgrade => ArtifactUpgradeCli.Run(
-                request.Pid, request.AccountId, simulate: false, log: Console.WriteLine,
+                request.Pid, request.AccountId, inspectOnly: false, outcome: Console.WriteLine,
                 // Allowance is separate from action identity (#199).
-                approval: request.AccessoryUpgrade
+                accessory: request.AccessoryUpgrade
                     ? new ArtifactUpgrade.AccessoryApproval(
                         request.AccountId, request.QuestId!.Value,
                         9_007_199_254_740_991L)
@@ -398,11 +398,11 @@ public static class DesktopActionCli
             Actions.GemMine =>
                 GemMineCli.Run(request.Pid, request.AccountId, simulate: false, nowUtc: request.StartedUtc),
             Actions.ClassicArenaWeekly => ArenaWeeklyRewardsCli.Run(
-                request.Pid, request.AccountId, mode: "classic", simulate: false,
-                nowUtc: request.StartedUtc),
+                request.Pid, request.AccountId, mode: "classic", inspectOnly: false,
+                expectedStartedUtc: request.StartedUtc),
             Actions.TagArenaWeekly => ArenaWeeklyRewardsCli.Run(
-                request.Pid, request.AccountId, mode: "tag", simulate: false,
-                nowUtc: request.StartedUtc),
+                request.Pid, request.AccountId, mode: "tag", inspectOnly: false,
+                expectedStartedUtc: request.StartedUtc),
             Actions.CloseOffers =>
                 CloseOffersCli.Run(request.Pid, request.AccountId, simulate: false),
             Actions.ReturnBastion => BastionRecoveryCli.Run(request),

@@ -8,6 +8,112 @@ namespace ZentaTia.Engine.Cli;
 
 public static class DoomTowerBlockCli
 {
+    /// <summary>One block, boss or silver command (and the desktop's progression and reconcile
+    /// dispatches): the persisted policy's Doom Tower leg, one serialized dispatch, for the named
+    /// pinned account. Exit 0 for an inspection or a finished dispatch, 3 for NAV_PRECONDITION_UNMET
+    /// (every schedule hold), 1 for any other failure.</summary>
+    public static int Run(int pid, long accountId, bool inspectOnly, bool boss, bool silver = false,
+        bool progression = false, bool handoff = false, bool reconcile = false,
+        BattleSquadAssignment? squad = null)
+    {
+        string label = silver ? "doom-tower-silver" : "doom-tower";
+        string action = silver ? "doom-tower-silver" : reconcile ? "doom-tower-reconcile"
+            : boss || progression ? "doom-tower-progression" : "doom-tower-block";
+        try
+        {
+            string? historyDirectory = Environment.GetEnvironmentVariable("IXLERIX_DOOM_TOWER_HISTORY");
+            if (historyDirectory == null)
+            {
+                // As for rooms, only inspection falls back to artifacts/doom-tower.
+                if (!inspectOnly) throw new IOException("The Doom Tower history directory must be supplied by the desktop owner (IXLERIX_DOOM_TOWER_HISTORY); nothing runs without it.");
+                historyDirectory = Path.Combine(Directory.GetCurrentDirectory(), "artifacts", "doom-tower");
+            }
+            string policyPath = Path.Combine(historyDirectory, $"{accountId}.policy.json");
+            if (!File.Exists(policyPath)) throw new IOException($"No saved Doom Tower policy for account {accountId} under {historyDirectory}; save it in Areas first.");
+            using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllText(policyPath));
+            DoomTowerPolicy policy = DoomTowerPolicy.Parse(document.RootElement);
+            var source = ActionSources.For(pid);
+            Func<ClientObservation> read = () => SnapshotPoll.Read(() =>
+            {
+                var serve = source.Serve();
+                return ((serve.Gone ? null : serve.Snapshot) ?? throw new IOException("The client is unavailable.")).State;
+            }, Console.WriteLine);
+            DateTime started = read().StartedUtc ?? throw new IOException("The process creation time is unavailable.");
+            Action verifyIdentity = () =>
+            {
+                ClientObservation now = read();
+                if (now.StartedUtc != started) throw new IOException("The client process session changed or its creation time is unavailable.");
+                if (now.Account?.AccountId != accountId) throw new IOException("The client account does not match this run or is unreadable.");
+                if (now.GameAssemblySha256 != ActionBuild.PinnedDigest) throw new IOException("The game build is not admitted for Doom Tower actions.");
+            };
+            verifyIdentity();
+            var ledger = new DoomTowerBlock.Ledger(historyDirectory, accountId);
+            var silverLedger = new DoomTowerBlock.SilverLedger(historyDirectory, accountId);
+            var rooms = new DoomTowerRoomLedger(historyDirectory, accountId);
+            if (inspectOnly)
+            {
+                if (silver) PrintSilverInspection(read(), policy, silverLedger);
+                else PrintInspection(read(), policy, ledger);
+                return 0;
+            }
+            using EngineChannel channel = EngineChannel.Open(pid);
+            channel.CloseOfferPopups(verifyIdentity, Console.WriteLine);
+            Func<DoomTowerBlock.Request, DoomTowerBlock.Observation> step = request =>
+            {
+                if (request.Step != "tower-inspect") channel.CloseOfferPopups(verifyIdentity, Console.WriteLine);
+                // A given squad is prepared only immediately before the step that starts its fight;
+                // silver prepares it before its Auto Battles settings open.
+                if (squad != null && request.Step is "tower-start-block" or "tower-boss-start" or "tower-silver-open")
+                    ArenaSquadGear.PreparePveTeam(pid, accountId, "doom-tower", request.StageId, squad, channel, read, verifyIdentity, Console.WriteLine).Invoke();
+                return channel.DoomTowerStep(request);
+            };
+            Action delay = () => Thread.Sleep(500);
+            try
+            {
+                DoomTowerBlock.Outcome outcome = reconcile
+                    ? DoomTowerBlock.RecoverBoss(accountId, read, verifyIdentity, step, ledger, delay,
+                        Console.WriteLine, silverLedger, rooms)
+                    : silver
+                    ? DoomTowerBlock.RunSilverRepeat(accountId, policy, read, verifyIdentity, step, silverLedger,
+                        delay, Console.WriteLine, () => channel.MultibattleRewardsStep("inspect"), rooms)
+                    : boss
+                    ? DoomTowerBlock.RunBoss(accountId, policy, read, verifyIdentity, step, ledger, delay, Console.WriteLine)
+                    : DoomTowerBlock.Run(accountId, policy, read, verifyIdentity, step, ledger, delay, Console.WriteLine,
+                        progression, handoff, () => ActionPause.Requested(accountId));
+                Console.WriteLine($"{label}: status={outcome.Status} cause={outcome.Cause ?? "-"} stage={outcome.StageId} " +
+                    $"difficulty={outcome.Difficulty} expectedKeys={outcome.ExpectedKeys} run={outcome.RunId ?? "-"} " +
+                    $"firstStage={outcome.FirstStageId?.ToString() ?? "-"} lastStage={outcome.LastStageId?.ToString() ?? "-"} " +
+                    $"observedSpend={outcome.ObservedSpend?.ToString() ?? "-"}");
+                // A handed-off background run returns to the Bastion inside the engine; any
+                // foreground visit gets the same best-effort return as a room.
+                if (outcome.Status != "background-handed-off")
+                {
+                    verifyIdentity();
+                    TryReturnToBastion(read, step);
+                }
+                return 0;
+            }
+            catch (ChannelException failure) when (!failure.ClosesChannel)
+            {
+                TryReturnToBastion(read, step);
+                throw;
+            }
+        }
+        catch (ChannelException failure)
+        {
+            Console.Error.WriteLine(failure.Code + ": " + failure.Message);
+            // Holds reach the launcher as an outcome line; any other refusal is an ordinary delay.
+            if (silver ? IsSilverHold(failure.Message) : IsProgressionHold(failure.Message))
+                Console.WriteLine(DesktopActionOutcome.Failure(action, failure.Code, failure.Message));
+            return failure.Code == "NAV_PRECONDITION_UNMET" ? 3 : 1;
+        }
+        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException or InvalidOperationException or FormatException or System.Text.Json.JsonException)
+        {
+            Console.Error.WriteLine("DOOM_TOWER_UNAVAILABLE: " + failure.Message);
+            return 1;
+        }
+    }
+
     /// <summary>
     /// Leave the tower's idle map context before starting unrelated idle work. Inspection is observational only:
     /// background or unavailable Tower states are left untouched, while an idle map is followed by Bastion so the

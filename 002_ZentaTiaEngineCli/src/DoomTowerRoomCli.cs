@@ -5,8 +5,10 @@ public static class DoomTowerRoomCli
 {
     /// <summary>One room command: the persisted policy's Doom Tower leg, one
     /// serialized dispatch, for the named pinned account on the process level.</summary>
-    public static int Run(int pid, long accountId, bool inspectOnly, BattleSquadAssignment squad = null)
+    public static int Run(int pid, long accountId, bool simulate, BattleSquadAssignment single = null)
     {
+        // The desktop seam names the dry run simulate and its single staged squad single.
+        bool inspectOnly = simulate; BattleSquadAssignment squad = single;
         // Exit codes: 0 covers a finished attempt, an inspection and a schedule gate; 3 covers
         // NAV_PRECONDITION_UNMET; 1 covers every other channel failure and the I/O, access, format
         // and JSON errors caught below.

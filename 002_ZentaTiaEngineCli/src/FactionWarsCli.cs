@@ -49,7 +49,7 @@ internal static partial class FactionWarsCli
             FactionWarsViews? views = null; string? viewError = null;
             try
             { views = new FactionWarsViewsReader(memory, new ClassLocator(memory)).Read(
-                digest, true, readFurniture: true); }
+                digest, true, readBattleDetails: true); }
             catch (IOException error) { viewError = error.Message; }
             // This is checked again after all reads, so the output never mixes two processes.
             if (!SameProcess())
@@ -648,7 +648,7 @@ internal static partial class FactionWarsCli
         {
             if (!SameProcess()) throw new IOException("The Crypt client session changed.");
             return new FactionWarsViewsReader(Memory, Locator).Read(Digest, readQuestDetails,
-                readFurniture: true);
+                readBattleDetails: true);
         }
         public FactionWarsCli.QuestRead QuestRows(bool includeConditions = false)
         {

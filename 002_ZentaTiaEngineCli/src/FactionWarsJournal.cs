@@ -48,7 +48,7 @@ internal sealed class FactionWarsJournal(string root, long accountId)
         long Day,
         FactionWarsBattleTarget Target,
         FactionWarsBattleObservation Baseline,
-        FactionWarsKeyQuest Quest,
+        FactionWarsKeyQuest? Quest = null,
         bool StartRequested = false,
         FactionWarsFinish? Finish = null,
         FactionWarsSettlement? Settlement = null,

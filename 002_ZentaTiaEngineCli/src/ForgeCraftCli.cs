@@ -355,8 +355,8 @@ internal static class ForgeCraftCli
                 try
                 {
                     var snapshot = new QuestsReader(Memory).Read(Slot, manifest, Digest,
-                        spotlight: false, collection: false, user: false, accountId: AccountId,
-                        setLevels: false, items: true);
+                        readFactionWarsConditions: false, readDungeonConditions: false, readDemonLordConditions: false, accountId: AccountId,
+                        readArenaConditions: false, readForgeConditions: true);
                     if (!SameProcess())
                         throw new IOException("The Forge quest process changed during readback.");
                     return ForgeCraft.ReadQuests(snapshot, DateTime.UtcNow);

@@ -6,8 +6,10 @@ using ZentaTia.GameRead;
 
 public static class GemMineCli
 {
-   public static int Run(int pid, long accountId, bool inspectOnly, DateTime? expectedStartedUtc = null)
+   public static int Run(int pid, long accountId, bool simulate, DateTime? nowUtc = null)
    {
+      // The desktop seam passes its pinned process start as nowUtc.
+      bool inspectOnly = simulate; DateTime? expectedStartedUtc = nowUtc;
       // This is set inside the step callback. Once any step reports "submitted", a channel error
       // can no longer exit 3.
       bool submitted = false;

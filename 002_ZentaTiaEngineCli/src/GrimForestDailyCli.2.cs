@@ -63,20 +63,20 @@ namespace ZentaTia.Engine.Cli
                     args.AccountId,
                     model.RotationRevision,
                     "forest",
-                    manualSubTarget: 0,
-                    questId: row.QuestId);
+                    0,
+                    row.QuestId);
                 AreaQuestClaim.Outcome outcome = AreaQuestClaim.Run(
                     args.PolicyDirectory,
                     target,
-                    _ => "forest-daily|quest|1",
+                    step => send(target, step),
                     () => true,
-                    () => send(),
+                    () => !seams.Cancelled() && !ActionPause.Requested(args.AccountId),
                     seams.Cancelled,
                     seams.Delay,
                     log);
                 // An unclaimed row falls through to the next candidate. Any other outcome ends the
                 // step, so at most one quest is claimed per run.
-                if (outcome == AreaQuestClaim.Outcome.NotClaimed)
+                if (outcome == AreaQuestClaim.Outcome.Skipped)
                 {
                     continue;
                 }

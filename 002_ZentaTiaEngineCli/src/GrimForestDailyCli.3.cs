@@ -342,11 +342,11 @@ internal static partial class GrimForestDailyCli
             }
             candidates.Add(new GrimForestMapCandidate(
                 tile.Difficulty, tile.Slot, tile.KindValue, family, zone, target, eligibility,
-                FrontierExpanding: family == GrimForestEncounterFamily.StandardBattle
+                IsFrontierExpanding: family == GrimForestEncounterFamily.StandardBattle
                     && GrimForestMapSelector.IsFrontierExpandingFootprint(slot, difficultyObs, tiles),
-                TeamActionHeld: holdLedger.IsActionUncertainHeld(tile.Difficulty, tile.Slot, OpenTeamAction),
-                CollectActionHeld: holdLedger.IsActionUncertainHeld(tile.Difficulty, tile.Slot, CollectAction),
-                RevealedMapElementType: tileProgress?.RevealedElementTypeId));
+                OpenTeamUncertainHeld: holdLedger.IsActionUncertainHeld(tile.Difficulty, tile.Slot, OpenTeamAction),
+                CollectUncertainHeld: holdLedger.IsActionUncertainHeld(tile.Difficulty, tile.Slot, CollectAction),
+                RevealedElementTypeId: tileProgress?.RevealedElementTypeId));
         }
         // The collect tier is offered to the selector only when an executor exists.
         var canFormattedCollect = seams.ExecuteCollectible is not null;

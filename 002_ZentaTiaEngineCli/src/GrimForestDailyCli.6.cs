@@ -1,4 +1,3 @@
-using ZentaTia.Channel;
 using ZentaTia.GameRead;
 
 using System.Globalization;
@@ -13,10 +12,10 @@ internal static partial class GrimForestDailyCli
     /// adopting the bounded reader's UI vocabulary.
     /// </summary>
     private static int EmitTerminal(TextWriter log, int exitCode, string status, string action, string cause, long accountId,
-        int? difficultyId = null, int? slotId = null, long? rotation = null,
-        long? energyBefore = null, long? energyAfter = null, int? spentToday = null,
+        int? difficulty = null, int? slot = null, long? rotation = null,
+        long? energyBefore = null, long? distortedEnergyAfter = null, int? spentToday = null,
         GrimForestTeamLoop.FinishOutcome? finish = null, bool bossHeld = false,
-        GrimForestFootprintCli.SubmitReceiptDiagnostic? submitDiagnostic = null)
+        GrimForestFootprintCli.SubmitReceiptDiagnostic? footprint = null)
     {
         // The business code travels on its own line, so the
         // message is its explanation alone -- a uniform
@@ -36,20 +35,20 @@ internal static partial class GrimForestDailyCli
             };
         // A receipt fault is its own explained class: keep the business line above and
         // append the helper's second-identity explanation rather than replacing it.
-        if (exitCode != 0 && submitDiagnostic is { Status: "refused" or "unknown" })
+        if (exitCode != 0 && footprint is { Status: "refused" or "unknown" })
         {
             // A diagnostic code of "none" adds no parenthesised suffix.
-            var suffix = submitDiagnostic.Code == "none" ? "" : $" ({submitDiagnostic.Code})";
-            message += $" Helper receipt{suffix}: {submitDiagnostic.Reason}.";
+            var suffix = footprint.Code == "none" ? "" : $" ({footprint.Code})";
+            message += $" Helper receipt{suffix}: {footprint.Reason}.";
         }
         log.WriteLine(code + ": " + message);
         // Example: 12 then 11 prints "12->11", before-only prints "12", and an unknown before
         // prints "unknown".
         var energy = energyBefore is null
             ? "unknown"
-            : energyAfter is null
+            : distortedEnergyAfter is null
                 ? energyBefore.Value.ToString(CultureInfo.InvariantCulture)
-                : energyBefore.Value.ToString(CultureInfo.InvariantCulture) + "->" + energyAfter.Value.ToString(CultureInfo.InvariantCulture);
+                : energyBefore.Value.ToString(CultureInfo.InvariantCulture) + "->" + distortedEnergyAfter.Value.ToString(CultureInfo.InvariantCulture);
         var terminalFinish = finish?.Status ?? "-";
         var terminalResult = finish?.ResultTypeName ?? "-";
         // Example: 7 prints "7/30". An unknown count prints "-".
@@ -59,17 +58,17 @@ internal static partial class GrimForestDailyCli
         log.WriteLine(
             $"grim-forest: status={status} action={action} code={code} " +
             $"account={accountId} " +
-            $"difficulty={difficultyId?.ToString(CultureInfo.InvariantCulture) ?? "-"} " +
-            $"slot={slotId?.ToString(CultureInfo.InvariantCulture) ?? "-"} " +
+            $"difficulty={difficulty?.ToString(CultureInfo.InvariantCulture) ?? "-"} " +
+            $"slot={slot?.ToString(CultureInfo.InvariantCulture) ?? "-"} " +
             $"rotation={rotation?.ToString(CultureInfo.InvariantCulture) ?? "-"} " +
             $"energy={energy} spentToday={terminalSpent} " +
             $"finish={terminalFinish} result={terminalResult} " +
             $"bossHeld={(bossHeld ? "true" : "false")}");
         // A submit receipt is its own second identity: one inspectable
         // line, code/status/reason only.
-        if (submitDiagnostic is not null)
-            log.WriteLine($"grim-forest-reveal-submit: status={OneLine(submitDiagnostic.Status)} " +
-                $"code={OneLine(submitDiagnostic.Code)} reason={OneLine(submitDiagnostic.Reason)}");
+        if (footprint is not null)
+            log.WriteLine($"grim-forest-reveal-submit: status={OneLine(footprint.Status)} " +
+                $"code={OneLine(footprint.Code)} reason={OneLine(footprint.Reason)}");
         // The failure outcome line is written only for non-zero exit codes. The exit code is
         // returned unchanged.
         if (exitCode != 0)

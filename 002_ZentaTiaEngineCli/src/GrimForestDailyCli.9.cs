@@ -140,7 +140,7 @@ internal static partial class GrimForestDailyCli
 
                 AccountState account = new AccountReader(memory)
 
-                    .Read(this.root, digest: this.digest);
+                    .Read(this.root, gameAssemblyDigest: this.digest);
 
                 // Two independent readers must report the same account. A mismatch means memory
                 // changed between them, so the whole observation is rejected.
@@ -229,7 +229,7 @@ internal static partial class GrimForestDailyCli
                         // The account and process lifetime are checked again after the card read.
                         // Without this, cards read across a switch could be merged into this
                         // observation.
-                        if (new AccountReader(memory).Read(this.root, digest: this.digest).AccountId
+                        if (new AccountReader(memory).Read(this.root, gameAssemblyDigest: this.digest).AccountId
 
                                 != sampleRead.AccountId || memory.CreationTimeFileTime() != FILE.Value)
 
@@ -288,7 +288,7 @@ internal static partial class GrimForestDailyCli
 
                             || new AccountReader(memory).Read(
 
-                                this.root, digest: this.digest).AccountId != sampleRead.AccountId)
+                                this.root, gameAssemblyDigest: this.digest).AccountId != sampleRead.AccountId)
 
                             throw new IOException(
 

@@ -118,7 +118,7 @@ internal static partial class GrimForestDailyCli
 
         GrimForestOpenViews openViews;
         // If the open views cannot be captured, every leg gets the same cause and no observation.
-        try { openViews = GrimForestOpenViews.Capture(memory, metadataCache); }
+        try { openViews = GrimForestOpenViews.Capture(memory, locator); }
         catch (Exception e) when (IsReadError(e))
         {
             string cause = e.Message;
@@ -236,6 +236,7 @@ internal static partial class GrimForestDailyCli
         Console.CancelKeyPress += onCancel;
         try
         {
+#if REMOTING_CHANNEL
             ClientSubmitSource source = ActionSources.For(args.Pid);
             DateTime? started = expectedStartedUtc;
             long root = 0;
@@ -497,6 +498,13 @@ internal static partial class GrimForestDailyCli
                     GrimForestAreaQuestClaimCli.ForceCompleteSchema, repository,
                     (manifestRepository, schema) => CurrentSnapshotAttestor
                         .ForGrimForestQuestClaim(channel, manifestRepository, schema).Write()));
+#else
+            // The daily run goes through the engine channel: the seams are those of the
+            // engine-channel session (GrimForestDailyCli.9.cs).
+            gt forest = new(new bht(args, log, squad, () => cancelled), expectedStartedUtc,
+                ActionSources.For(args.Pid));
+            DailySeams seams = forest.Seams();
+#endif
             try
             {
                 return RunWithSeams(args, seams, log);
@@ -505,7 +513,11 @@ internal static partial class GrimForestDailyCli
             {
                 // Disposes whichever channel is current when the run ends, including one opened
                 // after an earlier channel was dropped.
+#if REMOTING_CHANNEL
                 channel?.Dispose();
+#else
+                forest.channel?.Dispose();
+#endif
             }
         }
         finally
@@ -561,7 +573,7 @@ internal static partial class GrimForestDailyCli
         if (args.Inspect)
             return PrintInspect(log, policy, ledger, bossHolds, sample, now);
 
-        GrimForestModel model = sample.Model;
+        GrimForestObservation model = sample.Model;
         // Rotation is tracked only unattended. Attended runs pass null to the energy ledger
         // instead of a revision.
         if (args.Unattended) bossHolds.ObserveRotation(model.RotationRevision);

@@ -184,8 +184,8 @@ internal static class GrimForestTeamCli
 					throw new IOException("GRIM_FOREST_PROCESS_CHANGED: the process lifetime changed during the read.");
 				}
 
-				var model = new ZentaTia.GameRead.GrimForestReader(memory).Read(root, gameBase, digest!, allowWarned: false);
-				var account = new ZentaTia.GameRead.AccountReader(memory).Read(root, allowWarned: false, acceptedBuildSha256: digest);
+				var model = new ZentaTia.GameRead.GrimForestReader(memory).Read(root, gameBase, digest!);
+				var account = new ZentaTia.GameRead.AccountReader(memory).Read(root, false, digest);
 				// All three must agree: the account reader, the model reader and the requested
 				// account. A mismatch in any pair aborts this observation.
 				if (account.AccountId != model.AccountId || model.AccountId != args.AccountId)
@@ -303,7 +303,7 @@ internal static class GrimForestTeamCli
 
 				return new GrimForestTeamLoop.Observation(
 					AccountId: model.AccountId,
-					ProcessStartedFileTime: started!.Value.ToFileTimeUtc(),
+					ProcessStartTicks: started!.Value.ToFileTimeUtc(),
 					RotationRevision: model.RotationRevision,
 					DifficultyId: dialog?.DifficultyId,
 					SlotId: dialog?.ForestSlotId,

@@ -1,5 +1,5 @@
 using System;
-using ZentaTia.Engine.EngineChannel;
+using static ZentaTia.Engine.EngineChannel;
 
 namespace ZentaTia.Engine.Cli;
 

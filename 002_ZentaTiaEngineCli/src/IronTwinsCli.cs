@@ -20,6 +20,163 @@ public static class IronTwinsCli
     private const int AdvancedFortressKeys = 6;
 
     /// <summary>
+    /// One Iron Twins command. The command line passes its mode flags in this order: --inspect,
+    /// --prepare, --finish, --start-only and --summon-daily; the desktop names the same five
+    /// positions after its own request and asks for a plain run. A plain run first finishes a
+    /// completed run, then starts a new background run and hands it off at the Bastion; start-only
+    /// leaves any result screen alone. <paramref name="sundayKeys"/> lets the start buy the
+    /// Sunday keys that IXLERIX_IRON_TWINS_SUNDAY_KEYS and the saved policy allow.
+    /// </summary>
+    public static int Run(int pid, long accountId, bool startSoloSession, bool sweepSoloStages,
+        bool serveTickets, bool claimFreeWishes, bool purchaseBought, bool sundayKeys,
+        IronTwinsSquadAssignment? squad = null)
+    {
+        bool inspectOnly = startSoloSession, prepareOnly = sweepSoloStages, finishOnly = serveTickets,
+            startOnly = claimFreeWishes, summonDaily = purchaseBought;
+        bool startMayHaveRun = false;
+        IronTwinsKeyLedger.Entry? reservation = null;
+        try
+        {
+            ClientSnapshotSource source = ActionSources.For(pid);
+            ClientObservation Serve()
+            {
+                SnapshotRouter.SnapshotOutcome outcome = source.Serve();
+                return (outcome.Gone ? null : outcome.Snapshot)?.State
+                    ?? throw new IOException("The client is unavailable.");
+            }
+            // The first read pins the process start; a restarted client fails every later check.
+            DateTime started = SnapshotPoll.Read(Serve, Console.WriteLine).StartedUtc
+                ?? throw new IOException("The process creation time is unavailable.");
+            ClientObservation Read()
+            {
+                ClientObservation observed = SnapshotPoll.Read(Serve, Console.WriteLine);
+                if (observed.Status != "candidate-state-validated" || observed.StartedUtc != started ||
+                    observed.Account?.AccountId != accountId || observed.GameAssemblySha256 != ActionBuild.PinnedDigest)
+                    throw new IOException("Iron Twins account, process or build identity is unavailable or changed.");
+                return observed;
+            }
+            void Validate() => Read();
+            ClientObservation initial = Read();
+            using EngineChannel channel = EngineChannel.Open(pid);
+            Action delay = () => Thread.Sleep(500);
+            bool AtBastion() => channel.LastIronTwinsObservation?.AtBastion == true;
+            EngineChannel.IronTwinsObservation Inspect()
+            {
+                Validate();
+                channel.IronTwinsStep("inspect");
+                return channel.LastIronTwinsObservation!;
+            }
+            if (inspectOnly)
+            {
+                var (_, armed) = Gate(initial, accountId, readOnly: true);
+                EngineChannel.IronTwinsObservation observed = Inspect();
+                Console.WriteLine(
+                    $"iron-twins: state={observed.State} run={observed.RunId ?? "-"} stage={observed.StageId?.ToString() ?? "-"} " +
+                    $"atBastion={observed.AtBastion} keys={FortressKeys(initial)?.ToString() ?? "unknown"} " +
+                    $"energy={initial.Account?.Energy} gems={Gems(initial)?.ToString() ?? "unknown"} " +
+                    $"sundayRefill={(armed ? "armed" : "not-armed")}");
+                return 0;
+            }
+            if (ActionPause.Requested(accountId))
+                throw new ChannelException("NAV_PRECONDITION_UNMET", "Iron Twins account is paused.", false);
+            // A finish, and a plain run over a finished one, collect the rewards and settle the
+            // handed-off reservation before anything new is reserved.
+            if (finishOnly || !prepareOnly && !startOnly &&
+                Inspect().State is "background-complete" or "rewards-pending" or "rewards-ready")
+            {
+                IronTwins.Run(channel.IronTwinsStep, Validate, delay, Console.WriteLine, finishOnly: true,
+                    atBastion: AtBastion);
+                foreach (MultibattleRewards.BackgroundResolution resolution in SettleHandedOffRun(accountId,
+                    channel.MultibattleRewardsStep("inspect"), Read(), Inspect))
+                    Console.WriteLine(MultibattleRewardsCli.ResolutionFrame(resolution));
+            }
+            if (prepareOnly)
+            {
+                Gate(initial, accountId, readOnly: true);
+                IronTwins.Run(channel.IronTwinsStep, Validate, delay, Console.WriteLine, startBackground: false,
+                    atBastion: AtBastion);
+                if (squad is not null) PrepareSquad(channel, accountId, squad, Validate);
+            }
+            else if (!finishOnly)
+            {
+                ClientObservation before = Read();
+                var (ledger, refill) = Gate(before, accountId, readOnly: false);
+                string Step(string step)
+                {
+                    if (step.StartsWith("start-background", StringComparison.Ordinal))
+                    {
+                        if (squad is not null) PrepareSquad(channel, accountId, squad, Validate);
+                        // The reservation is durable before the start is sent, with the evidence a
+                        // later process needs to bind a run it never saw.
+                        ClientObservation current = Read();
+                        reservation = ledger?.Reserve(15, RequireSpendableStock(current), FortressKeys(current),
+                            new IronTwinsKeyLedger.StartEvidence(channel.LastIronTwinsObservation?.RunId,
+                                current.Account!.Energy, Gems(current), refill, ProcessGeneration(current), BotSession()),
+                            ReadFortressQuest(current, DateTimeOffset.UtcNow));
+                        startMayHaveRun = true;
+                    }
+                    return channel.IronTwinsStep(step);
+                }
+                IronTwins.Run(Step, Validate, delay, Console.WriteLine, startBackground: true, atBastion: AtBastion,
+                    purchaseSundayKeys: sundayKeys && refill);
+                if (ledger is not null && reservation is not null &&
+                    channel.LastIronTwinsObservation is { RunId: { } runId, StageId: { } stageId })
+                {
+                    ledger.BindBackgroundRun(runId, stageId, Gems(before), refill, ProcessGeneration(initial), BotSession());
+                    Console.WriteLine($"iron-twins: background run={runId} stage={stageId} handed off at the Bastion");
+                    if (BotSession() is { } session && ProcessGeneration(initial) is { } processStarted)
+                        Console.WriteLine(DesktopActionOutcome.BackgroundStart("iron-twins", runId, stageId,
+                            processStarted, session, IronTwinsKeyLedger.DayName(reservation.Day),
+                            new { keysBefore = reservation.KeysBefore, expectedKeys = reservation.ExpectedKeys, refillArmed = refill }));
+                }
+            }
+            if (summonDaily)
+                SummonChampionsCli.Run(channel, Validate, shouldPause: () => ActionPause.Requested(accountId));
+            return 0;
+        }
+        catch (ChannelException error) when (IsUnsubmittedPreStartRefusal(startMayHaveRun, reservation is not null, error))
+        {
+            Console.Error.WriteLine(error.Code + ": " + error.Message);
+            Console.WriteLine(DesktopActionOutcome.Failure("iron-twins", error.Code, error.Message));
+            return 3;
+        }
+        catch (ChannelException error)
+        {
+            Console.Error.WriteLine(error.Code + ": " + error.Message);
+            return 1;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException
+            or FormatException or System.Text.Json.JsonException)
+        {
+            Console.Error.WriteLine("IRON_TWINS_UNAVAILABLE: " + error.Message);
+            return 1;
+        }
+    }
+
+    /// <summary>
+    /// Installs the assigned Iron Twins team: the preset (0 keeps the client's team), then each
+    /// member's gear. Every assigned champion must be in the team the client reports.
+    /// </summary>
+    private static void PrepareSquad(EngineChannel channel, long accountId, IronTwinsSquadAssignment squad,
+        Action validate)
+    {
+        validate();
+        int[] heroIds = squad.Members.Select(member => member.HeroId).ToArray();
+        EngineChannel.IronTwinsSquad team = channel.PrepareIronTwinsSquad(accountId, squad.PresetId, heroIds);
+        if (heroIds.Except(team.HeroIds).Any())
+            throw SquadRefusal("SQUAD_GEAR_ROSTER_MISMATCH: The Iron Twins team does not hold every assigned champion.");
+        foreach (SquadGearMember member in squad.Members.Where(member => member.ArtifactIds.Count > 0))
+        {
+            validate();
+            // The preview confirms gear already worn; only other gear is submitted.
+            if (channel.IronTwinsGear(accountId, member.HeroId, member.ArtifactIds, false) == "confirmed") continue;
+            validate();
+            if (channel.IronTwinsGear(accountId, member.HeroId, member.ArtifactIds, true) == "failed")
+                throw SquadRefusal($"SQUAD_GEAR_TEAM_CHANGED: The requested gear of champion {member.HeroId} is not equipped.");
+        }
+    }
+
+    /// <summary>
     /// A refusal of the assigned squad, raised as a non-retryable
     /// NAV_PRECONDITION_UNMET channel error.
     /// </summary>

@@ -8,8 +8,9 @@ namespace ZentaTia.Engine.Cli;
 /// </summary>
 public static class LoyaltyRewardCli
 {
-    public static int Run(int pid, long accountId, bool inspectOnly)
+    public static int Run(int pid, long accountId, bool simulate)
     {
+        bool inspectOnly = simulate;
         try
         {
             ClientSnapshotSource source = ActionSources.For(pid);

@@ -6,7 +6,7 @@ namespace ZentaTia.Engine.Cli;
 
 internal static class MasteryAdvancedRead
 {
-    internal static int Inspect(int pid, long accountId, int? heroId)
+    internal static int Inspect(int pid, long accountId, int? heroId = null)
     {
         try
         {
@@ -32,8 +32,8 @@ internal static class MasteryAdvancedRead
             if (layout is null) throw new IOException(layoutError ?? "The quest layout is unavailable.");
             var day = DateTime.UtcNow.Date;
             var quests = new QuestsReader(Memory).Read(
-                Slot, layout, Digest, includeIneligibleActors: false,
-                includeCompletedProgress: false, includeUntimedIdle: false, boundAccountId: AccountId);
+                Slot, layout, Digest, readFactionWarsConditions: false,
+                readDungeonConditions: false, readDemonLordConditions: false, accountId: AccountId);
             var masteries = new MasteryCatalogReader(Memory).Read(
                 Slot, GameBase, Digest, AccountId, heroId);
             // A partial quest list, a UTC day rollover or a process change between the two reads
@@ -254,8 +254,8 @@ internal static class MasteryUnlockCli
             if (layout is null) throw new IOException(layoutError ?? "The quest layout is unavailable.");
             var read = UtcNow;
             var quests = new QuestsReader(Memory).Read(
-                Slot, layout, Digest, includeIneligibleActors: false,
-                includeCompletedProgress: false, includeUntimedIdle: false, boundAccountId: AccountId);
+                Slot, layout, Digest, readFactionWarsConditions: false,
+                readDungeonConditions: false, readDemonLordConditions: false, accountId: AccountId);
             // A read that spans a UTC day change or a process change yields null, which callers
             // treat as no open quest.
             return UtcNow.Date != read.Date || !SameProcess()

@@ -11,8 +11,9 @@ public static class PlaytimeRewardsCli
     /// Returns 0 after an inspect or a settled or deferred collection, and 1 when one of the caught
     /// exception types ends the run. Any other exception propagates to the caller.
     /// </summary>
-    public static int Run(int pid, long accountId, bool inspectOnly)
+    public static int Run(int pid, long accountId, bool simulate)
     {
+        bool inspectOnly = simulate;
         ClientSnapshotSource? source = null;
         DateTime started = default;
         // Turns a gone client or a missing snapshot into an IOException, so callers only ever see

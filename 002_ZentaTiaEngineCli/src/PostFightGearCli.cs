@@ -47,19 +47,24 @@ public static class PostFightGearCli
     /// and requires both the account's enabled=true flag and its account-scoped sell file.</param>
     /// <param name="outcome">When supplied, the bounded structured result is emitted exactly once:
     /// normal completion or a normally handled unavailable/validation failure.</param>
-    public static int Run(int pid, long accountId, bool inspectOnly,
-        string? explicitSellFile = null, Action<string>? outcome = null, bool capturedOnly = false)
+    /// <param name="freshObservation">A caller's own fresh client read; null reads the pid's snapshot.</param>
+    public static int Run(int pid, long accountId, bool simulate,
+        string? explicitSellFile = null, Action<string>? log = null, bool sellRequested = false,
+        Func<ClientObservation>? freshObservation = null)
     {
+        // Names as the desktop seam passes them: simulate is inspect, log the outcome sink,
+        // sellRequested the capture-only sale.
+        bool inspectOnly = simulate, capturedOnly = sellRequested; Action<string>? outcome = log;
         ClientSnapshotSource source = ActionSources.For(pid);
         return RunWithSeams(accountId, inspectOnly, explicitSellFile,
             Environment.GetEnvironmentVariable(RootEnv),
-            () =>
+            freshObservation ?? (() =>
             {
                 SnapshotRouter.SnapshotOutcome served = source.Serve();
                 if (served.Gone || served.Snapshot is null)
                     throw new IOException("The client is unavailable.");
                 return served.Snapshot.State;
-            },
+            }),
             () => EngineChannel.Open(pid), outcome, null, capturedOnly);
     }
 

@@ -2,21 +2,7 @@ using System.Threading.Channels;
 using System.Net.Http;
 using System.Collections.Concurrent;
 using System.Text.Json;
-using Gui;
-using Localization;
-using ZentaTia.Apps.Cache;
-using ResourceSpendQuest;
-using ZentaTia.Automation;
-using ZentaTia.Contracts;
-using ZentaTia.Diagnostics;
 using ZentaTia.GameRead;
-using ResourceSpendQuest.Execution;
-using ZentaTia.Execution;
-using ZentaTia.Fate;
-using ZentaTia.Fate.Catalog;
-using static ZentaTia.Protocol.ZentaTiaMessageIds;
-using ZentaTia.ProtocolSchema;
-using ZentaTia.Protocol;
 
 namespace ZentaTia.Engine.Cli;
 
@@ -60,7 +46,7 @@ internal static partial class GrimForestDailyCli
         IReadOnlyDictionary<int, long> VendorBalances = null,
         GrimForestNavigationObservation Navigation = null,
         int? AccountLevel = null,
-        Progress AdvancedEnergyQuest = null,
+        ResourceSpendQuest.Progress AdvancedEnergyQuest = null,
         IReadOnlyList<QuestStateObservation> AreaQuests = null);
 
 }

@@ -1,7 +1,7 @@
 using ZentaTia.Engine;
 using ZentaTia.Engine.Cli;
 using System.Linq;
-using ZentaTia.Engine.ArtifactUpgrade;
+using static ZentaTia.Engine.ArtifactUpgrade;
 
 /// <summary>
 /// Entry point. Every branch checks the full argument shape before it touches any process, and
@@ -258,7 +258,7 @@ internal class Program {
                     && masteryAccount > 0
                     && masteryAccount <= 9007199254740991) {
                     if (args.Length == 3) {
-                        return MasteryAdvancedRead.Inspect(masteryPid, masteryAccount);
+                        return MasteryAdvancedRead.Inspect(masteryPid, masteryAccount, null);
                     }
                     if (int.TryParse(args[3], out var masteryHero) && masteryHero > 0) {
                         if (args.Length == 4) {

@@ -21,7 +21,7 @@ internal class PveActionClient : IDisposable
     protected ProcessMemory Memory { get; }
     protected ClassLocator Locator { get; }
 
-    protected PveActionClient(int pid, long accountId, DateTime? expectedStart)
+    protected PveActionClient(int pid, long accountId, DateTime? expectedStart = null)
     {
         this.pid = pid;
         AccountId = accountId;

@@ -57,8 +57,9 @@ public static class QuestClaimAllCli
         Report(QuestClaimAll.CloseMenu(channel.QuestClaimAllStep, validateIdentity, () => Thread.Sleep(250)));
     }
 
-    public static int Standalone(int pid, long accountId, bool inspectOnly, IReadOnlyList<string>? sections = null)
+    public static int Standalone(int pid, long accountId, bool simulate, IReadOnlyList<string>? sections = null)
     {
+        bool inspectOnly = simulate;
         try
         {
             ClientSnapshotSource source = ActionSources.For(pid);

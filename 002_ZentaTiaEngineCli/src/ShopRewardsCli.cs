@@ -10,8 +10,9 @@ public static class ShopRewardsCli
     /// Returns 0 after an inspect or any outcome, and 1 on a channel fault or an IO, access or
     /// invalid-operation failure. Other exceptions propagate.
     /// </summary>
-    public static int Run(int pid, long accountId, bool inspectOnly)
+    public static int Run(int pid, long accountId, bool simulate)
     {
+        bool inspectOnly = simulate;
         try
         {
             var source = ActionSources.For(pid);

@@ -59,7 +59,7 @@ public static class SummonChampionsCli
     /// CLI mode for <c>--summon-champions</c>. A channel fault or an unavailable
     /// client surfaces the standard CLI error exit with a stable code.
     /// </summary>
-    public static int Standalone(int pid, long accountId, bool inspectOnly, Action<string>? outcome = null)
+    public static int Standalone(int pid, long accountId, bool simulate, Action<string>? log = null)
     {
         try
         {
@@ -111,22 +111,22 @@ public static class SummonChampionsCli
             Run(
                 channel,
                 Identity,
-                inspectOnly,
-                outcome,
+                simulate,
+                log,
                 () => ActionPause.Requested(accountId));
             return 0;
         }
         catch (ChannelException failure)
         {
             Console.Error.WriteLine(failure.Code + ": " + failure.Message);
-            outcome?.Invoke(DesktopActionOutcome.Failure("summon-champions", failure.Code, failure.Message));
+            log?.Invoke(DesktopActionOutcome.Failure("summon-champions", failure.Code, failure.Message));
             return 1;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
                                        or InvalidOperationException)
         {
             Console.Error.WriteLine("SUMMON_CHAMPIONS_UNAVAILABLE: " + ex.Message);
-            outcome?.Invoke(DesktopActionOutcome.Failure(
+            log?.Invoke(DesktopActionOutcome.Failure(
                 "summon-champions", "SUMMON_CHAMPIONS_UNAVAILABLE", ex.Message));
             return 1;
         }

@@ -56,10 +56,10 @@ internal static class WeeklyClanBossAdvancedRead
             resolution.AnchorSlot,
             manifest,
             observedBuildSha256,
-            includeDiscoveredCategories: false,
-            includeRaw: false,
-            includeProgressCarrier: false,
-            expectedAccountId: accountId);
+            readFactionWarsConditions: false,
+            readDungeonConditions: false,
+            readDemonLordConditions: false,
+            accountId: accountId);
         var snapshot = new WeeklyClanBossReader(memory).Read(
             resolution.AnchorSlot,
             observedBuildSha256,

@@ -82,6 +82,8 @@ internal static class WeeklyClanBossCli
     private sealed partial class Client : PveActionClient, IClient
     {
         private readonly BattleSquadAssignment? _leader;
+        public Client(int pid, long accountId, DateTime? expected, BattleSquadAssignment? leader)
+            : base(pid, accountId, expected) => _leader = leader;
         public DateTime UtcNow => DateTime.UtcNow;
         public WeeklyClanBossSnapshot Model() => Check(
             new WeeklyClanBossReader(Memory).Read(Slot, Digest, AccountId));

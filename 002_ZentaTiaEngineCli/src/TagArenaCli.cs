@@ -1,0 +1,107 @@
+using ZentaTia.GameRead;
+
+namespace ZentaTia.Engine.Cli;
+
+/// <summary>
+/// Tag Arena continuity farming for one desktop request: one token per series against the weakest
+/// admitted opponent of a fixed board, the squad's staged teams and gear before each series. The
+/// history directory is IXLERIX_TAG_ARENA_HISTORY.
+/// </summary>
+public static class TagArenaCli
+{
+    public static int Run(int pid, long accountId, TagArenaPolicy policy, ArenaSquadAssignment? squad)
+    {
+        try
+        {
+            string historyRoot = Environment.GetEnvironmentVariable("IXLERIX_TAG_ARENA_HISTORY")
+                ?? throw new IOException("The Tag Arena history directory must be supplied by the desktop owner (IXLERIX_TAG_ARENA_HISTORY); no series runs without it.");
+            policy.Validate();
+            var history = new TagArenaHistory(historyRoot, accountId);
+            ClientSnapshotSource source = ActionSources.For(pid);
+            ClientObservation Serve()
+            {
+                SnapshotRouter.SnapshotOutcome outcome = source.Serve();
+                return (outcome.Gone ? null : outcome.Snapshot)?.State
+                    ?? throw new IOException("The client is unavailable.");
+            }
+            // The first read pins the process start; a restarted client fails every later check.
+            DateTime started = SnapshotPoll.Read(Serve, Console.WriteLine).StartedUtc
+                ?? throw new IOException("The process creation time is unavailable.");
+            ClientObservation Read()
+            {
+                ClientObservation observed = SnapshotPoll.Read(Serve, Console.WriteLine);
+                if (observed.Status != "candidate-state-validated" || observed.StartedUtc != started ||
+                    observed.Account?.AccountId != accountId || observed.GameAssemblySha256 != ActionBuild.PinnedDigest)
+                    throw new IOException("Tag Arena account, process or build identity is unavailable or changed.");
+                return observed;
+            }
+            void Validate() => Read();
+            Validate();
+            using EngineChannel channel = EngineChannel.Open(pid);
+            TagArenaChannelState Send(string step, long opponentId, ClassicArenaObjectives.Target? quest)
+            {
+                try
+                {
+                    return channel.TagArenaStep(step, opponentId, policy.MaxOpponentTeamPower, policy.TokenReserve,
+                        policy.AvoidChampionIds, quest);
+                }
+                // The worker cancelled the step before running it, so nothing was dispatched.
+                catch (ChannelException exception) when (exception.Code == TagArenaFarming.DispatchCancelledCode)
+                {
+                    throw new TagArenaNotExecutedException(step, exception.Message);
+                }
+                catch (ChannelException exception) when (exception.Code + ":" == TagArenaFarming.TargetUnavailablePrefix)
+                {
+                    throw new TagArenaTargetUnavailableException(TagArenaFarming.TargetUnavailablePrefix + " " + exception.Message);
+                }
+            }
+            TagArenaFarming.State Step(string step, long opponentId)
+            {
+                TagArenaChannelState state = Send(step, opponentId, null);
+                return new TagArenaFarming.State(step, state.StateName, state.OpponentId, state.BattleId, state.Result,
+                    state.RoundsWon, checked((int)state.Tokens));
+            }
+            // A quest-team step installs and checks the matchup's team; HigherPower carries no presets.
+            TagArenaFarming.QuestPreparation PrepareMatchup(ClassicArenaObjectives.Progress quest, long opponentId)
+            {
+                TagArenaChannelState prepared = Send("quest-team", opponentId,
+                    new ClassicArenaObjectives.Target(accountId, quest.PrototypeId, quest.QuestId, quest.DeadlineUtc,
+                        quest.PrototypeId == TagArenaObjectives.HigherPower ? [] : policy.AdvancedPresetIds ?? []));
+                return new TagArenaFarming.QuestPreparation(prepared.QuestQualified == true, prepared.QuestOpponentIds ?? []);
+            }
+            if (policy.UsesRefills)
+                Console.WriteLine("Tag Arena: no token refill path is wired to this runner; the saved refill rules are not applied.");
+            TagArenaFarming.Run(accountId, policy,
+                () => Read().Arena?.Tag,
+                Step, Validate, history.Read, history.Append, () => Thread.Sleep(500), Console.WriteLine,
+                clearPopups: () => channel.CloseOfferPopups(Validate, Console.WriteLine),
+                shouldPause: () => ActionPause.Requested(accountId),
+                prepareGear: squad is { Members.Length: > 0 }
+                    ? () => ArenaSquadGear.PrepareActiveArenaTeam(pid, accountId, "tag-team-arena", squad, channel, Read,
+                        Validate, Console.WriteLine)
+                    : null,
+                readSeriesQuest: () => TagArenaObjectives.ReadSeries(Read().Quests, DateTime.UtcNow)!,
+                readMatchups: () => ArenaAdvancedRead.TryReadTagMatchups(Read()),
+                prepareMatchup: PrepareMatchup,
+                preparePreset: squad?.TagPresetIds is { } presets
+                    ? () => channel.SquadGearReadTeam(accountId, "tag-team-arena", 0, 0, presets)
+                    : null);
+            Console.WriteLine("tag-arena: finished");
+            return 0;
+        }
+        catch (Exception exception) when (exception is TagArenaNotExecutedException or
+            ChannelException { Code: "NAV_PRECONDITION_UNMET" })
+        {
+            string code = exception is ChannelException channelFailure ? channelFailure.Code : "TAG_ARENA_NOT_EXECUTED";
+            Console.Error.WriteLine(code + ": " + exception.Message);
+            Console.WriteLine(DesktopActionOutcome.Failure("tag-arena-farm", code, exception.Message));
+            return 3;
+        }
+        catch (Exception exception) when (exception is System.Text.Json.JsonException or IOException or ChannelException or
+                                          FormatException or InvalidOperationException or UnauthorizedAccessException)
+        {
+            Console.Error.WriteLine("TAG_ARENA_UNAVAILABLE: " + exception.Message);
+            return 1;
+        }
+    }
+}

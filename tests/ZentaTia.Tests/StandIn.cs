@@ -1,0 +1,96 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using Xunit;
+using ZentaTia.Engine;
+
+namespace ZentaTia.Tests;
+
+/// <summary>
+/// A running stand-in game client (stubs/GameClient, built beside the tests as Raid.exe) on its own
+/// copy of a state file, in its own temp folder that also holds its channel objects. <see cref="Run"/>
+/// runs the program (ZentaTia.Engine.Cli, built beside the tests) against it. Disposing stops it
+/// with SIGTERM, so it removes its channel objects, and deletes the folder.
+/// </summary>
+public sealed class StandIn : IDisposable
+{
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
+    private readonly Process _process;
+
+    public int Pid { get; }
+
+    /// <summary>The temp folder: state.json, the channel objects, and the program's working folder.</summary>
+    public string Folder { get; }
+
+    public string StatePath => Path.Combine(Folder, "state.json");
+
+    private StandIn(string folder, Process process, int pid)
+    {
+        Folder = folder;
+        _process = process;
+        Pid = pid;
+    }
+
+    /// <summary>Starts the stand-in on <paramref name="stateJson"/> and waits for its ready line.</summary>
+    public static StandIn Start(string stateJson)
+    {
+        var folder = Directory.CreateTempSubdirectory("zentatia-stand-in-").FullName;
+        File.WriteAllText(Path.Combine(folder, "state.json"), stateJson);
+        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Raid.exe"))
+        {
+            RedirectStandardOutput = true,
+            WorkingDirectory = folder,
+        };
+        start.ArgumentList.Add(Path.Combine(folder, "state.json"));
+        start.Environment[ChannelObjects.DirectoryVariable] = folder;
+        var process = Process.Start(start)!;
+        var ready = process.StandardOutput.ReadLineAsync();
+        if (!ready.Wait(Timeout) || ready.Result is not { } line || !line.StartsWith("STUB_READY ", StringComparison.Ordinal))
+        {
+            process.Kill();
+            throw new InvalidOperationException($"the stand-in did not get ready (exit {(process.HasExited ? process.ExitCode : "none")})");
+        }
+        return new(folder, process, int.Parse(line["STUB_READY ".Length..]));
+    }
+
+    /// <summary>Runs the program with <paramref name="args"/> and, when given, <paramref name="input"/>
+    /// on its stdin; returns its exit code and what it printed.</summary>
+    public (int Exit, string Out, string Err) Run(string? input, params string[] args)
+    {
+        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory,
+            OperatingSystem.IsWindows() ? "ZentaTia.Engine.Cli.exe" : "ZentaTia.Engine.Cli"))
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            WorkingDirectory = Folder,
+        };
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        start.Environment[ChannelObjects.DirectoryVariable] = Folder;
+        using var program = Process.Start(start)!;
+        var output = program.StandardOutput.ReadToEndAsync();
+        var error = program.StandardError.ReadToEndAsync();
+        program.StandardInput.Write(input ?? "");
+        program.StandardInput.Close();
+        if (!program.WaitForExit(Timeout))
+        {
+            program.Kill();
+            Assert.Fail($"the program did not exit: {string.Join(' ', args)}");
+        }
+        return (program.ExitCode, output.Result, error.Result);
+    }
+
+    public void Dispose()
+    {
+        if (!_process.HasExited)
+        {
+            if (OperatingSystem.IsWindows() || Kill(_process.Id, 15) != 0 || !_process.WaitForExit(Timeout))
+                _process.Kill();
+            _process.WaitForExit();
+        }
+        _process.Dispose();
+        Directory.Delete(Folder, true);
+    }
+
+    [DllImport("libc", EntryPoint = "kill")]
+    private static extern int Kill(int pid, int signal);
+}
