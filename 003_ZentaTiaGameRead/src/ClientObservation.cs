@@ -1,3 +1,4 @@
+#nullable disable
 namespace ZentaTia.GameRead;
 
 using System.Text.Json;

@@ -1,0 +1,81 @@
+using System.Diagnostics;
+using System.Text.Json;
+using Xunit;
+using ZentaTia.Engine;
+using ZentaTia.Engine.Cli;
+using ZentaTia.GameRead;
+
+namespace ZentaTia.Tests;
+
+/// <summary>The offline jobs, run through the built program as a user runs it.</summary>
+public sealed class ProgramOfflineTests
+{
+    private static (int Exit, string Out, string Err) RunProgram(string stdin, params string[] args)
+    {
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        start.ArgumentList.Add(typeof(DesktopActionCli).Assembly.Location);
+        foreach (string arg in args) start.ArgumentList.Add(arg);
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
+        process.StandardInput.Write(stdin);
+        process.StandardInput.Close();
+        Assert.True(process.WaitForExit(60_000), "the program did not exit");
+        return (process.ExitCode, output.Result, error.Result);
+    }
+
+    [Fact]
+    public void NoArgumentsPrintsUsageAndExits2()
+    {
+        var (exit, output, _) = RunProgram("");
+        Assert.Equal(2, exit);
+        Assert.Contains("--nav-preview", output);
+    }
+
+    [Fact]
+    public void NavPreviewReportsTheRouteOfOneDestination()
+    {
+        // A saved snapshot of a client that was found but not read, as the engine's /state serves it.
+        const string status = "discovery-only", detail = "Process memory is not readable.";
+        var state = new ClientObservation(4242, new DateTime(2025, 1, 2, 3, 4, 5, DateTimeKind.Utc), "/opt/raid/Raid.exe", "",
+            false, false, false, true, false, status, detail, "", 0, 0, null!, null!, "Quests were not read: " + status + ".",
+            null!, "Views were not read: " + status + ".", null!,
+            CapabilityReport.Compose(status, detail, null, null, null, false, null, true), []) { Roster = null! };
+        string path = Path.Combine(Path.GetTempPath(), $"zentatia-nav-preview-{Guid.NewGuid():N}.json");
+        File.WriteAllText(path, JsonSerializer.Serialize(new Dictionary<string, object>
+        {
+            ["ok"] = true, ["engine_api_version"] = 29, ["reader_version"] = "test", ["pid"] = 4242,
+            ["captured_utc"] = new DateTime(2025, 1, 2, 3, 5, 0, DateTimeKind.Utc),
+            ["action_gate"] = new { status = "unavailable", code = "ACTION_GATE_UNAVAILABLE", message = "No gate was read.",
+                capabilities = Array.Empty<object>(), flaps = Array.Empty<object>() },
+            ["state"] = state,
+        }));
+        string destination = NavigationRouteTable.Declared().Destinations[0].Name;
+        try
+        {
+            var (exit, output, error) = RunProgram("", "--nav-preview", path, destination);
+            Assert.True(exit == 0, error);
+            using var report = JsonDocument.Parse(output);
+            Assert.Equal("nav-preview", report.RootElement.GetProperty("mode").GetString());
+            Assert.False(report.RootElement.GetProperty("executionEnabled").GetBoolean());
+            var entry = Assert.Single(report.RootElement.GetProperty("destinations").EnumerateArray());
+            Assert.Equal(destination, entry.GetProperty("destination").GetString());
+            Assert.NotEmpty(entry.GetProperty("routes").EnumerateArray());
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void DesktopActionRefusesAMalformedRequest()
+    {
+        var (exit, _, error) = RunProgram("{\"version\":1,\"pid\":1", "--desktop-action");
+        Assert.Equal(2, exit);
+        Assert.StartsWith("ACTION_REQUEST_INVALID:", error);
+    }
+}
