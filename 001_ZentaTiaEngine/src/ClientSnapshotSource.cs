@@ -106,6 +106,8 @@ public sealed class ClientSnapshotSource(int pid)
             session = warm;
 
             var locator = new ClassLocator(memory, warm.Metadata);
+            account = account with { DoomTower = DoomTowerReader.Read(memory, locator, digest, account.AccountId) };
+            account = account with { DemonLord = new AllianceBossReader(memory).Read(warm.AnchorSlot, gameModule.Base, digest, DateTime.UtcNow, account.AccountId, account.DemonLordKeyStock) };
             IReadOnlyList<ArenaReader.OpenView>? openViews = null;
             string? viewsError = Try(() => openViews = ArenaReader.ReadViews(memory, locator));
             var (layout, layoutError) = Layout(digest);

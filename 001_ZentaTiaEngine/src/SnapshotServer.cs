@@ -226,7 +226,9 @@ public static class SnapshotServer
         }
         finally
         {
-            response.OutputStream.Close();
+            // The managed listener (Linux) may have answered a request itself already, e.g. 411
+            // for a POST without a length, and closed its response.
+            try { response.OutputStream.Close(); } catch (ObjectDisposedException) { }
             context.Response.Close();
         }
     }

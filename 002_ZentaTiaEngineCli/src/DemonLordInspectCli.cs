@@ -57,7 +57,7 @@ internal static class DemonLordInspectCli
                     using var memory = new ProcessMemory(pid);
                     // A reused pid with a different start time is rejected before any memory is
                     // read.
-                    if (process.StartTime.ToUniversalTime() != observation.StartedUtc)
+                    if (DateTime.FromFileTimeUtc(memory.CreationTimeFileTime()) != observation.StartedUtc)
                         throw new IOException("The client process changed before the Demon Lord view read.");
                     if (admitTeam) team = DemonLordTeamReader.Read(memory, observation.GameAssemblySha256!, readRarity: false);
                     else rewardRows = DemonLordRewardListReader.Read(memory, observation.GameAssemblySha256!);

@@ -47,6 +47,30 @@ internal static partial class GrimForestDailyCli
         };
     }
 
+    /// <summary>The draw loop's sample of one daily observation, as the draw command reads it.</summary>
+    private static GrimForestDrawLoop.Observation ToDrawObservation(DailyObservation obs)
+    {
+        var dialog = obs.TeamDialog;
+        var overlay = obs.RollOverlay;
+        var slot = obs.Model?.Difficulties.FirstOrDefault(d => d.DifficultyId == dialog?.DifficultyId)?.Progress?
+            .FirstOrDefault(p => p.SlotId == dialog?.ForestSlotId);
+        return new GrimForestDrawLoop.Observation(
+            obs.AccountId, obs.ProcessStartTicks, obs.Model?.RotationRevision ?? 0,
+            dialog?.DifficultyId, dialog?.ForestSlotId, dialog?.StageId,
+            dialog?.Available == true, dialog?.Cause ?? obs.TeamDialogCause, dialog?.RolledHeroCount, dialog?.HadRolledHeroes,
+            slot is { RolledHeroCount: not null } or { BonusRolledHeroPresent: true }, slot?.RolledHeroCount,
+            obs.Model?.DistortedEnergy, obs.RedrawKeyBalance, null,
+            overlay is null && obs.RollOverlayCause is null
+                ? null
+                : new GrimForestDrawLoop.OverlayBinding(overlay?.Available ?? false, overlay?.Cause ?? obs.RollOverlayCause,
+                    overlay?.ViewKey, overlay?.DifficultyId, overlay?.ForestSlotId))
+        {
+            DiscardedReadCause = obs.SnapshotAvailable && obs.Model is not null
+                ? null
+                : obs.SnapshotCause ?? "GRIM_FOREST_OBSERVATION_UNAVAILABLE: no coherent fresh read.",
+        };
+    }
+
     /// <summary>
     /// Starts the battle of the open team dialog once its target passes the same gates as a map
     /// dispatch. The fight is recorded as pending before the start, so the finish dialog of a
@@ -93,6 +117,23 @@ internal static partial class GrimForestDailyCli
         {
             return Emit(3, "refused", HasCodePrefix(ex.Message) ? ex.Message : "GRIM_FOREST_CHANNEL_REFUSED: " + ex.Message,
                 difficultyId, slotId);
+        }
+
+        // A dialog with nothing drawn gets the free initial draw; the team starts on a later pass.
+        if (teamDialog.RolledHeroCount == 0 && !HasDurableDraw(model, difficultyId, slotId))
+        {
+            var drawRequest = new GrimForestDrawLoop.Request(args.AccountId, initial.ProcessStartTicks, difficultyId, slotId);
+            var draw = GrimForestDrawLoop.Run(drawRequest, () => ToDrawObservation(seams.Observe()),
+                sample => seams.SubmitDraw(sample, drawRequest), seams.Cancelled, seams.Delay,
+                preflight: ToDrawObservation(initial));
+            var (exit, status, cause) = draw.State switch
+            {
+                "complete" => (0, "complete", draw.Cause),
+                "refused" => (3, "refused", draw.Cause),
+                _ => (1, "uncertain", WithSubmitFailure(draw.Cause, seams.SubmitFailure?.Invoke("draw"))),
+            };
+            return EmitTerminal(log, exit, status, "draw", cause, args.AccountId, difficultyId, slotId,
+                model.RotationRevision, model.DistortedEnergy, draw.EnergyAfter, spent);
         }
 
         var request = new GrimForestTeamLoop.Request(args.AccountId, initial.ProcessStartTicks, difficultyId, slotId,

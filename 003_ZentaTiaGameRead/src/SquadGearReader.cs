@@ -549,7 +549,7 @@ public static class SquadGearReader
         using var process = Process.GetProcessById(pid);
         // The process start time is compared with the handle's creation time, so a reused PID for
         // another process is rejected.
-        var started = process.StartTime.ToUniversalTime();
+        var started = DateTime.FromFileTimeUtc(ProcessMemory.CreationTimeFileTime(pid));
         using var memory = new ProcessMemory(pid);
         if (!Path.GetFileName(memory.ImagePath()).Equals("Raid.exe", StringComparison.OrdinalIgnoreCase) ||
             !memory.IsNativeX64() || memory.CreationTimeFileTime() != started.ToFileTimeUtc())

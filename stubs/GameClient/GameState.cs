@@ -54,7 +54,7 @@ public sealed partial class GameState
         ?? throw new JsonException($"state file '{path}' holds null");
 }
 
-public sealed class AccountState
+public sealed partial class AccountState
 {
     public long Id { get; set; }
     public string Name { get; set; } = "";

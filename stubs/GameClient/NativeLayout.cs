@@ -31,7 +31,7 @@ public sealed unsafe class NativeLayout
     {
         var bytes = Encoding.UTF8.GetBytes(text);
         if (bytes.Length > 127) throw new ArgumentException($"'{text}' exceeds 127 UTF-8 bytes");
-        var address = Alloc(bytes.Length + 1);
+        var address = Alloc(Math.Max(bytes.Length + 1, 128)); // G/Walk.cs reads 128 bytes whatever the length
         bytes.CopyTo(new Span<byte>((void*)address, bytes.Length));
         return address;
     }

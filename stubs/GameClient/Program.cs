@@ -31,10 +31,17 @@ catch (Exception unreadable) when (unreadable is IOException or UnauthorizedAcce
 // Lets a sibling process read this one's memory where Yama's ptrace scope would forbid it.
 if (OperatingSystem.IsLinux()) Native.prctl(Native.PrSetPtracer, nuint.MaxValue, 0, 0, 0);
 
+_ = new StandInMemory(state);
 var commands = new CommandTable();
 SessionCommands.Register(commands, state);
 MetadataCommands.Register(commands, state, new ClassMetadata(state, new NativeLayout()));
 ScreenCommands.Register(commands, state);
+DemonLordCommands.Register(commands, state);
+RewardCommands.Register(commands, state);
+DoomTowerCommands.Register(commands, state);
+ArenaCommands.Register(commands, state);
+GrimForestCommands.Register(commands, state);
+AdvancedCommands.Register(commands, state);
 
 using var stop = new CancellationTokenSource();
 void Stop(PosixSignalContext signal)

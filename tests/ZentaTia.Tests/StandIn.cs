@@ -23,6 +23,9 @@ public sealed class StandIn : IDisposable
 
     public string StatePath => Path.Combine(Folder, "state.json");
 
+    /// <summary>Environment settings <see cref="Run"/> gives the program (null removes one).</summary>
+    public Dictionary<string, string?> ProgramEnvironment { get; } = [];
+
     private StandIn(string folder, Process process, int pid)
     {
         Folder = folder;
@@ -66,6 +69,7 @@ public sealed class StandIn : IDisposable
         };
         foreach (var arg in args) start.ArgumentList.Add(arg);
         start.Environment[ChannelObjects.DirectoryVariable] = Folder;
+        foreach (var (name, value) in ProgramEnvironment) start.Environment[name] = value;
         using var program = Process.Start(start)!;
         var output = program.StandardOutput.ReadToEndAsync();
         var error = program.StandardError.ReadToEndAsync();
