@@ -30,7 +30,7 @@ public sealed class MasteryCatalogReader(IReadMemory memory)
  }
  static HeroMasteryWallet ReadHero(IReadMemory sample,long slot,string digest,int heroId)
  {
-  var identity=Walk.ResolveApp(sample,slot);var user=Walk.UserWrapper(sample,identity.App,digest);var heroesWrapper=Walk.Typed(sample,user+40,"HeroesWrapper");var heroesData=Walk.Typed(sample,heroesWrapper+136,"UpdatableHeroData");
+  var identity=Walk.ResolveApp(sample,slot);var user=Walk.UserWrapper(sample,identity.Game,digest);var heroesWrapper=Walk.Typed(sample,user+40,"HeroesWrapper");var heroesData=Walk.Typed(sample,heroesWrapper+136,"UpdatableHeroData");
   if(!PveStageMemory.ObjectEntries(sample,heroesData+24,4096).TryGetValue(heroId,out var pointer))throw new IOException("The selected Mastery champion is unavailable.");
   var hero=Walk.TypedObject(sample,pointer,"Hero");var heroTypeId=Walk.Int32(sample,hero+28);if(Walk.Int32(sample,hero+24)!=heroId||heroTypeId<=0)throw new IOException("The selected Mastery champion identity changed.");
   // A zero pointer means the hero has no mastery data, reported as zero resets and empty lists.

@@ -36,7 +36,7 @@ public sealed class WeeklyClanBossReader(IReadMemory memory)
         // someone else.
         if (account.AccountId != accountId)
             throw new IOException("The weekly clan boss account changed.");
-        var app = Walk.ResolveApp(sample, slot).App;
+        var app = Walk.ResolveApp(sample, slot).Game;
         var user = Walk.UserWrapper(sample, app, digest);
         var allianceWrapper = Walk.Typed(sample, user + 248,
             "AllianceWrapper");

@@ -116,6 +116,7 @@ public sealed class GrimForestSlotSection
     [JsonIgnore]
     public bool HasRow => Opened || Revealed != null || Drawn != null;
 
+    [JsonIgnore]
     public int StateValue => State switch
     {
         "Hidden" => 1,

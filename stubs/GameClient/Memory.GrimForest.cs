@@ -161,8 +161,13 @@ public sealed class GrimForestMemory(GameState state, StandInMemory memory)
     /// state holds) and writes their payloads.</summary>
     private void OpenViews(GrimForestSection forest)
     {
-        state.OpenViews.RemoveAll(view => Owned.Contains(view.Context));
-        void Add(int key, string name) => state.OpenViews.Add(new OpenViewState { Key = key, Context = name });
+        state.OpenViews.RemoveAll(_published.Contains);
+        _published.Clear();
+        void Add(int key, string name)
+        {
+            _published.Add(new OpenViewState { Key = key, Context = name });
+            state.OpenViews.Add(_published[^1]);
+        }
         if (forest.Screen == "bastion")
         {
             Add(VillageKey, "VillageContext");
@@ -243,15 +248,8 @@ public sealed class GrimForestMemory(GameState state, StandInMemory memory)
         }
     }
 
-    /// <summary>The view contexts the forest publishes.</summary>
-    private static readonly HashSet<string> Owned =
-    [
-        "VillageContext", "VillageHUDContext", "FoggyForestMapContext", "FoggyForestHUDContext", "GachaChestOverlayContext",
-        "FoggyForestAltarRewardOverlayContext", "FoggyForestMainBossKeysAcquiredOverlayContext",
-        "FoggyForestMainBossUnlockedOverlayContext", "CuriosCongratulationsOverlayContext",
-        "HeroesSelectionFoggyForestDialogContext", "FoggyForestRollHeroesOverlayContext", "BattleFinishFoggyForestDialogContext",
-        "FoggyForestShopDialogContext", "FoggyForestShopChestInfoOverlayContext", "FoggyForestShopCurioInfoOverlayContext",
-    ];
+    /// <summary>The open-view entries the last Write published.</summary>
+    private readonly List<OpenViewState> _published = [];
 
     /// <summary>One FoggyForestShopItemContext: its flags, displayed type and counts, ids and price.</summary>
     private nint Offer(GrimForestSection forest, GrimForestOfferSection offer)

@@ -19,7 +19,7 @@ public sealed unsafe class ModuleImage
     public const long AppModelSlot = 0x4FCA100;
 
     /// <summary>The SharedModelManager class slot that G/Walk.cs reads for builds other than Raid 1.200.</summary>
-    public const long SharedModelManagerSlot = 0x4FCAA58;
+    public const long SharedModelManagerSlot = 0x4FCA458;
 
     /// <summary>The slots the code hard-codes for the Raid 1.200 build (its SharedModelManager and
     /// artifact storage resolver); this build holds them too, with the same loads.</summary>

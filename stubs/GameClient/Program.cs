@@ -36,6 +36,7 @@ var commands = new CommandTable();
 SessionCommands.Register(commands, state);
 MetadataCommands.Register(commands, state, new ClassMetadata(state, new NativeLayout()));
 ScreenCommands.Register(commands, state);
+QuestCommands.Register(commands, state);
 DemonLordCommands.Register(commands, state);
 RewardCommands.Register(commands, state);
 DoomTowerCommands.Register(commands, state);

@@ -21,26 +21,26 @@ public sealed class RewardCommands(GameState state)
     {
         var commands = new RewardCommands(state);
         // The memory follows every step that may have changed the state.
-        void Add(string cmd, CommandHandler handler) => table.Add(cmd, (id, payload) =>
+        void Answer(string cmd, CommandHandler handler) => table.Add(cmd, (id, payload) =>
         {
             var reply = handler(id, payload);
             if (!payload.TryGetProperty("step", out var step) || step.GetString() is not ("inspect" or "inspect-menu"))
                 state.Memory.Refresh();
             return reply;
         });
-        Add("loyalty", commands.Loyalty);
-        Add("shop_rewards", commands.Shop);
-        Add("playtime_rewards", commands.Playtime);
-        Add("gem_mine", commands.GemMine);
-        Add("close_offers", commands.CloseOffers);
-        Add("quest_claim_all", commands.QuestClaimAll);
-        Add("market_shards", commands.Market);
-        Add("tavern_upgrade", commands.Tavern);
-        Add("arena_weekly", commands.ArenaWeekly);
-        Add("artifact_upgrade", commands.Artifact);
-        Add("gear_sell", commands.GearSell);
-        Add("campaign", commands.Campaign);
-        Add("recover_bastion", commands.RecoverBastion);
+        Answer("loyalty", commands.Loyalty);
+        Answer("shop_rewards", commands.Shop);
+        Answer("playtime_rewards", commands.Playtime);
+        Answer("gem_mine", commands.GemMine);
+        Answer("close_offers", commands.CloseOffers);
+        Answer("quest_claim_all", commands.QuestClaimAll);
+        Answer("market_shards", commands.Market);
+        Answer("tavern_upgrade", commands.Tavern);
+        Answer("arena_weekly", commands.ArenaWeekly);
+        Answer("artifact_upgrade", commands.Artifact);
+        Answer("gear_sell", commands.GearSell);
+        Answer("campaign", commands.Campaign);
+        Answer("recover_bastion", commands.RecoverBastion);
     }
 
     private static Refusal Invalid(string cmd, string reason) => new("PAYLOAD_INVALID", ErrorMessages.PayloadInvalid(cmd, reason));
@@ -82,7 +82,7 @@ public sealed class RewardCommands(GameState state)
 
     private void Add(int resource, long amount) => state.Account.Resources[resource] = Resource(resource) + amount;
 
-    private static void Array(Utf8JsonWriter w, string name, IEnumerable<int> values)
+    private static void WriteIds(Utf8JsonWriter w, string name, IEnumerable<int> values)
     {
         w.WriteStartArray(name);
         foreach (var value in values) w.WriteNumberValue(value);
@@ -104,7 +104,7 @@ public sealed class RewardCommands(GameState state)
             loyalty.Claimable = loyalty.OverlayOpen = false;
         }
         var shown = loyalty ?? new LoyaltySection();
-        var result = loyalty is null ? "unavailable" : shown.Claimable && step != "collect" ? "ready" : "collected";
+        var result = loyalty is null ? "unavailable" : shown.Claimable ? "ready" : "collected";
         return CommandTable.Success(id, w =>
         {
             w.WriteString("step", step);
@@ -226,8 +226,8 @@ public sealed class RewardCommands(GameState state)
             w.WriteBoolean("stale", false);
             w.WriteNumber("playtimeRegular", shown.PlaytimeRegular);
             w.WriteNumber("playtimePlarium", shown.PlaytimePlarium);
-            Array(w, "receivedRegular", shown.ReceivedRegular);
-            Array(w, "receivedPlarium", shown.ReceivedPlarium);
+            WriteIds(w, "receivedRegular", shown.ReceivedRegular);
+            WriteIds(w, "receivedPlarium", shown.ReceivedPlarium);
             w.WriteBoolean("menuOpen", shown.MenuOpen);
             w.WriteBoolean("rewardsOpen", shown.RewardsOpen);
         });
@@ -245,23 +245,23 @@ public sealed class RewardCommands(GameState state)
         var step = Step("gem_mine", payload, "inspect", "claim");
         var account = Account("gem_mine", payload);
         var mine = state.GemMine;
-        var before = (Produced: mine?.Produced ?? 0, Gems: Resource(Gems), At: mine?.CollectedAtTicks ?? 0);
-        var result = mine is null ? "deferred" : before.Produced > 0 ? step == "claim" ? "submitted" : "ready" : "settled";
-        if (mine != null && step == "claim" && before.Produced > 0)
-        {
-            Add(Gems, mine.Produced);
-            mine.Produced = 0;
-            mine.CollectedAtTicks = Math.Max(DateTime.UtcNow.Ticks, before.At + 1);
-        }
-        return CommandTable.Success(id, w =>
+        int produced = mine?.Produced ?? 0;
+        var reply = CommandTable.Success(id, w =>
         {
             w.WriteString("step", step);
             w.WriteNumber("accountId", account);
-            w.WriteString("state", result);
-            w.WriteNumber("produced", before.Produced);
-            w.WriteNumber("gems", before.Gems);
-            w.WriteNumber("collectedAtTicks", before.At);
+            w.WriteString("state", mine is null ? "deferred" : produced > 0 ? step == "claim" ? "submitted" : "ready" : "settled");
+            w.WriteNumber("produced", produced);
+            w.WriteNumber("gems", Resource(Gems));
+            w.WriteNumber("collectedAtTicks", mine?.CollectedAtTicks ?? 0);
         });
+        if (mine != null && step == "claim" && produced > 0)
+        {
+            Add(Gems, produced);
+            mine.Produced = 0;
+            mine.CollectedAtTicks = Math.Max(DateTime.UtcNow.Ticks, mine.CollectedAtTicks + 1);
+        }
+        return reply;
     }
 
     // ------------------------------------------------------------------ close_offers
@@ -322,7 +322,7 @@ public sealed class RewardCommands(GameState state)
     /// <summary>The section's completed quests (state 30, or every objective done) with no prize given.</summary>
     private QuestState[] Claimable(string section) => state.Quests.Where(quest => !quest.PrizeGiven &&
         (section == "advanced" ? quest.CategoryId == 16
-            : quest.CategoryId == 3 && quest.PeriodicGroupId == System.Array.IndexOf(QuestClaimAllSections, section) + 1) &&
+            : quest.CategoryId == 3 && quest.PeriodicGroupId == Array.IndexOf(QuestClaimAllSections, section) + 1) &&
         (quest.StateId == 30 || quest.Objectives.Count > 0 && quest.Objectives.All(objective =>
             objective.StateId == 9 || objective.Required > 0 && objective.Collected >= objective.Required))).ToArray();
 
@@ -498,38 +498,33 @@ public sealed class RewardCommands(GameState state)
             : piece is null ? "no-artifact"
             : piece.SilverCost > maxSilver ? "above-limit"
             : piece.SilverCost > silver ? "no-silver" : "ready";
-        var shown = (Piece: piece is null ? null : new ArtifactPiece
-        {
-            Id = piece.Id, Revision = piece.Revision, Level = piece.Level, RankId = piece.RankId,
-            Accessory = piece.Accessory, SilverCost = piece.SilverCost,
-        }, Collected: quest?.CountCollected ?? 0);
-        if (step == "upgrade")
-        {
-            if (result != "ready" || quest!.Id != questId || piece!.Id != artifactId)
-                throw Unmet("artifact_upgrade upgrade", $"piece {artifactId} of quest {questId} is not ready ({result})");
-            Add(Silver, -piece.SilverCost);
-            piece.Level = ArtifactUpgrade.TargetLevel;
-            piece.Revision++;
-            quest.CountCollected = quest.CountRequired;
-            result = "pending";
-        }
-        return CommandTable.Success(id, w =>
+        if (step == "upgrade" && (result != "ready" || quest!.Id != questId || piece!.Id != artifactId))
+            throw Unmet("artifact_upgrade upgrade", $"piece {artifactId} of quest {questId} is not ready ({result})");
+        var reply = CommandTable.Success(id, w =>
         {
             w.WriteString("command", cmd);
             w.WriteString("step", step);
-            w.WriteString("state", result);
+            w.WriteString("state", step == "upgrade" ? "pending" : result);
             w.WriteNumber("questId", quest?.Id ?? 0);
-            w.WriteNumber("artifactId", shown.Piece?.Id ?? 0);
-            w.WriteNumber("artifactRevision", shown.Piece?.Revision ?? 0);
-            w.WriteNumber("level", shown.Piece?.Level ?? 0);
-            w.WriteNumber("rankId", shown.Piece?.RankId ?? 0);
-            w.WriteBoolean("isAccessory", shown.Piece?.Accessory ?? maxSilver.HasValue);
-            w.WriteNumber("silverCost", shown.Piece?.SilverCost ?? 0);
+            w.WriteNumber("artifactId", piece?.Id ?? 0);
+            w.WriteNumber("artifactRevision", piece?.Revision ?? 0);
+            w.WriteNumber("level", piece?.Level ?? 0);
+            w.WriteNumber("rankId", piece?.RankId ?? 0);
+            w.WriteBoolean("isAccessory", piece?.Accessory ?? maxSilver.HasValue);
+            w.WriteNumber("silverCost", piece?.SilverCost ?? 0);
             w.WriteNumber("silverBalance", silver);
             w.WriteNumber("failedUpgrades", section.FailedUpgrades);
-            w.WriteNumber("countCollected", shown.Collected);
+            w.WriteNumber("countCollected", quest?.CountCollected ?? 0);
             w.WriteNumber("countRequired", quest?.CountRequired ?? 0);
         });
+        if (step == "upgrade")
+        {
+            Add(Silver, -piece!.SilverCost);
+            piece.Level = ArtifactUpgrade.TargetLevel;
+            piece.Revision++;
+            quest!.CountCollected = quest.CountRequired;
+        }
+        return reply;
     }
 
     // ------------------------------------------------------------------ gear_sell
@@ -547,38 +542,24 @@ public sealed class RewardCommands(GameState state)
         int[] storage = Ids(cmd, payload, "storageArtifactIds"), inbox = Ids(cmd, payload, "inboxItemIds");
         bool Named(GearItemSection item) =>
             item.Location == "storage" ? storage.Contains(item.Id) : inbox.Contains(item.InboxItemId);
-        var balance = Resource(Silver);
-        long gain = 0;
-        var items = state.Gear.ToList();
-        if (step == "sell")
-        {
-            var sold = state.Gear.Where(Named).ToArray();
-            if (sold.Length != storage.Length + inbox.Length)
-                throw Unmet("gear_sell sell", "an item to sell is no longer presented");
-            gain = sold.Sum(item => (long)item.SellPrice);
-            state.Gear.RemoveAll(sold.Contains);
-            Add(Silver, gain);
-            items = [];
-        }
-        else if (step == "acknowledge")
-        {
-            state.Gear.RemoveAll(Named);
-            items = [];
-        }
-        else if (storage.Length + inbox.Length > 0)
-            items = items.Where(Named).ToList();
-        return CommandTable.Success(id, w =>
+        var named = state.Gear.Where(Named).ToList();
+        if (step == "sell" && named.Count != storage.Length + inbox.Length)
+            throw Unmet("gear_sell sell", "an item to sell is no longer presented");
+        var reply = CommandTable.Success(id, w =>
         {
             w.WriteString("command", cmd);
             w.WriteString("step", step);
             w.WriteNumber("accountId", account);
-            w.WriteNumber("silverBalance", step == "sell" ? balance : Resource(Silver));
-            w.WriteNumber("expectedSilverGain", gain);
-            Array(w, "submittedStorageIds", step == "sell" ? storage : []);
-            Array(w, "submittedInboxItemIds", step == "sell" ? inbox : []);
+            w.WriteNumber("silverBalance", Resource(Silver));
+            w.WriteNumber("expectedSilverGain", step == "sell" ? named.Sum(item => (long)item.SellPrice) : 0);
+            WriteIds(w, "submittedStorageIds", step == "sell" ? storage : []);
+            WriteIds(w, "submittedInboxItemIds", step == "sell" ? inbox : []);
             w.WritePropertyName("items");
-            JsonSerializer.Serialize(w, items, Wire);
+            JsonSerializer.Serialize(w, step is "sell" or "acknowledge" ? [] : storage.Length + inbox.Length > 0 ? named : state.Gear, Wire);
         });
+        if (step is "sell" or "acknowledge") state.Gear.RemoveAll(named.Contains);
+        if (step == "sell") Add(Silver, named.Sum(item => (long)item.SellPrice));
+        return reply;
     }
 
     // ------------------------------------------------------------------ campaign
@@ -690,7 +671,7 @@ public sealed class RewardCommands(GameState state)
             w.WriteNumber("stageId", shown.StageId);
             w.WriteNumber("energy", Math.Max(0, Resource(Energy)));
             w.WriteNumber("energyCost", shown.EnergyCost);
-            Array(w, "heroIds", shown.HeroIds);
+            WriteIds(w, "heroIds", shown.HeroIds);
             w.WriteStartArray("heroes");
             foreach (var hero in campaign is null ? [] : state.Roster)
             {
@@ -705,7 +686,7 @@ public sealed class RewardCommands(GameState state)
             w.WriteEndArray();
             w.WriteString("battleId", shown.BattleId);
             w.WriteString("battleResult", shown.BattleResult);
-            Array(w, "queuedHeroIds", shown.QueuedHeroIds);
+            WriteIds(w, "queuedHeroIds", shown.QueuedHeroIds);
             w.WriteNumber("battleLimit", shown.BattleLimit);
             w.WriteBoolean("stopOnLoss", shown.StopOnLoss);
             w.WriteBoolean("stopOnMaxLevel", shown.StopOnMaxLevel);
@@ -717,8 +698,9 @@ public sealed class RewardCommands(GameState state)
     // ------------------------------------------------------------------ recover_bastion
 
     /// <summary>
-    /// One step home: closes the top view that covers the village (or an open arena dialog), else
-    /// lands at the village; "bastion" once only the village, its HUD and passive overlays show.
+    /// One step home: closes the top view that covers the village (or an open arena dialog, or
+    /// leaves the Campaign), else lands at the village; "bastion" once only the village, its HUD and
+    /// passive overlays show.
     /// </summary>
     private byte[] RecoverBastion(long id, JsonElement payload)
     {
@@ -733,6 +715,11 @@ public sealed class RewardCommands(GameState state)
             classic.Screen = "bastion";
         else if (state.TagArena is { Screen: not "bastion" } tag)
             tag.Screen = "bastion";
+        else if (state.Campaign is { AtBastion: false } campaign)
+        {
+            if (campaign.Screen is "team-selection" or "settings" or "background-ready") campaign.Screen = "bastion";
+            campaign.AtBastion = true;
+        }
         else if (active.Count(view => view.Context == "VillageContext") == 1 && active.Count(view => view.Context == "VillageHUDContext") == 1)
             result = "bastion";
         else
