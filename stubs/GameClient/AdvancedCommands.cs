@@ -59,7 +59,7 @@ public sealed class AdvancedCommands(GameState state)
             if (charm != 0) forge.Charms[charm]--;
             int result = forge.NextResultId++;
             forge.Crafts[attempt] = relicSlots is null
-                ? new() { RecipeId = recipe, ArtifactId = result, SetId = recipe / 1000, RarityId = forge.Rarity, Rank = 2 + recipe % 1000 / 10 }
+                ? new() { ArtifactId = result, SetId = recipe / 1000, RarityId = forge.Rarity, Rank = 2 + recipe % 1000 / 10 }
                 : new() { RelicResultId = result };
             Credit(Int(Cmd, payload, "questId"), 1);
             state.Memory.Refresh();

@@ -52,7 +52,6 @@ public sealed class ForgeSection
 
 public sealed class ForgeCraftSection
 {
-    public int RecipeId { get; set; }
     public int ArtifactId { get; set; }
     public int SetId { get; set; }
     public int RarityId { get; set; }

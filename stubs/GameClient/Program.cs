@@ -43,6 +43,7 @@ DoomTowerCommands.Register(commands, state);
 ArenaCommands.Register(commands, state);
 GrimForestCommands.Register(commands, state);
 AdvancedCommands.Register(commands, state);
+CampaignModesCommands.Register(commands, state);
 
 using var stop = new CancellationTokenSource();
 void Stop(PosixSignalContext signal)

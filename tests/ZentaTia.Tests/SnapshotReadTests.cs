@@ -199,13 +199,13 @@ public sealed class SnapshotReadRuleTests
     {
         var memory = Laid.Value;
         var appModel = System.Runtime.InteropServices.Marshal.ReadIntPtr(memory.Module.Base + (nint)ModuleImage.AppModelSlot);
-        memory.Module.SetSlot(ModuleImage.SharedModelManagerSlot, appModel);
+        memory.Module.SetSlot(ModuleImage.Raid1200ArtifactStorageResolverSlot, appModel);
         try
         {
             var state = new ClientSnapshotSource(Environment.ProcessId).Serve().Snapshot!.State;
             Assert.Equal(("layout-unavailable", 2), (state.Status, state.ValidRoots));
             Assert.StartsWith("Expected one AppModel root, found 2 of ", state.Detail);
         }
-        finally { memory.Module.SetSlot(ModuleImage.SharedModelManagerSlot, 0); }
+        finally { memory.Module.SetSlot(ModuleImage.Raid1200ArtifactStorageResolverSlot, 0); }
     }
 }
