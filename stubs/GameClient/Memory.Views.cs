@@ -82,7 +82,7 @@ public sealed partial class StandInMemory
         Layout.Write(opponent + 0x20, state.Points);
         Layout.Write(opponent + 0x28, state.Status);
         if (tag)
-            Layout.Write(opponent + 0x38, List((state.Teams ?? []).Select(types => ArenaTeam(types, 0)).ToArray()));
+            Layout.Write(opponent + 0x38, List((state.Teams ?? []).Select((types, team) => ArenaTeam(types, state.TeamPower / state.Teams!.Count + (team == 0 ? state.TeamPower % state.Teams.Count : 0))).ToArray()));
         else
             Layout.Write(opponent + 0x30, ArenaTeam(state.HeroTypeIds, state.TeamPower));
         var row = Object(Class("ArenaOpponentContext", "Client.ViewModel"), 0x240);
