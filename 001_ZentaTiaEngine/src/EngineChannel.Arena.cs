@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace ZentaTia.Engine;
 
 public sealed partial class EngineChannel
@@ -20,19 +22,8 @@ public sealed partial class EngineChannel
         {
             throw LocalPayloadInvalid("tag_arena", "Invalid Tag Arena step, opponent or quest.");
         }
-        var reply = SendCommand(
-            "tag_arena",
-            id => FrameJson.EncodeTagArenaRequest(id, step, opponentId, maxTeamPower, tokenReserve, avoidChampionIds, quest),
-            retryable: false);
-        AssertShape("tag_arena", reply);
-        var payload = reply.Payload!.Value;
-        if (payload.GetProperty("step").GetString() != step)
-        {
-            throw FailChannel(new ChannelException(
-                "CHANNEL_FAULT",
-                "Tag Arena reply step differs from the request.",
-                detachRetained: true));
-        }
+        var payload = EchoedStep("tag_arena", "Tag Arena", step,
+            id => FrameJson.EncodeTagArenaRequest(id, step, opponentId, maxTeamPower, tokenReserve, avoidChampionIds, quest));
         return new TagArenaChannelState(
             payload.GetProperty("state").GetString()!,
             payload.GetProperty("opponentId").GetInt64(),
@@ -53,19 +44,8 @@ public sealed partial class EngineChannel
         {
             throw LocalPayloadInvalid("tavern_upgrade", "Invalid tavern upgrade step or target.");
         }
-        var reply = SendCommand(
-            "tavern_upgrade",
-            id => FrameJson.EncodeTavernUpgradeRequest(id, step, questId, heroId),
-            retryable: false);
-        AssertShape("tavern_upgrade", reply);
-        var payload = reply.Payload!.Value;
-        if (payload.GetProperty("step").GetString() != step)
-        {
-            throw FailChannel(new ChannelException(
-                "CHANNEL_FAULT",
-                "Tavern upgrade reply step differs from the request.",
-                detachRetained: true));
-        }
+        var payload = EchoedStep("tavern_upgrade", "Tavern upgrade", step,
+            id => FrameJson.EncodeTavernUpgradeRequest(id, step, questId, heroId));
         return new TavernUpgrade.Result(
             payload.GetProperty("state").GetString()!,
             payload.GetProperty("questId").GetInt32(),
@@ -76,5 +56,24 @@ public sealed partial class EngineChannel
             payload.GetProperty("brewCount").GetInt32(),
             payload.GetProperty("countCollected").GetInt32(),
             payload.GetProperty("countRequired").GetInt32());
+    }
+
+    /// <summary>
+    /// Sends a step whose reply must echo it, and returns the reply payload; a reply for another
+    /// step faults the channel.
+    /// </summary>
+    private JsonElement EchoedStep(string cmd, string name, string step, Func<long, byte[]> encodeFrame)
+    {
+        var reply = SendCommand(cmd, encodeFrame, retryable: false);
+        AssertShape(cmd, reply);
+        var payload = reply.Payload!.Value;
+        if (payload.GetProperty("step").GetString() != step)
+        {
+            throw FailChannel(new ChannelException(
+                "CHANNEL_FAULT",
+                $"{name} reply step differs from the request.",
+                detachRetained: true));
+        }
+        return payload;
     }
 }

@@ -17,19 +17,7 @@ public sealed partial class EngineChannel
         {
             throw LocalPayloadInvalid("iron_twins", "Unsupported Iron Twins step.");
         }
-        var reply = SendCommand(
-            "iron_twins",
-            id => FrameJson.EncodeIronTwinsRequest(id, step),
-            retryable: false);
-        AssertShape("iron_twins", reply);
-        var payload = reply.Payload!.Value;
-        if (payload.GetProperty("step").GetString() != step)
-        {
-            throw FailChannel(new ChannelException(
-                "CHANNEL_FAULT",
-                "Iron Twins reply step differs from the request.",
-                detachRetained: true));
-        }
+        var payload = EchoedStep("iron_twins", "Iron Twins", step, id => FrameJson.EncodeIronTwinsRequest(id, step));
         LastIronTwinsObservation = new IronTwinsObservation(
             payload.GetProperty("state").GetString()!,
             FrameJson.ReadPayloadString(payload, "runId"),
@@ -129,19 +117,8 @@ public sealed partial class EngineChannel
         {
             throw LocalPayloadInvalid("artifact_upgrade", "Invalid artifact upgrade step or target.");
         }
-        var reply = SendCommand(
-            "artifact_upgrade",
-            id => FrameJson.EncodeArtifactUpgradeRequest(id, step, questId, artifactId, accessory),
-            retryable: false);
-        AssertShape("artifact_upgrade", reply);
-        var payload = reply.Payload!.Value;
-        if (payload.GetProperty("step").GetString() != step)
-        {
-            throw FailChannel(new ChannelException(
-                "CHANNEL_FAULT",
-                "Artifact upgrade reply step differs from the request.",
-                detachRetained: true));
-        }
+        var payload = EchoedStep("artifact_upgrade", "Artifact upgrade", step,
+            id => FrameJson.EncodeArtifactUpgradeRequest(id, step, questId, artifactId, accessory));
         return new ArtifactUpgrade.Result(
             payload.GetProperty("state").GetString()!,
             payload.GetProperty("questId").GetInt32(),
@@ -220,112 +197,48 @@ public sealed partial class EngineChannel
     /// <summary>
     /// The receipt echoes all eleven members, so it must equal the request.
     /// </summary>
-    public FactionWarsStep FactionWarsStep(FactionWarsStep request)
+    public FactionWarsStep FactionWarsStep(FactionWarsStep request) =>
+        ReceiptStep("faction_wars", "Faction Wars", request.Valid, id => FrameJson.EncodeFactionWarsRequest(id, request),
+            FrameJson.ReadFactionWarsReceipt, receipt => receipt != request);
+
+    public ForgeCraftReceipt ForgeCraftStep(ForgeCraftRequest target) =>
+        ReceiptStep("forge_craft", "Forge craft", target.Valid, id => FrameJson.EncodeForgeCraftRequest(id, target),
+            FrameJson.ReadForgeCraftReceipt, receipt => receipt.Target != target);
+
+    public GlyphReceipt GlyphApplyStep(GlyphStep target) =>
+        ReceiptStep("glyph_apply", "Glyph", target.Valid, id => FrameJson.EncodeGlyphApplyRequest(id, target),
+            members => FrameJson.ReadGlyphApply(members)!, receipt => receipt.Target != target);
+
+    public MasteryReply MasteryUnlockStep(MasteryStep target) =>
+        ReceiptStep("mastery_unlock", "Mastery", target.Valid, id => FrameJson.EncodeMasteryUnlockRequest(id, target),
+            members => FrameJson.ReadMasteryUnlock(members)!, receipt => receipt.Target != target);
+
+    public void WeeklyClanBossStep(WeeklyClanBossStep request) =>
+        ReceiptStep("weekly_clan_boss", "weekly clan boss", request.Valid, id => FrameJson.EncodeWeeklyClanBossRequest(id, request),
+            FrameJson.ReadWeeklyClanBoss, receipt => receipt != request);
+
+    /// <summary>
+    /// Sends a step whose receipt echoes the request: an invalid request is refused before sending,
+    /// and a receipt that differs from the request faults the channel.
+    /// </summary>
+    private TReceipt ReceiptStep<TReceipt>(string cmd, string name, bool valid, Func<long, byte[]> encodeFrame,
+        Func<IReadOnlyDictionary<string, JsonElement>, TReceipt> read, Func<TReceipt, bool> differs)
     {
-        if (!request.Valid)
+        if (!valid)
         {
-            throw LocalPayloadInvalid("faction_wars", "Invalid Faction Wars step or target.");
+            throw LocalPayloadInvalid(cmd, $"Invalid {name} step or target.");
         }
-        var reply = SendCommand(
-            "faction_wars",
-            id => FrameJson.EncodeFactionWarsRequest(id, request),
-            retryable: false);
-        AssertShape("faction_wars", reply);
-        var receipt = FrameJson.ReadFactionWarsReceipt(FrameJson.ObjectMembers(reply.Payload!.Value));
-        if (receipt != request)
+        var reply = SendCommand(cmd, encodeFrame, retryable: false);
+        AssertShape(cmd, reply);
+        var receipt = read(FrameJson.ObjectMembers(reply.Payload!.Value));
+        if (differs(receipt))
         {
             throw FailChannel(new ChannelException(
                 "CHANNEL_FAULT",
-                "Faction Wars receipt differs from the request.",
+                $"{char.ToUpperInvariant(name[0])}{name[1..]} receipt differs from the request.",
                 detachRetained: true));
         }
         return receipt;
-    }
-
-    public ForgeCraftReceipt ForgeCraftStep(ForgeCraftRequest target)
-    {
-        if (!target.Valid)
-        {
-            throw LocalPayloadInvalid("forge_craft", "Invalid Forge craft step or target.");
-        }
-        var reply = SendCommand(
-            "forge_craft",
-            id => FrameJson.EncodeForgeCraftRequest(id, target),
-            retryable: false);
-        AssertShape("forge_craft", reply);
-        var receipt = FrameJson.ReadForgeCraftReceipt(FrameJson.ObjectMembers(reply.Payload!.Value));
-        if (receipt.Target != target)
-        {
-            throw FailChannel(new ChannelException(
-                "CHANNEL_FAULT",
-                "Forge craft receipt differs from the request.",
-                detachRetained: true));
-        }
-        return receipt;
-    }
-
-    public GlyphReceipt GlyphApplyStep(GlyphStep target)
-    {
-        if (!target.Valid)
-        {
-            throw LocalPayloadInvalid("glyph_apply", "Invalid Glyph step or target.");
-        }
-        var reply = SendCommand(
-            "glyph_apply",
-            id => FrameJson.EncodeGlyphApplyRequest(id, target),
-            retryable: false);
-        AssertShape("glyph_apply", reply);
-        var receipt = FrameJson.ReadGlyphApply(FrameJson.ObjectMembers(reply.Payload!.Value))!;
-        if (receipt.Target != target)
-        {
-            throw FailChannel(new ChannelException(
-                "CHANNEL_FAULT",
-                "Glyph receipt differs from the request.",
-                detachRetained: true));
-        }
-        return receipt;
-    }
-
-    public MasteryReply MasteryUnlockStep(MasteryStep target)
-    {
-        if (!target.Valid)
-        {
-            throw LocalPayloadInvalid("mastery_unlock", "Invalid Mastery step or target.");
-        }
-        var reply = SendCommand(
-            "mastery_unlock",
-            id => FrameJson.EncodeMasteryUnlockRequest(id, target),
-            retryable: false);
-        AssertShape("mastery_unlock", reply);
-        var receipt = FrameJson.ReadMasteryUnlock(FrameJson.ObjectMembers(reply.Payload!.Value))!;
-        if (receipt.Target != target)
-        {
-            throw FailChannel(new ChannelException(
-                "CHANNEL_FAULT",
-                "Mastery receipt differs from the request.",
-                detachRetained: true));
-        }
-        return receipt;
-    }
-
-    public void WeeklyClanBossStep(WeeklyClanBossStep request)
-    {
-        if (!request.Valid)
-        {
-            throw LocalPayloadInvalid("weekly_clan_boss", "Invalid weekly clan boss step or target.");
-        }
-        var reply = SendCommand(
-            "weekly_clan_boss",
-            id => FrameJson.EncodeWeeklyClanBossRequest(id, request),
-            retryable: false);
-        AssertShape("weekly_clan_boss", reply);
-        if (FrameJson.ReadWeeklyClanBoss(FrameJson.ObjectMembers(reply.Payload!.Value)) != request)
-        {
-            throw FailChannel(new ChannelException(
-                "CHANNEL_FAULT",
-                "Weekly clan boss receipt differs from the request.",
-                detachRetained: true));
-        }
     }
 
     public GearAscensionReadback GearAscensionStep(GearAscensionStep request)

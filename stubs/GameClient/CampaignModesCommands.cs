@@ -162,7 +162,7 @@ public sealed class CampaignModesCommands(GameState state)
                 break;
             case ("open" or "prepare" or "start" or "arm-auto" or "finish", _):
                 // Battles here end as they start, so none is ever running for arm-auto.
-                throw Unmet(cmd, step, $"the client shows the {screen} (stage {section.StageId}) and holds {balance} of resource {resource}");
+                throw Unmet(cmd, step, $"the client shows the {screen}; resource {resource} is {balance}");
             default:
                 throw new Refusal("PAYLOAD_INVALID", ErrorMessages.PayloadInvalid(cmd, $"step '{step}' is not a {cmd} step"));
         }
