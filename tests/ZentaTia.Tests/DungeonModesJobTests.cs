@@ -1,6 +1,8 @@
 using System.Text.Json;
 using Xunit;
 using ZentaTia.Engine;
+using ZentaTia.Engine.Cli;
+using ZentaTia.GameRead;
 
 namespace ZentaTia.Tests;
 
@@ -164,4 +166,114 @@ public sealed class DungeonModesJobTests
         Ends(Desktop(standIn, "dungeon-replay"), 3, "dungeon-replay: status=blocked POTION_MIX_BUILD_UNSUPPORTED: recipes are not admitted.");
         Assert.Equal(Attempt("9a3e4c21-7d5b-4f0e-8c6a-1b2d3e4f5a6b"), File.ReadAllText(journal));
     }
+}
+
+/// <summary>The rules those jobs rest on: the Crypt pick, the Cursed City holds and the potion mix policy.</summary>
+public sealed class DungeonModesRuleTests
+{
+    private static readonly DateTime Now = new(2026, 12, 15, 12, 0, 0, DateTimeKind.Utc);
+
+    private static FactionWarsStageObservation Stage(int id, bool passed = true, int priceKey = 0, bool boss = false) =>
+        new(id, id / 10000, id / 1000 % 10, id % 1000, 5, boss, passed, 0, 0, 0, [new(priceKey == 0 ? id / 10000 : priceKey, 1)], [],
+            [new(id / 10000, 1)], 0, null);
+
+    // Crypts 503 and 505 (with a boss stage) are open; 504 is closed. Each has 12 keys.
+    private static readonly FactionWarsBattleObservation Crypts = new(1,
+        new("2026-12-15", "2026-12-16T00:00:00Z", [503, 505], null),
+        [new(503, "CryptKey503", 12), new(504, "CryptKey504", 12), new(505, "CryptKey505", 12)],
+        [Stage(5031001, priceKey: 505), Stage(5031005), Stage(5032004), Stage(5032005, passed: false), Stage(5042001), Stage(5052003, boss: true)]);
+
+    private static FactionWarsBattleTarget? Select(FactionWarsBattleObservation model, bool held = false,
+        IReadOnlyList<FactionWarsQuestProgress>? quests = null, int settled = 0, params FactionWarsCryptRule[] rules) =>
+        FactionWarsBattle.Select(model, true, rules, new Dictionary<int, int> { [503] = settled },
+            held ? new HashSet<int> { 503 } : new HashSet<int>(), Now, quests);
+
+    [Theory]
+    [InlineData(503, 0, 0, 10, 0, false, 5032004, 3)] // hardest passed difficulty, then highest stage; tripled on difficulty 2
+    [InlineData(503, 1, 5, 10, 0, false, 5031005, 2)] // the named stage, doubled off difficulty 2
+    [InlineData(503, 2, 4, 5, 0, false, 5032004, 1)]  // a tripled pair over the daily limit is not boosted
+    [InlineData(503, 2, 4, 10, 5, false, 0, 0)]       // a boosted pair over the rest of the day drops the crypt
+    [InlineData(503, 2, 5, 10, 0, false, 0, 0)]       // a stage not passed
+    [InlineData(503, 1, 1, 10, 0, false, 0, 0)]       // a price in another crypt's key
+    [InlineData(504, 0, 0, 10, 0, false, 0, 0)]       // a closed crypt
+    [InlineData(503, 0, 0, 10, 0, true, 0, 0)]        // a held crypt
+    public void FactionWarsSelectPricesTheRuleStage(int crypt, int difficulty, int stage, int limit, int settled, bool held,
+        int stageId, int multiplier)
+    {
+        var target = Select(Crypts, held, settled: settled, rules: new FactionWarsCryptRule(crypt, difficulty, stage, limit));
+        Assert.Equal<(int, int, int, int)?>(stageId == 0 ? null : (stageId, multiplier, 2 * multiplier, multiplier),
+            target is null ? null : (target.Stage.StageId, target.StartKeys, target.VictoryKeys, target.Multiplier));
+    }
+
+    [Fact]
+    public void FactionWarsSelectPutsBossesFirstUnderTheBossObjectiveOnlyOnTodaysSchedule()
+    {
+        FactionWarsCryptRule[] rules = [new(503, 0, 0, 10), new(505, 0, 0, 10)];
+        Assert.Equal(5032004, Select(Crypts, rules: rules)?.Stage.StageId);
+        Assert.Equal(5052003, Select(Crypts, quests: [new(5364001, 9, Now.Date.AddDays(1), 1, 0, false)], rules: rules)?.Stage.StageId);
+        Assert.Null(Select(Crypts with { Availability = Crypts.Availability with { DayUtc = "2026-12-14" } }, rules: rules));
+        Assert.Null(Select(Crypts with { Availability = Crypts.Availability with { ValidUntilUtc = "2026-12-15T11:00:00Z" } }, rules: rules));
+        Assert.Null(FactionWarsBattle.Select(Crypts, false, rules, new Dictionary<int, int>(), new HashSet<int>(), Now));
+    }
+
+    /// <summary>A client on a Cursed City map with no open stage, so a visit only prints each difficulty's holds.</summary>
+    private sealed class EmptyMap : CursedCityDailyCli.IClient
+    {
+        private int difficulty = 2;
+        public long AccountId => 4815162342;
+        public bool IsSameProcess() => true;
+        public (CursedCityObservation City, int? ActiveKeys, int? AccountLevel) ReadModel() =>
+            (new(AccountId, 12, 12, null, true, 1, [], [], [], [], [], false, false), 3, 60);
+        public CursedCityClearQuest.Progress? ReadClearQuest() => null;
+        public CursedCityViews ReadViews() => new([], new(12, difficulty, []), null);
+        public CursedCityTeamObservation ReadTeam() => throw new IOException("no team screen");
+        public void Submit(string operation, CursedCityTarget target, int[]? squad, string battleId) => difficulty = target.Difficulty;
+        public string QuestStep(AreaQuestClaim.Target target, string step) => throw new IOException("no quests");
+    }
+
+    private static string Visit(params string[] rows)
+    {
+        var root = Directory.CreateTempSubdirectory("fam9b").FullName;
+        File.WriteAllText(Path.Combine(root, "4815162342.settings.json"), """{"accountId":4815162342,"enabled":true}""");
+        File.WriteAllText(Path.Combine(root, "4815162342.attempts.json"), "[" + string.Join(",", rows) + "]");
+        var log = new StringWriter();
+        try { CursedCityDailyCli.RunVisit(new EmptyMap(), root, log, () => false); }
+        finally { Directory.Delete(root, true); }
+        return log.ToString();
+    }
+
+    private static string Row(long rotation, int dayOffset, int defeats, bool skipped, bool pending) => $$"""
+        {"target":{"rotation":{{rotation}},"difficulty":2,"stageId":10012002},"day":"{{DateTime.UtcNow.AddDays(dayOffset):yyyy-MM-dd}}",
+         "defeats":{{defeats}},"skipped":{{(skipped ? "true" : "false")}},"pending":{{(pending ? "true" : "false")}},"beforeFailures":null,
+         "keysBefore":3,"finishId":null,"dismissRequested":false,"clearQuest":null,"awaitingQuestCredit":false}
+        """;
+
+    [Theory]
+    [InlineData(12, -1, 0, false, true, 1)]  // a pending reservation holds across days
+    [InlineData(12, 0, 2, false, false, 1)]  // two defeats today hold
+    [InlineData(12, 0, 1, false, false, 0)]  // one does not
+    [InlineData(12, 0, 0, true, false, 1)]   // a skip today holds
+    [InlineData(12, -1, 2, true, false, 0)]  // yesterday's defeats and skip lapse
+    [InlineData(11, 0, 2, false, true, 0)]   // another rotation's row holds nothing
+    public void CursedCityLedgerHoldsAStage(long rotation, int dayOffset, int defeats, bool skipped, bool pending, int held)
+    {
+        var output = Visit(Row(rotation, dayOffset, defeats, skipped, pending));
+        Assert.Contains($"cursed-city-map: difficulty=2 cleared=0 eclipseKeys=0 open=0 held={held}" + Environment.NewLine, output);
+        Assert.EndsWith("cursed-city: status=noop No open, enabled and unheld stage can run on either difficulty." + Environment.NewLine, output);
+    }
+
+    [Fact]
+    public void CursedCityLedgerRefusesADuplicateTarget() =>
+        Assert.Equal("Cursed City attempts contain an invalid or duplicate target.",
+            Assert.Throws<IOException>(() => Visit(Row(12, 0, 0, false, false), Row(12, 0, 1, false, false))).Message);
+
+    [Theory]
+    [InlineData(122, 10, 100000, true)]
+    [InlineData(103, 0, 9007199254740991, true)] // the largest exact silver reserve
+    [InlineData(121, 10, 100000, false)]         // not an affinity potion
+    [InlineData(122, -1, 100000, false)]
+    [InlineData(122, 10, -1, false)]
+    [InlineData(122, 10, 9007199254740992, false)]
+    public void PotionMixPolicyIsValidOnlyForAnAffinityOutputAndReservesInRange(int output, int ingredients, long silver, bool valid) =>
+        Assert.Equal(valid, new PotionMixPolicy(output, ingredients, silver).Valid);
 }
