@@ -32,7 +32,7 @@ public sealed class AdvancedCommands(GameState state)
         var forge = state.Forge ?? throw new Refusal("CAPABILITY_DISABLED", ErrorMessages.CapabilityDisabled("forge", "this account's Forge"));
         var step = CommandTable.Text(Cmd, payload, "step");
         Account(Cmd, payload);
-        int recipe = Int(Cmd, payload, "recipeId"), charm = Int(Cmd, payload, "charmId");
+        int recipe = CommandTable.Int(Cmd, payload, "recipeId"), charm = CommandTable.Int(Cmd, payload, "charmId");
         var relicSlots = CommandTable.OptionalText(Cmd, payload, "relicSlots");
         var attempt = CommandTable.Text(Cmd, payload, "attemptId");
         // The price in ascending resource order, the order the request's stocks are written in.
@@ -44,7 +44,7 @@ public sealed class AdvancedCommands(GameState state)
         int CharmStock() => charm == 0 ? 0 : forge.Charms.GetValueOrDefault(charm);
         var stocks = string.Join(',', price.Select(row => Balance(row.Key).ToString(CultureInfo.InvariantCulture)));
         bool payable = stocks == CommandTable.Text(Cmd, payload, "stocks") && price.All(row => Balance(row.Key) >= row.Value)
-            && (charm == 0 || CharmStock() > 0 && (step == "quote" || CharmStock() == Int(Cmd, payload, "charmBefore")));
+            && (charm == 0 || CharmStock() > 0 && (step == "quote" || CharmStock() == CommandTable.Int(Cmd, payload, "charmBefore")));
         ForgeCraftSection? made = null;
         var replyState = step switch
         {
@@ -61,7 +61,7 @@ public sealed class AdvancedCommands(GameState state)
             forge.Crafts[attempt] = relicSlots is null
                 ? new() { ArtifactId = result, SetId = recipe / 1000, RarityId = forge.Rarity, Rank = 2 + recipe % 1000 / 10 }
                 : new() { RelicResultId = result };
-            Credit(Int(Cmd, payload, "questId"), 1);
+            Credit(CommandTable.Int(Cmd, payload, "questId"), 1);
             state.Memory.Refresh();
         }
         return CommandTable.Success(id, w =>
@@ -82,19 +82,19 @@ public sealed class AdvancedCommands(GameState state)
     {
         const string Cmd = "gear_ascension";
         Account(Cmd, payload);
-        var gear = StoredGear(Cmd, Int(Cmd, payload, "gearId"));
+        var gear = StoredGear(Cmd, CommandTable.Int(Cmd, payload, "gearId"));
         if (payload.GetProperty("quote") is { ValueKind: JsonValueKind.Object } quoted)
         {
             // A submit: the quote must still be the item's current one.
             var price = AscensionPrice(gear) ?? throw Unmet(Cmd, "ascend", $"gear {gear.Id} cannot ascend further");
-            if (Int(Cmd, quoted, "revision") != gear.Revision || Int(Cmd, quoted, "level") != gear.Level
-                || Int(Cmd, quoted, "resourceId") != price.ResourceId || Int(Cmd, quoted, "units") != price.Units
+            if (CommandTable.Int(Cmd, quoted, "revision") != gear.Revision || CommandTable.Int(Cmd, quoted, "level") != gear.Level
+                || CommandTable.Int(Cmd, quoted, "resourceId") != price.ResourceId || CommandTable.Int(Cmd, quoted, "units") != price.Units
                 || quoted.GetProperty("balance").GetInt64() != Balance(price.ResourceId) || Balance(price.ResourceId) < price.Units)
                 throw Unmet(Cmd, "ascend", $"the quote of gear {gear.Id} is no longer current");
             Pay(price.ResourceId, price.Units);
             gear.Level++;
             gear.Revision++;
-            Credit(Int(Cmd, payload, "questId"), 1);
+            Credit(CommandTable.Int(Cmd, payload, "questId"), 1);
             state.Memory.Refresh();
         }
         return CommandTable.Success(id, w =>
@@ -128,8 +128,8 @@ public sealed class AdvancedCommands(GameState state)
         const string Cmd = "glyph_apply";
         var step = CommandTable.Text(Cmd, payload, "step");
         Account(Cmd, payload);
-        var gear = StoredGear(Cmd, Int(Cmd, payload, "gearId"));
-        int material = Int(Cmd, payload, "materialId");
+        var gear = StoredGear(Cmd, CommandTable.Int(Cmd, payload, "gearId"));
+        int material = CommandTable.Int(Cmd, payload, "materialId");
         var glyph = state.Glyphs.GetValueOrDefault(material) ?? throw Unmet(Cmd, step, $"glyph {material} is not sold");
         var bonus = gear.Substats.FirstOrDefault(stat => !stat.Glyph && stat.StatId == glyph.StatId && stat.Absolute == glyph.Absolute);
         var reservation = payload.GetProperty("reservation");
@@ -137,15 +137,15 @@ public sealed class AdvancedCommands(GameState state)
         if (step == "submit")
         {
             var held = reservation.GetProperty("quote");
-            if (bonus is null || glyph.Stock < 1 || Balance(2) < glyph.Price || Int(Cmd, held, "revision") != gear.Revision
-                || Int(Cmd, held, "stock") != glyph.Stock || held.GetProperty("silver").GetInt64() != Balance(2)
-                || Int(Cmd, held, "price") != glyph.Price)
+            if (bonus is null || glyph.Stock < 1 || Balance(2) < glyph.Price || CommandTable.Int(Cmd, held, "revision") != gear.Revision
+                || CommandTable.Int(Cmd, held, "stock") != glyph.Stock || held.GetProperty("silver").GetInt64() != Balance(2)
+                || CommandTable.Int(Cmd, held, "price") != glyph.Price)
                 throw Unmet(Cmd, step, $"the quote of gear {gear.Id} and glyph {material} is no longer current");
             glyph.Stock--;
             Pay(2, glyph.Price);
             bonus.Glyph = true;
             gear.Applied[CommandTable.Text(Cmd, reservation, "attemptId")] = ++gear.Revision;
-            Credit(Int(Cmd, reservation, "questId"), 1);
+            Credit(CommandTable.Int(Cmd, reservation, "questId"), 1);
             state.Memory.Refresh();
             replyState = "submitted";
         }
@@ -172,7 +172,7 @@ public sealed class AdvancedCommands(GameState state)
         var mastery = state.Mastery ?? throw new Refusal("CAPABILITY_DISABLED", ErrorMessages.CapabilityDisabled("mastery", "this account's Masteries"));
         var step = CommandTable.Text(Cmd, payload, "step");
         Account(Cmd, payload);
-        int heroId = Int(Cmd, payload, "heroId"), nodeId = Int(Cmd, payload, "nodeId");
+        int heroId = CommandTable.Int(Cmd, payload, "heroId"), nodeId = CommandTable.Int(Cmd, payload, "nodeId");
         var hero = mastery.Heroes.GetValueOrDefault(heroId) ?? throw Unmet(Cmd, step, $"champion {heroId} is not owned");
         var node = mastery.Nodes.GetValueOrDefault(nodeId) ?? throw Unmet(Cmd, step, $"mastery {nodeId} is not in the catalog");
         var reservation = payload.GetProperty("reservation");
@@ -192,7 +192,7 @@ public sealed class AdvancedCommands(GameState state)
             hero.Opened.Add(nodeId);
             hero.Unlocks[CommandTable.Text(Cmd, reservation, "attemptId")] = nodeId;
             // Scroll quests (kind 2) count the scrolls spent; the others count the unlock.
-            Credit(Int(Cmd, reservation, "questId"), Int(Cmd, reservation, "kind") == 2 ? node.Price.Sum() : 1);
+            Credit(CommandTable.Int(Cmd, reservation, "questId"), CommandTable.Int(Cmd, reservation, "kind") == 2 ? node.Price.Sum() : 1);
             state.Memory.Refresh();
             replyState = "submitted";
         }
@@ -231,7 +231,7 @@ public sealed class AdvancedCommands(GameState state)
         {
             if (Balance(keys) < 1) throw Unmet(Cmd, step, "no key is left");
             Pay(keys, 1);
-            clan.Battles[CommandTable.Text(Cmd, payload, "attemptId")] = Int(Cmd, payload, "stageId");
+            clan.Battles[CommandTable.Text(Cmd, payload, "attemptId")] = CommandTable.Int(Cmd, payload, "stageId");
             state.Memory.Refresh();
         }
         return CommandTable.Success(id, w => Echo(w, payload));
@@ -256,11 +256,6 @@ public sealed class AdvancedCommands(GameState state)
     private long Balance(int resource) => (long)state.Account.Resources.GetValueOrDefault(resource);
 
     private void Pay(int resource, long amount) => state.Account.Resources[resource] = Balance(resource) - amount;
-
-    private static int Int(string cmd, JsonElement payload, string name) =>
-        payload.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var number)
-            ? number
-            : throw new Refusal("PAYLOAD_INVALID", ErrorMessages.PayloadInvalid(cmd, $"member '{name}' is not an integer"));
 
     private static void Echo(Utf8JsonWriter w, JsonElement payload)
     {

@@ -57,11 +57,6 @@ public sealed class ArenaCommands(GameState state)
         if (!holds) throw Unmet(target, detail);
     }
 
-    private static long Number(string cmd, JsonElement payload, string name) =>
-        payload.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number)
-            ? number
-            : throw Invalid(cmd, $"member '{name}' is not an integer");
-
     private static List<int> Numbers(string cmd, JsonElement payload, string name) =>
         payload.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Array
             ? value.EnumerateArray().Select(item => item.TryGetInt32(out var number) ? number : throw Invalid(cmd, $"member '{name}' holds a non-integer")).ToList()
@@ -74,7 +69,7 @@ public sealed class ArenaCommands(GameState state)
 
     private void RequireAccount(string cmd, JsonElement payload)
     {
-        if (Number(cmd, payload, "accountId") != state.Account.Id)
+        if (CommandTable.Long(cmd, payload, "accountId") != state.Account.Id)
             throw Unmet(cmd, "the request names another account than the one signed in");
     }
 
@@ -99,7 +94,7 @@ public sealed class ArenaCommands(GameState state)
     {
         const string cmd = "classic_arena";
         var step = CommandTable.Text(cmd, payload, "step");
-        long opponentId = Number(cmd, payload, "opponentId");
+        long opponentId = CommandTable.Long(cmd, payload, "opponentId");
         var arena = state.ClassicArena ?? throw Disabled("classic-arena", "this account's Classic Arena");
         bool? qualified = null;
         switch (step)
@@ -182,7 +177,7 @@ public sealed class ArenaCommands(GameState state)
     {
         const string cmd = "tag_arena";
         var step = CommandTable.Text(cmd, payload, "step");
-        long opponentId = Number(cmd, payload, "opponentId");
+        long opponentId = CommandTable.Long(cmd, payload, "opponentId");
         var arena = state.TagArena ?? throw Disabled("tag-arena", "this account's Tag Arena");
         List<long>? questOpponents = null;
         switch (step)
@@ -269,7 +264,7 @@ public sealed class ArenaCommands(GameState state)
     {
         RequireAccount(cmd, payload);
         bool tag = cmd == "tag_arena_shop";
-        long opponentId = tag ? Number(cmd, payload, "opponentId") : 0;
+        long opponentId = tag ? CommandTable.Long(cmd, payload, "opponentId") : 0;
         if (tag && opponentId < 1) throw Invalid(cmd, "member 'opponentId' is not a positive id");
         var step = CommandTable.Text(cmd, payload, "step");
         if (step is not ("inspect" or "purchase")) throw Invalid(cmd, $"step '{step}' is not a shop step");
@@ -280,8 +275,8 @@ public sealed class ArenaCommands(GameState state)
         var reset = ResetTicks.ToString(CultureInfo.InvariantCulture);
         if (step == "purchase")
         {
-            Require(Number(cmd, payload, "offerId") == 1 && Number(cmd, payload, "price") == price &&
-                    Number(cmd, payload, "purchased") == purchased && Number(cmd, payload, "gems") == (long)Resource(Gems) &&
+            Require(CommandTable.Long(cmd, payload, "offerId") == 1 && CommandTable.Long(cmd, payload, "price") == price &&
+                    CommandTable.Long(cmd, payload, "purchased") == purchased && CommandTable.Long(cmd, payload, "gems") == (long)Resource(Gems) &&
                     CommandTable.Text(cmd, payload, "resetId") == reset, cmd, "the quote is not the one on offer");
             Require(purchased < ShopPrices.Length, cmd, "every refill of this reset is bought");
             Require(Resource(Gems) >= price, cmd, $"{price} gems are missing");
@@ -313,7 +308,7 @@ public sealed class ArenaCommands(GameState state)
         const string cmd = "arena_inbox";
         RequireAccount(cmd, payload);
         var step = CommandTable.Text(cmd, payload, "step");
-        int itemId = (int)Number(cmd, payload, "itemId");
+        int itemId = (int)CommandTable.Long(cmd, payload, "itemId");
         bool tag = payload.TryGetProperty("tagOpponentId", out _);
         long now = DateTime.UtcNow.Ticks, reset = ResetTicks;
         var items = state.ArenaInbox.Where(item => item.Arena == (tag ? "tag" : "classic") && item.ExpiresTicks > now).ToList();
@@ -323,7 +318,7 @@ public sealed class ArenaCommands(GameState state)
         if (step == "claim")
         {
             var item = items.FirstOrDefault(row => row.Id == itemId);
-            Require(item is not null && item.Tokens == Number(cmd, payload, "expectedTokens") &&
+            Require(item is not null && item.Tokens == CommandTable.Long(cmd, payload, "expectedTokens") &&
                     item.ExpiresTicks == Ticks(cmd, payload, "expectedExpiryTicks"), cmd, $"inbox item {itemId} is not in the inbox as quoted");
             Require(Ticks(cmd, payload, "resetId") == reset, cmd, "the daily reset changed since the inbox was read");
             Tokens();
@@ -363,7 +358,7 @@ public sealed class ArenaCommands(GameState state)
         var step = CommandTable.Text(cmd, payload, "step");
         var matchId = payload.TryGetProperty("matchId", out var match) && match.ValueKind == JsonValueKind.String
             ? match.GetString()! : throw Invalid(cmd, "member 'matchId' is not a string");
-        int revision = (int)Number(cmd, payload, "revision");
+        int revision = (int)CommandTable.Long(cmd, payload, "revision");
         var champions = Numbers(cmd, payload, "championIds");
         var live = state.LiveArena ?? throw Disabled("live-arena", "this account's Live Arena");
         payload.TryGetProperty("inbox", out var inbox);
@@ -417,9 +412,9 @@ public sealed class ArenaCommands(GameState state)
                 break;
             case "claim-inbox-refill":
                 var target = inbox.ValueKind == JsonValueKind.Object ? inbox : throw Invalid(cmd, "member 'inbox' is missing");
-                int itemId = (int)Number(cmd, target, "itemId");
+                int itemId = (int)CommandTable.Long(cmd, target, "itemId");
                 var item = state.ArenaInbox.FirstOrDefault(row => row.Arena == "live" && row.Id == itemId &&
-                    row.Tokens == Number(cmd, target, "tokens") && row.ExpiresTicks == Ticks(cmd, target, "expiresTicks"));
+                    row.Tokens == CommandTable.Long(cmd, target, "tokens") && row.ExpiresTicks == Ticks(cmd, target, "expiresTicks"));
                 Require(item is not null && item.ExpiresTicks > DateTime.UtcNow.Ticks, step, $"inbox item {itemId} is not in the inbox as quoted");
                 Require(live.Tokens == 0, step, "tokens remain");
                 live.Tokens += item!.Tokens;
@@ -450,13 +445,13 @@ public sealed class ArenaCommands(GameState state)
         RequireAccount(cmd, payload);
         var area = CommandTable.Text(cmd, payload, "area");
         var step = CommandTable.Text(cmd, payload, "step");
-        int stageId = payload.TryGetProperty("stageId", out _) ? (int)Number(cmd, payload, "stageId") : 0;
+        int stageId = payload.TryGetProperty("stageId", out _) ? (int)CommandTable.Long(cmd, payload, "stageId") : 0;
         var key = state.Squads.Teams.ContainsKey($"{area}:{stageId}") ? $"{area}:{stageId}" : area;
         var squads = state.Squads;
         if (step == "read-team")
         {
             var presets = payload.TryGetProperty("tagPresetIds", out _) ? Numbers(cmd, payload, "tagPresetIds") : [];
-            if (payload.TryGetProperty("presetId", out _)) presets.Add((int)Number(cmd, payload, "presetId"));
+            if (payload.TryGetProperty("presetId", out _)) presets.Add((int)CommandTable.Long(cmd, payload, "presetId"));
             if (presets.Count > 0)
             {
                 Require(presets.All(squads.Presets.ContainsKey), cmd, $"a preset of {string.Join(",", presets)} is not saved");
@@ -471,7 +466,7 @@ public sealed class ArenaCommands(GameState state)
                 w.WriteEndArray();
             });
         }
-        int heroId = (int)Number(cmd, payload, "heroId");
+        int heroId = (int)CommandTable.Long(cmd, payload, "heroId");
         var artifacts = Numbers(cmd, payload, "artifactIds");
         if (step is not ("inspect" or "submit")) throw Invalid(cmd, $"step '{step}' is not a squad gear step");
         bool member = !squads.Teams.TryGetValue(key, out var heroes) || heroes.Contains(heroId);
@@ -600,7 +595,7 @@ public sealed class ArenaCommands(GameState state)
     {
         const string cmd = "iron_twins_squad";
         RequireAccount(cmd, payload);
-        int presetId = (int)Number(cmd, payload, "presetId");
+        int presetId = (int)CommandTable.Long(cmd, payload, "presetId");
         var heroes = Numbers(cmd, payload, "heroIds");
         var twins = Twins;
         if (presetId != 0)
@@ -624,7 +619,7 @@ public sealed class ArenaCommands(GameState state)
     {
         const string cmd = "iron_twins_gear";
         RequireAccount(cmd, payload);
-        int heroId = (int)Number(cmd, payload, "heroId");
+        int heroId = (int)CommandTable.Long(cmd, payload, "heroId");
         var step = CommandTable.Text(cmd, payload, "step");
         if (step is not ("inspect" or "submit")) throw Invalid(cmd, $"step '{step}' is not a gear step");
         return GearReply(id, heroId, Equip(heroId, Numbers(cmd, payload, "artifactIds"), Twins.HeroIds.Contains(heroId), step == "submit"));
@@ -686,7 +681,7 @@ public sealed class ArenaCommands(GameState state)
     {
         const string cmd = "summon_champions";
         var step = CommandTable.Text(cmd, payload, "step");
-        int questId = (int)Number(cmd, payload, "questId"), progress = (int)Number(cmd, payload, "expectedProgress");
+        int questId = (int)CommandTable.Long(cmd, payload, "questId"), progress = (int)CommandTable.Long(cmd, payload, "expectedProgress");
         bool reserve = payload.TryGetProperty("reserve", out var flag) && flag.ValueKind == JsonValueKind.True;
         var summon = state.Summon ?? new SummonSection();
         Require(questId == 0 || questId == summon.QuestId, cmd, $"quest {questId} is not today's summon quest");

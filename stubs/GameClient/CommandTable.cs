@@ -102,6 +102,18 @@ public sealed class CommandTable
         OptionalText(cmd, payload, name) ?? throw new Refusal("PAYLOAD_INVALID",
             ErrorMessages.PayloadInvalid(cmd, $"member '{name}' is missing"));
 
+    /// <summary>A 64-bit integer member; absent or mistyped is PAYLOAD_INVALID.</summary>
+    public static long Long(string cmd, JsonElement payload, string name) =>
+        payload.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number)
+            ? number
+            : throw new Refusal("PAYLOAD_INVALID", ErrorMessages.PayloadInvalid(cmd, $"member '{name}' is not an integer"));
+
+    /// <summary>As <see cref="Long"/>, a 32-bit integer member.</summary>
+    public static int Int(string cmd, JsonElement payload, string name) =>
+        payload.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var number)
+            ? number
+            : throw new Refusal("PAYLOAD_INVALID", ErrorMessages.PayloadInvalid(cmd, $"member '{name}' is not an integer"));
+
     /// <summary>As <see cref="Text"/>, but an absent or null member gives null.</summary>
     public static string? OptionalText(string cmd, JsonElement payload, string name)
     {

@@ -49,7 +49,7 @@ public sealed class DemonLordCommands(GameState state)
     {
         const string cmd = "demon_lord_chest";
         var (section, difficulty) = Target(cmd, payload);
-        var revision = Long(cmd, payload, "revision");
+        var revision = CommandTable.Long(cmd, payload, "revision");
         if (Screen() != "list") throw Unmet(cmd, "claim", "the difficulty list is not open");
         if (section.Boss(difficulty) is not { HasPrize: true } boss || boss.Chest != revision)
             throw new Refusal("PAYLOAD_INVALID", ErrorMessages.PayloadInvalid(cmd,
@@ -68,9 +68,9 @@ public sealed class DemonLordCommands(GameState state)
     {
         const string cmd = "demon_lord_start";
         var (section, difficulty) = Target(cmd, payload);
-        var stageId = Long(cmd, payload, "stageId");
-        var revision = Long(cmd, payload, "revision");
-        int? rarePreset = payload.TryGetProperty("rarePreset", out var rare) ? (int)Long(cmd, rare, "presetId") : null;
+        var stageId = CommandTable.Long(cmd, payload, "stageId");
+        var revision = CommandTable.Long(cmd, payload, "revision");
+        int? rarePreset = payload.TryGetProperty("rarePreset", out var rare) ? (int)CommandTable.Long(cmd, rare, "presetId") : null;
         if (Screen() != "team" || section.Difficulty != difficulty || section.Boss(difficulty) is not { } boss ||
             boss.StageId != stageId)
             throw Unmet(cmd, "start", $"the team dialog of difficulty {difficulty} stage {stageId} is not open");
@@ -119,19 +119,14 @@ public sealed class DemonLordCommands(GameState state)
     private (DemonLordSection Section, int Difficulty) Target(string cmd, JsonElement payload)
     {
         var section = state.DemonLord ?? throw Unmet(cmd, "demon-lord", "the account shows no Demon Lord");
-        if (Long(cmd, payload, "accountId") != state.Account.Id)
+        if (CommandTable.Long(cmd, payload, "accountId") != state.Account.Id)
             throw new Refusal("PAYLOAD_INVALID", ErrorMessages.PayloadInvalid(cmd, "member 'accountId' names another account"));
-        if (Long(cmd, payload, "keys") != (long)Math.Floor(state.Account.Resources.GetValueOrDefault(DemonLordSection.Keys)))
+        if (CommandTable.Long(cmd, payload, "keys") != (long)Math.Floor(state.Account.Resources.GetValueOrDefault(DemonLordSection.Keys)))
             throw Unmet(cmd, "demon-lord", "the key balance differs from the request");
-        var difficulty = Long(cmd, payload, "difficulty");
+        var difficulty = CommandTable.Long(cmd, payload, "difficulty");
         return difficulty is >= 0 and <= 5 ? (section, (int)difficulty)
             : throw new Refusal("PAYLOAD_INVALID", ErrorMessages.PayloadInvalid(cmd, "member 'difficulty' is outside 0..5"));
     }
-
-    private static long Long(string cmd, JsonElement payload, string name) =>
-        payload.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number)
-            ? number
-            : throw new Refusal("PAYLOAD_INVALID", ErrorMessages.PayloadInvalid(cmd, $"member '{name}' is not an integer"));
 
     private static Refusal Unmet(string cmd, string step, string detail) =>
         new("NAV_PRECONDITION_UNMET", ErrorMessages.NavigationPreconditionUnmet($"{cmd} {step}", detail));

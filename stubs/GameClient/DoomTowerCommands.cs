@@ -30,8 +30,8 @@ public sealed class DoomTowerCommands(GameState state, DoomTowerMemory memory)
     private byte[] Step(long id, JsonElement payload)
     {
         var step = CommandTable.Text(Cmd, payload, "step");
-        int stageId = Integer(payload, "stageId"), difficulty = Integer(payload, "difficulty");
-        int battles = Integer(payload, "battleCount");
+        int stageId = CommandTable.Int(Cmd, payload, "stageId"), difficulty = CommandTable.Int(Cmd, payload, "difficulty");
+        int battles = CommandTable.Int(Cmd, payload, "battleCount");
         if (!DoomTowerBlock.IsStep(step))
             throw new Refusal("PAYLOAD_INVALID", ErrorMessages.PayloadInvalid(Cmd, $"step '{step}' is not a Doom Tower step"));
         var tower = Tower;
@@ -52,11 +52,6 @@ public sealed class DoomTowerCommands(GameState state, DoomTowerMemory memory)
         state.Memory.Refresh();
         return reply;
     }
-
-    private static int Integer(JsonElement payload, string name) =>
-        payload.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var number)
-            ? number
-            : throw new Refusal("PAYLOAD_INVALID", ErrorMessages.PayloadInvalid(Cmd, $"member '{name}' is not an integer"));
 
     private static Refusal Unmet(string step, string detail) =>
         new("NAV_PRECONDITION_UNMET", ErrorMessages.NavigationPreconditionUnmet(step, detail));

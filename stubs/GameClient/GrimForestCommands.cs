@@ -38,11 +38,6 @@ public sealed class GrimForestCommands(GameState state, GrimForestMemory memory)
         set => state.Account.Resources[GrimForestSection.Energy] = value;
     }
 
-    private static long Integer(string cmd, JsonElement payload, string name) =>
-        payload.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number)
-            ? number
-            : throw new Refusal("PAYLOAD_INVALID", ErrorMessages.PayloadInvalid(cmd, $"member '{name}' is not an integer"));
-
     private static Refusal Unmet(string cmd, string detail) =>
         new("NAV_PRECONDITION_UNMET", ErrorMessages.NavigationPreconditionUnmet(cmd, detail));
 
@@ -51,8 +46,8 @@ public sealed class GrimForestCommands(GameState state, GrimForestMemory memory)
     {
         var forest = state.GrimForest ?? throw new Refusal("CAPABILITY_DISABLED",
             ErrorMessages.CapabilityDisabled("grim-forest", "this account's Grim Forest"));
-        if (Integer(cmd, payload, "accountId") != state.Account.Id) throw Unmet(cmd, "the account is not the client's");
-        if (rotation && Integer(cmd, payload, "rotation") != forest.Rotation)
+        if (CommandTable.Long(cmd, payload, "accountId") != state.Account.Id) throw Unmet(cmd, "the account is not the client's");
+        if (rotation && CommandTable.Long(cmd, payload, "rotation") != forest.Rotation)
             throw Unmet(cmd, $"rotation {forest.Rotation} is loaded");
         return forest;
     }
@@ -60,7 +55,7 @@ public sealed class GrimForestCommands(GameState state, GrimForestMemory memory)
     /// <summary>The slot of an idle map of the request's difficulty, with nothing over it.</summary>
     private static GrimForestSlotSection MapSlot(string cmd, GrimForestSection forest, JsonElement payload)
     {
-        int difficulty = (int)Integer(cmd, payload, "difficulty"), id = (int)Integer(cmd, payload, "slot");
+        int difficulty = (int)CommandTable.Long(cmd, payload, "difficulty"), id = (int)CommandTable.Long(cmd, payload, "slot");
         if (forest.Screen != "map" || forest.MapDifficulty != difficulty)
             throw Unmet(cmd, $"the map of difficulty {difficulty} is not open");
         if (forest.Popups.Count > 0 || forest.Team != null || forest.Result != null)
@@ -104,7 +99,7 @@ public sealed class GrimForestCommands(GameState state, GrimForestMemory memory)
         var forest = Forest(cmd, payload);
         var slot = MapSlot(cmd, forest, payload);
         if (GrimForestMemory.DisplayKind(slot) != 8 || slot.Revealed != null) throw Unmet(cmd, $"slot {slot.Id} is no unrevealed footprint");
-        if (Integer(cmd, payload, "energy") != Energy || Energy < 1) throw Unmet(cmd, $"the Distorted Energy balance is {Energy}");
+        if (CommandTable.Long(cmd, payload, "energy") != Energy || Energy < 1) throw Unmet(cmd, $"the Distorted Energy balance is {Energy}");
         Energy -= 1;
         slot.Revealed = slot.Reveals;
         if (GrimForestMemory.DisplayKind(slot) == 8) Pass(forest.Difficulty(forest.MapDifficulty)!, slot);
@@ -116,9 +111,9 @@ public sealed class GrimForestCommands(GameState state, GrimForestMemory memory)
         const string cmd = "foggy_forest_chest";
         var forest = Forest(cmd, payload, rotation: false);
         var popup = forest.Popups.FirstOrDefault() ?? throw Unmet(cmd, "no reward popup is open");
-        if (Integer(cmd, payload, "rewardType") != popup.RewardType || Integer(cmd, payload, "prizes") != popup.Prizes)
+        if (CommandTable.Long(cmd, payload, "rewardType") != popup.RewardType || CommandTable.Long(cmd, payload, "prizes") != popup.Prizes)
             throw Unmet(cmd, $"the open popup is reward {popup.RewardType} with {popup.Prizes} prizes");
-        if (payload.GetProperty("energy").ValueKind != JsonValueKind.Null && Integer(cmd, payload, "energy") != Energy)
+        if (payload.GetProperty("energy").ValueKind != JsonValueKind.Null && CommandTable.Long(cmd, payload, "energy") != Energy)
             throw Unmet(cmd, $"the Distorted Energy balance is {Energy}");
         forest.Popups.RemoveAt(0);
         return Changed(Echo(id, payload, "accountId", "rewardType", "prizes", "energy"));
@@ -127,7 +122,7 @@ public sealed class GrimForestCommands(GameState state, GrimForestMemory memory)
     /// <summary>The open team dialog of the request's difficulty and slot.</summary>
     private static GrimForestTeamSection Dialog(string cmd, GrimForestSection forest, JsonElement payload)
     {
-        int difficulty = (int)Integer(cmd, payload, "difficulty"), slot = (int)Integer(cmd, payload, "slot");
+        int difficulty = (int)CommandTable.Long(cmd, payload, "difficulty"), slot = (int)CommandTable.Long(cmd, payload, "slot");
         return forest.Team is { } team && team.Difficulty == difficulty && team.Slot == slot
             ? team
             : throw Unmet(cmd, $"the team dialog of {difficulty}/{slot} is not open");
@@ -176,7 +171,7 @@ public sealed class GrimForestCommands(GameState state, GrimForestMemory memory)
         const string cmd = "foggy_forest_open_team";
         var forest = Forest(cmd, payload);
         var slot = MapSlot(cmd, forest, payload);
-        if (GrimForestMemory.DisplayKind(slot) != Integer(cmd, payload, "mapElementType"))
+        if (GrimForestMemory.DisplayKind(slot) != CommandTable.Long(cmd, payload, "mapElementType"))
             throw Unmet(cmd, $"slot {slot.Id} shows element {GrimForestMemory.DisplayKind(slot)}");
         forest.Team = new GrimForestTeamSection { Difficulty = forest.MapDifficulty, Slot = slot.Id };
         return Changed(Echo(id, payload, "accountId", "difficulty", "slot", "mapElementType", "rotation"));
@@ -188,8 +183,8 @@ public sealed class GrimForestCommands(GameState state, GrimForestMemory memory)
         var forest = Forest(cmd, payload);
         var slot = MapSlot(cmd, forest, payload);
         var kind = GrimForestMemory.DisplayKind(slot);
-        if (kind != Integer(cmd, payload, "mapElementType")) throw Unmet(cmd, $"slot {slot.Id} shows element {kind}");
-        if (Integer(cmd, payload, "energy") != Energy || Energy < 1) throw Unmet(cmd, $"the Distorted Energy balance is {Energy}");
+        if (kind != CommandTable.Long(cmd, payload, "mapElementType")) throw Unmet(cmd, $"slot {slot.Id} shows element {kind}");
+        if (CommandTable.Long(cmd, payload, "energy") != Energy || Energy < 1) throw Unmet(cmd, $"the Distorted Energy balance is {Energy}");
         Energy -= 1;
         Pass(forest.Difficulty(forest.MapDifficulty)!, slot);
         // A chest (9 small .. 11 big) shows its pick (63 bronze .. 61 gold); an altar its allocation.
@@ -204,7 +199,7 @@ public sealed class GrimForestCommands(GameState state, GrimForestMemory memory)
         const string cmd = "foggy_forest_finish";
         var forest = Forest(cmd, payload);
         var battle = CommandTable.Text(cmd, payload, "battleSetupId");
-        if (forest.Result is not { } result || result.BattleSetupId != battle || result.ResultType != Integer(cmd, payload, "resultType"))
+        if (forest.Result is not { } result || result.BattleSetupId != battle || result.ResultType != CommandTable.Long(cmd, payload, "resultType"))
             throw Unmet(cmd, $"no finish dialog of battle {battle} is open");
         forest.Result = null;
         return Changed(Echo(id, payload, "accountId", "battleSetupId", "resultType", "rotation"));
@@ -242,8 +237,8 @@ public sealed class GrimForestCommands(GameState state, GrimForestMemory memory)
     {
         const string cmd = "grim_forest_vendor";
         var forest = Forest(cmd, payload);
-        int step = (int)Integer(cmd, payload, "step"), item = (int)Integer(cmd, payload, "itemId");
-        if (forest is not { Screen: "map", Vendor: { } vendor } || Integer(cmd, payload, "difficultyId") != forest.MapDifficulty)
+        int step = (int)CommandTable.Long(cmd, payload, "step"), item = (int)CommandTable.Long(cmd, payload, "itemId");
+        if (forest is not { Screen: "map", Vendor: { } vendor } || CommandTable.Long(cmd, payload, "difficultyId") != forest.MapDifficulty)
             throw Unmet(cmd, "no Grim Forest vendor is on this map");
         if (forest.Popups.Count > 0 || forest.Team != null || forest.Result != null)
             throw Unmet(cmd, "a popup or dialog covers the map");
@@ -251,8 +246,8 @@ public sealed class GrimForestCommands(GameState state, GrimForestMemory memory)
             throw Unmet(cmd, vendor.Open ? "the Vendor is already open or shows a confirmation" : "the Vendor is not open");
         if (step is 1 or 2)
         {
-            var offer = vendor.Offers.FirstOrDefault(o => o.ItemId == item && o.Currency == Integer(cmd, payload, "currencyId")
-                && o.Price == Integer(cmd, payload, "amount") && o.Count == Integer(cmd, payload, "purchaseCount"))
+            var offer = vendor.Offers.FirstOrDefault(o => o.ItemId == item && o.Currency == CommandTable.Long(cmd, payload, "currencyId")
+                && o.Price == CommandTable.Long(cmd, payload, "amount") && o.Count == CommandTable.Long(cmd, payload, "purchaseCount"))
                 ?? throw Unmet(cmd, $"no offer {item} at that price and count is listed");
             if (step == 2)
             {
@@ -283,12 +278,12 @@ public sealed class GrimForestCommands(GameState state, GrimForestMemory memory)
     private byte[] AreaQuest(long id, JsonElement payload)
     {
         const string cmd = "area_quest";
-        if (Integer(cmd, payload, "accountId") != state.Account.Id) throw Unmet(cmd, "the account is not the client's");
+        if (CommandTable.Long(cmd, payload, "accountId") != state.Account.Id) throw Unmet(cmd, "the account is not the client's");
         string kind = CommandTable.Text(cmd, payload, "kind"), step = CommandTable.Text(cmd, payload, "step");
-        int difficulty = (int)Integer(cmd, payload, "difficulty"), target = (int)Integer(cmd, payload, "targetId");
+        int difficulty = (int)CommandTable.Long(cmd, payload, "difficulty"), target = (int)CommandTable.Long(cmd, payload, "targetId");
         if (step is not ("claim" or "inspect"))
             throw new Refusal("PAYLOAD_INVALID", ErrorMessages.PayloadInvalid(cmd, $"step '{step}' is neither claim nor inspect"));
-        if (kind == "forest" && state.GrimForest is { } forest && Integer(cmd, payload, "rotation") != forest.Rotation)
+        if (kind == "forest" && state.GrimForest is { } forest && CommandTable.Long(cmd, payload, "rotation") != forest.Rotation)
             throw Unmet(cmd, $"rotation {forest.Rotation} is loaded");
         var row = kind == "forest" ? state.Quests.FirstOrDefault(q => q.Id == target && q.CategoryId == 27) : null;
         var reward = kind == "forest" ? null : state.AreaQuests.FirstOrDefault(q => q.Kind == kind && q.Difficulty == difficulty && q.TargetId == target);

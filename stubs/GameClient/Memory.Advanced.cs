@@ -17,7 +17,7 @@ public sealed class AdvancedMemory(GameState state, StandInMemory memory)
     {
         if (state.Forge is { } forge)
         {
-            var staticData = Field(SharedStatics() + 8, "StaticData", "SharedModel.Meta.Core", 0x100);
+            var staticData = memory.Field(memory.SharedStatics() + 8, "StaticData", "SharedModel.Meta.Core", 0x100);
             var data = Object("StaticForgeData", 0x20);
             Layout.Write(data + 0x10, memory.Dictionary(forge.Recipes.Select(recipe =>
             {
@@ -66,28 +66,6 @@ public sealed class AdvancedMemory(GameState state, StandInMemory memory)
     }
 
     private static nint Read(nint address) => address < 0x10000 ? 0 : Marshal.ReadIntPtr(address);
-
-    /// <summary>SharedModelManager's statics block, through the class the module's slots hold.</summary>
-    private nint SharedStatics()
-    {
-        var klass = Marshal.ReadIntPtr(memory.Module.Base + (nint)ModuleImage.SharedModelManagerSlot);
-        if (klass == 0)
-        {
-            klass = memory.Class("SharedModelManager", "SharedModel", 0, 0x20);
-            memory.Module.SetSlot(ModuleImage.Raid1200SharedModelManagerSlot, klass);
-            memory.Module.SetSlot(ModuleImage.SharedModelManagerSlot, klass);
-        }
-        if (Layout.StaticsOf(klass) == 0) Layout.Write(klass + NativeLayout.ClassStatics, Layout.Alloc(0x20));
-        return Layout.StaticsOf(klass);
-    }
-
-    /// <summary>The object a field holds, laid there (of the named class) when it holds none.</summary>
-    private nint Field(nint field, string name, string namespc, int size)
-    {
-        var value = Marshal.ReadIntPtr(field);
-        if (value == 0) Layout.Write(field, value = memory.Object(memory.Class(name, namespc), size));
-        return value;
-    }
 
     private nint Object(string name, int size) => memory.Object(memory.Class(name, "SharedModel.Meta.Forge"), size);
 }

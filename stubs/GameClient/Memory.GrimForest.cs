@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace ZentaTia.Stubs.GameClient;
 
 /// <summary>
@@ -22,13 +20,13 @@ public sealed class GrimForestMemory(GameState state, StandInMemory memory)
     public void Write()
     {
         if (state.GrimForest is not { } forest) return;
-        var statics = SharedStatics();
-        var staticData = Field(statics + 8, "StaticData", "SharedModel.Meta.Core", 0x100);
-        var staticStage = Field(staticData + 72, "StaticStageData", "SharedModel.Meta.Stages", 0x100);
-        var settings = Field(staticStage + 48, "StageSettings", "SharedModel.Meta.Stages", 0x100);
-        var dynamicStage = Field(Field(statics + 16, "DynamicData", "SharedModel.Meta.Core", 0x40) + 16,
+        var statics = memory.SharedStatics();
+        var staticData = memory.Field(statics + 8, "StaticData", "SharedModel.Meta.Core", 0x100);
+        var staticStage = memory.Field(staticData + 72, "StaticStageData", "SharedModel.Meta.Stages", 0x100);
+        var settings = memory.Field(staticStage + 48, "StageSettings", "SharedModel.Meta.Stages", 0x100);
+        var dynamicStage = memory.Field(memory.Field(statics + 16, "DynamicData", "SharedModel.Meta.Core", 0x40) + 16,
             "DynamicStageData", "SharedModel.Meta.Stages", 0x100);
-        var userStage = Field(Field(memory.UserWrapper + 64, "StageWrapper", "Client.Model", 0x40) + 48,
+        var userStage = memory.Field(memory.Field(memory.UserWrapper + 64, "StageWrapper", "Client.Model", 0x40) + 48,
             "UpdatableUserStageData", "SharedModel.Meta.Stages", 0x100);
 
         var foggySettings = Object("FoggyForestSettings", 0x28);
@@ -66,29 +64,6 @@ public sealed class GrimForestMemory(GameState state, StandInMemory memory)
         Layout.Write(userStage + 152, user);
         Layout.Write(memory.UserWrapper + 656, wrapper);
         OpenViews(forest);
-    }
-
-    /// <summary>SharedModelManager's statics block, through the class the module's slots hold
-    /// (both the Raid 1.200 slot the forest reader reads and this build's).</summary>
-    private nint SharedStatics()
-    {
-        var klass = Marshal.ReadIntPtr(memory.Module.Base + (nint)ModuleImage.Raid1200SharedModelManagerSlot);
-        if (klass == 0)
-        {
-            klass = memory.Class("SharedModelManager", "SharedModel", 0, 0x20);
-            memory.Module.SetSlot(ModuleImage.Raid1200SharedModelManagerSlot, klass);
-            memory.Module.SetSlot(ModuleImage.SharedModelManagerSlot, klass);
-        }
-        if (Layout.StaticsOf(klass) == 0) Layout.Write(klass + NativeLayout.ClassStatics, Layout.Alloc(0x20));
-        return Layout.StaticsOf(klass);
-    }
-
-    /// <summary>The object a field holds, laid there (of the named class) when it holds none.</summary>
-    private nint Field(nint field, string name, string namespc, int size)
-    {
-        var value = Marshal.ReadIntPtr(field);
-        if (value == 0) Layout.Write(field, value = memory.Object(memory.Class(name, namespc), size));
-        return value;
     }
 
     private nint Object(string name, int size) => memory.Object(memory.Class(name, "SharedModel.Meta.Stages.FoggyForest"), size);

@@ -22,6 +22,8 @@ namespace ZentaTia.Stubs.GameClient;
 ///   Array(items, className?) / List(items)   an array (length +0x18, items from +0x20) / a
 ///                              List`1 (items +0x10, count +0x18); Dictionary(rows) a Dictionary`2.
 ///   ViewContext(contextClass)  the payload object of the views whose context is that class.
+///   SharedStatics() / Field(field, name, ns, size)   SharedModelManager's statics; the object a
+///                              field holds, laid there when it holds none (the shared trunk).
 ///   App, UserWrapper, User, SocialData, AccountWrapper, UserAccount   the account's objects,
 ///                              laid once at fixed addresses; a family hangs its wrapper off
 ///                              UserWrapper at its manifest offset.
@@ -175,5 +177,28 @@ public sealed partial class StandInMemory
         Layout.Write(dictionary + 0x18, entries);
         Layout.Write(dictionary + 0x20, rows.Count);
         return dictionary;
+    }
+
+    /// <summary>SharedModelManager's statics block, through the class the module's slots hold
+    /// (both the Raid 1.200 slot the forest reader reads and this build's).</summary>
+    public nint SharedStatics()
+    {
+        var klass = Marshal.ReadIntPtr(Module.Base + (nint)ModuleImage.Raid1200SharedModelManagerSlot);
+        if (klass == 0)
+        {
+            klass = Class("SharedModelManager", "SharedModel", 0, 0x20);
+            Module.SetSlot(ModuleImage.Raid1200SharedModelManagerSlot, klass);
+            Module.SetSlot(ModuleImage.SharedModelManagerSlot, klass);
+        }
+        if (Layout.StaticsOf(klass) == 0) Layout.Write(klass + NativeLayout.ClassStatics, Layout.Alloc(0x20));
+        return Layout.StaticsOf(klass);
+    }
+
+    /// <summary>The object a field holds, laid there (of the named class) when it holds none.</summary>
+    public nint Field(nint field, string name, string namespc, int size)
+    {
+        var value = Marshal.ReadIntPtr(field);
+        if (value == 0) Layout.Write(field, value = Object(Class(name, namespc), size));
+        return value;
     }
 }

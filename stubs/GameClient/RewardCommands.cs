@@ -48,13 +48,8 @@ public sealed class RewardCommands(GameState state)
     private static Refusal Unmet(string step, string detail) =>
         new("NAV_PRECONDITION_UNMET", ErrorMessages.NavigationPreconditionUnmet(step, detail));
 
-    private static long Long(string cmd, JsonElement payload, string name) =>
-        payload.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number)
-            ? number
-            : throw Invalid(cmd, $"member '{name}' is not an integer");
-
     private static int Int(string cmd, JsonElement payload, string name) =>
-        Long(cmd, payload, name) is var number and >= int.MinValue and <= int.MaxValue
+        CommandTable.Long(cmd, payload, name) is var number and >= int.MinValue and <= int.MaxValue
             ? (int)number
             : throw Invalid(cmd, $"member '{name}' is not a 32-bit integer");
 
@@ -74,7 +69,7 @@ public sealed class RewardCommands(GameState state)
     /// <summary>The request's account, which must be the client's own.</summary>
     private long Account(string cmd, JsonElement payload)
     {
-        var account = Long(cmd, payload, "accountId");
+        var account = CommandTable.Long(cmd, payload, "accountId");
         return account == state.Account.Id ? account : throw Invalid(cmd, $"account {account} is not the client's account");
     }
 
@@ -485,7 +480,7 @@ public sealed class RewardCommands(GameState state)
         if (payload.TryGetProperty("accessory", out var approval) && approval.ValueKind == JsonValueKind.Object)
         {
             Account(cmd, approval);
-            maxSilver = Long(cmd, approval, "maxSilver");
+            maxSilver = CommandTable.Long(cmd, approval, "maxSilver");
         }
         var section = state.Artifacts ?? new ArtifactSection();
         var quest = section.Quests.FirstOrDefault(q => q.Accessory == maxSilver.HasValue && (questId == 0 || q.Id == questId));

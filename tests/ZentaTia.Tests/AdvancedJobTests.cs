@@ -47,13 +47,8 @@ public sealed class AdvancedJobTests
     private static (int Exit, string Out, string Err) Job(StandIn standIn, string flag, params string[] rest) =>
         standIn.Run(null, [flag, standIn.Pid.ToString(), Account.ToString(), .. rest]);
 
-    private static (int Exit, string Out, string Err) Desktop(StandIn standIn, string action, string members, int version = 1)
-    {
-        var started = DateTime.FromFileTimeUtc(ProcessGate.CreationFileTime(standIn.Pid)!.Value).ToString("O");
-        return standIn.Run($$"""
-            {"version":{{version}},"pid":{{standIn.Pid}},"startedUtc":"{{started}}","accountId":{{Account}},"action":"{{action}}"{{members}}}
-            """, "--desktop-action");
-    }
+    private static (int Exit, string Out, string Err) Desktop(StandIn standIn, string action, string members, int version = 1) =>
+        standIn.Desktop(Account.ToString(), action, members, version);
 
     private static void Prints((int Exit, string Out, string Err) run, int exit, params string[] parts)
     {

@@ -46,12 +46,8 @@ public sealed class ArenaJobTests
         """;
 
     /// <summary>Runs one desktop action request against the stand-in's process session.</summary>
-    private static (int Exit, string Out, string Err) Desktop(StandIn standIn, string action, string members = "", int version = 1)
-    {
-        var started = DateTime.FromFileTimeUtc(ProcessGate.CreationFileTime(standIn.Pid)!.Value);
-        return standIn.Run($$"""{ "version": {{version}}, "pid": {{standIn.Pid}}, "startedUtc": "{{started:O}}", "accountId": {{Account}}, "action": "{{action}}"{{members}} }""",
-            "--desktop-action");
-    }
+    private static (int Exit, string Out, string Err) Desktop(StandIn standIn, string action, string members = "", int version = 1) =>
+        standIn.Desktop(Account, action, members, version);
 
     private static string History(StandIn standIn, string name)
     {

@@ -50,9 +50,7 @@ public sealed class DoomTowerJobTests
             : standIn.Run(null, job, standIn.Pid.ToString(), Account.ToString());
 
     private static (int Exit, string Out, string Err) Desktop(StandIn standIn, string action) =>
-        standIn.Run($$"""
-            {"version":1,"pid":{{standIn.Pid}},"startedUtc":"{{DateTime.FromFileTimeUtc(ProcessGate.CreationFileTime(standIn.Pid)!.Value):O}}","accountId":{{Account}},"action":"{{action}}","botSession":"test-session"}
-            """, "--desktop-action");
+        standIn.Desktop(Account.ToString(), action, ",\"botSession\":\"test-session\"");
 
     /// <summary>The entries of one of the account's ledgers ("doom-tower-blocks", "doom-tower-silver", "doom-tower-rooms").</summary>
     private static JsonElement Ledger(StandIn standIn, string name, string member = "entries") =>

@@ -1,6 +1,4 @@
-using System.Diagnostics;
 using Xunit;
-using ZentaTia.Engine.Cli;
 
 namespace ZentaTia.Tests;
 
@@ -12,22 +10,6 @@ public sealed class GrimForestCliTests
 {
     /// <summary>A pid no process holds on a test machine.</summary>
     private const string AbsentPid = "2147483000";
-
-    private static (int Exit, string Out, string Err) RunProgram(params string[] args)
-    {
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        {
-            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-        };
-        start.ArgumentList.Add(typeof(DesktopActionCli).Assembly.Location);
-        foreach (string arg in args) start.ArgumentList.Add(arg);
-        using var process = Process.Start(start)!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEndAsync();
-        process.StandardInput.Close();
-        Assert.True(process.WaitForExit(60_000), "the program did not exit");
-        return (process.ExitCode, output.Result, error.Result);
-    }
 
     private static string PolicyDirectory(bool enabled)
     {
@@ -47,7 +29,7 @@ public sealed class GrimForestCliTests
     [InlineData(AbsentPid, "7", "policies", "--force")]
     public void DailyRefusesABadLineWithUsage(params string[] rest)
     {
-        var (exit, output, _) = RunProgram(["--grim-forest-daily", .. rest]);
+        var (exit, output, _) = StandIn.RunProgram(null, ["--grim-forest-daily", .. rest]);
         Assert.Equal(2, exit);
         Assert.Contains("--grim-forest-daily <pid> <accountId> <policy-directory>", output);
     }
@@ -59,11 +41,11 @@ public sealed class GrimForestCliTests
         string disabled = PolicyDirectory(enabled: false);
         try
         {
-            var (exit, output, error) = RunProgram("--grim-forest-daily", AbsentPid, "7", empty);
+            var (exit, output, error) = StandIn.RunProgram(null, "--grim-forest-daily", AbsentPid, "7", empty);
             Assert.True(exit == 3, output + error);
             Assert.Contains("grim-forest: status=refused action=none code=GRIM_FOREST_POLICY_MISSING account=7 ", output);
 
-            (exit, output, error) = RunProgram("--grim-forest-daily", AbsentPid, "7", disabled);
+            (exit, output, error) = StandIn.RunProgram(null, "--grim-forest-daily", AbsentPid, "7", disabled);
             Assert.True(exit == 3, output + error);
             Assert.Contains("grim-forest: status=refused action=none code=GRIM_FOREST_DISABLED account=7 ", output);
             // Nothing was observed, so no ledger was opened.
@@ -81,7 +63,7 @@ public sealed class GrimForestCliTests
         string directory = PolicyDirectory(enabled: true);
         try
         {
-            var (exit, output, error) = RunProgram("--grim-forest-daily", AbsentPid, "7", directory);
+            var (exit, output, error) = StandIn.RunProgram(null, "--grim-forest-daily", AbsentPid, "7", directory);
             // The observation seam reports the unreadable client as a refusal; nothing is sent.
             Assert.True(exit == 3, output + error);
             Assert.Contains("grim-forest: status=refused action=none code=GRIM_FOREST_", output);

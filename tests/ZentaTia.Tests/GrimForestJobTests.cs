@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net.Sockets;
 using System.Text.Json;
 using Xunit;
 using ZentaTia.Engine;
@@ -213,7 +212,7 @@ public sealed class GrimForestJobTests
         (exit, output, _) = Job(standIn, "--grim-forest-status", " ");
         Assert.Equal(2, exit);
 
-        var port = FreePort();
+        var port = StandIn.FreePort();
         var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "ZentaTia.Engine.Cli.exe" : "ZentaTia.Engine.Cli"))
         {
             RedirectStandardOutput = true,
@@ -235,15 +234,6 @@ public sealed class GrimForestJobTests
             observer.Kill();
             observer.WaitForExit();
         }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     [Fact]

@@ -1,8 +1,6 @@
-using System.Diagnostics;
 using System.Text.Json;
 using Xunit;
 using ZentaTia.Engine;
-using ZentaTia.Engine.Cli;
 using ZentaTia.GameRead;
 
 namespace ZentaTia.Tests;
@@ -10,27 +8,10 @@ namespace ZentaTia.Tests;
 /// <summary>The offline jobs, run through the built program as a user runs it.</summary>
 public sealed class ProgramOfflineTests
 {
-    private static (int Exit, string Out, string Err) RunProgram(string stdin, params string[] args)
-    {
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        {
-            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-        };
-        start.ArgumentList.Add(typeof(DesktopActionCli).Assembly.Location);
-        foreach (string arg in args) start.ArgumentList.Add(arg);
-        using var process = Process.Start(start)!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEndAsync();
-        process.StandardInput.Write(stdin);
-        process.StandardInput.Close();
-        Assert.True(process.WaitForExit(60_000), "the program did not exit");
-        return (process.ExitCode, output.Result, error.Result);
-    }
-
     [Fact]
     public void NoArgumentsPrintsUsageAndExits2()
     {
-        var (exit, output, _) = RunProgram("");
+        var (exit, output, _) = StandIn.RunProgram("");
         Assert.Equal(2, exit);
         Assert.Contains("--nav-preview", output);
     }
@@ -56,7 +37,7 @@ public sealed class ProgramOfflineTests
         string destination = NavigationRouteTable.Declared().Destinations[0].Name;
         try
         {
-            var (exit, output, error) = RunProgram("", "--nav-preview", path, destination);
+            var (exit, output, error) = StandIn.RunProgram("", "--nav-preview", path, destination);
             Assert.True(exit == 0, error);
             using var report = JsonDocument.Parse(output);
             Assert.Equal("nav-preview", report.RootElement.GetProperty("mode").GetString());
@@ -74,7 +55,7 @@ public sealed class ProgramOfflineTests
     [Fact]
     public void DesktopActionRefusesAMalformedRequest()
     {
-        var (exit, _, error) = RunProgram("{\"version\":1,\"pid\":1", "--desktop-action");
+        var (exit, _, error) = StandIn.RunProgram("{\"version\":1,\"pid\":1", "--desktop-action");
         Assert.Equal(2, exit);
         Assert.StartsWith("ACTION_REQUEST_INVALID:", error);
     }

@@ -22,13 +22,8 @@ public sealed class RewardJobTests
         standIn.Run(null, [flag, standIn.Pid.ToString(), Account.ToString(), .. rest]);
 
     /// <summary>Runs one --desktop-action request for the stand-in's process and account.</summary>
-    private static (int Exit, string Out, string Err) Desktop(StandIn standIn, string action, string members = "", int version = 1)
-    {
-        var started = DateTime.FromFileTimeUtc(ProcessGate.CreationFileTime(standIn.Pid)!.Value).ToString("O");
-        return standIn.Run($$"""
-            {"version":{{version}},"pid":{{standIn.Pid}},"startedUtc":"{{started}}","accountId":{{Account}},"action":"{{action}}"{{members}}}
-            """, "--desktop-action");
-    }
+    private static (int Exit, string Out, string Err) Desktop(StandIn standIn, string action, string members = "", int version = 1) =>
+        standIn.Desktop(Account.ToString(), action, members, version);
 
     private static void Ok((int Exit, string Out, string Err) run, params string[] lines)
     {

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Xunit;
 using ZentaTia.Engine;
@@ -67,18 +65,11 @@ public sealed class SnapshotReadTests
         return ((int)response.StatusCode, JsonDocument.Parse(response.Content.ReadAsStream()).RootElement.Clone());
     }
 
-    private static int FreePort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return ((IPEndPoint)probe.LocalEndpoint).Port;
-    }
-
     [Fact]
     public void ServeListsAttachesAndDetachesTheStandIn()
     {
         using var standIn = StandIn.Start(State);
-        int port = FreePort();
+        int port = StandIn.FreePort();
         using var host = new Host(standIn, "--serve", port.ToString(), "--process-names", " raid.EXE ");
         Assert.StartsWith($"serve: listening on http://127.0.0.1:{port}/", host.FirstLine);
         string clients = $"http://127.0.0.1:{port}/api/clients";

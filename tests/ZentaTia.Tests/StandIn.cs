@@ -1,7 +1,10 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using Xunit;
 using ZentaTia.Engine;
+using ZentaTia.Engine.Cli;
 
 namespace ZentaTia.Tests;
 
@@ -20,8 +23,6 @@ public sealed class StandIn : IDisposable
 
     /// <summary>The temp folder: state.json, the channel objects, and the program's working folder.</summary>
     public string Folder { get; }
-
-    public string StatePath => Path.Combine(Folder, "state.json");
 
     /// <summary>Environment settings <see cref="Run"/> gives the program (null removes one).</summary>
     public Dictionary<string, string?> ProgramEnvironment { get; } = [];
@@ -81,6 +82,43 @@ public sealed class StandIn : IDisposable
             Assert.Fail($"the program did not exit: {string.Join(' ', args)}");
         }
         return (program.ExitCode, output.Result, error.Result);
+    }
+
+    /// <summary>Runs one --desktop-action request for this process and its start time: the account,
+    /// the action and <paramref name="members"/> (each with its leading comma).</summary>
+    public (int Exit, string Out, string Err) Desktop(string account, string action, string members = "", int version = 1)
+    {
+        var started = DateTime.FromFileTimeUtc(ProcessGate.CreationFileTime(Pid)!.Value).ToString("O");
+        return Run($$"""
+            {"version":{{version}},"pid":{{Pid}},"startedUtc":"{{started}}","accountId":{{account}},"action":"{{action}}"{{members}}}
+            """, "--desktop-action");
+    }
+
+    /// <summary>Runs the program with <paramref name="args"/> and no game client, with
+    /// <paramref name="input"/> on its stdin; returns its exit code and what it printed.</summary>
+    public static (int Exit, string Out, string Err) RunProgram(string? input, params string[] args)
+    {
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        start.ArgumentList.Add(typeof(DesktopActionCli).Assembly.Location);
+        foreach (string arg in args) start.ArgumentList.Add(arg);
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
+        process.StandardInput.Write(input ?? "");
+        process.StandardInput.Close();
+        Assert.True(process.WaitForExit(60_000), "the program did not exit");
+        return (process.ExitCode, output.Result, error.Result);
+    }
+
+    /// <summary>A loopback port no listener holds now.</summary>
+    public static int FreePort()
+    {
+        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        return ((IPEndPoint)probe.LocalEndpoint).Port;
     }
 
     public void Dispose()

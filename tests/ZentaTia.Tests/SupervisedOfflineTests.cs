@@ -1,28 +1,11 @@
-using System.Diagnostics;
 using Xunit;
 using ZentaTia.Engine;
-using ZentaTia.Engine.Cli;
 
 namespace ZentaTia.Tests;
 
 /// <summary>The plan-file dry runs (--supervise, --quest-claim), run through the built program: no pid, no channel.</summary>
 public sealed class SupervisedOfflineTests
 {
-    private static (int Exit, string Out, string Err) RunProgram(params string[] args)
-    {
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        {
-            RedirectStandardOutput = true, RedirectStandardError = true,
-        };
-        start.ArgumentList.Add(typeof(SupervisedRun).Assembly.Location);
-        foreach (string arg in args) start.ArgumentList.Add(arg);
-        using var process = Process.Start(start)!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEndAsync();
-        Assert.True(process.WaitForExit(60_000), "the program did not exit");
-        return (process.ExitCode, output.Result, error.Result);
-    }
-
     private static string Plan(string json)
     {
         string path = Path.Combine(Path.GetTempPath(), $"zentatia-plan-{Guid.NewGuid():N}.json");
@@ -33,7 +16,7 @@ public sealed class SupervisedOfflineTests
     [Fact]
     public void SuperviseDryRunPrintsEveryDeclaredActionsVerdict()
     {
-        var (exit, output, error) = RunProgram("--supervise", Plan("""{"run":"offline","approved":["travel-home","dismiss daily-offer"]}"""));
+        var (exit, output, error) = StandIn.RunProgram(null, "--supervise", Plan("""{"run":"offline","approved":["travel-home","dismiss daily-offer"]}"""));
         Assert.True(exit == 0, error);
         Assert.Equal(SupervisedActions.Declared().Count, output.Split('\n').Count(line => line.StartsWith("action '")));
         Assert.Contains("action 'travel-home': APPROVED", output);
@@ -44,7 +27,7 @@ public sealed class SupervisedOfflineTests
     [Fact]
     public void SuperviseRefusesAMissingPlanBeforeAnyVerdict()
     {
-        var (exit, output, error) = RunProgram("--supervise", Path.Combine(Path.GetTempPath(), $"zentatia-none-{Guid.NewGuid():N}.json"));
+        var (exit, output, error) = StandIn.RunProgram(null, "--supervise", Path.Combine(Path.GetTempPath(), $"zentatia-none-{Guid.NewGuid():N}.json"));
         Assert.Equal(2, exit);
         Assert.StartsWith("PAYLOAD_INVALID: ", error);
         Assert.DoesNotContain("action '", output);
@@ -53,7 +36,7 @@ public sealed class SupervisedOfflineTests
     [Fact]
     public void QuestClaimDryRunPrintsTheAdmittedEntryVerdict()
     {
-        var (exit, output, error) = RunProgram("--quest-claim",
+        var (exit, output, error) = StandIn.RunProgram(null, "--quest-claim",
             Plan("""{"accountId":77,"questId":12,"prototypeId":3001,"processId":4321,"processStartedUtc":"2026-01-02T03:04:05Z"}"""));
         Assert.True(exit == 0, error);
         Assert.Contains("plan: account 77, quest 12 (prototype 3001), process 4321", output);
@@ -67,7 +50,7 @@ public sealed class SupervisedOfflineTests
     [Fact]
     public void QuestClaimRefusesAMalformedPlan()
     {
-        var (exit, output, error) = RunProgram("--quest-claim", Plan("""{"accountId":77,"questId":12}"""));
+        var (exit, output, error) = StandIn.RunProgram(null, "--quest-claim", Plan("""{"accountId":77,"questId":12}"""));
         Assert.Equal(2, exit);
         Assert.StartsWith("PAYLOAD_INVALID: ", error);
         Assert.Contains("member 'prototypeId' is missing", error);
