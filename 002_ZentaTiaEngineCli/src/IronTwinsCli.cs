@@ -37,24 +37,8 @@ public static class IronTwinsCli
         IronTwinsKeyLedger.Entry? reservation = null;
         try
         {
-            ClientSnapshotSource source = ActionSources.For(pid);
-            ClientObservation Serve()
-            {
-                SnapshotRouter.SnapshotOutcome outcome = source.Serve();
-                return (outcome.Gone ? null : outcome.Snapshot)?.State
-                    ?? throw new IOException("The client is unavailable.");
-            }
-            // The first read pins the process start; a restarted client fails every later check.
-            DateTime started = SnapshotPoll.Read(Serve, Console.WriteLine).StartedUtc
-                ?? throw new IOException("The process creation time is unavailable.");
-            ClientObservation Read()
-            {
-                ClientObservation observed = SnapshotPoll.Read(Serve, Console.WriteLine);
-                if (observed.Status != "candidate-state-validated" || observed.StartedUtc != started ||
-                    observed.Account?.AccountId != accountId || observed.GameAssemblySha256 != ActionBuild.PinnedDigest)
-                    throw new IOException("Iron Twins account, process or build identity is unavailable or changed.");
-                return observed;
-            }
+            Func<ClientObservation> pinned = ActionSources.PinnedReader(pid, accountId, "Iron Twins");
+            ClientObservation Read() => pinned();
             void Validate() => Read();
             ClientObservation initial = Read();
             using EngineChannel channel = EngineChannel.Open(pid);

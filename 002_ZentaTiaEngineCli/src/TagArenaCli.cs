@@ -17,24 +17,8 @@ public static class TagArenaCli
                 ?? throw new IOException("The Tag Arena history directory must be supplied by the desktop owner (IXLERIX_TAG_ARENA_HISTORY); no series runs without it.");
             policy.Validate();
             var history = new TagArenaHistory(historyRoot, accountId);
-            ClientSnapshotSource source = ActionSources.For(pid);
-            ClientObservation Serve()
-            {
-                SnapshotRouter.SnapshotOutcome outcome = source.Serve();
-                return (outcome.Gone ? null : outcome.Snapshot)?.State
-                    ?? throw new IOException("The client is unavailable.");
-            }
-            // The first read pins the process start; a restarted client fails every later check.
-            DateTime started = SnapshotPoll.Read(Serve, Console.WriteLine).StartedUtc
-                ?? throw new IOException("The process creation time is unavailable.");
-            ClientObservation Read()
-            {
-                ClientObservation observed = SnapshotPoll.Read(Serve, Console.WriteLine);
-                if (observed.Status != "candidate-state-validated" || observed.StartedUtc != started ||
-                    observed.Account?.AccountId != accountId || observed.GameAssemblySha256 != ActionBuild.PinnedDigest)
-                    throw new IOException("Tag Arena account, process or build identity is unavailable or changed.");
-                return observed;
-            }
+            Func<ClientObservation> pinned = ActionSources.PinnedReader(pid, accountId, "Tag Arena");
+            ClientObservation Read() => pinned();
             void Validate() => Read();
             Validate();
             using EngineChannel channel = EngineChannel.Open(pid);
