@@ -628,7 +628,8 @@ public sealed class ArenaCommands(GameState state)
     // ---- Multi-Battle rewards ----
 
     /// <summary>
-    /// The one Multi-Battle background slot, whichever area filled it: the Iron Twins run or the Doom
+    /// The one Multi-Battle background slot, whichever area filled it: the Iron Twins run, the Campaign's
+    /// background run (its battle id's GUID, its stage, as the Campaign screen stands) or the Doom
     /// Tower's background run (its first stage names it). open-rewards opens a finished run's report,
     /// collect-rewards picks its rewards up. The client is at the Bastion when no area shows a screen.
     /// </summary>
@@ -639,6 +640,8 @@ public sealed class ArenaCommands(GameState state)
         if (!MultibattleRewards.IsStep(step)) throw Invalid(cmd, $"step '{step}' is not a Multi-Battle step");
         var twins = state.IronTwins;
         var tower = state.DoomTower?.Background is { RunId: not null } background ? background : null;
+        var campaign = state.Campaign is { BattleId: not "" } ran ? ran : null;
+        string? campaignRun = campaign is null ? null : new Guid(Convert.FromHexString(campaign.BattleId)).ToString("D");
         (string State, string? RunId, int? StageId) Shown()
         {
             if (twins?.Run is { State: not "collected" } || twins?.Run is { } && twins.Screen == "rewards")
@@ -646,6 +649,10 @@ public sealed class ArenaCommands(GameState state)
                 var (shown, run) = IronTwinsShown(twins);
                 return (shown, run!.RunId, run.StageId);
             }
+            bool campaignOpened = state.MultibattleOpened.Contains(campaignRun ?? "");
+            if (campaign?.Screen is "background-complete" or "rewards-pending" || campaign?.Screen == "collected" && campaignOpened)
+                return (campaign!.Screen == "collected" ? "rewards-collected" : campaignOpened ? "rewards-ready" : campaign.Screen,
+                    campaignRun, campaign.StageId);
             if (tower is null) return ("idle", null, null);
             bool opened = state.MultibattleOpened.Contains(tower.RunId!);
             return (tower.StateId == 1 ? "background-running"
@@ -656,14 +663,16 @@ public sealed class ArenaCommands(GameState state)
         var before = Shown();
         if (step == "open-rewards")
         {
-            Require(before.State == "background-complete", step, "no finished run waits for its rewards");
+            Require(before.State is "background-complete" or "rewards-pending", step, "no finished run waits for its rewards");
             if (twins?.Run?.RunId == before.RunId) (twins!.Run!.State, twins.Screen) = ("opened", "rewards");
             else state.MultibattleOpened.Add(before.RunId!);
+            if (before.RunId == campaignRun) campaign!.Screen = "rewards-pending";
         }
         else if (step == "collect-rewards")
         {
             Require(before.State == "rewards-ready", step, "the run's rewards are not open");
             if (twins?.Run?.RunId == before.RunId) twins!.Run!.State = "collected";
+            else if (before.RunId == campaignRun) campaign!.Screen = "collected";
             else tower!.Collectable = false;
         }
         var after = Shown();

@@ -248,14 +248,16 @@ public sealed class RewardJobTests
 
     private const string PostFightGearCliRoot = ZentaTia.Engine.Cli.PostFightGearCli.RootEnv;
 
+    private const string CampaignSections = """
+        "campaign": { "questId": 701, "resetId": "2026-01-01T00:00:00Z", "countRequired": 3, "stageId": 10712, "energyCost": 8,
+          "heroIds": [1, 2, 3, 4], "screen": "team-selection", "atBastion": false },
+        "roster": [{ "id": 1, "grade": 6, "level": 60 }, { "id": 2, "grade": 2, "level": 1 }, { "id": 3, "grade": 2, "level": 5 }, { "id": 4, "grade": 3, "level": 1 }]
+        """;
+
     [Fact]
     public void CampaignDailyWinsTheQuestInOneBackgroundRun()
     {
-        using var standIn = Start("""
-            "campaign": { "questId": 701, "resetId": "2026-01-01T00:00:00Z", "countRequired": 3, "stageId": 10712, "energyCost": 8,
-              "heroIds": [1, 2, 3, 4], "screen": "team-selection", "atBastion": false },
-            "roster": [{ "id": 1, "grade": 6, "level": 60 }, { "id": 2, "grade": 2, "level": 1 }, { "id": 3, "grade": 2, "level": 5 }, { "id": 4, "grade": 3, "level": 1 }]
-            """);
+        using var standIn = Start(CampaignSections);
         const string line = "campaign: state={0} quest=701 progress={1}/3 stage=10712 energy={2} cost=8 battle={3} result={4}";
         Ok(Job(standIn, "--campaign-daily", "--inspect"), string.Format(line, "team-selection", 0, 200, "", "none"));
         standIn.ProgramEnvironment["IXLERIX_CAMPAIGN_HISTORY"] = null;
@@ -362,5 +364,19 @@ public sealed class RewardJobTests
         {
             Directory.Delete(root, true);
         }
+    }
+
+    [Fact]
+    public void CampaignDailyHandoffIsCollectedByMultibattleRewardsAndTheNextRunGoesOn()
+    {
+        using var standIn = Start(CampaignSections);
+        standIn.ProgramEnvironment["IXLERIX_CAMPAIGN_HISTORY"] = Path.Combine(standIn.Folder, "campaign");
+        var handoff = Desktop(standIn, "campaign-daily");
+        Ok(handoff);
+        var run = System.Text.RegularExpressions.Regex.Match(handoff.Out, "campaign: background handed off run=([0-9a-f]{32}) stage=10712\n").Groups[1].Value;
+        Assert.True(File.Exists(Path.Combine(standIn.Folder, "campaign", $"{Account}.background.json")), handoff.Out);
+        Ok(Desktop(standIn, "multibattle-rewards"), $"multibattle-rewards: settled run={run} (Campaign 3/3)");
+        Assert.False(File.Exists(Path.Combine(standIn.Folder, "campaign", $"{Account}.background.json")));
+        Ok(Desktop(standIn, "campaign-daily"), $"campaign: state=collected quest=701 progress=3/3 stage=10712 energy=176 cost=8 battle={run} result=win");
     }
 }
