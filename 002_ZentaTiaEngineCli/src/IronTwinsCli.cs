@@ -58,7 +58,7 @@ public static class IronTwinsCli
                     $"iron-twins: state={observed.State} run={observed.RunId ?? "-"} stage={observed.StageId?.ToString() ?? "-"} " +
                     $"atBastion={observed.AtBastion} keys={FortressKeys(initial)?.ToString() ?? "unknown"} " +
                     $"energy={initial.Account?.Energy} gems={Gems(initial)?.ToString() ?? "unknown"} " +
-                    $"sundayRefill={(armed ? "armed" : "not-armed")}");
+                    $"sundayRefill={(sundayKeys && armed ? "armed" : "not-armed")}");
                 return 0;
             }
             if (ActionPause.Requested(accountId))
@@ -85,6 +85,8 @@ public static class IronTwinsCli
             {
                 ClientObservation before = Read();
                 var (ledger, refill) = Gate(before, accountId, readOnly: false);
+                // The ledger and the outcome line record what the start may really buy.
+                refill &= sundayKeys;
                 string Step(string step)
                 {
                     if (step.StartsWith("start-background", StringComparison.Ordinal))
@@ -102,7 +104,7 @@ public static class IronTwinsCli
                     return channel.IronTwinsStep(step);
                 }
                 IronTwins.Run(Step, Validate, delay, Console.WriteLine, startBackground: true, atBastion: AtBastion,
-                    purchaseSundayKeys: sundayKeys && refill);
+                    purchaseSundayKeys: refill);
                 if (ledger is not null && reservation is not null &&
                     channel.LastIronTwinsObservation is { RunId: { } runId, StageId: { } stageId })
                 {
