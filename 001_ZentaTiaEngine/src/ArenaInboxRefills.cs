@@ -111,7 +111,7 @@ public static partial class ArenaInboxRefills
     /// and only a fresh inspection showing the item gone and the balance up by its tokens
     /// confirms it; otherwise the reservation stays unknown until a later reconciliation.
     /// </summary>
-    static bool TryRefill(string area, bool expiring, int additional, int reserve, Func<Snapshot?> inspect,
+    internal static bool TryRefill(string area, bool expiring, int additional, int reserve, Func<Snapshot?> inspect,
         Action<Item, string> claim, Action validateIdentity, Ledger ledger, Action wait, Action<string> log)
     {
         validateIdentity();

@@ -75,24 +75,33 @@ public sealed partial class EngineChannel
     /// <summary>
     /// No quote inspects the Live Arena token refill offer; a quote purchases it.
     /// </summary>
-    public TagArenaShop.Quote LiveArenaShopStep(long accountId, TagArenaShop.Quote? quote = null)
+    public TagArenaShop.Quote LiveArenaShopStep(long accountId, TagArenaShop.Quote? quote = null) =>
+        ArenaShopStep("live_arena_shop", accountId, null, quote);
+
+    /// <summary>
+    /// The Tag Arena token refill offer, named for the opponent it is to fund; no quote inspects it.
+    /// </summary>
+    public TagArenaShop.Quote TagArenaShopStep(long accountId, long opponentId, TagArenaShop.Quote? quote = null) =>
+        ArenaShopStep("tag_arena_shop", accountId, opponentId, quote);
+
+    private TagArenaShop.Quote ArenaShopStep(string command, long accountId, long? opponentId, TagArenaShop.Quote? quote)
     {
-        if (accountId is < 1 or > FrameJson.MaxWireInteger)
+        if (accountId is < 1 or > FrameJson.MaxWireInteger || opponentId is < 1 or > FrameJson.MaxWireInteger)
         {
-            throw LocalPayloadInvalid("live_arena_shop", "Invalid Live Arena shop account.");
+            throw LocalPayloadInvalid(command, "Invalid arena shop account or opponent.");
         }
         var reply = SendCommand(
-            "live_arena_shop",
-            id => FrameJson.EncodeArenaShopRequest(id, "live_arena_shop", accountId, null, quote),
+            command,
+            id => FrameJson.EncodeArenaShopRequest(id, command, accountId, opponentId, quote),
             retryable: false);
-        AssertShape("live_arena_shop", reply);
+        AssertShape(command, reply);
         var payload = reply.Payload!.Value;
         if (payload.GetProperty("accountId").GetInt64() != accountId
             || payload.GetProperty("step").GetString() != (quote is null ? "inspect" : "purchase"))
         {
             throw FailChannel(new ChannelException(
                 "CHANNEL_FAULT",
-                "Live Arena shop reply differs from the request.",
+                "Arena shop reply differs from the request.",
                 detachRetained: true));
         }
         return new TagArenaShop.Quote(

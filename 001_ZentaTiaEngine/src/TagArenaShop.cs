@@ -169,6 +169,30 @@ public static class TagArenaShop
         return outcome;
     }
 
+    /// <summary>
+    /// Buys at most one refill while fewer than <paramref name="limit"/> were bought in this reset.
+    /// Earlier reservations are reconciled first and an unresolved one holds spending; the quote is
+    /// reserved as pending before the purchase, and only the reply reconciling it as confirmed
+    /// returns true. Anything else leaves the reservation for a later reconciliation.
+    /// </summary>
+    public static bool Refill(string root, long accountId, int limit, Func<Quote> inspect,
+        Func<Quote, Quote> purchase, Action validateIdentity, Action<string> log)
+    {
+        validateIdentity();
+        var before = new StoredReservation(inspect(), "pending");
+        if (Reconcile(before.Quote, root, accountId, log) == Reconciliation.Unknown) return false;
+        if (!IsValidReservation(before) || before.Quote.Purchased >= limit)
+        {
+            log($"Tag Arena: no gem refill is bought ({before.Quote.Purchased} of at most {limit} bought in this " +
+                $"reset, {before.Quote.Gems} gems, {before.Quote.Tokens} tokens).");
+            return false;
+        }
+        WriteReservation(Path.Combine(root, $"{accountId}.shop-{before.Quote.ResetId}-{before.Quote.Purchased}.json"),
+            before, overwrite: false);
+        validateIdentity();
+        return Reconcile(purchase(before.Quote), root, accountId, log) == Reconciliation.Confirmed;
+    }
+
     private static Reconciliation Classify(Quote before, Quote current)
     {
         // Relies on the canonical reset format, so string inequality means a different day.

@@ -4,8 +4,8 @@ namespace ZentaTia.Engine.Cli;
 
 /// <summary>
 /// Tag Arena continuity farming for one desktop request: one token per series against the weakest
-/// admitted opponent of a fixed board, the squad's staged teams and gear before each series. The
-/// history directory is IXLERIX_TAG_ARENA_HISTORY.
+/// admitted opponent of a fixed board, the squad's staged teams and gear before each series, and
+/// inbox then gem refills as the rules allow. The history directory is IXLERIX_TAG_ARENA_HISTORY.
 /// </summary>
 public static class TagArenaCli
 {
@@ -53,12 +53,21 @@ public static class TagArenaCli
                         quest.PrototypeId == TagArenaObjectives.HigherPower ? [] : policy.AdvancedPresetIds ?? []));
                 return new TagArenaFarming.QuestPreparation(prepared.QuestQualified == true, prepared.QuestOpponentIds ?? []);
             }
-            if (policy.UsesRefills)
-                Console.WriteLine("Tag Arena: no token refill path is wired to this runner; the saved refill rules are not applied.");
+            var refills = new ArenaInboxRefills.Ledger(historyRoot, accountId);
+            Action delay = () => Thread.Sleep(500);
             TagArenaFarming.Run(accountId, policy,
                 () => Read().Arena?.Tag,
-                Step, Validate, history.Read, history.Append, () => Thread.Sleep(500), Console.WriteLine,
+                Step, Validate, history.Read, history.Append, delay, Console.WriteLine,
                 clearPopups: () => channel.CloseOfferPopups(Validate, Console.WriteLine),
+                // An inbox refill first, then one gem refill within the reset's allowance.
+                tryRefill: row => policy.UsesInboxRefills && ArenaInboxRefills.TryRefill("Tag Arena",
+                        policy.UseExpiringInboxRefills, policy.AdditionalInboxRefillsPerDay, policy.TokenReserve,
+                        () => channel.ArenaInboxStep(accountId, "inspect", tagOpponentId: row.Id),
+                        (item, resetId) => channel.ArenaInboxStep(accountId, "claim", item, resetId, row.Id),
+                        Validate, refills, delay, Console.WriteLine)
+                    || policy.MaxGemRefillsPerReset > 0 && TagArenaShop.Refill(historyRoot, accountId,
+                        policy.MaxGemRefillsPerReset, () => channel.TagArenaShopStep(accountId, row.Id),
+                        quote => channel.TagArenaShopStep(accountId, row.Id, quote), Validate, Console.WriteLine),
                 shouldPause: () => ActionPause.Requested(accountId),
                 prepareGear: squad is { Members.Length: > 0 }
                     ? () => ArenaSquadGear.PrepareActiveArenaTeam(pid, accountId, "tag-team-arena", squad, channel, Read,

@@ -331,4 +331,36 @@ public sealed class ArenaJobTests
             Directory.Delete(root, true);
         }
     }
+
+    [Fact]
+    public void TagArenaFarmRefillsFromTheInboxThenFromTheShopAndFightsOn()
+    {
+        var board = string.Join(",", Enumerable.Range(1, 10).Select(row =>
+            $$"""{ "id": {{400 + row}}, "name": "T{{row}}", "teamPower": {{10000 * row}}, "teams": [[{{10 * row + 1}}], [{{10 * row + 2}}], [{{10 * row + 4}}]] }"""));
+        using var standIn = StandIn.Start(State($$"""
+            "tagArena": { "tokens": 0, "opponents": [{{board}}], "freeRefresh": false, "outcomes": ["win", "win", "win", "win", "win", "loss"] },
+            "arenaInbox": [ { "id": 92, "tokens": 5, "expiresUtc": "{{DateTime.UtcNow.AddHours(6):O}}", "arena": "tag" } ],
+            "squads": { "presets": { "101": [1], "102": [2], "103": [3] } }
+            """));
+        const string request = """
+            , "tagArenaPolicy": { "maxOpponentTeamPower": 200000, "tokenReserve": 0, "stopAfterLoss": true, "useExpiringInboxRefills": true, "maxGemRefillsPerReset": 1 },
+            "arenaSquad": { "members": [], "liveScope": "active", "presetId": 0, "liveTags": [], "tagPresetIds": [101, 102, 103] }
+            """;
+        var root = History(standIn, "tag-arena");
+        var (exit, output, error) = Desktop(standIn, "tag-arena-farm", request, 4);
+        Assert.True(exit == 0, output + error);
+        Assert.Contains("Tag Arena: inbox refill item 92 claimed, +5 tokens.", output);
+        Assert.Contains("summary|{\"kind\":\"tag-arena-yield\",\"reason\":\"refill\"}", output);
+
+        // The five inbox tokens are spent; with the inbox empty, one refill is bought at the first price.
+        (exit, output, error) = Desktop(standIn, "tag-arena-farm", request, 4);
+        Assert.True(exit == 0, output + error);
+        Assert.Contains("\"tokensBefore\":1,\"tokensAfter\":0,", output);
+        Assert.Contains("summary|{\"kind\":\"tag-arena-shop-refill\",\"gems\":15,\"tokens\":10,", output);
+        Assert.Contains("\"status\":\"confirmed\"", File.ReadAllText(Assert.Single(Directory.GetFiles(root, Account + ".shop-*-0.json"))));
+
+        (exit, output, error) = Desktop(standIn, "tag-arena-farm", request, 4);
+        Assert.True(exit == 0, output + error);
+        Assert.Contains("\"tokensBefore\":10,\"tokensAfter\":9,", File.ReadAllLines(Path.Combine(root, Account + ".jsonl"))[^1]);
+    }
 }
