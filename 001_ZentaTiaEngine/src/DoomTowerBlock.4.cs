@@ -37,7 +37,7 @@ public static partial class DoomTowerBlock
         var rotation = $"{tower.StaticRotationId}/{tower.UserRotationId}/{tower.RegionTypeId}";
         var matches = history.Entries.Where(entry => entry.Status == "pending"
             && entry.DayId == Ledger.DayName(history.Day) && entry.Rotation == rotation
-            && entry.GoldBefore is not null && entry.StageId % 1000 % MaxSilverBackgroundBattles == 0).ToArray();
+            && entry.GoldBefore is not null).ToArray();
         // The silver ledger is read only when exactly one Doom Tower result dialog is visible;
         // otherwise silverMatches stays empty and the chamber path cannot run.
         var silverState = finishes == 1 ? silver?.Read() : null;
