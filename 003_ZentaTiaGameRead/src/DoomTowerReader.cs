@@ -53,15 +53,19 @@ public static class DoomTowerReader
     private static DoomTowerDifficultyState Difficulty(IReadMemory sample, long row)
     {
         // FloorData: stageId +0x10, floor +0x14, boss type +0x18 (0: none), boss +0x1C, passed
-        // +0x1D (0 unread, 1 false, 2 true), last battle UTC ticks +0x20 (0: no stage record).
+        // +0x1D (0 unread, 1 false, 2 true), last battle UTC ticks +0x20 (0: no stage record), battle
+        // status string +0x28, completed battles +0x30, finish-triggered UTC ticks +0x38 (0: none).
         var floors = Objects(sample, row + 0x20, "DoomTowerFloorData", MaxFloors).Select(floor =>
         {
-            var bytes = sample.Read(floor + 0x10, 0x18);
-            long ticks = BitConverter.ToInt64(bytes, 16);
+            var bytes = sample.Read(floor + 0x10, 0x30);
+            long ticks = BitConverter.ToInt64(bytes, 16), finish = BitConverter.ToInt64(bytes, 40);
             return new DoomTowerFloor(BitConverter.ToInt32(bytes, 0), BitConverter.ToInt32(bytes, 4), bytes[12] != 0,
                 Flag(bytes[13]), null, BitConverter.ToInt32(bytes, 8) is var boss and > 0 ? boss : null)
             {
                 LastBattleUtc = ticks == 0 ? DateTime.MinValue : new DateTime(ticks, DateTimeKind.Utc),
+                Status = Text(sample, floor + 0x28),
+                CompletedBattles = BitConverter.ToInt32(bytes, 32),
+                FinishTriggeredUtc = finish == 0 ? null : new DateTime(finish, DateTimeKind.Utc),
             };
         }).ToArray();
         // RoomData: stageId +0x10, chamber +0x14, opener stage +0x18 and floor +0x1C, unlocked

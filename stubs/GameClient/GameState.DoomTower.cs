@@ -77,6 +77,9 @@ public sealed class DoomTowerDifficultySection
     /// <summary>Floor to the UTC time of its last battle.</summary>
     public Dictionary<int, DateTime> LastBattles { get; set; } = [];
 
+    /// <summary>Floor to its own battle record; a floor without one shows none.</summary>
+    public Dictionary<int, DoomTowerFloorSection> FloorBattles { get; set; } = [];
+
     public List<DoomTowerRoomSection> Rooms { get; set; } = [];
 
     public int StageId(int floor) => StageBase + floor;
@@ -87,6 +90,14 @@ public sealed class DoomTowerDifficultySection
     public DoomTowerRoomSection? Room(int stageId) => Rooms.FirstOrDefault(room => StageBase + 800 + room.Chamber == stageId);
 
     public int? BossType(int floor) => floor % 10 == 0 && floor / 10 - 1 < BossTypes.Count ? BossTypes[floor / 10 - 1] : null;
+}
+
+public sealed class DoomTowerFloorSection
+{
+    /// <summary>The floor's battle state, e.g. "returned".</summary>
+    public string? Status { get; set; }
+    public int CompletedBattles { get; set; }
+    public DateTime? FinishTriggeredUtc { get; set; }
 }
 
 public sealed class DoomTowerRoomSection

@@ -62,6 +62,10 @@ public sealed class DoomTowerMemory(GameState state)
                 layout.Write(block + 0x1C, (byte)(floor % 10 == 0 ? 1 : 0));
                 layout.Write(block + 0x1D, Flag(floor <= row.Passed));
                 layout.Write(block + 0x20, row.LastBattles.TryGetValue(floor, out var last) ? last.ToUniversalTime().Ticks : 0L);
+                var battle = row.FloorBattles.GetValueOrDefault(floor);
+                layout.Write(block + 0x28, Text(battle?.Status));
+                layout.Write(block + 0x30, battle?.CompletedBattles ?? 0);
+                layout.Write(block + 0x38, battle?.FinishTriggeredUtc?.ToUniversalTime().Ticks ?? 0L);
             }
             for (int index = 0; index < rooms.Length; index++)
             {
@@ -97,7 +101,7 @@ public sealed class DoomTowerMemory(GameState state)
             var difficulty = Object("DoomTowerDifficultyData", 0x30);
             Memory.Layout.Write(difficulty + 0x10, row.Id);
             Memory.Layout.Write(difficulty + 0x18, Text(row.RotationStartUtc));
-            var floors = Enumerable.Range(0, DoomTowerSection.Floors).Select(_ => Object("DoomTowerFloorData", 0x28)).ToArray();
+            var floors = Enumerable.Range(0, DoomTowerSection.Floors).Select(_ => Object("DoomTowerFloorData", 0x40)).ToArray();
             var rooms = row.Rooms.Select(_ => Object("DoomTowerRoomData", 0x28)).ToArray();
             Memory.Layout.Write(difficulty + 0x20, Memory.List(floors));
             Memory.Layout.Write(difficulty + 0x28, Memory.List(rooms));
