@@ -44,6 +44,10 @@ internal static class DemonLordDailyCli
             if (ActionPause.Requested(request.AccountId)) return Complete(claimed, "Demon Lord daily paused before the fight.");
             DemonLordFight.Reservation? reservation = DemonLordFightCli.StartFight(request, policy, ledger, source, read,
                 Validated, channel, Validated(), out string status);
+            // A preflight that could not read the boss, the keys, the day or the damage target leaves the fight not executed.
+            if (reservation is null && status is "boss-read-unavailable" or "key-stock-unknown" or "boss-period-unverified"
+                or "day-spend-unverified" or "damage-target-unknown")
+                return NotExecuted($"Demon Lord daily: no fight was run ({status})." + (claimed > 0 ? $" {claimed} chest(s) claimed first." : ""));
             return reservation is null
                 ? Complete(claimed, $"Demon Lord daily: no fight is due ({status}).")
                 : Settle(ledger, reservation, read, source, channel, claimed);

@@ -126,7 +126,7 @@ public sealed class DemonLordJobTests
 
     [Theory]
     [InlineData("demon-lord-fight", 3, "desktop-action: outcome|{\"action\":\"demon-lord-fight\",\"error\":{\"code\":\"DEMON_LORD_UNAVAILABLE\",\"message\":\"Demon Lord has no fight to run (boss-read-unavailable).\"}}")]
-    [InlineData("demon-lord-daily", 0, "Demon Lord daily: no fight is due (boss-read-unavailable).")]
+    [InlineData("demon-lord-daily", 3, "desktop-action: outcome|{\"action\":\"demon-lord-daily\",\"error\":{\"code\":\"DEMON_LORD_NOT_EXECUTED\",\"message\":\"Demon Lord daily: no fight was run (boss-read-unavailable).\"}}")]
     public void FightAndDailyFindNoFightWithoutTheBossRows(string action, int code, string line)
     {
         using var standIn = StandIn.Start(State(Team));
