@@ -287,4 +287,44 @@ public sealed class DoomTowerJobTests
             Directory.Delete(root, true);
         }
     }
+
+    /// <summary>The gold-key ledger of tower day 1 with <paramref name="entries"/> (rotation 7/3/2) after <paramref name="lastGold"/> keys.</summary>
+    private static void Blocks(StandIn standIn, int lastGold, params (int Stage, int Keys, int GoldBefore, string Status)[] entries)
+    {
+        var period = $"{DateTime.UtcNow:yyyy-MM-dd}T00:00:00Z";
+        var rows = entries.Select(row => $$"""
+            {"stageId":{{row.Stage}},"difficulty":2,"expectedKeys":{{row.Keys}},"dayId":"tower-day-1","goldBefore":{{row.GoldBefore}},"rotation":"7/3/2",
+            "status":"{{row.Status}}","runId":null,"observedSpend":null,"completedDayId":null,"keyGrantPeriodUtc":"{{period}}"}
+            """);
+        File.WriteAllText(Path.Combine(standIn.Folder, "history", $"{Account}.doom-tower-blocks.json"),
+            $$"""{"lastGold":{{lastGold}},"day":1,"entries":[{{string.Join(",", rows)}}],"lossLatchedDay":null,"lossLatchedSession":null,"keyGrantPeriodUtc":"{{period}}"}""");
+    }
+
+    [Fact]
+    public void ReconcileRefusesABossAndAWaveBlockRowOfTheSameDayAsAmbiguous()
+    {
+        using var standIn = Start(State(25, 3, 0));
+        Blocks(standIn, 4, (2020, 1, 4, "pending"), (2014, 6, 4, "pending"));
+        var (exit, _, error) = Desktop(standIn, "doom-tower-reconcile");
+        Assert.Equal(3, exit);
+        Assert.Contains("DOOM_TOWER_FINISH_UNBOUND: no unique saved foreground attempt matches the current rotation.", error);
+        Assert.Equal(["pending", "pending"], Ledger(standIn, "doom-tower-blocks").EnumerateArray().Select(entry => entry.GetProperty("status").GetString()));
+    }
+
+    [Fact]
+    public void BlockSettlesAnUnknownReservationFromItsPassedFloorsAndTheMatchingGoldDebit()
+    {
+        // Hard floors 14..19 show their battles returned (19 fought with no finish triggered); ten keys became four.
+        var floors = string.Join(",", Enumerable.Range(14, 5).Select(floor => $$"""
+            "{{floor}}": { "status": "returned" }
+            """)) + """, "19": { "completedBattles": 1 }""";
+        using var standIn = Start(State(19, 4, 0).Replace("\"passed\": 19,", $"\"passed\": 19, \"floorBattles\": {{{floors}}},"));
+        Blocks(standIn, 10, (2014, 6, 10, "unknown"));
+        var (exit, output, error) = Job(standIn, "--doom-tower-block");
+        Assert.True(exit == 0, output + error);
+        Assert.Contains("Doom Tower block: unknown reservation for stage 2014 (tower-day-1) adopted as complete from observed floor progress and matching gold-key debit (10 -> 4); 6 reserved floor(s) passed", output);
+        Assert.Contains("doom-tower: status=started cause=- stage=1001 difficulty=1 expectedKeys=4", output);
+        var entry = Ledger(standIn, "doom-tower-blocks")[0];
+        Assert.Equal(("complete", 6), (entry.GetProperty("status").GetString(), entry.GetProperty("observedSpend").GetInt32()));
+    }
 }
