@@ -17,7 +17,7 @@ internal sealed class MarketStockReader(IReadMemory memory)
         try
         {
             var s = new SampleGuard(memory);
-            var app = Walk.ResolveApp(s, slot).App;
+            var app = Walk.ResolveApp(s, slot).Game;
             var user = Walk.UserWrapper(s, app, null);
             var userData = Walk.Typed(s, user + 16, "User");
             var social = Walk.Typed(s, user + 24, "SocialWrapper");

@@ -11,7 +11,7 @@ internal sealed record ProfileSelection(
     internal static ProfileSelection Read(IReadMemory memory, long slot, long expectedAccount)
     {
         var sample = new SampleGuard(memory);
-        var app = Walk.ResolveApp(sample, slot).App;
+        var app = Walk.ResolveApp(sample, slot).Game;
         var wrapper = Walk.UserWrapper(sample, app);
         var user = Walk.Typed(sample, wrapper + 16, "User");
         var social = Walk.Typed(sample, wrapper + 24, "SocialWrapper");

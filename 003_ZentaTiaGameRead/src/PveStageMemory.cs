@@ -19,7 +19,7 @@ internal static class PveStageMemory
     }
     internal static Dictionary<int, long> StageStats(IReadMemory sample, long slot, string? digest = null)
     {
-        var app = Walk.ResolveApp(sample, slot).App;
+        var app = Walk.ResolveApp(sample, slot).Game;
         var user = Walk.UserWrapper(sample, app, digest);
         var stage = Walk.Typed(sample, user + 64, "StageWrapper");
         var updatable = Walk.Typed(sample, stage + 48, "UpdatableUserStageData");
