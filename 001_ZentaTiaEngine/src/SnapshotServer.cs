@@ -43,10 +43,6 @@ public static class SnapshotServer
             Console.Error.WriteLine($"serve-client: cannot listen on http://127.0.0.1:{actualPort}/: {error.Message}");
             return 1;
         }
-        // Cancelling the default Ctrl+C termination and calling Exit(0) makes an interrupt end
-        // with exit code 0.
-        Console.CancelKeyPress += (_, cancel) => { cancel.Cancel = true; Environment.Exit(0); };
-
         // The creation time pins the process identity. When it is null, processStartedUtc is null
         // too, so no resolution delegate is built and the account reads get no start time.
         var processStartFileTime = ProcessGate.CreationFileTime(pid);
@@ -60,6 +56,9 @@ public static class SnapshotServer
             ? null
             : actionGateSource.Sample;
         var gateSampler = GateSampler(pid, observationOnly, helperSampler);
+        // Cancelling the default Ctrl+C termination and calling Exit(0) makes an interrupt end
+        // with exit code 0. The helper session is released first, so the client can be attached again.
+        Console.CancelKeyPress += (_, cancel) => { cancel.Cancel = true; actionGateSource?.Dispose(); Environment.Exit(0); };
         // Printed only after the listener has started, so a reader of this line can connect at
         // once.
         Console.WriteLine($"HOST_READY {actualPort}");

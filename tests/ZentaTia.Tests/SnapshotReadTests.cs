@@ -110,6 +110,18 @@ public sealed class SnapshotReadTests
     }
 
     [Fact]
+    public void ServePidReleasesTheHelperSessionOnCtrlC()
+    {
+        using var standIn = StandIn.Start(State);
+        using var host = new Host(standIn, "--serve", "--pid", standIn.Pid.ToString());
+        string api = $"http://127.0.0.1:{host.FirstLine["HOST_READY ".Length..]}/api/clients/{standIn.Pid}";
+        Assert.Equal("reported", Send(HttpMethod.Get, $"{api}/state").Body.GetProperty("action_gate").GetProperty("status").GetString());
+        Process.Start("kill", ["-INT", host.Process.Id.ToString()])!.WaitForExit();
+        Assert.Equal(0, host.Exit());
+        Assert.Contains("attach: hello ok", standIn.Run(null, "--attach", standIn.Pid.ToString()).Out);
+    }
+
+    [Fact]
     public void ObserveReadsWithoutTheChannelAndAnswersItsOwnRoutes()
     {
         using var standIn = StandIn.Start(State);
