@@ -42,6 +42,10 @@ internal static class ServeHost
                     return 0;
                 }
 
+                // The listener answers some requests itself (411 for a POST without a length) and
+                // still hands them on; such a request neither attaches nor detaches.
+                if (context.Response.StatusCode != 200)
+                    continue;
                 (int status, object body) = Handle(context.Request.HttpMethod, context.Request.Url?.AbsolutePath ?? "", allow, channels);
                 byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(body, JsonSerializerOptions.Web);
                 // A response the listener already answered itself (or a client that left) is dropped;

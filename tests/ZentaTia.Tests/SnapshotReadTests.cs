@@ -86,6 +86,21 @@ public sealed class SnapshotReadTests
     }
 
     [Fact]
+    public void ServeDoesNotAttachOnAPostTheListenerRefused()
+    {
+        using var standIn = StandIn.Start(State);
+        int port = StandIn.FreePort();
+        using var host = new Host(standIn, "--serve", port.ToString(), "--process-names", "Raid.exe");
+        using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", port))
+        {
+            client.GetStream().Write(System.Text.Encoding.ASCII.GetBytes($"POST /api/clients/{standIn.Pid}/attach HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"));
+            Assert.StartsWith("HTTP/1.1 411", new StreamReader(client.GetStream()).ReadLine());
+        }
+        var (_, listed) = Send(HttpMethod.Get, $"http://127.0.0.1:{port}/api/clients");
+        Assert.False(listed.GetProperty("clients").EnumerateArray().Single(client => client.GetProperty("pid").GetInt32() == standIn.Pid).GetProperty("attached").GetBoolean());
+    }
+
+    [Fact]
     public void ServePidServesEachRouteAndExitsWhenTheStandInStops()
     {
         var standIn = StandIn.Start(State);
