@@ -26,6 +26,22 @@ public sealed class ClientSnapshotSource(int pid)
     public ClientResolutionState? Resolution(DateTime startedUtc) =>
         session is { } warm && warm.StartedUtc == startedUtc ? warm.Resolution() : null;
 
+    /// <summary>
+    /// Seeds the read session with another host's validated root when it names this pid, process start
+    /// and build and its anchor still resolves to the AppModel, so the next read only revalidates.
+    /// </summary>
+    public bool Adopt(ClientResolutionState handoff)
+    {
+        using var memory = new ProcessMemory(pid);
+        var adopted = new ClientReadSession(pid, handoff.ProcessStartedUtc, handoff.AnchorSlot, handoff.Digest, 1);
+        if (handoff.Pid != pid || DateTime.FromFileTimeUtc(memory.CreationTimeFileTime()) != handoff.ProcessStartedUtc ||
+            ClientReadSession.DigestOf(GameAssemblyPath()) != handoff.Digest || adopted.ValidAnchor(memory) is null)
+            return false;
+        adopted.Metadata.Restore(handoff.Metadata.Select(entry => (entry.Name, entry.Namespace, entry.Address)));
+        session = adopted;
+        return true;
+    }
+
     public byte[] ServeProfile(DateTime? startedUtc, NameValueCollection query) =>
         Answer("PROFILE_UNAVAILABLE", () => profiles.Read(pid, startedUtc, Warm(startedUtc), query));
 

@@ -20,18 +20,13 @@ internal static class ActionHostCli
         ClientResolutionState? handoff = observerPort is { } port ? Handoff(pid, port) : null;
         try
         {
+            // The handoff seeds the read session only when its anchor validates against this client.
+            if (handoff is not null)
+                Console.WriteLine(ActionSources.For(pid).Adopt(handoff)
+                    ? $"action-host: adopted the observer's resolution (anchor slot {handoff.AnchorSlot}); the warm read only revalidates"
+                    : "action-host: the observer's resolution does not validate against the client; self-warming by name");
             ClientObservation warm = seams.FreshRead(pid);
             Console.WriteLine($"action-host: warm read of PID {pid}: status {warm.Status}");
-            // The handoff is kept only when it names this side's own read of the same generation.
-            if (handoff is not null)
-            {
-                bool agrees = warm.StartedUtc == handoff.ProcessStartedUtc &&
-                              ActionSources.For(pid).Resolution(handoff.ProcessStartedUtc) is { } own &&
-                              own.AnchorSlot == handoff.AnchorSlot && own.Digest == handoff.Digest;
-                Console.WriteLine(agrees
-                    ? $"action-host: the observer's resolution (anchor slot {handoff.AnchorSlot}) matches this side's read"
-                    : "action-host: the observer's resolution does not match this side's read; self-warmed by name");
-            }
         }
         catch (Exception failure)
         {

@@ -270,8 +270,7 @@ public sealed class SupervisedJobTests
             string hosted = claim.TrimEnd('}') + ",\"botSession\":\"host-session\"}";
             var (exit, output, error) = standIn.Run($"{claim}\n{hosted}\n{hosted}\n", "--action-host", standIn.Pid.ToString(), "--observer-port", port.ToString());
             Assert.True(exit == 0, output + error);
-            Assert.Contains("the observer's resolution (anchor slot ", output);
-            Assert.Contains("matches this side's read", output);
+            Assert.Contains("action-host: adopted the observer's resolution (anchor slot ", output);
             // The mistake: a request without the host's botSession is refused and the host stays up.
             Assert.Equal("ACTION_REQUEST_INVALID: the desktop action request is invalid: the action host requires member 'botSession'.\n", error);
             Assert.Equal(["ACTION_HOST_RESULT 0", "ACTION_HOST_RESULT 1"], output.Split('\n').Where(line => line.StartsWith("ACTION_HOST_RESULT")));
