@@ -309,7 +309,7 @@ public static class NavigationPreview
     // validates the declared shape (fixed ids, in order, every non-available status names its cause), never a capability's truth
     private static void ValidateCapabilities(ClientObservation state)
     {
-        var capabilities = state.Capabilities;
+        var capabilities = state.Capabilities ?? throw Schema("state.Capabilities is null");
         // Null entries are rejected before the id comparison below, which would otherwise
         // dereference them.
         if (capabilities.Any(capability => capability is null))

@@ -16,15 +16,14 @@ public sealed class ProgramOfflineTests
         Assert.Contains("--nav-preview", output);
     }
 
-    [Fact]
-    public void NavPreviewReportsTheRouteOfOneDestination()
+    /// <summary>A saved snapshot of a client that was found but not read, as the engine's /state serves it.</summary>
+    private static string SavedSnapshot(bool capabilities)
     {
-        // A saved snapshot of a client that was found but not read, as the engine's /state serves it.
         const string status = "discovery-only", detail = "Process memory is not readable.";
         var state = new ClientObservation(4242, new DateTime(2025, 1, 2, 3, 4, 5, DateTimeKind.Utc), "/opt/raid/Raid.exe", "",
             false, false, false, true, false, status, detail, "", 0, 0, null!, null!, "Quests were not read: " + status + ".",
             null!, "Views were not read: " + status + ".", null!,
-            CapabilityReport.Compose(status, detail, null, null, null, false, null, true), []) { Roster = null! };
+            capabilities ? CapabilityReport.Compose(status, detail, null, null, null, false, null, true) : null!, []) { Roster = null! };
         string path = Path.Combine(Path.GetTempPath(), $"zentatia-nav-preview-{Guid.NewGuid():N}.json");
         File.WriteAllText(path, JsonSerializer.Serialize(new Dictionary<string, object>
         {
@@ -34,6 +33,13 @@ public sealed class ProgramOfflineTests
                 capabilities = Array.Empty<object>(), flaps = Array.Empty<object>() },
             ["state"] = state,
         }));
+        return path;
+    }
+
+    [Fact]
+    public void NavPreviewReportsTheRouteOfOneDestination()
+    {
+        string path = SavedSnapshot(capabilities: true);
         string destination = NavigationRouteTable.Declared().Destinations[0].Name;
         try
         {
@@ -45,6 +51,22 @@ public sealed class ProgramOfflineTests
             var entry = Assert.Single(report.RootElement.GetProperty("destinations").EnumerateArray());
             Assert.Equal(destination, entry.GetProperty("destination").GetString());
             Assert.NotEmpty(entry.GetProperty("routes").EnumerateArray());
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public void NavPreviewRefusesNullCapabilities()
+    {
+        string path = SavedSnapshot(capabilities: false);
+        try
+        {
+            var (exit, _, error) = StandIn.RunProgram("", "--nav-preview", path);
+            Assert.Equal(2, exit);
+            Assert.StartsWith("ENGINE_SCHEMA_INVALID: snapshot body rejected: state.Capabilities is null.", error);
         }
         finally
         {
