@@ -53,6 +53,18 @@ public static class GrimForestVendor
 
         internal void Clear(Sample sample, GrimForestVendorOffer offer) => pending.Remove(Key(sample, offer));
 
+        /// <summary>One hold as a ledger keeps it between runs: its scope, offer and balance.</summary>
+        public sealed record Hold(long Account, long Start, long Rotation, int Difficulty, GrimForestVendorOffer Offer, long Balance);
+
+        public Hold[] Saved => [.. pending.Select(entry => new Hold(entry.Key.Account, entry.Key.Start,
+            entry.Key.Rotation, entry.Key.Difficulty, entry.Value.Offer, entry.Value.Balance))];
+
+        public void Restore(IEnumerable<Hold> holds)
+        {
+            foreach (var hold in holds)
+                pending[(hold.Account, hold.Start, hold.Rotation, hold.Difficulty, hold.Offer.ItemId)] = (hold.Offer, hold.Balance);
+        }
+
         private static (long, long, long, int, int) Key(Sample sample, GrimForestVendorOffer offer) =>
             (sample.AccountId, sample.ProcessStartTicks, sample.Rotation, sample.DifficultyId, offer.ItemId);
     }

@@ -38,7 +38,7 @@ internal static partial class GrimForestDailyCli
         // without input.
         if (sample?.Vendor.Offers is not { } offers || seams.Cancelled())
             return Emit(3, "held", "vendor", "GRIM_FOREST_VENDOR_UNREADABLE: Vendor state is unavailable.", null);
-        var session = GetVendorSession(initial);
+        var session = GetVendorSession(args, initial);
         var holds = session.Holds;
         // Holds are read for selection and passed to the purchase under this one lock, so two
         // vendor steps sharing the session cannot interleave.
@@ -86,6 +86,7 @@ internal static partial class GrimForestDailyCli
                         session.Visits[sample.DifficultyId] = (sample.Rotation,
                             sample.Balances.GetValueOrDefault(currency), sample.Balances.GetValueOrDefault(currency + 1),
                             policy.VendorCoinsEnabled, policy.VendorGoldEnabled);
+                        SaveVendorSession(args, session);
                         return Emit(0, "complete", "vendor-exit",
                             "GRIM_FOREST_VENDOR_EXIT: No eligible affordable offer remains.", null);
                     }
@@ -129,10 +130,15 @@ internal static partial class GrimForestDailyCli
                 }
             }
             // The purchase submit ignores its second argument and always sends step 2 for the
-            // original target.
+            // original target. The hold set before it is saved before the submit goes out.
             var outcome = GrimForestVendor.Purchase(sample, holds, ObserveVendor,
-                (current, _) => seams.SubmitVendor(current, 2, target),
+                (current, _) =>
+                {
+                    SaveVendorSession(args, session);
+                    return seams.SubmitVendor(current, 2, target);
+                },
                 seams.Cancelled, seams.Delay, policy.VendorGoldEnabled, policy.VendorCoinsEnabled);
+            SaveVendorSession(args, session);
             // Gear confirmation runs only after a settled purchase, before the status is emitted.
             if (outcome == GrimForestVendor.PurchaseOutcome.Purchased)
                 seams.ConfirmRewardGear?.Invoke();

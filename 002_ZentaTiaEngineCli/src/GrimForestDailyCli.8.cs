@@ -38,6 +38,13 @@ internal static partial class GrimForestDailyCli
              bool Unsupported, bool Interrupted)> Visits { get; } = new();
     }
 
+    /// <summary>A vendor session as the vendor ledger keeps it between runs.</summary>
+    private sealed record SavedVendorSession(string BotSession, long ProcessStartTicks,
+        Dictionary<int, SavedVendorVisit> Visits, GrimForestVendor.PurchaseHolds.Hold[] Holds);
+
+    /// <summary>A visit's rotation, the paired coin and gold balances and the policy toggles it was left under.</summary>
+    private sealed record SavedVendorVisit(long Rotation, long Coins, long Gold, bool CoinsEnabled, bool GoldEnabled);
+
     /// <summary>
     /// Failure defaults to null, so a plain decision needs no error.
     /// </summary>

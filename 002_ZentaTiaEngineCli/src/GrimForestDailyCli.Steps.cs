@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Text.Json;
 using ZentaTia.GameRead;
 
 namespace ZentaTia.Engine.Cli;
@@ -134,14 +135,61 @@ internal static partial class GrimForestDailyCli
 
     /// <summary>
     /// One vendor session per bot session and client lifetime, shared by the passes of that
-    /// lifetime. The session name is used only when it is 1 to 64 characters.
+    /// lifetime. The session name is used only when it is 1 to 64 characters. A session not yet
+    /// held in this process starts from its entry in the vendor ledger, so a later run of the same
+    /// bot session and client lifetime keeps the visits and holds of the runs before it.
     /// </summary>
-    private static VendorSession GetVendorSession(DailyObservation observation)
+    private static VendorSession GetVendorSession(Arguments args, DailyObservation observation)
     {
         var sessionName = Environment.GetEnvironmentVariable("ZENTATIA_SESSION");
         var session = sessionName is { Length: > 0 and <= 64 } ? sessionName : "unattended";
-        return VendorSessions.GetOrAdd((session, observation.ProcessStartTicks),
-            key => new VendorSession(key.BotSession, key.ProcessStartTicks));
+        return VendorSessions.GetOrAdd((session, observation.ProcessStartTicks), key =>
+        {
+            var opened = new VendorSession(key.BotSession, key.ProcessStartTicks);
+            if (ReadVendorLedger(args).FirstOrDefault(saved => (saved.BotSession, saved.ProcessStartTicks) == key) is { } saved)
+            {
+                foreach (var (difficulty, visit) in saved.Visits)
+                    opened.Visits[difficulty] = (visit.Rotation, visit.Coins, visit.Gold, visit.CoinsEnabled, visit.GoldEnabled);
+                opened.Holds.Restore(saved.Holds);
+            }
+            return opened;
+        });
+    }
+
+    /// <summary>The vendor ledger beside the account's other Grim Forest ledgers.</summary>
+    private static string VendorLedger(Arguments args)
+        => Path.Combine(args.PolicyDirectory, $"{args.AccountId}.grim-forest-vendor.json");
+
+    private static SavedVendorSession[] ReadVendorLedger(Arguments args)
+    {
+        if (!File.Exists(VendorLedger(args)))
+            return [];
+        try
+        {
+            return JsonSerializer.Deserialize<SavedVendorSession[]>(File.ReadAllText(VendorLedger(args)),
+                ActivityJson.StrictCamelCase) ?? throw new JsonException();
+        }
+        catch (JsonException)
+        {
+            throw new IOException("GRIM_FOREST_LEDGER_INVALID: Invalid Grim Forest vendor ledger.");
+        }
+    }
+
+    /// <summary>
+    /// Writes the session over its own ledger entry. Entries of another client lifetime are
+    /// dropped, as no later run can match them.
+    /// </summary>
+    private static void SaveVendorSession(Arguments args, VendorSession session)
+    {
+        var visits = session.Visits.ToDictionary(entry => entry.Key, entry =>
+        {
+            var (rotation, coins, gold, coinsEnabled, goldEnabled) = entry.Value;
+            return new SavedVendorVisit(rotation, coins, gold, coinsEnabled, goldEnabled);
+        });
+        SavedVendorSession[] sessions = [.. ReadVendorLedger(args).Where(saved =>
+                saved.ProcessStartTicks == session.ProcessStartTicks && saved.BotSession != session.BotSession),
+            new(session.BotSession, session.ProcessStartTicks, visits, session.Holds.Saved)];
+        File.WriteAllText(VendorLedger(args), JsonSerializer.Serialize(sessions, ActivityJson.StrictCamelCase));
     }
 
     private static GrimForestZone ToZone(int? zoneValue) => zoneValue switch
@@ -293,7 +341,7 @@ internal static partial class GrimForestDailyCli
         if (sample?.Vendor is not { HudVisible: true, Offers: null, Chest: null, Curio: null } || seams.Cancelled())
             return null;
         var currency = 10001 + 100 * sample.DifficultyId;
-        var session = GetVendorSession(initial);
+        var session = GetVendorSession(args, initial);
         if (session.Visits.TryGetValue(sample.DifficultyId, out var visit)
             && visit == (sample.Rotation, sample.Balances.GetValueOrDefault(currency),
                 sample.Balances.GetValueOrDefault(currency + 1), policy.VendorCoinsEnabled, policy.VendorGoldEnabled))

@@ -43,8 +43,9 @@ public sealed class GrimForestJobTests
     private static (int Exit, string Out, string Err) Job(StandIn standIn, params string[] rest) =>
         standIn.Run(null, [rest[0], standIn.Pid.ToString(), Account, .. rest[1..]]);
 
-    /// <summary>The account's policy (Normal preferred) in a history folder of the stand-in's.</summary>
-    private static string Policy(StandIn standIn, string extra = VendorOff)
+    /// <summary>The account's policy (Normal preferred, Vendor buying on unless <paramref name="extra"/>
+    /// says otherwise) in a history folder of the stand-in's.</summary>
+    private static string Policy(StandIn standIn, string extra = "")
     {
         var root = Directory.CreateDirectory(Path.Combine(standIn.Folder, "history")).FullName;
         File.WriteAllText(Path.Combine(root, $"{Account}.policy.json"),
@@ -143,7 +144,7 @@ public sealed class GrimForestJobTests
     public void DailyDispatchesOneBoundedStepPerRunAndKeepsItsLedgers()
     {
         using var standIn = StandIn.Start(State(TeamOpen, drawn: true));
-        var root = Policy(standIn);
+        var root = Policy(standIn, VendorOff);
         var (exit, output, error) = Job(standIn, "--grim-forest-daily", root, "--inspect");
         Assert.True(exit == 0, output + error);
         Assert.Contains("grim-forest: status=inspect action=none code=GRIM_FOREST_INSPECT account=7 difficulty=1 slot=3 rotation=3 energy=5 spentToday=0/30 enabled=true bossHeld=false", output);
@@ -182,7 +183,7 @@ public sealed class GrimForestJobTests
         Assert.Equal(3, exit);
         Assert.Contains("code=GRIM_FOREST_POLICY_MISSING account=7 ", output);
 
-        var root = standIn.ProgramEnvironment["IXLERIX_GRIM_FOREST_HISTORY"] = Policy(standIn);
+        var root = standIn.ProgramEnvironment["IXLERIX_GRIM_FOREST_HISTORY"] = Policy(standIn, VendorOff);
         (exit, output, error) = standIn.Run(request, "--desktop-action");
         Assert.True(exit == 0, output + error);
         Assert.Contains("grim-forest: status=complete action=quest-reward code=GRIM_FOREST_QUEST_COLLECTED account=7 difficulty=- slot=- rotation=3 energy=5 ", output);
@@ -305,4 +306,20 @@ public sealed class GrimForestJobTests
             Directory.Delete(root, true);
         }
     }
+
+    [Fact]
+    public void DailyLeavesTheVendorOnceAndGoesOnToTheMap()
+    {
+        // The open Vendor's one Curio costs 50 coins the account does not hold: nothing to buy.
+        using var standIn = StandIn.Start(State(""", "vendor": { "open": true, "offers": [ { "itemId": 41, "blackMarketItemId": 5001, "type": 0, "limit": 3, "currency": 10101, "price": 50 } ] }"""));
+        var root = Policy(standIn);
+        var (exit, output, error) = Job(standIn, "--grim-forest-daily", root);
+        Assert.True(exit == 0, output + error);
+        Assert.Contains("grim-forest: status=complete action=vendor-exit code=GRIM_FOREST_VENDOR_EXIT account=7 ", output);
+        // The next run keeps the visit of the same bot session and client start: no second entry.
+        (exit, output, error) = Job(standIn, "--grim-forest-daily", root);
+        Assert.True(exit == 0, output + error);
+        Assert.Contains("grim-forest: status=complete action=open-team code=GRIM_FOREST_OPEN_TEAM_RECONCILED account=7 difficulty=1 slot=3 ", output);
+    }
+
 }
