@@ -143,7 +143,7 @@ public sealed class GrimForestReader
     }
 
     // difficulty_type_id -> FoggyForestDifficultyData.
-    private static Dictionary<int, long> ReadDifficulties(IReadMemory sample, long field, string type)
+    internal static Dictionary<int, long> ReadDifficulties(IReadMemory sample, long field, string type)
     {
         var listValue = Walk.Typed(sample, field, "List`1");
         // At most two entries are accepted, one per valid difficulty. Items sit after the array

@@ -156,7 +156,7 @@ public sealed class GrimForestVendorReader
         return offers;
     }
 
-    private static List<long> ReadList(IReadMemory sample, long field, string type, int cap = 128)
+    internal static List<long> ReadList(IReadMemory sample, long field, string type, int cap = 128)
     {
         long list = Walk.Typed(sample, field, "List`1");
         var (items, count) = Walk.ListOf(sample, list, cap);

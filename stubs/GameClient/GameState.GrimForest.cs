@@ -60,6 +60,9 @@ public sealed class GrimForestSection
     /// <summary>The Vendor of the map's difficulty; null when this forest has none.</summary>
     public GrimForestVendorSection? Vendor { get; set; }
 
+    /// <summary>The squad level-up shown over the map; null when none was shown.</summary>
+    public GrimForestLevelUpSection? LevelUp { get; set; }
+
     public GrimForestDifficultySection? Difficulty(int id) => Difficulties.FirstOrDefault(d => d.Id == id);
 
     public bool NextFightWon()
@@ -85,6 +88,9 @@ public sealed class GrimForestDifficultySection
 
     /// <summary>Roaming area bosses: hero base type id to the slot it stands on.</summary>
     public Dictionary<int, int>? RoamingBosses { get; set; }
+
+    /// <summary>The squad's level and trait cards; null before the squad has any.</summary>
+    public GrimForestSquadSection? Squad { get; set; }
 
     public GrimForestSlotSection? Slot(int id) => Slots.FirstOrDefault(s => s.Id == id);
 }
@@ -156,6 +162,32 @@ public sealed class GrimForestOfferSection
     public int Limit { get; set; } = 1;
     public int Currency { get; set; }
     public int Price { get; set; }
+}
+
+/// <summary>A squad level-up of one difficulty: its overlay ("level-up"), then its card selection
+/// ("selection"), then, once a card is taken, the overlay listed hidden ("closed").</summary>
+public sealed class GrimForestLevelUpSection
+{
+    public int Difficulty { get; set; }
+    public string Screen { get; set; } = "level-up";
+}
+
+/// <summary>A squad's level, its owned trait cards (card id to rank) and the cards offered for its
+/// level.</summary>
+public sealed class GrimForestSquadSection
+{
+    public int Level { get; set; } = 1;
+    public Dictionary<int, int> Cards { get; set; } = [];
+    public List<GrimForestCardSection> Offers { get; set; } = [];
+}
+
+/// <summary>One offered trait card: the rank it gives, its rarity (2..5) and its stat ids.</summary>
+public sealed class GrimForestCardSection
+{
+    public int Id { get; set; }
+    public int Rank { get; set; } = 1;
+    public int Rarity { get; set; } = 2;
+    public List<int> Stats { get; set; } = [];
 }
 
 /// <summary>The team dialog of one slot; the drawn heroes are the slot's progress row.</summary>

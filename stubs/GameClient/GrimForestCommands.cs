@@ -8,8 +8,9 @@ namespace ZentaTia.Stubs.GameClient;
 /// spends one Distorted Energy and reveals its tile (an empty one is passed and opens its links); a
 /// draw fills the slot's drawn heroes and shows the roll overlay; a team start closes the overlay
 /// and dialog, spends one energy and fights at once, leaving the finish dialog (a win passes the
-/// tile); a chest close shows the next popup. Each echoes its request. A step the client's screen
-/// or the forest does not allow is NAV_PRECONDITION_UNMET.
+/// tile); a chest close shows the next popup; a trait card is taken on the level-up's card
+/// selection. Each echoes its request. A step the client's screen or the forest does not allow is
+/// NAV_PRECONDITION_UNMET.
 /// </summary>
 public sealed class GrimForestCommands(GameState state, GrimForestMemory memory)
 {
@@ -265,12 +266,31 @@ public sealed class GrimForestCommands(GameState state, GrimForestMemory memory)
         return Changed(Echo(id, payload, "accountId", "rotation", "difficultyId", "step", "itemId", "currencyId", "amount", "purchaseCount"));
     }
 
-    /// <summary>The stand-in shows no trait card overlay, so no card can be taken.</summary>
+    /// <summary>On the level-up overlay of the request's difficulty and squad level, no card opens
+    /// the card selection; on the selection, a card takes that offer at its rank, clears the offers
+    /// and leaves the overlay listed hidden.</summary>
     private byte[] TraitCard(long id, JsonElement payload)
     {
         const string cmd = "grim_forest_trait_card";
-        Forest(cmd, payload);
-        throw Unmet(cmd, "no trait card overlay is open");
+        var forest = Forest(cmd, payload);
+        var difficulty = (int)CommandTable.Long(cmd, payload, "difficultyId");
+        if (forest is not { Screen: "map", LevelUp: { Screen: "level-up" or "selection" } levelUp } || levelUp.Difficulty != difficulty
+            || forest.Difficulty(difficulty)?.Squad is not { } squad)
+            throw Unmet(cmd, $"no level-up of difficulty {difficulty} is open");
+        if (CommandTable.Long(cmd, payload, "level") != squad.Level) throw Unmet(cmd, $"the squad is at level {squad.Level}");
+        var card = payload.GetProperty("cardId");
+        if (card.ValueKind == JsonValueKind.Null != (levelUp.Screen == "level-up"))
+            throw Unmet(cmd, levelUp.Screen == "level-up" ? "the card selection is not open" : "the card selection is open");
+        if (card.ValueKind == JsonValueKind.Null)
+            levelUp.Screen = "selection";
+        else
+        {
+            var offer = squad.Offers.FirstOrDefault(o => o.Id == card.GetInt32()) ?? throw Unmet(cmd, $"card {card} is not offered");
+            squad.Cards[offer.Id] = offer.Rank;
+            squad.Offers.Clear();
+            levelUp.Screen = "closed";
+        }
+        return Changed(Echo(id, payload, "accountId", "difficultyId", "level", "rotation", "cardId"));
     }
 
     /// <summary>A forest target is an opened quest row of the Grim Forest category (27) whose

@@ -3,15 +3,17 @@ namespace ZentaTia.Stubs.GameClient;
 /// <summary>
 /// Lays the state's Grim Forest out as the Grim Forest readers walk it: the forest model under
 /// SharedModelManager's statics (static map, loaded rotation maps) and under the UserWrapper (the
-/// account's progress, the selected difficulty), and the open views (map with its HUD, reward
-/// popup, team dialog with its squad, roll overlay, finish dialog, Bastion). The shared trunk
-/// objects (StaticData, DynamicData, the stage wrappers) are taken where another section laid them
-/// and laid where none did. Every Write lays the forest's blocks anew and repoints the fields last.
+/// account's progress and squad cards, the selected difficulty), and the open views (map with its
+/// HUD, reward popup, team dialog with its squad, roll overlay, squad level-up, finish dialog,
+/// Bastion). The shared trunk objects (StaticData, DynamicData, the stage wrappers) are taken where
+/// another section laid them and laid where none did. Every Write lays the forest's blocks anew and
+/// repoints the fields last.
 /// </summary>
 public sealed class GrimForestMemory(GameState state, StandInMemory memory)
 {
     public const int MapKey = 2500, HudKey = 2501, TeamKey = 2503, PopupKey = 2507, ResultKey = 2512, RollKey = 2520;
     public const int VendorKey = 2510, ChestInfoKey = 2514, CurioInfoKey = 2505;
+    public const int LevelUpKey = 2521, CardSelectionKey = 2522;
     public const int VillageKey = 1032, VillageHudKey = 1033;
     private const int FoggyForestMapSource = 23;
 
@@ -129,6 +131,28 @@ public sealed class GrimForestMemory(GameState state, StandInMemory memory)
                 return (slot.Id, (long)row);
             }).ToArray()));
         }
+        if (difficulty.Squad is { } squad)
+        {
+            var cards = Object("UserFoggyForestSquadData", 0x28);
+            Layout.Write(cards + 16, squad.Level);
+            Layout.Write(cards + 24, memory.List(squad.Cards.Select(card =>
+            {
+                var owned = Object("UserFoggyForestTraitCard", 0x18);
+                Layout.Write(owned + 16, card.Key);
+                Layout.Write(owned + 20, card.Value);
+                return owned;
+            }).ToArray()));
+            Layout.Write(cards + 32, memory.List(squad.Offers.Select(card =>
+            {
+                var offer = Object("FoggyForestTraitCardOffer", 0x30);
+                Layout.Write(offer + 16, card.Id);
+                Nullable(offer + 20, card.Rank);
+                Nullable(offer + 28, card.Rarity);
+                Layout.Write(offer + 40, Ints(card.Stats));
+                return offer;
+            }).ToArray()));
+            Layout.Write(map + 64, cards);
+        }
         return map;
     }
 
@@ -138,9 +162,9 @@ public sealed class GrimForestMemory(GameState state, StandInMemory memory)
     {
         state.OpenViews.RemoveAll(_published.Contains);
         _published.Clear();
-        void Add(int key, string name)
+        void Add(int key, string name, int visibility = 1)
         {
-            _published.Add(new OpenViewState { Key = key, Context = name });
+            _published.Add(new OpenViewState { Key = key, Context = name, Visibility = visibility });
             state.OpenViews.Add(_published[^1]);
         }
         if (forest.Screen == "bastion")
@@ -178,6 +202,12 @@ public sealed class GrimForestMemory(GameState state, StandInMemory memory)
                 Layout.Write(memory.ViewContext(name) + 0x68, info);
                 Add(detail.Type == 2 ? ChestInfoKey : CurioInfoKey, name);
             }
+        }
+        if (forest is { Screen: "map", LevelUp: { } levelUp })
+        {
+            var name = levelUp.Screen == "level-up" ? "FoggyForestLevelUpOverlayContext" : "FoggyForestLevelUpCardSelectionOverlayContext";
+            Layout.Write(memory.ViewContext(name) + 112, IntProperty(levelUp.Difficulty));
+            Add(levelUp.Screen == "level-up" ? LevelUpKey : CardSelectionKey, name, levelUp.Screen == "closed" ? 0 : 1);
         }
         if (forest.Popups.FirstOrDefault() is { } popup)
         {

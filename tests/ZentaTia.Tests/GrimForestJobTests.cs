@@ -322,4 +322,17 @@ public sealed class GrimForestJobTests
         Assert.Contains("grim-forest: status=complete action=open-team code=GRIM_FOREST_OPEN_TEAM_RECONCILED account=7 difficulty=1 slot=3 ", output);
     }
 
+    [Fact]
+    public void DailyTakesTheTraitCardOfTheOpenSelection()
+    {
+        // Normal's squad, level 2, owns card 12 at rank 1; its stat 10 ranks first, so card 12 is
+        // taken to rank 2. Applied is reported only once a fresh read shows it owned at rank 2.
+        using var standIn = StandIn.Start(State(""", "levelUp": { "difficulty": 1, "screen": "selection" }""").Replace(
+            """{ "id": 1, "slots": [""",
+            """{ "id": 1, "squad": { "level": 2, "cards": { "12": 1 }, "offers": [ { "id": 11, "rarity": 4, "stats": [1, 2] }, { "id": 12, "rank": 2, "stats": [10] } ] }, "slots": ["""));
+        var (exit, output, error) = Job(standIn, "--grim-forest-daily", Policy(standIn));
+        Assert.True(exit == 0, output + error);
+        Assert.Contains("grim-forest: status=complete action=trait-card code=GRIM_FOREST_TRAIT_CARD_APPLIED account=7 difficulty=1 ", output);
+        Assert.Contains("GRIM_FOREST_TRAIT_CARD_APPLIED: Card 12 applied at squad level 2.", output);
+    }
 }
