@@ -81,7 +81,7 @@ internal static class GrimForestStatusCli
         if (memory.CreationTimeFileTime() != lifetime)
             throw new IOException("GRIM_FOREST_PROCESS_CHANGED: the process lifetime changed during the read.");
         var model = new GrimForestReader(memory).Read(resolution.AnchorSlot, module.Base, digest);
-        var account = new AccountReader(memory).Read(resolution.AnchorSlot, false, digest);
+        var account = new AccountReader(memory).Read(resolution.AnchorSlot, gameAssemblyDigest: digest);
         if (account.AccountId != model.AccountId || model.AccountId != args.AccountId)
             throw new IOException("GRIM_FOREST_ACCOUNT_CHANGED: the account changed between the model and account reads.");
         if (memory.CreationTimeFileTime() != lifetime)

@@ -206,7 +206,7 @@ public sealed class GrimForestJobTests
         foreach (var _ in new[] { 1, 2 })
             holds.RecordOutcome(new GrimForestTarget(1, 4, "slot:4"), GrimForestEncounterFamily.AreaBoss,
                 GrimForestBattleOutcome.ConfirmedDefeat, "fight", DateTimeOffset.UtcNow);
-        const string Status = """{"accountId":7,"rotationRevision":3,"progressRevision":3,"distortedEnergy":5,"difficulties":[{"difficultyId":1,"grimCrowns":null,"leshunDefeated":null,"completed":1,"slots":4},{"difficultyId":2,"grimCrowns":null,"leshunDefeated":null,"completed":0,"slots":1}],"bossHolds":[{"difficultyId":1,"bossKey":"slot:4","consecutiveDefeats":2}],"uncertainHolds":[],"choiceHolds":[]}""";
+        const string Status = """{"accountId":7,"rotationRevision":3,"progressRevision":3,"distortedEnergy":5,"difficulties":[{"difficultyId":1,"grimCrowns":0,"leshunDefeated":null,"completed":1,"slots":4},{"difficultyId":2,"grimCrowns":0,"leshunDefeated":null,"completed":0,"slots":1}],"bossHolds":[{"difficultyId":1,"bossKey":"slot:4","consecutiveDefeats":2}],"uncertainHolds":[],"choiceHolds":[]}""";
         var (exit, output, error) = Job(standIn, "--grim-forest-status", root);
         Assert.True(exit == 0, output + error);
         Assert.Equal(Status, output.Trim());
