@@ -43,8 +43,9 @@ public sealed class GrimForestJobTests
     private static (int Exit, string Out, string Err) Job(StandIn standIn, params string[] rest) =>
         standIn.Run(null, [rest[0], standIn.Pid.ToString(), Account, .. rest[1..]]);
 
-    /// <summary>The account's policy (Normal preferred) in a history folder of the stand-in's.</summary>
-    private static string Policy(StandIn standIn, string extra = VendorOff)
+    /// <summary>The account's policy (Normal preferred, Vendor buying on unless <paramref name="extra"/>
+    /// says otherwise) in a history folder of the stand-in's.</summary>
+    private static string Policy(StandIn standIn, string extra = "")
     {
         var root = Directory.CreateDirectory(Path.Combine(standIn.Folder, "history")).FullName;
         File.WriteAllText(Path.Combine(root, $"{Account}.policy.json"),
@@ -143,7 +144,7 @@ public sealed class GrimForestJobTests
     public void DailyDispatchesOneBoundedStepPerRunAndKeepsItsLedgers()
     {
         using var standIn = StandIn.Start(State(TeamOpen, drawn: true));
-        var root = Policy(standIn);
+        var root = Policy(standIn, VendorOff);
         var (exit, output, error) = Job(standIn, "--grim-forest-daily", root, "--inspect");
         Assert.True(exit == 0, output + error);
         Assert.Contains("grim-forest: status=inspect action=none code=GRIM_FOREST_INSPECT account=7 difficulty=1 slot=3 rotation=3 energy=5 spentToday=0/30 enabled=true bossHeld=false", output);
@@ -182,7 +183,7 @@ public sealed class GrimForestJobTests
         Assert.Equal(3, exit);
         Assert.Contains("code=GRIM_FOREST_POLICY_MISSING account=7 ", output);
 
-        var root = standIn.ProgramEnvironment["IXLERIX_GRIM_FOREST_HISTORY"] = Policy(standIn);
+        var root = standIn.ProgramEnvironment["IXLERIX_GRIM_FOREST_HISTORY"] = Policy(standIn, VendorOff);
         (exit, output, error) = standIn.Run(request, "--desktop-action");
         Assert.True(exit == 0, output + error);
         Assert.Contains("grim-forest: status=complete action=quest-reward code=GRIM_FOREST_QUEST_COLLECTED account=7 difficulty=- slot=- rotation=3 energy=5 ", output);
@@ -205,7 +206,7 @@ public sealed class GrimForestJobTests
         foreach (var _ in new[] { 1, 2 })
             holds.RecordOutcome(new GrimForestTarget(1, 4, "slot:4"), GrimForestEncounterFamily.AreaBoss,
                 GrimForestBattleOutcome.ConfirmedDefeat, "fight", DateTimeOffset.UtcNow);
-        const string Status = """{"accountId":7,"rotationRevision":3,"progressRevision":3,"distortedEnergy":5,"difficulties":[{"difficultyId":1,"grimCrowns":null,"leshunDefeated":null,"completed":1,"slots":4},{"difficultyId":2,"grimCrowns":null,"leshunDefeated":null,"completed":0,"slots":1}],"bossHolds":[{"difficultyId":1,"bossKey":"slot:4","consecutiveDefeats":2}],"uncertainHolds":[],"choiceHolds":[]}""";
+        const string Status = """{"accountId":7,"rotationRevision":3,"progressRevision":3,"distortedEnergy":5,"difficulties":[{"difficultyId":1,"grimCrowns":0,"leshunDefeated":null,"completed":1,"slots":4},{"difficultyId":2,"grimCrowns":0,"leshunDefeated":null,"completed":0,"slots":1}],"bossHolds":[{"difficultyId":1,"bossKey":"slot:4","consecutiveDefeats":2}],"uncertainHolds":[],"choiceHolds":[]}""";
         var (exit, output, error) = Job(standIn, "--grim-forest-status", root);
         Assert.True(exit == 0, output + error);
         Assert.Equal(Status, output.Trim());
@@ -304,5 +305,34 @@ public sealed class GrimForestJobTests
         {
             Directory.Delete(root, true);
         }
+    }
+
+    [Fact]
+    public void DailyLeavesTheVendorOnceAndGoesOnToTheMap()
+    {
+        // The open Vendor's one Curio costs 50 coins the account does not hold: nothing to buy.
+        using var standIn = StandIn.Start(State(""", "vendor": { "open": true, "offers": [ { "itemId": 41, "blackMarketItemId": 5001, "type": 0, "limit": 3, "currency": 10101, "price": 50 } ] }"""));
+        var root = Policy(standIn);
+        var (exit, output, error) = Job(standIn, "--grim-forest-daily", root);
+        Assert.True(exit == 0, output + error);
+        Assert.Contains("grim-forest: status=complete action=vendor-exit code=GRIM_FOREST_VENDOR_EXIT account=7 ", output);
+        // The next run keeps the visit of the same bot session and client start: no second entry.
+        (exit, output, error) = Job(standIn, "--grim-forest-daily", root);
+        Assert.True(exit == 0, output + error);
+        Assert.Contains("grim-forest: status=complete action=open-team code=GRIM_FOREST_OPEN_TEAM_RECONCILED account=7 difficulty=1 slot=3 ", output);
+    }
+
+    [Fact]
+    public void DailyTakesTheTraitCardOfTheOpenSelection()
+    {
+        // Normal's squad, level 2, owns card 12 at rank 1; its stat 10 ranks first, so card 12 is
+        // taken to rank 2. Applied is reported only once a fresh read shows it owned at rank 2.
+        using var standIn = StandIn.Start(State(""", "levelUp": { "difficulty": 1, "screen": "selection" }""").Replace(
+            """{ "id": 1, "slots": [""",
+            """{ "id": 1, "squad": { "level": 2, "cards": { "12": 1 }, "offers": [ { "id": 11, "rarity": 4, "stats": [1, 2] }, { "id": 12, "rank": 2, "stats": [10] } ] }, "slots": ["""));
+        var (exit, output, error) = Job(standIn, "--grim-forest-daily", Policy(standIn));
+        Assert.True(exit == 0, output + error);
+        Assert.Contains("grim-forest: status=complete action=trait-card code=GRIM_FOREST_TRAIT_CARD_APPLIED account=7 difficulty=1 ", output);
+        Assert.Contains("GRIM_FOREST_TRAIT_CARD_APPLIED: Card 12 applied at squad level 2.", output);
     }
 }
