@@ -131,7 +131,7 @@ public sealed class SnapshotReadTests
         using var host = new Host(standIn, "--serve", "--pid", standIn.Pid.ToString());
         string api = $"http://127.0.0.1:{host.FirstLine["HOST_READY ".Length..]}/api/clients/{standIn.Pid}";
         Assert.Equal("reported", Send(HttpMethod.Get, $"{api}/state").Body.GetProperty("action_gate").GetProperty("status").GetString());
-        Process.Start("kill", ["-INT", host.Process.Id.ToString()])!.WaitForExit();
+        Assert.Equal(0, StandIn.Kill(host.Process.Id, 2));
         Assert.Equal(0, host.Exit());
         Assert.Contains("attach: hello ok", standIn.Run(null, "--attach", standIn.Pid.ToString()).Out);
     }
