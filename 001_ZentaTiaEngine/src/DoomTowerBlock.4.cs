@@ -79,8 +79,10 @@ public static partial class DoomTowerBlock
         }
         // Short-circuit order keeps matches[0] unread unless there is exactly one match. The
         // attempt is also refused when its difficulty is absent from the tower read or already
-        // lists the saved stage as its highest stage.
+        // lists the saved stage as its highest stage. A lone wave-block row is no boss attempt: it
+        // stays pending for the block reconciliation by passed floors.
         if (silverMatches.Length != 0 || matches.Length != 1 || matches[0].GoldBefore is not { } goldBefore
+            || matches[0].StageId % 1000 % MaxSilverBackgroundBattles != 0
             || !tower.Difficulties.Any(state => state.DifficultyId == matches[0].Difficulty
                 && state.HighestStageId != matches[0].StageId))
             throw Refused("DOOM_TOWER_FINISH_UNBOUND", "no unique saved foreground attempt matches the current rotation.");

@@ -327,4 +327,15 @@ public sealed class DoomTowerJobTests
         var entry = Ledger(standIn, "doom-tower-blocks")[0];
         Assert.Equal(("complete", 6), (entry.GetProperty("status").GetString(), entry.GetProperty("observedSpend").GetInt32()));
     }
+
+    [Fact]
+    public void ReconcileRefusesALoneWaveBlockRowAndLeavesItPending()
+    {
+        using var standIn = Start(State(25, 3, 0));
+        Blocks(standIn, 4, (2014, 6, 4, "pending"));
+        var (exit, _, error) = Desktop(standIn, "doom-tower-reconcile");
+        Assert.Equal(3, exit);
+        Assert.Contains("DOOM_TOWER_FINISH_UNBOUND: no unique saved foreground attempt matches the current rotation.", error);
+        Assert.Equal("pending", Ledger(standIn, "doom-tower-blocks")[0].GetProperty("status").GetString());
+    }
 }
