@@ -193,7 +193,7 @@ internal static partial class GrimForestDailyCli
         // apply. A second SelectionOpened result is not retried and is reported as complete.
         if (args.Unattended && outcome == GrimForestTraitCards.Outcome.SelectionOpened && openedSelection is not null)
         {
-            var opened = openedSelection;
+            var opened = Observe(seams, initial.ProcessStartTicks) ?? openedSelection;
             log.WriteLine($"GRIM_FOREST_LEVEL_UP_CLOSED: The trait card selection opened.");
             selecting = true;
             outcome = GrimForestTraitCards.Run(opened,

@@ -171,7 +171,7 @@ internal static partial class GrimForestDailyCli
         }
         catch (JsonException)
         {
-            throw new IOException("GRIM_FOREST_LEDGER_INVALID: Invalid Grim Forest vendor ledger.");
+            throw new IOException("Invalid Grim Forest vendor ledger.");
         }
     }
 

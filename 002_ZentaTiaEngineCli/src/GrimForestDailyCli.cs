@@ -551,6 +551,7 @@ internal static partial class GrimForestDailyCli
             bossHolds = new GrimForestBossHoldLedger(args.PolicyDirectory, args.AccountId);
             ledger.Read();
             bossHolds.Read();
+            ReadVendorLedger(args);
         }
         catch (Exception e) when (IsReadError(e))
         {

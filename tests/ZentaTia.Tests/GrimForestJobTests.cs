@@ -323,16 +323,31 @@ public sealed class GrimForestJobTests
     }
 
     [Fact]
-    public void DailyTakesTheTraitCardOfTheOpenSelection()
+    public void DailyTakesTheTraitCardFromTheLevelUpOverlay()
     {
         // Normal's squad, level 2, owns card 12 at rank 1; its stat 10 ranks first, so card 12 is
-        // taken to rank 2. Applied is reported only once a fresh read shows it owned at rank 2.
-        using var standIn = StandIn.Start(State(""", "levelUp": { "difficulty": 1, "screen": "selection" }""").Replace(
+        // taken to rank 2. One desktop request opens the selection from the level-up overlay and
+        // applies the card: Applied is reported only once a fresh read shows it owned at rank 2.
+        using var standIn = StandIn.Start(State(""", "levelUp": { "difficulty": 1, "screen": "level-up" }""").Replace(
             """{ "id": 1, "slots": [""",
             """{ "id": 1, "squad": { "level": 2, "cards": { "12": 1 }, "offers": [ { "id": 11, "rarity": 4, "stats": [1, 2] }, { "id": 12, "rank": 2, "stats": [10] } ] }, "slots": ["""));
-        var (exit, output, error) = Job(standIn, "--grim-forest-daily", Policy(standIn));
+        standIn.ProgramEnvironment["IXLERIX_GRIM_FOREST_HISTORY"] = Policy(standIn);
+        var (exit, output, error) = standIn.Desktop(Account, "grim-forest-daily");
         Assert.True(exit == 0, output + error);
+        Assert.Contains("GRIM_FOREST_LEVEL_UP_CLOSED: The trait card selection opened.", output);
         Assert.Contains("grim-forest: status=complete action=trait-card code=GRIM_FOREST_TRAIT_CARD_APPLIED account=7 difficulty=1 ", output);
         Assert.Contains("GRIM_FOREST_TRAIT_CARD_APPLIED: Card 12 applied at squad level 2.", output);
+    }
+
+    [Fact]
+    public void DailyRefusesADamagedVendorLedgerAsItsOtherLedgers()
+    {
+        using var standIn = StandIn.Start(State());
+        var root = Policy(standIn);
+        File.WriteAllText(Path.Combine(root, $"{Account}.grim-forest-vendor.json"), "{");
+        var (exit, output, error) = Job(standIn, "--grim-forest-daily", root);
+        Assert.True(exit == 3, output + error);
+        Assert.Contains("grim-forest: status=refused action=none code=GRIM_FOREST_LEDGER_INVALID account=7 ", output);
+        Assert.Contains("GRIM_FOREST_LEDGER_INVALID: Invalid Grim Forest vendor ledger.", output);
     }
 }
