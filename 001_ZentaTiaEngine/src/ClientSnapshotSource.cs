@@ -124,6 +124,8 @@ public sealed class ClientSnapshotSource(int pid)
             var locator = new ClassLocator(memory, warm.Metadata);
             account = account with { DoomTower = DoomTowerReader.Read(memory, locator, digest, account.AccountId) };
             account = account with { DemonLord = new AllianceBossReader(memory).Read(warm.AnchorSlot, gameModule.Base, digest, DateTime.UtcNow, account.AccountId, account.DemonLordKeyStock) };
+            account = account with { PlaytimeRewards = new PlaytimeRewardsReader(memory).Read(warm.AnchorSlot, digest, account.AccountId) };
+            account = account with { MarketStock = new MarketStockReader(memory).Read(warm.AnchorSlot, gameModule.Base, digest, account.AccountId) };
             IReadOnlyList<ArenaReader.OpenView>? openViews = null;
             string? viewsError = Try(() => openViews = ArenaReader.ReadViews(memory, locator));
             var (layout, layoutError) = Layout(digest);

@@ -1,4 +1,3 @@
-#nullable disable
 namespace ZentaTia.GameRead;
 
 using System.Text.Json;

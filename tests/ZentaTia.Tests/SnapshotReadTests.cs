@@ -183,6 +183,18 @@ public sealed class SnapshotReadTests
         Assert.NotNull(source.Resolution(started));
         Assert.Null(source.Resolution(started.AddSeconds(1)));
     }
+
+    [Fact]
+    public void ASavedStateReadsInNavPreview()
+    {
+        using var standIn = StandIn.Start(State);
+        using var host = new Host(standIn, "--serve", "--pid", standIn.Pid.ToString());
+        string path = Path.Combine(standIn.Folder, "state.saved.json");
+        File.WriteAllText(path, Send(HttpMethod.Get, $"http://127.0.0.1:{host.FirstLine["HOST_READY ".Length..]}/api/clients/{standIn.Pid}/state").Body.GetRawText());
+        var (exit, output, error) = standIn.Run(null, "--nav-preview", path);
+        Assert.True(exit == 0, error);
+        Assert.Equal(standIn.Pid, JsonDocument.Parse(output).RootElement.GetProperty("snapshot").GetProperty("pid").GetInt32());
+    }
 }
 
 /// <summary>
