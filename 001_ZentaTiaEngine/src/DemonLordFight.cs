@@ -334,8 +334,12 @@ public static class DemonLordFight
             if (account.AccountId != accountId) throw new IOException("Demon Lord account identity does not match.");
             if (account.DemonLord.Error is not null) throw new IOException("Demon Lord boss read is unavailable.");
             // A reviewed low result locally reserves its exact boss/revision hold.
-            var held = new HashSet<int>(entries.Where(entry => entry.Result is
-                            { TargetMet: false, Reviewed: true })
+            var held = new HashSet<int>(entries.Where(entry => !entry.HoldCleared &&
+                            entry.Reservation.BossPeriod == account.DemonLord.StartTimeUtc &&
+                            account.DemonLord.Difficulties.Any(row =>
+                                row.DifficultyId == entry.Reservation.Difficulty &&
+                                row.Revision == entry.Reservation.Revision) &&
+                            entry.Result is { TargetMet: false, Reviewed: true })
                     .Select(entry => entry.Reservation.Difficulty));
             // Either local exact evidence or legacy remote attack progress reserves its difficulty.
             // This may deliberately leave a key unused if the first running hold cannot be closed.
