@@ -206,9 +206,11 @@ public static partial class DoomTowerBlock
             var state = Read();
             var index = Array.FindIndex(state.Entries,
                 e => e.StageId == entry.StageId && e.DayId == entry.DayId);
-            // A second reservation for the same stage and day is refused, and a settlement must
-            // keep the reserved difficulty.
-            if (entry.Status == "pending" && index >= 0)
+            // A second reservation for the same stage and day, or for a day that already has an
+            // unresolved reservation, is refused, and a settlement must keep the reserved difficulty.
+            if (entry.Status == "pending" && (index >= 0
+                    || state.Entries.Any(e => e.DayId == entry.DayId
+                        && (e.Status is "pending" or "unknown"))))
                 throw new IOException("Doom Tower silver ledger already has an unresolved reservation.");
             if (index >= 0
                 && (state.Entries[index].StageId != entry.StageId
