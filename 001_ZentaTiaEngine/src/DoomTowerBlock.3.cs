@@ -217,7 +217,7 @@ public static partial class DoomTowerBlock
             // Chamber rows measure the rise, not the drop. A win costs the one-key entry and earns
             // the +2 first-clear reward, so 5 before and 6 after reads +1.
             long change = after - before;
-            if (change < 0)
+            if (change < 0 || change > 1)
             {
                 log($"Doom Tower room: unknown chamber row for stage {row.StageId} ({row.DayId}) was not adopted — " +
                     $"the observed stock CHANGE was {change} ({before} -> {after}): a genuine grant or another silver sink on the shared pool confounds " +
@@ -415,8 +415,8 @@ public static partial class DoomTowerBlock
         // The request time is stamped and the row moved to unknown before the start is dispatched.
         // If the process stops mid-call, that unknown row blocks later attempts. A recorded fight
         // counts as evidence only at or after this time.
-        entry = entry with { BossStartRequestedUtc = DateTime.UtcNow };
-        ledger.Put(entry with { Status = "unknown" });
+        entry = entry with { BossStartRequestedUtc = DateTime.UtcNow, Status = "unknown" };
+        ledger.Put(entry);
         Observation started;
         // These codes mean the start was never invoked, so the row becomes refused and stops
         // blocking. Any other channel failure leaves the row unknown and rethrows, keeping
