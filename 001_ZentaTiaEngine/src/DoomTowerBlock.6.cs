@@ -441,7 +441,7 @@ public static partial class DoomTowerBlock
                 "DOOM_TOWER_START_UNKNOWN: the gold-key balance became unreadable before the start could be confirmed; the reservation stays unknown.",
                 false);
         }
-        if (observation.State is "started" or "background-running")
+        if (observation.State is "started" or "background-running" && observation.RunId != previousRunId)
             return Confirm(observation, entry, before, ledger, log);
         // Any state besides started, running or pending ends as unknown, with no resubmission.
         if (observation.State != "pending")
