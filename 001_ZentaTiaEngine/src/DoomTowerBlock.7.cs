@@ -194,6 +194,11 @@ public static partial class DoomTowerBlock
             if (Blocked(next, nextNow)) return;
             observed = ReadSilverKeyQuest(next, nextNow);
         }
+        if (observed is not null && observed != before)
+        {
+            log("Doom Tower silver quest progress advanced after the block.");
+            return;
+        }
         DeferredFollowUpBlocked();
     }
 
@@ -269,7 +274,7 @@ public static partial class DoomTowerBlock
         // A climb still presenting the running state with AutoClimb set counts as complete
         // once its range, its battle counts and its floors all match the whole block.
         return block.Stages.Length > 0
-            && background is { StateId: 0, AutoClimb: true }
+            && background is { StateId: 1, AutoClimb: true }
             && background.FirstStageId == row.StageId
             && background.LastStageId == block.Stages[^1]
             && background.CompletedBattles == block.Stages.Length
