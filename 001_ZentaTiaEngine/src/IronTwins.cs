@@ -20,7 +20,7 @@ public static class IronTwins {
         if (finishOnly && state is "idle" or "stage-15" or "multi-battle" or "super-raids") {
             Refuse("finish-only requires an existing background run or its result; no new fight was started.");
         }
-        if (!finishOnly && !startBackground && state is "background-running" or "background-complete" or "rewards-ready") {
+        if (!finishOnly && !startBackground && state is "background-running" or "background-complete" or "rewards-pending" or "rewards-ready") {
             Refuse("preparation cannot modify an existing run or rewards screen.");
         }
 

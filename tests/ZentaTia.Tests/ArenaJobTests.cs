@@ -198,6 +198,12 @@ public sealed class ArenaJobTests
         Assert.EndsWith("summon: state=complete quest=501 progress=3/3 shards=3 collection=12/20 reserve=0/5 destination=collection\n", output);
         Assert.Matches("iron-twins: state=rewards-collected run=[0-9a-f-]{36} stage=15 atBastion=False keys=0 energy=160 gems=1200 ",
             standIn.Run(null, Twin("--inspect")).Out);
+
+        // Preparation leaves pending rewards alone: it refuses after the one inspection.
+        var steps = new List<string>();
+        Assert.Equal("NAV_PRECONDITION_UNMET", Assert.Throws<ChannelException>(() => IronTwins.Run(
+            step => { steps.Add(step); return "rewards-pending"; }, () => { }, () => { }, _ => { }, startBackground: false)).Code);
+        Assert.Equal(["inspect"], steps);
     }
 
     [Fact]
