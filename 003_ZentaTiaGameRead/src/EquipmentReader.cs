@@ -87,7 +87,7 @@ public sealed class EquipmentReader
             // at 16. Entries with a negative first int are skipped as unused.
             if (System.BitConverter.ToInt32(updatedBytes, position) < 0) { continue; }
             var artifactId = System.BitConverter.ToInt32(updatedBytes, position + 8);
-            if (!byId.ContainsKey(artifactId))
+            if (!byId.ContainsKey(artifactId) && size <= cached)
             {
                 throw new System.IO.IOException($"ARTIFACT_CACHE_INCONSISTENT: UpdatedArtifacts id {artifactId} is not in the Artifacts list.");
             }
