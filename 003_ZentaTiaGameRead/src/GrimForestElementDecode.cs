@@ -52,7 +52,7 @@ public static class GrimForestElementDecode
     {
         8 => "EmptySlot",
         9 or 10 or 11 or 12 or 100 => "ChestSlot",
-        14 or 15 or 16 => "AltarSlot",
+        14 or 15 or 16 or 101 => "AltarSlot",
         1 or 2 or 3 or 4 or 5 or 6 or 7 or 13 or 17 or 18 => "BattleSlot",
         _ => "Unknown"
     };
