@@ -68,11 +68,13 @@ public sealed class GrimForestMapViewReader(IReadMemory memory, IClassLocator lo
         {
             // The shared view set is verified first, so a failure there surfaces instead of the
             // absence error.
+            sample.Verify();
             sharedViews?.Verify();
             throw new IOException($"GRIM_FOREST_MAP_VIEW_ABSENT: no visible {ContextClass} among {views.Count} open views.");
         }
         if (candidates.Length != 1)
         {
+            sample.Verify();
             sharedViews?.Verify();
             throw new IOException($"GRIM_FOREST_MAP_VIEW_AMBIGUOUS: {candidates.Length} visible {ContextClass} views.");
         }

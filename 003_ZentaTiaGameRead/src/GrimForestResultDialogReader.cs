@@ -107,6 +107,7 @@ public sealed class GrimForestResultDialogReader
             // The shared snapshot still stands: no dialog is a positive
             // statement about this update, and a drifted one must not read
             // as definite absence.
+            sample.Verify();
             sharedViews?.Verify();
             return Unavailable(
                 $"GRIM_FOREST_RESULT_DIALOG_ABSENT: no visible {ContextClass} (view key {ExpectedViewKey}) among {views.Count} open views.",
@@ -116,6 +117,7 @@ public sealed class GrimForestResultDialogReader
         {
             // A second visible finish dialog is ambiguous state. The snapshot
             // is consistent, so this is a genuine ambiguity, never drift.
+            sample.Verify();
             sharedViews?.Verify();
             return Unavailable(
                 $"GRIM_FOREST_RESULT_DIALOG_AMBIGUOUS: {dialogs.Length} visible {ContextClass} views.",

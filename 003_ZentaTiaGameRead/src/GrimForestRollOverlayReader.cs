@@ -76,6 +76,7 @@ public sealed class GrimForestRollOverlayReader
         // absence by the GRIM_FOREST_ROLL_OVERLAY_ABSENT prefix.
         if (candidates.Length == 0)
         {
+            sample.Verify();
             sharedViews?.Verify();
             return Unavailable(
                 $"GRIM_FOREST_ROLL_OVERLAY_ABSENT: no visible {ContextClass} among {views.Count} open views.");
@@ -83,6 +84,7 @@ public sealed class GrimForestRollOverlayReader
 
         if (candidates.Length != 1)
         {
+            sample.Verify();
             sharedViews?.Verify();
             return Unavailable(
                 $"GRIM_FOREST_ROLL_OVERLAY_AMBIGUOUS: {candidates.Length} visible {ContextClass} views.");

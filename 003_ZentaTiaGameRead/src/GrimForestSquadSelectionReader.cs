@@ -104,6 +104,7 @@ public sealed class GrimForestSquadSelectionReader
         // shared enumeration, if any, is verified before either is reported.
         if (candidates.Length == 0)
         {
+            sample.Verify();
             sharedViews?.Verify();
             return Unavailable(
                 $"GRIM_FOREST_SQUAD_ABSENT: no visible {ContextClass} among {views.Count} open views.");
@@ -111,6 +112,7 @@ public sealed class GrimForestSquadSelectionReader
 
         if (candidates.Length != 1)
         {
+            sample.Verify();
             sharedViews?.Verify();
             return Unavailable(
                 $"GRIM_FOREST_SQUAD_AMBIGUOUS: {candidates.Length} visible {ContextClass} views.");

@@ -105,6 +105,7 @@ public sealed class GrimForestTeamDialogReader
         // verified first.
         if (candidates.Length == 0)
         {
+            sample.Verify();
             sharedViews?.Verify();
             return Unavailable(
                 $"GRIM_FOREST_TEAM_DIALOG_ABSENT: no visible {ContextClass} among {views.Count} open views.");
@@ -112,6 +113,7 @@ public sealed class GrimForestTeamDialogReader
 
         if (candidates.Length != 1)
         {
+            sample.Verify();
             sharedViews?.Verify();
             return Unavailable(
                 $"GRIM_FOREST_TEAM_DIALOG_AMBIGUOUS: {candidates.Length} visible {ContextClass} views.");

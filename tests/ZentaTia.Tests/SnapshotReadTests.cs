@@ -238,4 +238,26 @@ public sealed class SnapshotReadRuleTests
         }
         finally { memory.Module.SetSlot(ModuleImage.Raid1200ArtifactStorageResolverSlot, 0); }
     }
+
+    /// <summary>Each address reads as laid the first time and one bit off after, as a client that moved on.</summary>
+    private sealed class MovingMemory(IReadMemory inner) : IReadMemory
+    {
+        private readonly HashSet<long> seen = [];
+        public byte[] Read(long address, int count)
+        {
+            var data = inner.Read(address, count);
+            if (!seen.Add(address)) data[0] ^= 1;
+            return data;
+        }
+    }
+
+    [Fact]
+    public void ADriftedViewSampleIsNotReportedAsAnAbsentFinishDialog()
+    {
+        _ = Laid.Value;
+        using var process = new ProcessMemory(Environment.ProcessId);
+        var reader = new GrimForestResultDialogReader(new MovingMemory(process), new ClassLocator(process));
+        Assert.Equal(SampleGuard.ChangedMessage,
+            Assert.Throws<IOException>(() => reader.Read(ResourceCatalog.BuildSha256)).Message);
+    }
 }
