@@ -83,11 +83,10 @@ public sealed class PlaytimeRewardsReader
                 return null;
             }
 
-            double playedMs = (serverNow - reset).TotalMilliseconds;
             // Clamped at zero, so a fully unlocked day reports the observation time as its unlock
             // time.
             double repeatMs = Math.Max(
-                0, Math.Max(hourly.Milliseconds, timed.Milliseconds) - playedMs);
+                0, Math.Max(hourly.Milliseconds, timed.Milliseconds));
             int received = hourly.Received + timed.Received, total = hourly.Total + timed.Total;
             DateTime allUnlockAtUtc = observedUtc.AddMilliseconds(repeatMs);
             DateTime localDay = serverNow.Date;
@@ -211,7 +210,7 @@ public sealed class PlaytimeRewardsReader
         long snapshotTicks = Walk.Int64(sample, manager + 32);
         // Int128 keeps the timestamp-times-1000 product from overflowing before the division to
         // milliseconds.
-        long currentTicks = (int)((Int128)Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency)
+        long currentTicks = (long)((Int128)Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency)
             + Walk.Int64(sample, timeTicks + 48) - snapshotTicks;
         // A MinValue snapshot, or an elapsed time outside 0 to one day, fails the read.
         if (snapshot == DateTime.MinValue || currentTicks < 0 ||
