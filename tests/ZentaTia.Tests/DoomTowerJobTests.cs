@@ -179,15 +179,17 @@ public sealed class DoomTowerJobTests
         Assert.Contains("doom-tower-silver: ledger day 1 (last observed silver 1), 1 reservations: tower-day-1 stage 2010 d2 complete keys=6 spend=6", output);
     }
 
+    /// <summary>The day's silver-key quest, paying five silver keys.</summary>
+    private static string SilverQuest => $$"""
+        [ { "id": 900, "prototypeId": 5362001, "stateId": 20, "opened": "2026-01-01T00:00:00Z", "deadline": "{{DateTime.UtcNow.Date.AddDays(1):O}}",
+            "categoryId": 16, "advancedDailyTypeId": 2, "prize": { "701": 5 },
+            "objectives": [ { "stateId": 20, "required": 1, "collected": 0 } ] } ]
+        """;
+
     [Fact]
     public void RoomFightsOneEligibleChamberOnAPlusFiveDay()
     {
-        var quest = $$"""
-            [ { "id": 900, "prototypeId": 5362001, "stateId": 20, "opened": "2026-01-01T00:00:00Z", "deadline": "{{DateTime.UtcNow.Date.AddDays(1):O}}",
-                "categoryId": 16, "advancedDailyTypeId": 2, "prize": { "701": 5 },
-                "objectives": [ { "stateId": 20, "required": 1, "collected": 0 } ] } ]
-            """;
-        using var standIn = Start(State(13, 0, 3, quest), Policy.Replace("\"secretRoomsEnabled\":true", "\"secretRoomsEnabled\":false"));
+        using var standIn = Start(State(13, 0, 3, SilverQuest), Policy.Replace("\"secretRoomsEnabled\":true", "\"secretRoomsEnabled\":false"));
         var (exit, output, error) = Job(standIn, "--doom-tower-room");
         Assert.True(exit == 0, output + error);
         Assert.Contains("doom-tower-rooms: DOOM_TOWER_ROOMS_DISABLED: secret rooms are disabled in the saved policy", output);
@@ -337,5 +339,72 @@ public sealed class DoomTowerJobTests
         Assert.Equal(3, exit);
         Assert.Contains("DOOM_TOWER_FINISH_UNBOUND: no unique saved foreground attempt matches the current rotation.", error);
         Assert.Equal("pending", Ledger(standIn, "doom-tower-blocks")[0].GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public void RoomKeepsAnUnknownChamberRowWhoseStockRoseByMoreThanTheWinSignature()
+    {
+        using var standIn = Start(State(13, 0, 6, SilverQuest));
+        var period = $"{DateTime.UtcNow:yyyy-MM-dd}T00:00:00Z";
+        File.WriteAllText(Path.Combine(standIn.Folder, "history", $"{Account}.doom-tower-silver.json"), $$"""
+            {"lastSilver":3,"day":1,"entries":[{"stageId":2801,"difficulty":2,"expectedKeys":1,"dayId":"tower-day-1","goldBefore":3,
+            "rotation":"7/3/2","status":"unknown","runId":null,"observedSpend":null,"completedDayId":null,"finishAckRequested":true,
+            "bossStartRequestedUtc":"{{DateTime.UtcNow.AddHours(-1):O}}","keyGrantPeriodUtc":"{{period}}"}],"keyGrantPeriodUtc":"{{period}}"}
+            """);
+        var (_, output, error) = Job(standIn, "--doom-tower-room");
+        Assert.Contains("unknown chamber row for stage 2801 (tower-day-1) was not adopted", output + error);
+        Assert.Equal("unknown", Ledger(standIn, "doom-tower-silver")[0].GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public void BlockNeverTakesTheEarlierRunNamedByTheStartAnswerAsItsOwn()
+    {
+        var root = Directory.CreateTempSubdirectory("zentatia-doom-tower-").FullName;
+        try
+        {
+            var old = Guid.NewGuid().ToString("D");
+            var account = new AccountState(Account, "StandIn", 60, 0, 0, 0, 0, 0, 0)
+            {
+                ResourceBalances = [new(700, "", 10)],
+                DoomTower = Tower(Row(1, 0), Row(2, 13)) with { Background = new DoomTowerBackground(2, old, 1001, 1004, 4, 4, true, false) },
+            };
+            var observation = new ClientObservation(1, null, "", "", true, false, true, true, true, "candidate-state-validated", "", "",
+                1, 1, account, null!, null!, null!, null!, [], [], []);
+            var ledger = new DoomTowerBlock.Ledger(root, Account);
+            var error = Assert.Throws<ChannelException>(() => DoomTowerBlock.Run(Account, DoomTowerPolicy.Parse(JsonDocument.Parse(Policy).RootElement),
+                () => observation, () => { }, request => request.Step switch
+                {
+                    "tower-navigate" => new DoomTowerBlock.Observation("dialog-open", null, null, null, null, null, request.StageId, request.Difficulty, null),
+                    "tower-start-block" => new DoomTowerBlock.Observation("started", 1, old, 2014, 2019, true, 2014, 2, null),
+                    _ => throw new ChannelException("UNKNOWN_COMMAND", request.Step, false),
+                }, ledger, () => { }, _ => { }));
+            Assert.Contains("DOOM_TOWER_START_UNKNOWN", error.Message);
+            Assert.Equal("unknown", Assert.Single(ledger.Read().Entries).Status);
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
+    public void ARetainedClimbStillPresentingTheRunningStateSettlesForAccounting()
+    {
+        var root = Directory.CreateTempSubdirectory("zentatia-doom-tower-").FullName;
+        try
+        {
+            var run = Guid.NewGuid().ToString("D");
+            var ledger = new DoomTowerBlock.Ledger(root, Account);
+            ledger.Put(new DoomTowerBlock.Entry(2014, 2, 2, "tower-day-1", 6, "7/3/2", "pending", null!, null, null!,
+                new DoomTowerBlock.BoundBlock(run, [2014, 2015], false, false, null!, null)));
+            var account = new AccountState(Account, "StandIn", 60, 0, 0, 0, 0, 0, 0)
+            {
+                ResourceBalances = [new(700, "", 4)],
+                DoomTower = Tower(Row(2, 15)) with { Background = new DoomTowerBackground(1, run, 2014, 2015, 2, 2, true) },
+            };
+            var observation = new ClientObservation(1, null, "", "", true, false, true, true, true, "candidate-state-validated", "", "",
+                1, 1, account, null!, null!, null!, null!, [], [], []);
+            DoomTowerBlock.ReconcileRetainedHandedOffRun(observation, ledger, Account, _ => { });
+            var row = Assert.Single(ledger.Read().Entries);
+            Assert.Equal(("complete", 2), (row.Status, row.ObservedSpend));
+        }
+        finally { Directory.Delete(root, true); }
     }
 }
