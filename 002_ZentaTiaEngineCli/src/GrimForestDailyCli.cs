@@ -500,7 +500,7 @@ internal static partial class GrimForestDailyCli
                         .ForGrimForestQuestClaim(channel, manifestRepository, schema).Write()));
 #else
             // The daily run goes through the engine channel: the seams are those of the
-            // engine-channel session (GrimForestDailyCli.9.cs).
+            // engine-channel session (GrimForestDailyCli.ChannelSession.cs).
             gt forest = new(new bht(args, log, squad, () => cancelled), expectedStartedUtc,
                 ActionSources.For(args.Pid));
             DailySeams seams = forest.Seams();
