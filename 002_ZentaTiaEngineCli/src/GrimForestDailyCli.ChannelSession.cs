@@ -12,19 +12,19 @@ namespace ZentaTia.Engine.Cli;
 internal static partial class GrimForestDailyCli
 
 {
-    private sealed partial class gt
+    private sealed partial class ChannelSession
 
     {
 
-        public ClientObservation bhx(bool retry = true)
+        public ClientObservation AdmittedSnapshot(bool retry = true)
 
         {
 
             ClientObservation snapshot = retry
 
-                ? SnapshotPoll.Read(this.bhy, null, 4, 500, null)
+                ? SnapshotPoll.Read(this.ServedSnapshot, null, 4, 500, null)
 
-                : this.bhy();
+                : this.ServedSnapshot();
 
             // The first pinned start time wins. Later snapshots are admitted against it, so a
             // client restarted after the anchor was resolved is refused rather than silently
@@ -35,7 +35,7 @@ internal static partial class GrimForestDailyCli
 
                     "GRIM_FOREST_SNAPSHOT_UNAVAILABLE: the snapshot has no process start time.");
 
-            string refusal = GrimForestDailyCli.Admit(snapshot, this.bht.args.AccountId, startedUtc);
+            string refusal = GrimForestDailyCli.Admit(snapshot, this.run.args.AccountId, startedUtc);
 
             if (refusal != null)
 
@@ -57,7 +57,7 @@ internal static partial class GrimForestDailyCli
 
                 // The anchor is used only when its pid and start time match this run, so a root
                 // from another process generation never reaches the readers.
-                if (resolution.Pid != this.bht.args.Pid || resolution.ProcessStartedUtc != this.started.Value)
+                if (resolution.Pid != this.run.args.Pid || resolution.ProcessStartedUtc != this.started.Value)
 
                     throw new IOException(
 
@@ -89,7 +89,7 @@ internal static partial class GrimForestDailyCli
 
 
 
-        public ClientObservation bhy()
+        public ClientObservation ServedSnapshot()
 
         {
 
@@ -103,13 +103,13 @@ internal static partial class GrimForestDailyCli
 
 
 
-        public GrimForestDailyCli.DailyObservation bhz(bool retrySnapshot = true)
+        public GrimForestDailyCli.DailyObservation ReadObservation(bool retrySnapshot = true)
 
         {
 
-            ClientObservation ClientObservation;
+            ClientObservation snapshot;
 
-            long ?FILE;
+            long ?startFileTime;
 
 
 
@@ -117,16 +117,16 @@ internal static partial class GrimForestDailyCli
 
             {
 
-                ClientObservation = this.bhx(retrySnapshot);
+                snapshot = this.AdmittedSnapshot(retrySnapshot);
 
                 // The pinned start time, as a file time, is compared with the live process
                 // creation time before and after the reads. A process that was restarted under the
                 // same pid is caught here instead of yielding a mixed observation.
-                FILE = this.started.Value.ToFileTimeUtc();
+                startFileTime = this.started.Value.ToFileTimeUtc();
 
-                using ProcessMemory memory = new ProcessMemory(this.bht.args.Pid);
+                using ProcessMemory memory = new ProcessMemory(this.run.args.Pid);
 
-                if (memory.CreationTimeFileTime() != FILE.Value)
+                if (memory.CreationTimeFileTime() != startFileTime.Value)
 
                     throw new IOException(
 
@@ -150,11 +150,11 @@ internal static partial class GrimForestDailyCli
 
                         $"GRIM_FOREST_ACCOUNT_READ_TORN: model account {sampleRead.AccountId}, account reader {account.AccountId}.");
 
-                if (sampleRead.AccountId != this.bht.args.AccountId)
+                if (sampleRead.AccountId != this.run.args.AccountId)
 
                     throw new IOException(
 
-                        $"GRIM_FOREST_ACCOUNT_CHANGED: expected account {this.bht.args.AccountId}, observed {sampleRead.AccountId}.");
+                        $"GRIM_FOREST_ACCOUNT_CHANGED: expected account {this.run.args.AccountId}, observed {sampleRead.AccountId}.");
 
 
 
@@ -162,7 +162,7 @@ internal static partial class GrimForestDailyCli
 
                     memory, this.metadataCache, this.digest);
 
-                if (memory.CreationTimeFileTime() != FILE.Value)
+                if (memory.CreationTimeFileTime() != startFileTime.Value)
 
                     throw new IOException(
 
@@ -172,7 +172,7 @@ internal static partial class GrimForestDailyCli
                 // Visibility 1 count, and with neither source the list is empty rather than null.
                 IReadOnlyList<string> visibleContextClasses = viewLegs.ChestPopup?.VisibleContexts
 
-                    ?? ClientObservation.Views?.Where(v => v.Visibility == 1)
+                    ?? snapshot.Views?.Where(v => v.Visibility == 1)
 
                         .Select(v => v.ContextClass).ToArray()
 
@@ -182,7 +182,7 @@ internal static partial class GrimForestDailyCli
 
                 // Navigation is read only in unattended runs. A read error becomes an unavailable
                 // leg, so the rest of the observation still returns.
-                if (this.bht.args.Unattended)
+                if (this.run.args.Unattended)
 
                 {
 
@@ -231,7 +231,7 @@ internal static partial class GrimForestDailyCli
                         // observation.
                         if (new AccountReader(memory).Read(this.root, gameAssemblyDigest: this.digest).AccountId
 
-                                != sampleRead.AccountId || memory.CreationTimeFileTime() != FILE.Value)
+                                != sampleRead.AccountId || memory.CreationTimeFileTime() != startFileTime.Value)
 
                             throw new IOException(
 
@@ -284,7 +284,7 @@ internal static partial class GrimForestDailyCli
 
                             .Read(digest: this.digest);
 
-                        if (memory.CreationTimeFileTime() != FILE.Value
+                        if (memory.CreationTimeFileTime() != startFileTime.Value
 
                             || new AccountReader(memory).Read(
 
@@ -333,7 +333,7 @@ internal static partial class GrimForestDailyCli
 
                 return new GrimForestDailyCli.DailyObservation(
 
-                    sampleRead.AccountId, FILE.Value, true, null, sampleRead,
+                    sampleRead.AccountId, startFileTime.Value, true, null, sampleRead,
 
                     viewLegs.MapView, viewLegs.MapViewCause,
 
@@ -361,9 +361,9 @@ internal static partial class GrimForestDailyCli
 
                     navigation, account.Level,
 
-                    GrimForestDailyCli.ReadAdvancedEnergyQuest(ClientObservation),
+                    GrimForestDailyCli.ReadAdvancedEnergyQuest(snapshot),
 
-                    ClientObservation.QuestsError == null ? ClientObservation.Quests?.Quests : null);
+                    snapshot.QuestsError == null ? snapshot.Quests?.Quests : null);
 
             }
 
@@ -381,7 +381,7 @@ internal static partial class GrimForestDailyCli
 
                 return new GrimForestDailyCli.DailyObservation(
 
-                    this.bht.args.AccountId, this.started == null ? 0L : this.started.Value.ToFileTimeUtc(),
+                    this.run.args.AccountId, this.started == null ? 0L : this.started.Value.ToFileTimeUtc(),
 
                     false, GrimForestDailyCli.HasCodePrefix(lost.Message) ? lost.Message : code + ": " + lost.Message,
 
@@ -397,12 +397,12 @@ internal static partial class GrimForestDailyCli
 
 
 
-        public EngineChannel bia()
+        public EngineChannel Channel()
 
         {
 
             // The channel is opened on first use and reused after that.
-            return this.channel ??= EngineChannel.Open(this.bht.args.Pid);
+            return this.channel ??= EngineChannel.Open(this.run.args.Pid);
 
         }
 
@@ -410,19 +410,19 @@ internal static partial class GrimForestDailyCli
 
         /// <summary>Throw when entry is paused or cancelled, then refresh the snapshot.</summary>
 
-        public void bib()
+        public void GuardAndRefresh()
 
         {
 
             // The pause and cancel check comes before the refresh. The refresh also re-runs
             // admission, so an account or process change throws here too.
-            if (this.bht.cancelled || ActionPause.Requested(this.bht.args.AccountId))
+            if (this.run.cancelled || ActionPause.Requested(this.run.args.AccountId))
 
                 throw new ChannelException(
 
                     "NAV_PRECONDITION_UNMET", "Grim Forest entry is paused or cancelled.", false);
 
-            this.bhx(retry: true);
+            this.AdmittedSnapshot(retry: true);
 
         }
 
@@ -430,11 +430,11 @@ internal static partial class GrimForestDailyCli
 
         /// <summary>Send an action, remember a channel failure against it, and map the outcome.</summary>
 
-        public T bic<T>(string action, Action send, Func<ChannelException, T> decision)
+        public T Submit<T>(string action, Action send, Func<ChannelException, T> decision)
 
         {
 
-            // The failure is cleared before every send, so bis reports only a failure of the most
+            // The failure is cleared before every send, so SubmitFailure reports only a failure of the most
             // recent action dispatched through this method.
             this.submitFailure = null;
 
@@ -458,34 +458,34 @@ internal static partial class GrimForestDailyCli
 
 
 
-        public GrimForestDailyCli.DailyObservation bid()
+        public GrimForestDailyCli.DailyObservation Observe()
 
         {
 
-            return this.bhz();
+            return this.ReadObservation();
 
         }
 
 
 
-        public GrimForestChestClose.Submit bie(GrimForestChestClose.Observation sample)
+        public GrimForestChestClose.Submit SubmitChestClose(GrimForestChestClose.Observation sample)
 
         {
 
-            if (this.bht.cancelled) return GrimForestChestClose.Submit.Refused;
+            if (this.run.cancelled) return GrimForestChestClose.Submit.Refused;
 
             // Without a reward type nothing is sent. A missing prize count is sent as 0.
             if (sample.RewardType is not int reward) return GrimForestChestClose.Submit.Refused;
 
             int prizes = sample.PrizeCount ?? 0;
 
-            return this.bic(
+            return this.Submit(
 
                 "chest-close",
 
-                () => this.bia().CloseFoggyForestChest(
+                () => this.Channel().CloseFoggyForestChest(
 
-                    this.bht.args.AccountId, reward, prizes, sample.DistortedEnergy),
+                    this.run.args.AccountId, reward, prizes, sample.DistortedEnergy),
 
                 GrimForestChestCli.Decision);
 
@@ -493,21 +493,21 @@ internal static partial class GrimForestDailyCli
 
 
 
-        public GrimForestFootprint.Submit bif(GrimForestFootprint.Observation sample, GrimForestFootprint.Request req)
+        public GrimForestFootprint.Submit SubmitFootprint(GrimForestFootprint.Observation sample, GrimForestFootprint.Request req)
 
         {
 
-            if (this.bht.cancelled)
+            if (this.run.cancelled)
 
                 return GrimForestFootprint.Submit.Refused;
 
-            // This path does not go through bic, so a footprint failure never appears in bis.
+            // This path does not go through Submit, so a footprint failure never appears in SubmitFailure.
             // footprintDiagnostic records the outcome instead.
             try
 
             {
 
-                this.bia().DispatchFoggyForestFootprint(
+                this.Channel().DispatchFoggyForestFootprint(
 
                     req.AccountId, req.DifficultyId, req.SlotId,
 
@@ -533,17 +533,17 @@ internal static partial class GrimForestDailyCli
 
 
 
-        public GrimForestDrawLoop.Submit big(GrimForestDrawLoop.Observation sample, GrimForestDrawLoop.Request req)
+        public GrimForestDrawLoop.Submit SubmitDraw(GrimForestDrawLoop.Observation sample, GrimForestDrawLoop.Request req)
 
         {
 
-            if (this.bht.cancelled) return GrimForestDrawLoop.Submit.Refused;
+            if (this.run.cancelled) return GrimForestDrawLoop.Submit.Refused;
 
-            return this.bic(
+            return this.Submit(
 
                 "draw",
 
-                () => this.bia().DispatchFoggyForestDraw(req.AccountId, req.DifficultyId, req.SlotId, sample.RotationRevision),
+                () => this.Channel().DispatchFoggyForestDraw(req.AccountId, req.DifficultyId, req.SlotId, sample.RotationRevision),
 
                 GrimForestDrawCli.Decision);
 
@@ -551,21 +551,21 @@ internal static partial class GrimForestDailyCli
 
 
 
-        public GrimForestTeamLoop.Submit bih(GrimForestTeamLoop.Observation sample, GrimForestTeamLoop.Request req)
+        public GrimForestTeamLoop.Submit SubmitTeam(GrimForestTeamLoop.Observation sample, GrimForestTeamLoop.Request req)
 
         {
 
-            if (this.bht.cancelled)
+            if (this.run.cancelled)
 
                 return GrimForestTeamLoop.Submit.Refused;
 
-            return this.bic("team", () =>
+            return this.Submit("team", () =>
 
             {
 
                 // The gear preparation runs inside the send delegate, so its channel errors are
                 // recorded against "team" like a dispatch failure.
-                if (this.bht.squad is not null)
+                if (this.run.squad is not null)
 
                 {
 
@@ -587,11 +587,11 @@ internal static partial class GrimForestDailyCli
 
                         ArenaSquadGear.PreparePveTeam(
 
-                            this.bht.args.Pid, this.bht.args.AccountId, "grim-forest",
+                            this.run.args.Pid, this.run.args.AccountId, "grim-forest",
 
-                            sample.StageId!.Value, this.bht.squad!,
+                            sample.StageId!.Value, this.run.squad!,
 
-                            this.bia(), this.bii, this.bib, this.bht.log.WriteLine)();
+                            this.Channel(), this.ReadSnapshot, this.GuardAndRefresh, this.run.log.WriteLine)();
 
                     }
 
@@ -605,17 +605,17 @@ internal static partial class GrimForestDailyCli
 
                     {
 
-                        this.bht.log.WriteLine(lost.Message + " Using the normal champion pick priority.");
+                        this.run.log.WriteLine(lost.Message + " Using the normal champion pick priority.");
 
                     }
 
                     // Preparing gear can take time. The pause and cancel check runs again,
                     // together with a snapshot refresh, before the team is dispatched.
-                    this.bib();
+                    this.GuardAndRefresh();
 
                 }
 
-                this.bia().DispatchFoggyForestTeam(
+                this.Channel().DispatchFoggyForestTeam(
 
                     req.AccountId, req.DifficultyId, req.SlotId, sample.RotationRevision,
 
@@ -627,27 +627,27 @@ internal static partial class GrimForestDailyCli
 
 
 
-        public ZentaTia.GameRead.ClientObservation bii()
+        public ZentaTia.GameRead.ClientObservation ReadSnapshot()
 
         {
 
-            return this.bhx();
+            return this.AdmittedSnapshot();
 
         }
 
 
 
-        public GrimForestDailyCli.OpenTeamSubmit bij(GrimForestDailyCli.DailyObservation sample, GrimForestDailyCli.OpenTeamRequest req)
+        public GrimForestDailyCli.OpenTeamSubmit SubmitOpenTeam(GrimForestDailyCli.DailyObservation sample, GrimForestDailyCli.OpenTeamRequest req)
 
         {
 
-            if (this.bht.cancelled) return GrimForestDailyCli.OpenTeamSubmit.Refused;
+            if (this.run.cancelled) return GrimForestDailyCli.OpenTeamSubmit.Refused;
 
-            return this.bic(
+            return this.Submit(
 
                 GrimForestDailyCli.OpenTeamAction,
 
-                () => this.bia().DispatchFoggyForestOpenTeam(
+                () => this.Channel().DispatchFoggyForestOpenTeam(
 
                     req.AccountId, req.DifficultyId, req.SlotId, req.MapElementType, req.RotationRevision),
 
@@ -657,17 +657,17 @@ internal static partial class GrimForestDailyCli
 
 
 
-        public System.IDisposable bik()
+        public System.IDisposable OpenChannel()
 
         {
 
-            return this.bia();
+            return this.Channel();
 
         }
 
 
 
-        public GrimForestFootprintCli.SubmitReceiptDiagnostic bil()
+        public GrimForestFootprintCli.SubmitReceiptDiagnostic FootprintDiagnostic()
 
         {
 
@@ -677,43 +677,43 @@ internal static partial class GrimForestDailyCli
 
 
 
-        public GrimForestDailyCli.CollectibleResult bim(GrimForestDailyCli.DailyObservation sample, GrimForestDailyCli.CollectibleRequest req)
+        public GrimForestDailyCli.CollectibleResult ExecuteCollectible(GrimForestDailyCli.DailyObservation sample, GrimForestDailyCli.CollectibleRequest req)
 
         {
 
             return GrimForestDailyCli.ExecuteCollectibleTile(
 
-                this.bin, this.bia, this.bht.bhs, sample, req);
+                this.ObserveCollectible, this.Channel, this.run.cancelledCheck, sample, req);
 
         }
 
 
 
-        public GrimForestDailyCli.DailyObservation bin()
+        public GrimForestDailyCli.DailyObservation ObserveCollectible()
 
         {
 
-            return this.bhz();
+            return this.ReadObservation();
 
         }
 
 
 
-        public GrimForestDailyCli.FinishDismissSubmit bio(
+        public GrimForestDailyCli.FinishDismissSubmit SubmitFinishDismiss(
 
             GrimForestDailyCli.DailyObservation sample, GrimForestDailyCli.FinishDismissRequest req)
 
         {
 
-            if (this.bht.cancelled)
+            if (this.run.cancelled)
 
                 return GrimForestDailyCli.FinishDismissSubmit.Refused;
 
-            return this.bic(
+            return this.Submit(
 
                 GrimForestDailyCli.FinishDismissAction,
 
-                () => this.bia().DismissFoggyForestFinish(
+                () => this.Channel().DismissFoggyForestFinish(
 
                     req.AccountId, req.BattleSetupId, req.ResultType, req.RotationRevision),
 
@@ -723,21 +723,21 @@ internal static partial class GrimForestDailyCli
 
 
 
-        public GrimForestTraitCards.Submission bip(GrimForestTraitCards.Observation sample, int? cardId)
+        public GrimForestTraitCards.Submission SubmitTraitCard(GrimForestTraitCards.Observation sample, int? cardId)
 
         {
 
-            if (this.bht.cancelled || ActionPause.Requested(this.bht.args.AccountId))
+            if (this.run.cancelled || ActionPause.Requested(this.run.args.AccountId))
 
                 return GrimForestTraitCards.Submission.Refused;
 
             // Every outcome maps to Dispatched, even a channel error. The error itself is still
-            // kept for bis("trait-card").
-            return this.bic(
+            // kept for SubmitFailure("trait-card").
+            return this.Submit(
 
                 "trait-card",
 
-                () => this.bia().DispatchGrimForestTraitCard(sample, cardId),
+                () => this.Channel().DispatchGrimForestTraitCard(sample, cardId),
 
                 _ => GrimForestTraitCards.Submission.Dispatched);
 
@@ -745,24 +745,24 @@ internal static partial class GrimForestDailyCli
 
 
 
-        public GrimForestVendor.Submission biq(GrimForestVendor.Sample sample, int step,
+        public GrimForestVendor.Submission SubmitVendor(GrimForestVendor.Sample sample, int step,
 
             GrimForestVendorOffer offer)
 
         {
 
-            if (this.bht.cancelled)
+            if (this.run.cancelled)
 
                 return GrimForestVendor.Submission.Refused;
 
             // Vendor outcomes reuse the open-team mapping. Any result other than Dispatched or
             // Refused becomes Unknown. A null offer sends zeros for item, currency, amount and
             // count.
-            return this.bic(
+            return this.Submit(
 
                 GrimForestDailyCli.VendorSubmitAction(step),
 
-                () => this.bia().DispatchGrimForestVendor(
+                () => this.Channel().DispatchGrimForestVendor(
 
                     sample.AccountId, sample.Rotation, sample.DifficultyId, step,
 
@@ -786,26 +786,26 @@ internal static partial class GrimForestDailyCli
 
 
 
-        public GrimForestDailyCli.NavigationResult bir(GrimForestDailyCli.DailyObservation sample, string operation)
+        public GrimForestDailyCli.NavigationResult SubmitNavigation(GrimForestDailyCli.DailyObservation sample, string operation)
 
         {
 
-            if (this.bht.cancelled || ActionPause.Requested(this.bht.args.AccountId))
+            if (this.run.cancelled || ActionPause.Requested(this.run.args.AccountId))
 
                 return new GrimForestDailyCli.NavigationResult(
 
                     GrimForestDailyCli.OpenTeamSubmit.Refused, null);
 
-            // Navigation also bypasses bic and does not update the stored submit failure.
+            // Navigation also bypasses Submit and does not update the stored submit failure.
             return GrimForestDailyCli.SubmitNavigationCommand(
 
-                () => this.bia().NavigateFoggyForest(sample.AccountId, operation));
+                () => this.Channel().NavigateFoggyForest(sample.AccountId, operation));
 
         }
 
 
 
-        public ChannelException bis(string action)
+        public ChannelException SubmitFailure(string action)
 
         {
 
@@ -817,55 +817,55 @@ internal static partial class GrimForestDailyCli
 
 
 
-        public void bit()
+        public void ClearBastionEntryOffers()
 
         {
 
             // The pause check and refresh run before and after closing the offer popups, so the
             // caller resumes on a current, admitted snapshot.
-            this.bib();
+            this.GuardAndRefresh();
 
-            this.bia().CloseOfferPopups(this.bib, this.bht.log.WriteLine);
+            this.Channel().CloseOfferPopups(this.GuardAndRefresh, this.run.log.WriteLine);
 
-            this.bib();
+            this.GuardAndRefresh();
 
         }
 
 
 
-        public GrimForestDailyCli.DailyObservation biu()
+        public GrimForestDailyCli.DailyObservation ObserveNavigation()
 
         {
 
             // A single snapshot read with no retry.
-            return this.bhz(retrySnapshot: false);
+            return this.ReadObservation(retrySnapshot: false);
 
         }
 
 
 
-        public void biv()
+        public void ConfirmRewardGear()
 
         {
 
             // This is a no-op when no channel has been opened yet.
-            this.channel?.ConfirmRewardGear(this.bht.args.AccountId);
+            this.channel?.ConfirmRewardGear(this.run.args.AccountId);
 
         }
 
 
 
-        public ResourceSpendQuest.Progress biw()
+        public ResourceSpendQuest.Progress ReadAdvancedEnergyQuest()
 
         {
 
-            return GrimForestDailyCli.ReadAdvancedEnergyQuest(this.bhx());
+            return GrimForestDailyCli.ReadAdvancedEnergyQuest(this.AdmittedSnapshot());
 
         }
 
 
 
-        public string bix(AreaQuestClaim.Target target, string step)
+        public string QuestStep(AreaQuestClaim.Target target, string step)
 
         {
 
@@ -875,9 +875,9 @@ internal static partial class GrimForestDailyCli
 
                 // Each time the channel is handed out, the snapshot is refreshed and admission
                 // runs first.
-                this.bhx();
+                this.AdmittedSnapshot();
 
-                return this.bia();
+                return this.Channel();
 
             });
 

@@ -5,23 +5,23 @@ namespace ZentaTia.Engine.Cli;
 internal static partial class GrimForestDailyCli
 {
     /// <summary>What one daily run shares with its seams: the arguments, log, squad and cancel flag.</summary>
-    private sealed class bht(Arguments args, TextWriter log, BattleSquadAssignment? squad, Func<bool> bhs)
+    private sealed class RunContext(Arguments args, TextWriter log, BattleSquadAssignment? squad, Func<bool> cancelledCheck)
     {
         public readonly Arguments args = args;
         public readonly TextWriter log = log;
         public readonly BattleSquadAssignment? squad = squad;
-        public readonly Func<bool> bhs = bhs;
+        public readonly Func<bool> cancelledCheck = cancelledCheck;
 
-        public bool cancelled => this.bhs();
+        public bool cancelled => this.cancelledCheck();
     }
 
     /// <summary>
     /// The daily run's seams over the engine channel. The first admitted snapshot pins the
     /// process start time, anchor root, module base and digest for every later read.
     /// </summary>
-    private sealed partial class gt(bht bht, DateTime? started, ClientSnapshotSource source)
+    private sealed partial class ChannelSession(RunContext run, DateTime? started, ClientSnapshotSource source)
     {
-        private readonly bht bht = bht;
+        private readonly RunContext run = run;
         private readonly ClientSnapshotSource source = source;
         private readonly ClassMetadataCache metadataCache = new();
         private DateTime? started = started;
@@ -36,9 +36,9 @@ internal static partial class GrimForestDailyCli
         public EngineChannel? channel;
 
         public DailySeams Seams() => new(
-            this.bid, this.bie, this.bif, this.big, this.bih, this.bij,
-            this.bht.bhs, () => Thread.Sleep(250), () => DateTimeOffset.UtcNow,
-            this.bik, this.bil, this.bim, this.bio, this.bip, this.biq, this.bir, this.bis,
-            this.bit, this.biu, this.biv, this.biw, this.bix);
+            this.Observe, this.SubmitChestClose, this.SubmitFootprint, this.SubmitDraw, this.SubmitTeam, this.SubmitOpenTeam,
+            this.run.cancelledCheck, () => Thread.Sleep(250), () => DateTimeOffset.UtcNow,
+            this.OpenChannel, this.FootprintDiagnostic, this.ExecuteCollectible, this.SubmitFinishDismiss, this.SubmitTraitCard, this.SubmitVendor, this.SubmitNavigation, this.SubmitFailure,
+            this.ClearBastionEntryOffers, this.ObserveNavigation, this.ConfirmRewardGear, this.ReadAdvancedEnergyQuest, this.QuestStep);
     }
 }

@@ -501,7 +501,7 @@ internal static partial class GrimForestDailyCli
 #else
             // The daily run goes through the engine channel: the seams are those of the
             // engine-channel session (GrimForestDailyCli.ChannelSession.cs).
-            gt forest = new(new bht(args, log, squad, () => cancelled), expectedStartedUtc,
+            ChannelSession forest = new(new RunContext(args, log, squad, () => cancelled), expectedStartedUtc,
                 ActionSources.For(args.Pid));
             DailySeams seams = forest.Seams();
 #endif
