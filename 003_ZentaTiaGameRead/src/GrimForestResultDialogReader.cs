@@ -20,8 +20,8 @@ namespace ZentaTia.GameRead;
 /// </summary>
 public sealed class GrimForestResultDialogReader
 {
-    private IReadMemory amt;
-    private IClassLocator amu;
+    private IReadMemory _memory;
+    private IClassLocator _locator;
     public const string ContextClass = "BattleFinishFoggyForestDialogContext";
     public const int ExpectedViewKey = 2512;
     public const int Victory = 1;
@@ -49,8 +49,8 @@ public sealed class GrimForestResultDialogReader
     private const long SetupForestRevisionOffset = 0xA8;
     public GrimForestResultDialogReader(IReadMemory memory, IClassLocator locator)
     {
-        amt = memory;
-        amu = locator;
+        _memory = memory;
+        _locator = locator;
     }
 
     public GrimForestResultDialogObservation Read(string digest)
@@ -62,8 +62,8 @@ public sealed class GrimForestResultDialogReader
             throw new IOException(
                 "GRIM_FOREST_RESULT_DIALOG_BUILD_UNSUPPORTED: the result dialog layout is not admitted for this build.");
         }
-        SampleGuard guard = new SampleGuard(amt);
-        IReadOnlyList<ArenaReader.OpenView> views = ArenaReader.ReadViews(guard, amu);
+        SampleGuard guard = new SampleGuard(_memory);
+        IReadOnlyList<ArenaReader.OpenView> views = ArenaReader.ReadViews(guard, _locator);
 
         // No shared leg view was supplied, so this read opened one for its own
         // sake and must re-verify it: a dialog key only names a view slot, and
@@ -87,7 +87,7 @@ public sealed class GrimForestResultDialogReader
             throw new IOException(
                 "GRIM_FOREST_RESULT_DIALOG_BUILD_UNSUPPORTED: the result dialog layout is not admitted for this build.");
         }
-        SampleGuard guard = new SampleGuard(amt);
+        SampleGuard guard = new SampleGuard(_memory);
         return ReadFromViews(guard, openViews.Views, openViews);
     }
 
