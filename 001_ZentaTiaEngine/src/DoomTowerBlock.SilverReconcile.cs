@@ -185,7 +185,7 @@ public static partial class DoomTowerBlock
         var keptUnknown = new HashSet<int>();
         int day = ledger.ObserveSilver(observedSilver, KeyGrantPeriod(observation));
         // The balance is read once, and every row compares against the same value.
-        long? now0 = SilverKeys(observation);
+        long? currentSilver = SilverKeys(observation);
         foreach (var row in ledger.Read().Entries)
         {
             // With a target, only that row is examined, whatever its status. Otherwise only
@@ -206,7 +206,7 @@ public static partial class DoomTowerBlock
                 continue;
             }
             long after;
-            if (now0 != null) after = now0.Value;
+            if (currentSilver != null) after = currentSilver.Value;
             else
             {
                 log($"Doom Tower room: unknown chamber row for stage {row.StageId} ({row.DayId}) was not adopted — " +

@@ -114,21 +114,21 @@ public sealed class DoomTowerRoomLedger
             throw new IOException($"Doom Tower room ledger already journales one room start for {day}; one room START per UTC day.");
         var rooms = state.Rooms.ToList();
         var index = rooms.FindIndex(row => row.StageId == stageId);
-        var row2 = index < 0 ? new RoomRow(stageId, 0, null) : rooms[index];
-        if (row2.LatchedUtc is { } latched)
+        var room = index < 0 ? new RoomRow(stageId, 0, null) : rooms[index];
+        if (room.LatchedUtc is { } latched)
         {
             if (now - latched < Lockout)
                 throw new IOException($"Room stage {stageId} is inside its 48-hour lockout (latched {latched:O}); no defeat can be observed for it.");
-            row2 = row2 with { Defeats = 0, LatchedUtc = null };
+            room = room with { Defeats = 0, LatchedUtc = null };
         }
         // Counts toward the latch. A row with 1 defeat moves to 2 and is latched at now, so the
         // stage stays locked until now + 48h. A row whose latch has expired was reset to 0 above,
         // so it restarts at 1.
-        row2 = row2.Defeats + 1 == 2
-            ? row2 with { Defeats = 2, LatchedUtc = now }
-            : row2 with { Defeats = row2.Defeats + 1 };
+        room = room.Defeats + 1 == 2
+            ? room with { Defeats = 2, LatchedUtc = now }
+            : room with { Defeats = room.Defeats + 1 };
         if (index >= 0)
-            rooms[index] = row2; else rooms.Add(row2);
+            rooms[index] = room; else rooms.Add(room);
         Put(
             new(
                 rooms,

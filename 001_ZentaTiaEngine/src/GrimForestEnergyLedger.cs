@@ -135,9 +135,9 @@ public sealed class GrimForestEnergyLedger
         var state = Observe(observedEnergy, now);
         // Observe runs first so a stale reservation is released before the check. Allowed implies
         // a valid observedEnergy, so Value below is present.
-        var evaluation1 = EvaluateDispatch(observedEnergy, expectedCost, now);
-        if (!evaluation1.Allowed)
-            throw new IOException(evaluation1.Cause ?? "GRIM_FOREST_ENERGY_UNAVAILABLE");
+        var evaluation = EvaluateDispatch(observedEnergy, expectedCost, now);
+        if (!evaluation.Allowed)
+            throw new IOException(evaluation.Cause ?? "GRIM_FOREST_ENERGY_UNAVAILABLE");
         var entry = new Entry(difficultyId, slotId, expectedCost, observedEnergy!.Value, state.Day, "pending", null)
         { Reveal = reveal };
         var entries = state.Entries.Append(entry).ToArray();

@@ -727,8 +727,8 @@ public static class LiveCheckFile {
         // 'capability' outranks every argument refusal.
         string capabilityText = BoundedString(
             prefix, "capability", capability ?? default, capabilityPresent, minimum: 1);
-        string className0 = BoundedString(prefix, "class", className ?? default, classPresent, minimum: 1);
-        string method0 = BoundedString(prefix, "method", method ?? default, methodPresent, minimum: 1);
+        string classText = BoundedString(prefix, "class", className ?? default, classPresent, minimum: 1);
+        string methodText = BoundedString(prefix, "method", method ?? default, methodPresent, minimum: 1);
         // An absent 'namespace' becomes "", the same value as an explicit empty string.
         string namespaceText = namespacePresent
             ? BoundedString(prefix, "namespace", namespaceName!.Value, present: true, minimum: 0)
@@ -754,7 +754,7 @@ public static class LiveCheckFile {
                 argumentIndex++;
             }
         }
-        return new InvokeLeg(capabilityText, namespaceText, className0, method0, argumentList);
+        return new InvokeLeg(capabilityText, namespaceText, classText, methodText, argumentList);
     }
 
     /// <summary>

@@ -147,10 +147,10 @@ public static class ShopRewards
 
         validateIdentity();
         var observation = Checked(step, accountId, new ShopRequest(false, accountId, null));
-        string s0 = observation.State;
+        string initialState = observation.State;
         // A refused first read ends the step before anything is submitted, so repeating the step
         // loses nothing.
-        if (s0 is not ("deferred" or "unavailable"))
+        if (initialState is not ("deferred" or "unavailable"))
         {
             // ShopTarget is a record, so this set compares all five fields. A target that was
             // submitted once is never picked again, even if a later read still shows it ready.
@@ -192,12 +192,12 @@ public static class ShopRewards
                     new ShopRequest(true, accountId, target),
                     observation.ServerDay
                 );
-                string s1 = submitted.State;
+                string submittedState = submitted.State;
                 // A refused claim reply returns before the target joins the attempted set. It
                 // therefore counts in Remaining, and Claims covers only earlier, reconciled
                 // claims.
-                if (s1 is "deferred" or "unavailable")
-                    return Partial(s1, counts, observation, accountId, attempted);
+                if (submittedState is "deferred" or "unavailable")
+                    return Partial(submittedState, counts, observation, accountId, attempted);
                 // Every target in this set either reconciled or ended the run by throwing. So
                 // Claims in the outcome equals the sum of the per-family counts.
                 attempted.Add(target);
@@ -219,10 +219,10 @@ public static class ShopRewards
                         new ShopRequest(false, accountId, null),
                         observation.ServerDay
                     );
-                    string s2 = current.State;
+                    string currentState = current.State;
                     // A refused read after a submission cannot tell whether the claim landed, so
                     // the step throws rather than returning a partial result.
-                    if (s2 is "deferred" or "unavailable")
+                    if (currentState is "deferred" or "unavailable")
                         throw new ChannelException(
                             "STEP_OUTCOME_AMBIGUOUS",
                             "Shop read-back became unavailable after submission; reconcile before continuing, never replay.",
@@ -255,7 +255,7 @@ public static class ShopRewards
             return Partial("settled", counts, observation, accountId, attempted);
         }
 
-        return Partial(s0, new Dictionary<string, int>(), observation, accountId, []);
+        return Partial(initialState, new Dictionary<string, int>(), observation, accountId, []);
     }
 
     private static Observation Checked(

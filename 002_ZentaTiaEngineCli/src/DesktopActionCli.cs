@@ -1142,13 +1142,13 @@ public static class DesktopActionCli
         var found = new List<string>();
         foreach (var item in value.EnumerateArray())
         {
-            if (item.ValueKind != JsonValueKind.String || item.GetString() is not { } name2 ||
-                !QuestClaimAll.Sections.Contains(name2, StringComparer.Ordinal))
+            if (item.ValueKind != JsonValueKind.String || item.GetString() is not { } section ||
+                !QuestClaimAll.Sections.Contains(section, StringComparer.Ordinal))
             {
                 throw Refuse($"member '{name}' must contain supported quest section names");
             }
-            if (found.Contains(name2, StringComparer.Ordinal)) throw Refuse($"member '{name}' contains duplicate quest sections");
-            found.Add(name2);
+            if (found.Contains(section, StringComparer.Ordinal)) throw Refuse($"member '{name}' contains duplicate quest sections");
+            found.Add(section);
         }
         if (found.Count is < 1 or > 4) throw Refuse($"member '{name}' must contain 1..4 quest sections");
         // The result follows the order of QuestClaimAll.Sections, not the request's order. Two

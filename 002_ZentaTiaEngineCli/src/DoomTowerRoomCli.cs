@@ -60,10 +60,10 @@ public static class DoomTowerRoomCli
             var current = read();
             DoomTowerState tower = (current.Account ?? throw new IOException("The fresh snapshot carries no account state.")).DoomTower;
             var rooms = new DoomTowerRoomLedger(historyDirectory, accountId);
-            var now2 = DateTime.UtcNow;
+            var utcNow = DateTime.UtcNow;
             if (inspectOnly)
             {
-                PrintInspection(current, tower, policy, rooms, new DoomTowerBlock.SilverLedger(historyDirectory, accountId), now2);
+                PrintInspection(current, tower, policy, rooms, new DoomTowerBlock.SilverLedger(historyDirectory, accountId), utcNow);
                 return 0;
             }
             // An unreadable tower is a precondition failure (exit 3), raised before any channel is
@@ -72,7 +72,7 @@ public static class DoomTowerRoomCli
             // A quests read error becomes null rather than an empty observation, so the schedule
             // sees the quests as unknown.
             QuestsObservation quests = current.QuestsError == null ? current.Quests : null;
-            DoomTowerRoomSchedule.DoomTowerRoomResolution resolution = DoomTowerRoomSchedule.Resolve(tower, policy, quests, DoomTowerBlock.SilverKeys(current), rooms, now2);
+            DoomTowerRoomSchedule.DoomTowerRoomResolution resolution = DoomTowerRoomSchedule.Resolve(tower, policy, quests, DoomTowerBlock.SilverKeys(current), rooms, utcNow);
             string gate = resolution.Gate;
             // A gate is a normal outcome: exit 0, and no channel is opened.
             if (gate != null)

@@ -52,14 +52,14 @@ public sealed class FactionWarsViewsReader
         // the whole read rather than yielding a null stage.
         var stage = team is { } value ? ReadStage(sample, value + TeamStageOffset) : (int?)null;
         var visibleClasses = views.Select(view => view.ContextClass).ToArray();
-        var kv = finish is { } value2 ? ReadFinish(sample, value2, battle) : null;
+        var finishResult = finish is { } finishDialog ? ReadFinish(sample, finishDialog, battle) : null;
 
-        var rare = readQuestDetails && team is { } team81 ? TeamHasRare(sample, team81) : null;
-        var rewards = readQuestDetails && finish is { } finish80
-            ? ReadRewards(sample, finish80, battle)
+        var rare = readQuestDetails && team is { } teamForRare ? TeamHasRare(sample, teamForRare) : null;
+        var rewards = readQuestDetails && finish is { } finishForRewards
+            ? ReadRewards(sample, finishForRewards, battle)
             : null;
-        var survival = readQuestDetails && finish is { } finish89 ? ReadSurvival(sample, finish89, battle) : null;
-        var result = new FactionWarsViews(visibleClasses, stage, kv, rare, rewards, survival);
+        var survival = readQuestDetails && finish is { } finishForSurvival ? ReadSurvival(sample, finishForSurvival, battle) : null;
+        var result = new FactionWarsViews(visibleClasses, stage, finishResult, rare, rewards, survival);
         // The picker is read only when a team dialog gave a valid stage, because ReadSuperRaid
         // checks its own stage against that one.
         result = result with { SuperRaid = readBattleDetails && team is { } selection && stage is { } index

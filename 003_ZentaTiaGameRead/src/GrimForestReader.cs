@@ -204,8 +204,8 @@ public sealed class GrimForestReader
             }
         }
 
-        var staticData2 = Walk.Typed(sample, stage + 96, "StaticFoggyForestData");
-        var map = Walk.Typed(sample, staticData2 + 24, "StaticFoggyForestMapData");
+        var foggyStaticData = Walk.Typed(sample, stage + 96, "StaticFoggyForestData");
+        var map = Walk.Typed(sample, foggyStaticData + 24, "StaticFoggyForestMapData");
         var output = new Dictionary<int, int?>();
         foreach (var (id, address) in ReadSlotDictionary(sample, map + 40))
         {

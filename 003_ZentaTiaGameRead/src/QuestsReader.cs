@@ -311,15 +311,15 @@ public sealed class QuestsReader
         int? NullableField(long hasOffset, long valueOffset)
         {
             // Only 0 (absent) and 1 (present) are accepted. Anything else throws.
-            byte cls = sample.ReadByte(obj + hasOffset);
-            if (cls == 0) return null;
-            if (cls != 1) throw new IOException("Invalid nullable presence byte.");
+            byte presence = sample.ReadByte(obj + hasOffset);
+            if (presence == 0) return null;
+            if (presence != 1) throw new IOException("Invalid nullable presence byte.");
             return Walk.Int32(sample, obj + valueOffset);
         }
         bool HasHeroFilter(long offset)
         {
-            long cml = Walk.Int64(sample, obj + offset);
-            return cml != 0 && Walk.ListOf(sample, Walk.TypedObject(sample, cml, "List`1"), OpenedStatesCap).Count != 0;
+            long heroFilter = Walk.Int64(sample, obj + offset);
+            return heroFilter != 0 && Walk.ListOf(sample, Walk.TypedObject(sample, heroFilter, "List`1"), OpenedStatesCap).Count != 0;
         }
 
         long? required = spec.CountRequired < 0 ? null : ReadCount(spec.CountRequired);

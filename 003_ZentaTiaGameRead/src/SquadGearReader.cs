@@ -146,7 +146,7 @@ public static class SquadGearReader
                 continue;
             var valueList = Walk.TypedObject(reader, values, "List`1");
             var list = Walk.ListOf(reader, valueList, 6);
-            var values2 = new List<(int Id, bool Constant)>(list.Count);
+            var keptValues = new List<(int Id, bool Constant)>(list.Count);
             var duplicatedValues = new HashSet<(int Id, bool Constant)>();
             for (var item = 0; item < list.Count; item++)
             {
@@ -154,19 +154,19 @@ public static class SquadGearReader
                 var holder = Walk.Typed(reader, cell + 24, "BonusValue");
                 var value = (Walk.Int32(reader, cell + 16), SemanticWalk.Bool(reader, holder + 16));
                 if (Walk.Int64(reader, cell + 32) == 0)
-                    values2.Add(value);
+                    keptValues.Add(value);
                 else
                     duplicatedValues.Add(value);
             }
             // A bonus pair is kept only when no entry with the same (Id, Constant) pair has a
             // nonzero value at +32. Example: entries (5, false) with 0 and (5, false) with 1 drop
             // both.
-            values2.RemoveAll(duplicatedValues.Contains);
+            keptValues.RemoveAll(duplicatedValues.Contains);
             // Artifacts left without qualifying bonuses are not returned.
-            if (values2.Count > 0)
+            if (keptValues.Count > 0)
             {
                 output.Add(new GlyphGear(
-                    invertedKey, klass, rarity, values2));
+                    invertedKey, klass, rarity, keptValues));
             }
         }
         reader.Verify();
@@ -741,8 +741,8 @@ public static class SquadGearReader
                 throw new IOException("SQUAD_GEAR_INVALID_MODEL: invalid or duplicate champion equipment row.");
             var holder = Walk.TypedObject(sample, BitConverter.ToInt64(rows, at + 16), "HeroArtifactData");
             var items = Walk.Typed(sample, holder + 16, "Dictionary`2");
-            var layout2 = SemanticWalk.DictionaryOf(sample, items, maxEntries: 17);
-            var entries = SemanticWalk.EntryBytes(sample, layout2.Entries, layout2.Count, 16);
+            var itemsLayout = SemanticWalk.DictionaryOf(sample, items, maxEntries: 17);
+            var entries = SemanticWalk.EntryBytes(sample, itemsLayout.Entries, itemsLayout.Count, 16);
             var kinds = new HashSet<int>();
             for (var itemAt = 0; itemAt < entries.Length; itemAt += 16)
             {
