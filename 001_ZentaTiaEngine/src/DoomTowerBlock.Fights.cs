@@ -62,7 +62,7 @@ public static partial class DoomTowerBlock
         var target = open[0];
 
         log($"Doom Tower block: adopting the active background run {runId} (stages {first}..{last}) for the reservation of stage {target.StageId} ({today}); the game-owned run is never restarted, so the adoption waits for its terminal state and reconciles the reservation by the observed delta.");
-        for (int tick = 0; tick < 3600; tick++)
+        for (int tick = 0; tick < AdoptedRunPaces; tick++)
         {
             delay();
             validateIdentity();
@@ -219,7 +219,7 @@ public static partial class DoomTowerBlock
             // A pending start presents no battle view yet: re-inspect
             // (read-only) until the fight is visibly up, bounded.
             var confirmed = false;
-            for (int tick = 0; tick < 20; tick++)
+            for (int tick = 0; tick < BossStartConfirmations; tick++)
             {
                 delay();
                 validateIdentity();
@@ -270,7 +270,7 @@ public static partial class DoomTowerBlock
             log("Doom Tower boss: the fight already reached its finish dialog before the wait.");
             return fight;
         }
-        for (int tick = 0; tick < 3600; tick++)
+        for (int tick = 0; tick < BossFightPaces; tick++)
         {
             delay();
             validateIdentity();
@@ -340,7 +340,7 @@ public static partial class DoomTowerBlock
         }
         // The close is in flight: confirm the dialog's disappearance
         // boundedly.
-        for (int tick = 0; tick < 20; tick++)
+        for (int tick = 0; tick < BossAckConfirmations; tick++)
         {
             delay();
             Observation polled;
@@ -429,7 +429,7 @@ public static partial class DoomTowerBlock
         // bound, it journals unknown.
         bool? floorPassed = null;
         // Twenty re-reads; the floor must show passed within them.
-        for (int tick = 0; tick < 20; tick++)
+        for (int tick = 0; tick < BossReconcileReads; tick++)
         {
             delay();
             validateIdentity();

@@ -51,7 +51,7 @@ public static partial class DoomTowerBlock
     {
         // There are up to 20 reads, each preceded by a delay. Running out returns false without
         // changing the ledger.
-        for (var attempt = 0; attempt < 20; attempt++)
+        for (var attempt = 0; attempt < NavigateConfirmations; attempt++)
         {
             // Let the client settle between reads.
             delay();

@@ -103,7 +103,7 @@ public static partial class DoomTowerBlock
     /// <summary>Silver-key balance (resource_type 701).</summary>
     public static long? SilverKeys(ClientObservation observation) =>
         observation.Account?.ResourceBalances
-            .FirstOrDefault(r => r.ResourceTypeId == 701)?.Amount;
+            .FirstOrDefault(r => r.ResourceTypeId == DoomTowerRoomSchedule.SilverKeyResourceTypeId)?.Amount;
 
     public static ResourceSpendQuest.Progress? ReadSilverKeyQuest(
         ClientObservation observation, DateTime utcNow)
@@ -112,7 +112,7 @@ public static partial class DoomTowerBlock
         // null rather than zero progress.
         if (observation.Status != "candidate-state-validated" || observation.QuestsError is not null)
             return null;
-        return ResourceSpendQuest.Read(observation.Quests, utcNow, SilverKeyQuest, 701, 5);
+        return ResourceSpendQuest.Read(observation.Quests, utcNow, SilverKeyQuest, DoomTowerRoomSchedule.SilverKeyResourceTypeId, SilverKeyQuestGoal);
     }
 
     private static ResourceSpendQuest.Progress? OpenSilverKeyQuest(
@@ -160,7 +160,7 @@ public static partial class DoomTowerBlock
         var readAt = utcClock ?? (() => DateTime.UtcNow);
         var expectedSilver = SilverKeys(current);
         var observed = ReadSilverKeyQuest(current, utcNow);
-        for (var attempt = 0; attempt < 4; attempt++)
+        for (var attempt = 0; attempt < SilverQuestReadbackAttempts; attempt++)
         {
             // Four is the limit on re-reads; the loop ends as soon as quest progress differs from
             // the pre-block value.
