@@ -4,12 +4,6 @@ namespace ZentaTia.Engine;
 
 public static partial class DoomTowerBlock
 {
-    /// <summary>
-    /// Named in the navigation logs and refusal messages as the confirmation count each navigation
-    /// attempt gets.
-    /// </summary>
-    const int StandTellCap = 20;
-
     private static Attempted AdoptActiveRun(
         long accountId,
         DoomTowerPolicy policy,
@@ -545,7 +539,7 @@ public static partial class DoomTowerBlock
         }
         // The navigation spends nothing, so a single return to the Bastion
         // and one resubmit are tolerated before the refusal is journaled.
-        log($"Doom Tower block: the navigation to stage {stageId} did not confirm within {StandTellCap} confirmations; returning to the Bastion once and retrying from there.");
+        log($"Doom Tower block: the navigation to stage {stageId} did not confirm within {NavigateConfirmations} confirmations; returning to the Bastion once and retrying from there.");
         // Exactly one Bastion hop and one resubmit. Navigation spends no keys, so repeating it
         // cannot double a spend.
         BastionHop(step, entry, ledger, log);
@@ -568,8 +562,8 @@ public static partial class DoomTowerBlock
         // Running out of confirmations twice journals refused rather than unknown, because nothing
         // was spent.
         ledger.Put(entry with { Status = "refused" });
-        log($"Doom Tower block: the navigation to stage {stageId} stayed unconfirmed after the direct attempt and the post-Bastion retry ({StandTellCap} confirmations each); navigation never spends.");
-        throw Refused("DOOM_TOWER_NAVIGATE_REFUSED", $"the direct navigation and the post-Bastion retry both left stage {stageId}'s dialog unconfirmed within {StandTellCap} confirmations each; navigation never spends.");
+        log($"Doom Tower block: the navigation to stage {stageId} stayed unconfirmed after the direct attempt and the post-Bastion retry ({NavigateConfirmations} confirmations each); navigation never spends.");
+        throw Refused("DOOM_TOWER_NAVIGATE_REFUSED", $"the direct navigation and the post-Bastion retry both left stage {stageId}'s dialog unconfirmed within {NavigateConfirmations} confirmations each; navigation never spends.");
     }
     private static void EnablePass(
         Func<Request, Observation> step,
@@ -599,8 +593,8 @@ public static partial class DoomTowerBlock
             return;
         }
         ledger.Put(entry with { Status = "refused" });
-        log($"Doom Tower block: the enable navigation {after} stayed unconfirmed within {StandTellCap} confirmations; navigation never spends.");
-        throw Refused("DOOM_TOWER_NAVIGATE_REFUSED", $"the enable navigation {after} left stage {stageId}'s dialog unconfirmed within {StandTellCap} confirmations; the auto-climb checkbox was never confirmed; navigation never spends.");
+        log($"Doom Tower block: the enable navigation {after} stayed unconfirmed within {NavigateConfirmations} confirmations; navigation never spends.");
+        throw Refused("DOOM_TOWER_NAVIGATE_REFUSED", $"the enable navigation {after} left stage {stageId}'s dialog unconfirmed within {NavigateConfirmations} confirmations; the auto-climb checkbox was never confirmed; navigation never spends.");
     }
 
 }
