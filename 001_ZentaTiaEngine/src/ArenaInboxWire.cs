@@ -12,7 +12,7 @@ internal static class ArenaInboxWire
             var accountElement = p.GetProperty("accountId");
             // 9,007,199,254,740,991 is 2^53 - 1, the largest integer a double holds exactly.
             if (!accountElement.TryGetInt64(out var account) ||
-                account is < 1 or > 9_007_199_254_740_991L)
+                account is < 1 or > FrameJson.MaxWireInteger)
                 throw new FormatException();
             var stepElement = p.GetProperty("step");
             var step = stepElement.GetString();

@@ -119,7 +119,7 @@ public static class ArtifactUpgrade
         /// <summary>
         /// Both caps are 2^53 - 1.
         /// </summary>
-        public bool IsValid => AccountId is > 0 and <= 9_007_199_254_740_991L &&
-            QuestId > 0 && MaxSilver is > 0 and <= 9_007_199_254_740_991L;
+        public bool IsValid => AccountId is > 0 and <= FrameJson.MaxWireInteger &&
+            QuestId > 0 && MaxSilver is > 0 and <= FrameJson.MaxWireInteger;
     }
 }

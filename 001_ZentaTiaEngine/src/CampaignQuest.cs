@@ -57,7 +57,7 @@ public static class CampaignQuest
             ResetId.Length <= 128 && StageId > 0 && Before is >= 0 and <= 7 &&
             Required is 3 or 7 && Before <= Required && BattleLimit >= 1 &&
             BattleLimit <= Required && (Identity is null || Identity.IsValid) &&
-            AccountId is >= 0 and <= 9007199254740991;
+            AccountId is >= 0 and <= FrameJson.MaxWireInteger;
     }
 
     public sealed record TeamPolicy(
@@ -109,7 +109,7 @@ public static class CampaignQuest
             string root, long accountId, DateTimeOffset? activationStartedUtc = null)
         {
             // Account IDs outside this range are refused before any directory or file is touched.
-            if (accountId is < 1 or > 9007199254740991)
+            if (accountId is < 1 or > FrameJson.MaxWireInteger)
                 throw new ArgumentOutOfRangeException(nameof(accountId));
             AccountId = accountId;
             Directory.CreateDirectory(root);

@@ -480,7 +480,7 @@ public static class DemonLordFight
         /// positive heroes are required, including RequiredRareHeroId when set.
         /// </summary>
         internal bool IsValid =>
-            AccountId is > 0 and <= 9007199254740991L &&
+            AccountId is > 0 and <= FrameJson.MaxWireInteger &&
             Difficulty is >= 0 and <= 5 &&
             StageId > 0 &&
             Revision is >= 0 and <= 1125899906842624L &&

@@ -38,7 +38,7 @@ public sealed record DungeonReplayStep(long AccountId, string Step, long Day,
     /// activation ID only on <c>start</c>.
     /// </summary>
     internal bool Valid => AccountId > 0
-        && AccountId <= 9007199254740991L
+        && AccountId <= FrameJson.MaxWireInteger
         && Day > 0
         && Day <= DateTime.MaxValue.Ticks
         && Day % TimeSpan.TicksPerDay == 0

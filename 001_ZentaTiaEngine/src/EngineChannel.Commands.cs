@@ -351,7 +351,7 @@ public sealed partial class EngineChannel : IDisposable
             var id = _nextId++;
             // 9007199254740991 is 2^53 - 1, the largest integer a JSON number holds exactly as a
             // double.
-            if (id > 9007199254740991L)
+            if (id > FrameJson.MaxRequestId)
                 throw FailChannel(new ChannelException("INTERNAL", ErrorMessages.Internal(cmd,
                     "the engine cannot exceed request id 9007199254740991"), true));
             var frame = encodeFrame(id);

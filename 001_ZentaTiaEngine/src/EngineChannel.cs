@@ -170,7 +170,7 @@ public sealed partial class EngineChannel : IDisposable
         // exactly, so an id above it could not survive the round trip. The same 1..2^53 − 1 rule
         // guards every accountId here.
         if ((step is not ("inspect" or "claim")) || !ArenaWeeklyRewards.IsMode(mode) ||
-            accountId is < 1 or > 9007199254740991L)
+            accountId is < 1 or > FrameJson.MaxWireInteger)
             throw LocalPayloadInvalid("arena_weekly", "unsupported step, mode or accountId");
         var reply = SendCommand(
             "arena_weekly",
@@ -190,7 +190,7 @@ public sealed partial class EngineChannel : IDisposable
 
     public GemMine.Observation GemMineStep(string step, long accountId)
     {
-        if ((step is not ("inspect" or "claim")) || accountId is < 1 or > 9007199254740991L)
+        if ((step is not ("inspect" or "claim")) || accountId is < 1 or > FrameJson.MaxWireInteger)
             throw LocalPayloadInvalid("gem_mine", "unsupported step or accountId");
         var reply = SendCommand(
             "gem_mine",
@@ -234,7 +234,7 @@ public sealed partial class EngineChannel : IDisposable
         string step,
         MarketShards.Target? target)
     {
-        if (accountId is < 1 or > 9007199254740991L || target is { IsValid: false })
+        if (accountId is < 1 or > FrameJson.MaxWireInteger || target is { IsValid: false })
             throw LocalPayloadInvalid("market_shards", "invalid account or Market target");
         var reply = SendCommand(
             "market_shards",
@@ -258,7 +258,7 @@ public sealed partial class EngineChannel : IDisposable
     public void LiveArenaStep(long accountId, LiveArenaAction action)
     {
         // An action that carries MaxGemRefills is rejected before anything is sent.
-        if (!action.IsValid || action.MaxGemRefills.HasValue || accountId is < 1 or > 9007199254740991L)
+        if (!action.IsValid || action.MaxGemRefills.HasValue || accountId is < 1 or > FrameJson.MaxWireInteger)
             throw LocalPayloadInvalid("live_arena", "invalid Live Arena step or target");
         var reply = SendCommand(
             "live_arena",
@@ -376,7 +376,7 @@ public sealed partial class EngineChannel : IDisposable
     {
         // A claim must carry a target and an inspect must not. Either mismatch is rejected before
         // sending.
-        if (request.AccountId is < 1 or > 9007199254740991L ||
+        if (request.AccountId is < 1 or > FrameJson.MaxWireInteger ||
             (request.Claim && request.Target is null) ||
             (!request.Claim && request.Target is not null))
             throw LocalPayloadInvalid("shop_rewards", "Invalid shop request");
@@ -459,7 +459,7 @@ public sealed partial class EngineChannel : IDisposable
 
     public string RecoverBastion(long accountId)
     {
-        if (accountId is < 1 or > 9007199254740991L)
+        if (accountId is < 1 or > FrameJson.MaxWireInteger)
             throw LocalPayloadInvalid("recover_bastion", "invalid accountId");
         var reply = SendCommand("recover_bastion", id => FrameJson.EncodeBastionRecoveryRequest(id, accountId), false);
         AssertShape("recover_bastion", reply);

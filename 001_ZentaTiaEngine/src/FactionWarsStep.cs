@@ -24,7 +24,7 @@ public sealed record FactionWarsStep(
     /// and must sit on a day boundary.
     /// </summary>
     internal bool Valid =>
-        AccountId is > 0 and <= 9_007_199_254_740_991 &&
+        AccountId is > 0 and <= FrameJson.MaxWireInteger &&
         Day > 0 &&
         Day <= DateTime.MaxValue.Ticks &&
         Day % TimeSpan.TicksPerDay == 0 &&

@@ -22,7 +22,7 @@ public sealed record ForgeCraftPolicy(
         && recipes.All(ForgeCraft.IsRecipe)
         && recipes.Distinct().Count() == recipes.Length
         && DailyAttempts is >= 0 and <= 10
-        && SilverReserve is >= 0 and <= 9_007_199_254_740_991
+        && SilverReserve is >= 0 and <= FrameJson.MaxWireInteger
         && MaterialReserve >= 0
         && (CharmId == 0 || ForgeCraft.IsCharm(CharmId))
         && CharmReserve >= 0

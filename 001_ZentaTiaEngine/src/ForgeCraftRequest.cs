@@ -18,7 +18,7 @@ public sealed record ForgeCraftRequest(
         var result = new long[values.Length];
         for (var i = 0; i < values.Length; i++) {
             if (!long.TryParse(values[i], NumberStyles.None, CultureInfo.InvariantCulture,
-                    out result[i]) || result[i] > 9_007_199_254_740_991
+                    out result[i]) || result[i] > FrameJson.MaxWireInteger
                 || values[i] != result[i].ToString(CultureInfo.InvariantCulture)) return null;
         }
         return result;
@@ -48,7 +48,7 @@ public sealed record ForgeCraftRequest(
     /// CharmBefore must be zero; with one, it must be positive except when quoting.
     /// </summary>
     internal bool Valid => (Step is "quote" or "submit" or "inspect")
-        && AccountId is > 0 and <= 9_007_199_254_740_991
+        && AccountId is > 0 and <= FrameJson.MaxWireInteger
         && QuestId > 0
         && Deadline >= 10L * TimeSpan.TicksPerDay
         && Deadline <= DateTime.MaxValue.Ticks

@@ -485,7 +485,7 @@ public sealed record GearAscensionQuote(
     public bool Valid =>
         Revision >= 0 && Level is >= 0 and < 6
         && ResourceId is 7001 or 7002 or 7003 or 7011 or 7012 or 7013
-        && Units is >= 1 and <= 1000 && Balance is >= 0 and <= 9007199254740991;
+        && Units is >= 1 and <= 1000 && Balance is >= 0 and <= FrameJson.MaxWireInteger;
 }
 
 public sealed record GearAscensionApproval(int GearId, int MaxOrbs)

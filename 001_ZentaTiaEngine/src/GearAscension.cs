@@ -16,7 +16,7 @@ public sealed record GearAscensionStep(
     /// Without a quote, quest and deadline must be absent. With one, the deadline is whole days of
     /// ticks, at most DateTime.MaxValue, and the balance must cover the cost.
     /// </summary>
-    public bool Valid => AccountId is > 0 and <= 9007199254740991L &&
+    public bool Valid => AccountId is > 0 and <= FrameJson.MaxWireInteger &&
                          GearId > 0 && (Quote is null
         ? !QuestId.HasValue && !Deadline.HasValue
         : QuestId is > 0 &&

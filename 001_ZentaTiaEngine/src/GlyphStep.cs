@@ -5,7 +5,7 @@ public sealed record GlyphQuote(int Revision, int Stock, long Silver, int Price,
     /// <summary>
     /// Silver stays within 9007199254740991, the largest integer a double holds exactly.
     /// </summary>
-    public bool Valid => Revision >= 0 && Stock > 0 && Silver is >= 0 and <= 9007199254740991 && Price > 0;
+    public bool Valid => Revision >= 0 && Stock > 0 && Silver is >= 0 and <= FrameJson.MaxWireInteger && Price > 0;
 }
 
 public sealed record GlyphReservation(int QuestId, long Deadline, int Before, Guid AttemptId, GlyphQuote Quote)
@@ -22,7 +22,7 @@ public sealed record GlyphStep(string Step, long AccountId, GlyphPair Pair, Glyp
     /// <summary>
     /// Only the quote step runs without a reservation; unknown step names are invalid.
     /// </summary>
-    public bool Valid => AccountId is > 0 and <= 9007199254740991 && Pair is { Valid: true } && Step switch
+    public bool Valid => AccountId is > 0 and <= FrameJson.MaxWireInteger && Pair is { Valid: true } && Step switch
     {
         "quote" => Reservation is null,
         "submit" or "inspect" => Reservation is { Valid: true },

@@ -54,7 +54,7 @@ public sealed record MasteryStep(string Step, long AccountId, MasteryApproval Ap
     /// The account id is capped at 2^53−1 so a JSON double holds it exactly. A submit or inspect
     /// must not target a node the quote already lists as opened.
     /// </summary>
-    public bool Valid => AccountId is > 0 and <= 9_007_199_254_740_991L && Approval is { Valid: true } &&
+    public bool Valid => AccountId is > 0 and <= FrameJson.MaxWireInteger && Approval is { Valid: true } &&
         (Step == "quote" ? Reservation == null
             : Step is "submit" or "inspect" && Reservation is { Valid: true } && MasteryUnlockQuote.Nodes(
                 Reservation.Quote.Opened) is { } nodes && !nodes.Contains(Approval.NodeId));

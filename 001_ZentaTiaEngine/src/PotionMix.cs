@@ -38,10 +38,10 @@ public static class PotionMix
         // cost.
         if (!enabled || policy is not { Valid: true } || quest is not { Complete: false, Count: 0 }
             || state.Recipes.SingleOrDefault(recipe => recipe.OutputId == policy.OutputId) is not { Valid: true } recipe
-            || Amount(state, recipe.IngredientId) is not { } ingredients || ingredients is < 0 or > 9007199254740991L
-            || Amount(state, recipe.OutputId) is not { } output || output is < 0 or >= 9007199254740991L
+            || Amount(state, recipe.IngredientId) is not { } ingredients || ingredients is < 0 or > FrameJson.MaxWireInteger
+            || Amount(state, recipe.OutputId) is not { } output || output is < 0 or >= FrameJson.MaxWireInteger
             || ingredients < (long)policy.IngredientReserve + recipe.IngredientCount
-            || state.Silver < recipe.Silver || state.Silver > 9007199254740991L || state.Silver - recipe.Silver < policy.SilverReserve)
+            || state.Silver < recipe.Silver || state.Silver > FrameJson.MaxWireInteger || state.Silver - recipe.Silver < policy.SilverReserve)
         { return null; }
         return new PotionMixTarget(state.AccountId, quest, recipe, ingredients, output, state.Silver);
     }
@@ -87,10 +87,10 @@ public sealed record PotionMixStep(string Step, long AccountId, int QuestId, lon
     internal string AttemptText => AttemptId.ToString("D");
 
     internal bool Valid => Step is "submit" or "inspect"
-        && AccountId is > 0 and <= 9007199254740991L && QuestId > 0
+        && AccountId is > 0 and <= FrameJson.MaxWireInteger && QuestId > 0
         && Deadline >= 864000000000 && Deadline <= DateTime.MaxValue.Ticks && Deadline % 864000000000 == 0
-        && PotionRecipe.IsAffinityOutput(OutputId) && Ingredients is >= 10 and <= 9007199254740991L
-        && PotionStock is >= 0 and < 9007199254740991L
-        && Silver <= 9007199254740991L
+        && PotionRecipe.IsAffinityOutput(OutputId) && Ingredients is >= 10 and <= FrameJson.MaxWireInteger
+        && PotionStock is >= 0 and < FrameJson.MaxWireInteger
+        && Silver <= FrameJson.MaxWireInteger
         && Silver >= (OutputId % 10 == 2 ? 20000 : 100000) && AttemptId != Guid.Empty;
 }

@@ -8,5 +8,5 @@ public sealed record PotionMixPolicy(int OutputId, int IngredientReserve, long S
     /// 9007199254740991 is 2^53-1, the largest integer a double holds exactly.
     /// </summary>
     public bool Valid => PotionRecipe.IsAffinityOutput(OutputId) && IngredientReserve >= 0
-                         && SilverReserve is >= 0 and <= 9007199254740991L;
+                         && SilverReserve is >= 0 and <= FrameJson.MaxWireInteger;
 }

@@ -44,7 +44,7 @@ public static class QuestClaimPlanFile
                     case "run": run = BoundedString("run", member.Value, 1); break;
                     // 9007199254740991 is 2^53 - 1, the largest integer a double represents
                     // exactly.
-                    case "accountId": accountId = PositiveInteger("accountId", member.Value, 1, 9007199254740991L); break;
+                    case "accountId": accountId = PositiveInteger("accountId", member.Value, 1, FrameJson.MaxWireInteger); break;
                     case "questId": questId = PositiveInteger("questId", member.Value, 1, int.MaxValue); break;
                     case "prototypeId": prototypeId = PositiveInteger("prototypeId", member.Value, 1, int.MaxValue); break;
                     case "processId": processId = PositiveInteger("processId", member.Value, 1, int.MaxValue); break;

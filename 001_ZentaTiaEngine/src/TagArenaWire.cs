@@ -59,7 +59,7 @@ public static class TagArenaWire
                     // exactly. Quest ids must also differ from the main opponent and from each
                     // other.
                     if (!member.TryGetInt64(out var value) || value <= 0 ||
-                        value > 9_007_199_254_740_991 || value == opponent || !team.Add(value))
+                        value > FrameJson.MaxWireInteger || value == opponent || !team.Add(value))
                     {
                         return "Invalid Tag Arena quest opponent";
                     }
@@ -86,7 +86,7 @@ public static class TagArenaWire
                 !IsRoundsWon(result, reply.GetProperty("roundsWon").TryGetInt32(out var rounds)
                     ? rounds : int.MinValue) ||
                 !reply.GetProperty("opponentId").TryGetInt64(out var id) ||
-                id < 0 || id > 9_007_199_254_740_991 ||
+                id < 0 || id > FrameJson.MaxWireInteger ||
                 !reply.GetProperty("tokens").TryGetInt32(out var tokens) ||
                 tokens < 0 ||
                 reply.GetProperty("battleId").GetString() is not { Length: <= 128 })

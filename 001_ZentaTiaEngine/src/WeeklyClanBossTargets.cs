@@ -13,8 +13,8 @@ public sealed record WeeklyClanBossTarget(WeeklyClanBossKind Kind,
     /// DateTime.MaxValue.Ticks. The deadline must be a whole number of days, at least one. A null
     /// OwnSpentKeys passes, a negative one fails.
     /// </summary>
-    public bool Valid => AccountId is > 0 and <= 9007199254740991L &&
-        ClanId is > 0 and <= 9007199254740991L &&
+    public bool Valid => AccountId is > 0 and <= FrameJson.MaxWireInteger &&
+        ClanId is > 0 and <= FrameJson.MaxWireInteger &&
         WeeklyClanBoss.ValidDifficulty(Kind, Difficulty) &&
         PresetId is >= 1 and <= 15 && Revision >= 0 &&
         ResetTicks is > 0 and <= 3155378975999999999L &&

@@ -375,7 +375,7 @@ public static class DesktopActionCli
                 accessory: request.AccessoryUpgrade
                     ? new ArtifactUpgrade.AccessoryApproval(
                         request.AccountId, request.QuestId!.Value,
-                        9_007_199_254_740_991L)
+                        FrameJson.MaxWireInteger)
                     : null),
             Actions.PostFightGearSell => PostFightGearCli.Run(
                 request.Pid,
@@ -532,7 +532,7 @@ public static class DesktopActionCli
                         startedUtc = BoundedString("startedUtc", member.Value);
                         break;
                     case "accountId":
-                        accountId = PositiveInteger("accountId", member.Value, minimum: 1, maximum: 9_007_199_254_740_991L);
+                        accountId = PositiveInteger("accountId", member.Value, minimum: 1, maximum: FrameJson.MaxWireInteger);
                         break;
                     case "accessoryUpgrade":
                         // Only a literal true is accepted. False is refused, and an absent member

@@ -148,7 +148,7 @@ internal static class GlyphApplyCli
         // 0..2^53−1, pairs must be distinct, and a pending submit must belong to this account and
         // day and not already be resolved.
         if(day is not{Deadline:>0}|| day.Deadline%TimeSpan.TicksPerDay is not 0L||
-            day.Spent is<0or>9007199254740991L||day.Resolved is not {Length:>=0}||
+            day.Spent is<0or>FrameJson.MaxWireInteger||day.Resolved is not {Length:>=0}||
             day.Resolved.Any(pair=>pair is not {Valid:true})||day.Resolved.Distinct().Count()!=day.Resolved.Length||
             day.Pending is not null&&(day.Pending is not {Valid:true,Step:"submit"}||day.Pending.AccountId!=accountId||
                 day.Pending.Reservation?.Deadline!=day.Deadline||day.Resolved.Contains(day.Pending.Pair)))

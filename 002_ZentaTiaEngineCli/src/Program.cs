@@ -102,7 +102,7 @@ internal class Program {
                 if (args.Length == 4 &&
                     PidGrammar.TryParse(args[1], out int arenaWeeklyPid) &&
                     long.TryParse(args[2], out long arenaWeeklyAccount) &&
-                    arenaWeeklyAccount > 0 && arenaWeeklyAccount <= 9007199254740991 &&
+                    arenaWeeklyAccount > 0 && arenaWeeklyAccount <= FrameJson.MaxWireInteger &&
                     ArenaWeeklyRewards.IsMode(args[3])) {
                     return ArenaWeeklyRewardsCli.Run(arenaWeeklyPid, arenaWeeklyAccount, args[3], true);
                 }
@@ -113,7 +113,7 @@ internal class Program {
                 if (args.Length is 3 or 4 &&
                     PidGrammar.TryParse(args[1], out int gemMinePid) &&
                     long.TryParse(args[2], out long gemMineAccount) &&
-                    gemMineAccount > 0 && gemMineAccount <= 9007199254740991 &&
+                    gemMineAccount > 0 && gemMineAccount <= FrameJson.MaxWireInteger &&
                     (args.Length == 3 || args[3] == "--inspect")) {
                     return GemMineCli.Run(gemMinePid, gemMineAccount, args.Length == 4);
                 }
@@ -171,7 +171,7 @@ internal class Program {
                     && PidGrammar.TryParse(args[1], out int arenaPid2)
                     && long.TryParse(args[2], out long arenaAccount2)
                     && arenaAccount2 > 0
-                    && arenaAccount2 <= 9007199254740991) {
+                    && arenaAccount2 <= FrameJson.MaxWireInteger) {
                     return ArenaAdvancedRead.Inspect(arenaPid2, arenaAccount2);
                 }
 
@@ -182,7 +182,7 @@ internal class Program {
                     && PidGrammar.TryParse(args[1], out int forgePid)
                     && long.TryParse(args[2], out long forgeAccount)
                     && forgeAccount > 0
-                    && forgeAccount <= 9007199254740991) {
+                    && forgeAccount <= FrameJson.MaxWireInteger) {
                     return ForgeAdvancedRead.Inspect(forgePid, forgeAccount);
                 }
 
@@ -196,7 +196,7 @@ internal class Program {
                     && PidGrammar.TryParse(args[1], out var gearPid)
                     && long.TryParse(args[2], out long gearAccount)
                     && gearAccount > 0
-                    && gearAccount <= 9007199254740991) {
+                    && gearAccount <= FrameJson.MaxWireInteger) {
                     if (args.Length == 3) {
                         return GearAscensionRead.Inspect(gearPid, gearAccount);
                     }
@@ -213,7 +213,7 @@ internal class Program {
                     && PidGrammar.TryParse(args[1], out var glyphPid)
                     && long.TryParse(args[2], out long glyphAccount)
                     && glyphAccount > 0
-                    && glyphAccount <= 9007199254740991) {
+                    && glyphAccount <= FrameJson.MaxWireInteger) {
                     if (args.Length == 3) {
                         return GearAscensionRead.Inspect(glyphPid, glyphAccount, true);
                     }
@@ -234,7 +234,7 @@ internal class Program {
                     && PidGrammar.TryParse(args[1], out var devourerPid)
                     && long.TryParse(args[2], out long devourerAccount)
                     && devourerAccount > 0
-                    && devourerAccount <= 9007199254740991) {
+                    && devourerAccount <= FrameJson.MaxWireInteger) {
                     return AbyssDevourerAdvancedRead.Inspect(devourerPid, devourerAccount);
                 }
                 Console.Error.WriteLine("Usage: --abyss-devourer-advanced-inspect <pid> <accountId>");
@@ -244,7 +244,7 @@ internal class Program {
                     && PidGrammar.TryParse(args[1], out var weeklyPid)
                     && long.TryParse(args[2], out long weeklyAccount)
                     && weeklyAccount > 0
-                    && weeklyAccount <= 9007199254740991) {
+                    && weeklyAccount <= FrameJson.MaxWireInteger) {
                     return WeeklyClanBossAdvancedRead.Inspect(weeklyPid, weeklyAccount);
                 }
                 Console.Error.WriteLine("Usage: --weekly-clan-boss-advanced-inspect <pid> <accountId>");
@@ -256,7 +256,7 @@ internal class Program {
                     && PidGrammar.TryParse(args[1], out var masteryPid)
                     && long.TryParse(args[2], out long masteryAccount)
                     && masteryAccount > 0
-                    && masteryAccount <= 9007199254740991) {
+                    && masteryAccount <= FrameJson.MaxWireInteger) {
                     if (args.Length == 3) {
                         return MasteryAdvancedRead.Inspect(masteryPid, masteryAccount, null);
                     }
@@ -281,7 +281,7 @@ internal class Program {
                     && PidGrammar.TryParse(args[1], out int quotePid)
                     && long.TryParse(args[2], out long quoteAccount)
                     && quoteAccount > 0
-                    && quoteAccount <= 9007199254740991
+                    && quoteAccount <= FrameJson.MaxWireInteger
                     && int.TryParse(args[3], out int recipeId) && ForgeCraft.IsRecipe(recipeId)
                     && (args.Length == 4
                         || (int.TryParse(args[4], out charmId) && ForgeCraft.IsCharm(charmId)))) {
@@ -295,7 +295,7 @@ internal class Program {
                     && PidGrammar.TryParse(args[1], out int relicQuotePid)
                     && long.TryParse(args[2], out long relicQuoteAccount)
                     && relicQuoteAccount > 0
-                    && relicQuoteAccount <= 9007199254740991) {
+                    && relicQuoteAccount <= FrameJson.MaxWireInteger) {
                     // The four material tokens become ints, and an unparseable token becomes 0
                     // instead of failing. For example, "x 12 13 14" gives [0, 12, 13, 14], and
                     // ValidRelicSlots alone decides whether that mix is accepted.
@@ -323,7 +323,7 @@ internal class Program {
                     && PidGrammar.TryParse(args[1], out int demonPid2)
                     && long.TryParse(args[2], out long demonAccount2)
                     && demonAccount2 > 0
-                    && demonAccount2 <= 9007199254740991) {
+                    && demonAccount2 <= FrameJson.MaxWireInteger) {
                     return DemonLordAdvancedRead.Inspect(demonPid2, demonAccount2);
                 }
 
@@ -400,7 +400,7 @@ internal class Program {
                     cityPid > 0 &&
                     (args.Length == 2 || (long.TryParse(args[2], out cityAccount) &&
                         cityAccount > 0 &&
-                        cityAccount <= 9007199254740991))) {
+                        cityAccount <= FrameJson.MaxWireInteger))) {
                     return CursedCityDailyCli.Inspect(cityPid, cityAccount == 0 ? null : cityAccount);
                 }
 
@@ -411,7 +411,7 @@ internal class Program {
                     && PidGrammar.TryParse(args[1], out int potionPid)
                     && long.TryParse(args[2], out long potionAccount)
                     && potionAccount > 0
-                    && potionAccount <= 9007199254740991) {
+                    && potionAccount <= FrameJson.MaxWireInteger) {
                     return DungeonReplayCli.InspectPotions(potionPid, potionAccount);
                 }
                 Console.Error.WriteLine("Usage: --potion-mix-inspect <pid> <accountId>");
@@ -421,7 +421,7 @@ internal class Program {
                     && PidGrammar.TryParse(args[1], out int replayPid)
                     && long.TryParse(args[2], out long replayAccount)
                     && replayAccount > 0
-                    && replayAccount <= 9007199254740991) {
+                    && replayAccount <= FrameJson.MaxWireInteger) {
                     return DungeonReplayCli.Inspect(replayPid, replayAccount);
                 }
                 Console.Error.WriteLine("Usage: --dungeon-replay-inspect <pid> <accountId>");
@@ -433,7 +433,7 @@ internal class Program {
                     && PidGrammar.TryParse(args[1], out int wardPid)
                     && long.TryParse(args[2], out long wardAccount)
                     && wardAccount > 0
-                    && wardAccount <= 9007199254740991) {
+                    && wardAccount <= FrameJson.MaxWireInteger) {
                     if (args.Length == 3) {
                         return FactionWarsCli.Inspect(wardPid, wardAccount, null);
                     }
@@ -583,7 +583,7 @@ internal class Program {
                     && PidGrammar.TryParse(args[1], out int shardsPid)
                     && long.TryParse(args[2], out long shardsAccount)
                     && shardsAccount > 0
-                    && shardsAccount <= 9007199254740991) {
+                    && shardsAccount <= FrameJson.MaxWireInteger) {
                     return MarketShardsCli.Run(shardsPid, shardsAccount, true);
                 }
 

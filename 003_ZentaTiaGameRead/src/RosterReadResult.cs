@@ -44,7 +44,7 @@ public sealed record RosterReadResult(string? Error, RosterObservation? Value, R
         // integer a double holds exactly. The slot must be 8-byte aligned and lie in [0x10000,
         // 0x8000_0000_0000).
         if (digest != "e1f001fff09b6b906e4ea21ab296c6dbb6d0e967a41df8bd098585a18091b1db" ||
-            expectedAccountId <= 0 || expectedAccountId > 9_007_199_254_740_991L || slot < 0x1_0000 ||
+            expectedAccountId <= 0 || expectedAccountId > OwnedRosterReader.MaxAccountId || slot < 0x1_0000 ||
             slot >= 0x8000_0000_0000 || (slot & 7) != 0 || sameSession is null) return Unavailable;
 
         try

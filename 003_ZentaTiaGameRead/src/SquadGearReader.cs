@@ -544,7 +544,7 @@ public static class SquadGearReader
         Func<IReadMemory, IScanMemory, long, long, RosterObservation, T> read)
     {
         // 9_007_199_254_740_991 is 2^53 - 1, the largest integer a double holds exactly.
-        if (accountId is <= 0 or > 9_007_199_254_740_991)
+        if (accountId is <= 0 or > OwnedRosterReader.MaxAccountId)
             throw new IOException("SQUAD_GEAR_INVALID: require a positive supported account ID.");
         using var process = Process.GetProcessById(pid);
         // The process start time is compared with the handle's creation time, so a reused PID for
