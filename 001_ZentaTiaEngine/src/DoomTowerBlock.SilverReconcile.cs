@@ -434,7 +434,7 @@ public static partial class DoomTowerBlock
             throw new ChannelException(failure.Code, "DOOM_TOWER_BOSS_UNKNOWN: " + failure.Message + " The reservation stays unknown; dependents stop until a fresh read reconciles the outcome.", failure.ClosesChannel);
         }
         // The balance read before the reservation is the baseline the fight wait compares against.
-        BossFight fight = WaitFight(validateIdentity, step, delay, started, (long)balance, entry, ledger, log);
+        BossFight fight = WaitFight(validateIdentity, step, delay, started, balance, entry, ledger, log);
         // The finish flag is persisted before the acknowledgement is sent. Later reconciliation
         // relies on it: a zero debit is adopted as lost only with this flag, and the quest report
         // carries the expected spend only with it.

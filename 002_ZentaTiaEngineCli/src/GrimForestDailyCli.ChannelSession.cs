@@ -811,7 +811,7 @@ internal static partial class GrimForestDailyCli
 
             // The stored exception is returned only when it belongs to the named action, otherwise
             // null.
-            return this.submitFailure is { } failed && failed.Item1 == action ? failed.Item2 : (ChannelException)null;
+            return this.submitFailure is { } failed && failed.Item1 == action ? failed.Item2 : null;
 
         }
 
