@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace ZentaTia.Engine;
 
 /// <summary>
-/// Per (character, room stage) two-defeat latch (DOOM-TOWER-INFINITE-ROOM-WORKBOOK.md D7) journalled locally
+/// Per (character, room stage) two-defeat latch journalled locally
 /// (account-bound).
 /// </summary>
 public sealed class DoomTowerRoomLedger
@@ -64,7 +64,7 @@ public sealed class DoomTowerRoomLedger
         return new State(a.Rooms, a.Days, attempts);
     }
 
-    /// <summary>D7 lockout probe: a latched stage's next defeat cannot be observed before +48h.</summary>
+    /// <summary>Lockout probe: a latched stage's next defeat cannot be observed before +48h.</summary>
     public bool IsLockedOut(int stageId, DateTime now)
     {
         var latched = Read().Rooms.FirstOrDefault(row => row.StageId == stageId)?.LatchedUtc;
@@ -72,7 +72,7 @@ public sealed class DoomTowerRoomLedger
         return latched is not null && now - latched < Lockout;
     }
 
-    /// <summary>D7 once-a-day: one room START per character per UTC day, fleet-wide.</summary>
+    /// <summary>Once a day: one room START per character per UTC day, fleet-wide.</summary>
     public DayRow? Day(DateTime now)
     {
         // Formatting does not convert the time, so the caller must pass a UTC now.
@@ -80,7 +80,7 @@ public sealed class DoomTowerRoomLedger
         return Read().Days.FirstOrDefault(row => row.UtcDay == day);
     }
 
-    /// <summary>D7: the latest recorded attempt burns its whole UTC day.</summary>
+    /// <summary>The latest recorded attempt burns its whole UTC day.</summary>
     public bool AttemptedToday(DateTime now)
     {
         var state = Read();

@@ -60,7 +60,7 @@ public sealed record GrimForestWave5AEligibilityResult(
     string Cause);
 
 /// <summary>
-/// Pure Grim Forest eligibility / decision evaluator (Wave 5A). No energy spend, mutation or file I/O.
+/// Pure Grim Forest eligibility / decision evaluator. No energy spend, mutation or file I/O.
 /// </summary>
 public static class GrimForestGateEvaluator
 {
@@ -324,8 +324,8 @@ public static class GrimForestGateEvaluator
         };
 
     /// <summary>
-    /// Dispatch composition (Windows row, Wave 5A): policy/gate law, then boss/uncertain holds, then the
-    /// bounded local energy ledger. Live input/popup handling remains the Wave 6A/6B tick callers'.
+    /// Dispatch composition (Windows row): policy/gate law, then boss/uncertain holds, then the
+    /// bounded local energy ledger. Live input/popup handling remains the tick callers'.
     /// </summary>
     public static GrimForestEligibilityResult EvaluateDispatch(
         GrimForestPolicy policy,

@@ -6,7 +6,7 @@ using ZentaTia.GameRead;
 namespace ZentaTia.Engine;
 
 /// <summary>
-/// Bounded Wave 6C map-selection candidate. Carries grounded slot/tile identity and the eligibility
+/// Bounded map-selection candidate. Carries grounded slot/tile identity and the eligibility
 /// result; the selector never mutates game state and never selects a locked/hidden/choice target.
 /// </summary>
 public sealed record GrimForestWave6CMapCandidate(
@@ -47,7 +47,7 @@ public sealed record GrimForestWave6CMapSelection(
     GrimForestMapCandidate? BestFootprint);
 
 /// <summary>
-/// Wave 6C pure selection contract (Windows no-click slice). Collectibles, fights and footprint
+/// Pure selection contract (Windows no-click slice). Collectibles, fights and footprint
 /// expansion are deterministic and side-effect free. No UI/Adb/input/capture/energy mutation here.
 /// </summary>
 public static class GrimForestMapSelector

@@ -5,7 +5,7 @@ using ZentaTia.GameRead;
 namespace ZentaTia.Engine.Cli;
 
 /// <summary>
-/// The one-shot desktop action channel (<c>#179</c>): the desktop face's
+/// The one-shot desktop action channel: the desktop face's
 /// typed entry into the Engine's session seams.
 ///
 /// One request arrives on standard input, one action runs, and the process ends.
@@ -200,7 +200,7 @@ public static class DesktopActionCli
 
         // 2. The claim's plan cannot be constructed without its row's own prototype
         //    id. When the read lacks that row, NO plan is handed on — and the read is
-        //    never shipped in exchange for one (#179 daemon ruling).
+        //    never shipped in exchange for one (daemon ruling).
         int? claimPlanPrototypeId = null;
         if (request.Action == Actions.QuestClaim)
         {
@@ -371,7 +371,7 @@ public static class DesktopActionCli
                 request.Pid, request.AccountId, simulate: false, log: Console.WriteLine),
             Actions.ArtifactUpgrade => ArtifactUpgradeCli.Run(
                 request.Pid, request.AccountId, inspectOnly: false, outcome: Console.WriteLine,
-                // Allowance is separate from action identity (#199).
+                // Allowance is separate from action identity.
                 accessory: request.AccessoryUpgrade
                     ? new ArtifactUpgrade.AccessoryApproval(
                         request.AccountId, request.QuestId!.Value,
@@ -1290,7 +1290,7 @@ public static class DesktopActionCli
         return row.PrototypeId;
     }
 
-    // -- the constructed claim plan (daemon-ratified shape; proven on #178) -----------
+    // -- the constructed claim plan (daemon-ratified shape) -----------
 
     /// <summary>The plan's Hold shape: this action only releases rewards when the
     /// request explicitly allowed both the energy and the refill category; otherwise
@@ -1333,7 +1333,7 @@ public static class DesktopActionCli
     /// Runs the reward claim in-process. The constructed plan and hold files live
     /// in the channel's own temp directory and are removed in a finally — nothing
     /// lands in the working directory, and no file the CALLER supplied is ever
-    /// consumed (the #180 disposable-inputs ledger rule).
+    /// consumed (the disposable-inputs ledger rule).
     /// </summary>
     private static int RunClaimInProcess(DesktopActionRequest request, int prototypeId)
     {
