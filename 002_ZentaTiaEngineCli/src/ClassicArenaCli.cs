@@ -126,7 +126,7 @@ public static partial class ClassicArenaCli
                 {
                     return GameReadback.State.Conflict;  // keep polling
                 }
-            }, 40, 250, already ? cancelled : null, log, delay);
+            }, 40, GameReadback.DefaultIntervalMs, already ? cancelled : null, log, delay);
         // Cancelled is accepted as an outcome. Any other non-Success result is raised as ambiguous
         // without closing the channel.
         if (arrived != GameReadback.State.Success && arrived != GameReadback.State.Cancelled)

@@ -479,7 +479,7 @@ internal static partial class GrimForestDailyCli
                 }
                 if (!SameClient(initial, latest)) return GameReadback.State.Foreign;
                 return AtBastion(latest) ? GameReadback.State.Done : GameReadback.State.Pending;
-            }, 12, 250, seams.Cancelled, log.WriteLine, seams.Delay);
+            }, 12, GameReadback.DefaultIntervalMs, seams.Cancelled, log.WriteLine, seams.Delay);
             if (preflight != GameReadback.State.Done)
                 return Refuse(
                     $"Bastion entry could not verify a clear, same-session foreground after offer cleanup ({preflight}).");
@@ -516,7 +516,7 @@ internal static partial class GrimForestDailyCli
                 : latest.Navigation?.Hud?.DifficultyDropdown?.SelectedDifficultyId is { } selected
                     && selected != initial.Navigation?.Hud?.DifficultyDropdown?.SelectedDifficultyId;
             return arrived ? GameReadback.State.Done : GameReadback.State.Pending;
-        }, 12, 250, seams.Cancelled, log.WriteLine, seams.Delay);
+        }, NavigationReadbackPolls, GameReadback.DefaultIntervalMs, seams.Cancelled, log.WriteLine, seams.Delay);
         // Timeout, cancellation or a foreign sample all become UnknownReceipt, which keeps the
         // submit's failure. The command may have landed without being seen.
         return outcome == GameReadback.State.Done

@@ -318,7 +318,7 @@ internal static partial class GrimForestDailyCli
                 catch (Exception error) when (IsReadError(error)) { return GameReadback.State.Pending; }
                 if (!SameClient(current, latest)) return GameReadback.State.Foreign;
                 return AtBastion(latest) ? GameReadback.State.Done : GameReadback.State.Pending;
-            }, NavigationReadbackPolls, 250, seams.Cancelled, log.WriteLine, seams.Delay);
+            }, NavigationReadbackPolls, GameReadback.DefaultIntervalMs, seams.Cancelled, log.WriteLine, seams.Delay);
             // A new Bastion attempt is not bound to the left forest's fallback.
             if (outcome == GameReadback.State.Done)
                 holds.SetDifficultyFallback(null);

@@ -553,7 +553,7 @@ public sealed class GrimForestNavigationReader
         }
 
         long list = Walk.TypedObject(sample, address, "List`1");
-        (long items, int count) = Walk.ListOf(sample, list, 8);
+        (long items, int count) = Walk.ListOf(sample, list, MaxDifficulties);
         List<int> values = new List<int>(count);
         for (int i = 0; i < count; i++)
         {
