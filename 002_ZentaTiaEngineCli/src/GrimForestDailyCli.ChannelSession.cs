@@ -198,11 +198,11 @@ internal static partial class GrimForestDailyCli
 
                     }
 
-                    catch (Exception lost) when (GrimForestDailyCli.IsReadError(lost))
+                    catch (Exception error) when (GrimForestDailyCli.IsReadError(error))
 
                     {
 
-                        navigation = GrimForestNavigationReader.LegUnavailable(lost.Message);
+                        navigation = GrimForestNavigationReader.LegUnavailable(error.Message);
 
                     }
 
@@ -239,11 +239,11 @@ internal static partial class GrimForestDailyCli
 
                     }
 
-                    catch (Exception lost) when (GrimForestDailyCli.IsReadError(lost))
+                    catch (Exception error) when (GrimForestDailyCli.IsReadError(error))
 
                     {
 
-                        cards = GrimForestCardReader.LegUnavailable(lost.Message);
+                        cards = GrimForestCardReader.LegUnavailable(error.Message);
 
                     }
 
@@ -296,13 +296,13 @@ internal static partial class GrimForestDailyCli
 
                     }
 
-                    catch (Exception lost) when (GrimForestDailyCli.IsReadError(lost))
+                    catch (Exception error) when (GrimForestDailyCli.IsReadError(error))
 
                     {
 
                         vendor = null;
 
-                        vendorUnread = lost.Message;
+                        vendorUnread = error.Message;
 
                     }
 
@@ -367,9 +367,9 @@ internal static partial class GrimForestDailyCli
 
             }
 
-            catch (Exception lost) when (GrimForestDailyCli.IsReadError(lost)
+            catch (Exception error) when (GrimForestDailyCli.IsReadError(error)
 
-                || lost is ChannelException or System.ComponentModel.Win32Exception)
+                || error is ChannelException or System.ComponentModel.Win32Exception)
 
             {
 
@@ -377,13 +377,13 @@ internal static partial class GrimForestDailyCli
                 // exception. The message keeps its own code prefix if it has one, otherwise the
                 // snapshot-unavailable code is added. The start time is 0 when nothing was pinned
                 // yet.
-                string code = GrimForestDailyCli.ExtractCode(lost.Message, "GRIM_FOREST_SNAPSHOT_UNAVAILABLE");
+                string code = GrimForestDailyCli.ExtractCode(error.Message, "GRIM_FOREST_SNAPSHOT_UNAVAILABLE");
 
                 return new GrimForestDailyCli.DailyObservation(
 
                     this.run.args.AccountId, this.started == null ? 0L : this.started.Value.ToFileTimeUtc(),
 
-                    false, GrimForestDailyCli.HasCodePrefix(lost.Message) ? lost.Message : code + ": " + lost.Message,
+                    false, GrimForestDailyCli.HasCodePrefix(error.Message) ? error.Message : code + ": " + error.Message,
 
                     null, null, null, null, null, null, null, null, null, null, null, null, null,
 
@@ -440,15 +440,15 @@ internal static partial class GrimForestDailyCli
 
             try { send(); }
 
-            catch (ChannelException lost)
+            catch (ChannelException failure)
 
             {
 
-                this.submitFailure = (action, lost);
+                this.submitFailure = (action, failure);
 
                 // A channel error is handed to the decision as its argument; a clean send passes
                 // null.
-                return decision(lost);
+                return decision(failure);
 
             }
 
@@ -519,13 +519,13 @@ internal static partial class GrimForestDailyCli
 
             }
 
-            catch (ChannelException lost)
+            catch (ChannelException failure)
 
             {
 
-                this.footprintDiagnostic = GrimForestFootprintCli.ClassifySubmit(lost);
+                this.footprintDiagnostic = GrimForestFootprintCli.ClassifySubmit(failure);
 
-                return GrimForestFootprintCli.Decision(lost);
+                return GrimForestFootprintCli.Decision(failure);
 
             }
 
@@ -595,17 +595,17 @@ internal static partial class GrimForestDailyCli
 
                     }
 
-                    catch (ChannelException lost) when (
+                    catch (ChannelException failure) when (
 
-                        lost.Code == "NAV_PRECONDITION_UNMET"
+                        failure.Code == "NAV_PRECONDITION_UNMET"
 
-                        && lost.Message.Contains(
+                        && failure.Message.Contains(
 
                             "SQUAD_GEAR_GRIM_DRAW_MISMATCH:", StringComparison.Ordinal))
 
                     {
 
-                        this.run.log.WriteLine(lost.Message + " Using the normal champion pick priority.");
+                        this.run.log.WriteLine(failure.Message + " Using the normal champion pick priority.");
 
                     }
 
