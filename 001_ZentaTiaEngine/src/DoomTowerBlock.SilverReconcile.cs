@@ -256,7 +256,7 @@ public static partial class DoomTowerBlock
                     CompletedDayId = days,
                 });
                 ReportSilverKeyQuest(row, observation, observation.Account?.AccountId,
-                    change == 1 && row.FinishAckRequested ? row.ExpectedKeys : null, now, log);
+                    row.FinishAckRequested ? row.ExpectedKeys : null, now, log);
                 if (rooms != null)
                     try { rooms.RecordClear(row.StageId, row.Difficulty, now); }
                     catch (System.IO.IOException failure)
