@@ -63,8 +63,6 @@ internal static partial class GrimForestDailyCli
 
                         "GRIM_FOREST_PROCESS_CHANGED: the resolution state belongs to another process generation.");
 
-                this.root = resolution.AnchorSlot;
-
                 // The cache is seeded from the resolution metadata before any ClassLocator built
                 // on it is used.
                 GrimForestDailyCli.SeedMetadataCache(this.metadataCache, resolution.Metadata);
@@ -80,6 +78,8 @@ internal static partial class GrimForestDailyCli
                 this.gameBase = module.Base;
 
                 this.digest = snapshot.GameAssemblySha256;
+
+                this.root = resolution.AnchorSlot;
 
             }
 
